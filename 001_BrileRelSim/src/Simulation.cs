@@ -909,7 +909,7 @@ public sealed class Simulation
     private void CheckEndConditions(Hospital hospital, bool mayLose)
     {
         // Once a hospital's outcome is decided it is never checked again.
-        if (hospital.Outcome != EndOutcome.NotDecided)
+        if (hospital.Outcome != EndOutcome.None)
             return;
         var (outcome, failedBy) = Rules.EndConditions.Check(this, hospital);
         // A loss found while losing is not allowed is ignored, and the hospital stays undecided.

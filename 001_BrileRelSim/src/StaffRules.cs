@@ -74,7 +74,7 @@ public sealed class StaffRules
     /// must specify a value for every quantity.
     /// </summary>
     /// <param name="minSalaries">The minimum salary, by staff class. There must be
-    /// <see cref="StaffClassExtensions.Count"/> of these.</param>
+    /// <see cref="StaffClasses.Count"/> of these.</param>
     /// <param name="salaryAdds">The salary additions. There must be six of these.</param>
     /// <param name="salaryAbilityDivisor">The divisor of the skill advantage appearing in the salary.</param>
     /// <param name="doctorThreshold">The skill above which a trained member can be a doctor.</param>
@@ -94,9 +94,9 @@ public sealed class StaffRules
     {
         // MinSalary indexes this list by the class's integer value, so its length must equal the
         // class count.
-        if (minSalaries.Count != StaffClassExtensions.Count)
+        if (minSalaries.Count != StaffClasses.Count)
         {
-            throw new ArgumentException($"There must be {(int)StaffClassExtensions.Count} minimum salaries.", nameof(minSalaries));
+            throw new ArgumentException($"There must be {(int)StaffClasses.Count} minimum salaries.", nameof(minSalaries));
         }
 
         // SalaryAdd maps indexes FirstSalaryAdd to LastSalaryAdd (3 to 8) onto positions 0 to 5,
@@ -167,7 +167,7 @@ public sealed class StaffRules
     /// </summary>
     /// <returns>The copy.</returns>
     public StaffRules WithoutSalaries() =>
-        new(new int[StaffClassExtensions.Count], new int[6], 1001, DoctorThreshold, ConsultantThreshold, _levels, _startStaff)
+        new(new int[StaffClasses.Count], new int[6], 1001, DoctorThreshold, ConsultantThreshold, _levels, _startStaff)
         {
             Training = Training,
             Employment = Employment,
@@ -293,7 +293,7 @@ public sealed class StaffRules
     {
         // The count is not stored, so changing the number of staff classes changes the save
         // format.
-        var minSalaries = new int[StaffClassExtensions.Count];
+        var minSalaries = new int[StaffClasses.Count];
         for (var i = 0; i < minSalaries.Length; i++) { minSalaries[i] = reader.ReadInt32(); }
 
         var salaryAdds = new int[6];

@@ -27,7 +27,7 @@ public sealed record BuildRoomCommand(RoomPlan Plan) : Command
 
         // All checks run before the site is marked or completed, so a rejected command leaves the
         // game state unchanged.
-        if (RoomBuilder.Check(simulation.Map, simulation.Content, Plan, player) != ObjectProblem.None)
+        if (RoomBuilder.Check(simulation.Map, simulation.Content, Plan, player) != RoomPlanProblem.None)
         {
             return;
         }

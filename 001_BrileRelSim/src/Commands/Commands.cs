@@ -121,7 +121,7 @@ public sealed record MarkBlueprintCommand(string RoomType, TileRect Area) : Comm
         if (current?.IsWaiting == true)
             return;
         // Any placement failure drops the command silently.
-        if (RoomBuilder.CheckArea(simulation.Map, simulation.Content.FindRoom(RoomType), Area, player) != PlacementFailure.None)
+        if (RoomBuilder.CheckArea(simulation.Map, simulation.Content.FindRoom(RoomType), Area, player) != RoomPlanProblem.None)
             return;
         ConstructionSite.Mark(simulation, player, Area);
     }

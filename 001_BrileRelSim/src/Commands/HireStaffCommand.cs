@@ -16,7 +16,7 @@ public sealed record HireStaffCommand(StaffClass Class, int Index, TilePosition 
     {
         // Hire runs only on an Ok result. Any other result drops the command without effect.
         if (StaffHiring.Check(simulation, Class, Index, Tile, player)
-            == StaffHiring.Result.Ok)
+            == StaffHireProblem.None)
         {
             StaffHiring.Hire(simulation, Class, Index, Tile, player);
         }

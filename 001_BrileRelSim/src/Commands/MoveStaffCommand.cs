@@ -13,7 +13,7 @@ public sealed record MoveStaffCommand(int StaffId, TilePosition Tile) : Command
 		// Move runs only when the check succeeds and the id resolves to a Humanoid; otherwise the
 		// command silently does nothing.
 		if (StaffMoving.Check(simulation, StaffId, Tile, player) ==
-			StaffMoving.Result.Success &&
+			StaffHireProblem.None &&
 			simulation.FindEntity(StaffId) is Humanoid staff)
 		{
 			StaffMoving.Move(simulation, staff, Tile);

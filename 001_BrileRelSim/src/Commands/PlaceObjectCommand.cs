@@ -14,7 +14,7 @@ public sealed record PlaceObjectCommand(string ObjectType, TilePosition Tile, Di
 
     public override void Execute(Simulation simulation, int player)
     {
-        if (ObjectPlacer.Check(simulation, ObjectType, Tile, Orientation, player) != ObjectProblem.None)
+        if (ObjectPlacer.Check(simulation, ObjectType, Tile, Orientation, player) != ObjectPlacementProblem.None)
         {
             return;
         }

@@ -39,13 +39,13 @@ public sealed class GameContent(IEnumerable<RoomDefinition> rooms, IEnumerable<u
     /// </summary>
     private readonly Dictionary<string, ObjectDefinition> _objects = (objects ?? []).ToDictionary(obj => obj.Id, StringComparer.Ordinal);
     private readonly HashSet<ushort> _externalWallSprites = externalWallSprites.Aggregate(new HashSet<ushort>(), (x, y) => { x.Add(y); return x; });
-    public IReadOnlyList<RoomDefinition> Rooms { get; } = [.. _rooms.Values.OrderBy(room => room.Id, StringComparer.Ordinal)];
-    public IReadOnlyList<ObjectDefinition> Objects { get; } = [.. _objects.Values.OrderBy(obj => obj.Id, StringComparer.Ordinal)];
+    public IReadOnlyList<RoomDefinition> Rooms => field ??= [.. _rooms.Values.OrderBy(room => room.Id, StringComparer.Ordinal)];
+    public IReadOnlyList<ObjectDefinition> Objects => field ??= [.. _objects.Values.OrderBy(obj => obj.Id, StringComparer.Ordinal)];
     /// <summary>
     /// Collects the north and west window sprites of every room. Zero is filtered out, so sprite 0
     /// never counts as a window.
     /// </summary>
-    private readonly HashSet<ushort> _windowSprites = [.. _rooms.Values.OrderBy(room => room.Id, StringComparer.Ordinal).SelectMany(room => new[] { room.Walls.WindowNorth, room.Walls.WindowWest }).Where(sprite => sprite != 0)];
+    private HashSet<ushort> _windowSprites => field ??= [.. _rooms.Values.OrderBy(room => room.Id, StringComparer.Ordinal).SelectMany(room => new[] { room.Walls.WindowNorth, room.Walls.WindowWest }).Where(sprite => sprite != 0)];
     public IReadOnlyDictionary<HumanoidType, DeathAnimations> DeathAnimations { get; init; } = new Dictionary<HumanoidType, DeathAnimations>();
     public SwingDoorAnimations SwingDoor { get; init; }
     /// <summary>

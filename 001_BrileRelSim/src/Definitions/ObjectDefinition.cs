@@ -29,8 +29,8 @@ public sealed record ObjectDefinition(
     public static HumanoidType? LooksLike(HumanoidType type) => type switch
     {
         HumanoidType.SlackFemalePatient or HumanoidType.AlienFemalePatient
-            => HumanoidType.AlienFemaleUnskilled,
-        HumanoidType.AlienMalePatient => HumanoidType.AlienMaleUnskilled,
+            => HumanoidType.StandardFemalePatient,
+        HumanoidType.AlienMalePatient => HumanoidType.StandardMalePatient,
         _ => null,
     };
 

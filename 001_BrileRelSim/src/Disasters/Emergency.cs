@@ -145,6 +145,34 @@ public sealed class HospitalEmergencies
     public string HelicopterDisease { get; internal set; } = string.Empty;
     public EmergencyReport? Report { get; internal set; }
 
+    /// <summary>
+    /// Field order here must match Read exactly. The helicopter phase is written even when absent,
+    /// as Read reads it.
+    /// </summary>
+    internal void Write(SimWriter writer)
+    {
+        writer.WriteInt32(NextNumber);
+        writer.WriteInt32(NextMonth);
+        writer.WriteInt32(NextDay);
+        writer.WriteInt32(NextIndex);
+        writer.WriteBool(Current is not null);
+        Current?.Write(writer);
+        writer.WriteBool(HelicopterPhase is not null);
+        writer.WriteInt32(HelicopterPhase ?? 0);
+        writer.WriteInt32(HelicopterSpawned);
+        writer.WriteInt32(HelicopterVictims);
+        writer.WriteString(HelicopterDisease);
+        writer.WriteBool(Report is not null);
+        if (Report is { } report)
+        {
+            writer.WriteInt32(report.Rescued);
+            writer.WriteInt32(report.Total);
+            writer.WriteInt32(report.MaxBonus);
+            writer.WriteInt32(report.Earned);
+            writer.WriteInt64(report.Expires);
+        }
+    }
+
     internal static HospitalEmergencies Read(SimReader reader)
     {
         var result = new HospitalEmergencies

@@ -21,6 +21,9 @@ namespace BrileRel.Sim.Disasters
         Evacuated,
 
         /// <summary>The hospital was fined and lost reputation.</summary>
-        FinedWithReputation
+        FinedWithReputation,
+
+        /// <summary>The epidemic was suppressed; the highest outcome.</summary>
+        Suppressed
     }
 }

@@ -1,4 +1,3 @@
-using BrileRel.Sim.Core;
 using BrileRel.Sim.Economy;
 using BrileRel.Sim.Entities;
 using BrileRel.Sim.Maps;
@@ -124,7 +123,8 @@ public static class Rats
             id,
             player,
             LitterType.DeadRat,
-            world));
+            world,
+            false));
         OnLittered(simulation, world, wasClean);
     }
 

@@ -680,6 +680,79 @@ public sealed class CompetitorHospital
             slot is >= 0 and < QueuePlaces ? slot : -1, reader.ReadBool());
     }
 
+    // A competitor's section in the newest layout, field for field in the order
+    // Read and ReadScenario take it.
+    internal void Write(SimWriter writer)
+    {
+        writer.WriteInt32(Number);
+        writer.WriteString(Name);
+        writer.WriteInt64(SpawnAttempts);
+        writer.WriteInt32(Visitors);
+        writer.WriteInt32(VisitorsThisYear);
+        writer.WriteInt64(ReputationScore);
+        writer.WriteInt32(ReputationVisits);
+        writer.WriteInt64(Balance);
+        writer.WriteInt64(Value);
+        writer.WriteInt32(Cured);
+        writer.WriteInt32(Deaths);
+        writer.WriteInt32(NotCured);
+        writer.WriteInt64(PlayerSalary);
+        writer.WriteInt32(Tiles);
+        writer.WriteInt32(CuredThisYear);
+        writer.WriteInt32(DeathsThisYear);
+        writer.WriteInt32(VisitorsThisMonth);
+        writer.WriteInt32(PopulationPercent);
+        writer.WriteInt32(Personality.Skill);
+        writer.WriteInt32(Personality.StaffLevels);
+        writer.WriteInt32(Personality.Speed);
+        writer.WriteInt32(Personality.Comfort);
+        writer.WriteInt32(Personality.GuessAt);
+        writer.WriteBool(IsOpen);
+        writer.WriteInt32(PatientsInHospital);
+        writer.WriteInt64(NextActionTick);
+        writer.WriteInt32(ScenarioStep);
+        writer.WriteInt64(_equipmentValue);
+        writer.WriteBool(Pending is not null);
+        if (Pending is { } pending) WriteAction(writer, pending);
+        foreach (CompetitorAction? action in _queue)
+        {
+            writer.WriteBool(action is not null);
+            if (action is { } queued) WriteAction(writer, queued);
+        }
+
+        writer.WriteInt32(_staff.Count);
+        foreach (CompetitorStaff member in _staff)
+        {
+            writer.WriteByte((byte)member.Class);
+            writer.WriteInt32(member.Skill);
+            writer.WriteInt32(member.Wage);
+        }
+
+        writer.WriteInt32(_rooms.Count);
+        foreach (string room in _rooms) writer.WriteString(room);
+        writer.WriteInt32(_objects.Count);
+        foreach ((string type, int count) in _objects)
+        {
+            writer.WriteString(type);
+            writer.WriteInt32(count);
+        }
+
+        writer.WriteInt32(_months.Count);
+        foreach (MonthOutcomes month in _months)
+        {
+            writer.WriteInt32(month.Month);
+            writer.WriteInt64(month.Money);
+            writer.WriteInt32(month.Points);
+            writer.WriteInt32(month.Visits);
+            writer.WriteInt32(month.Cured);
+            writer.WriteInt32(month.Deaths);
+            writer.WriteInt32(month.NotCured);
+            writer.WriteInt32(month.Leaving);
+        }
+
+        writer.WriteInt32(Seat);
+    }
+
     // A competitor's section. Older versions carry less; what they lack keeps
     // the level's start values.
     internal static CompetitorHospital Read(
@@ -831,8 +904,8 @@ public sealed class CompetitorHospital
                 Enqueue(room switch
                 {
                     "pharmacy" or "ward" or "fracture_clinic" => CompetitorAction.HireOf(StaffClass.Nurse),
-                    "psych" => CompetitorAction.HireOf(StaffClass.Doctor, Specialism.Psych),
-                    "operating_theatre" => CompetitorAction.HireOf(StaffClass.Doctor, Specialism.Surgery),
+                    "psych" => CompetitorAction.HireOf(StaffClass.Doctor, Specialism.Psychiatrist),
+                    "operating_theatre" => CompetitorAction.HireOf(StaffClass.Doctor, Specialism.Surgeon),
                     _ => CompetitorAction.HireOf(StaffClass.Doctor),
                 });
             // The hire is queued before the room is built, and a full queue drops it. The start

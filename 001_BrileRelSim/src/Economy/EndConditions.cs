@@ -54,7 +54,7 @@ public sealed class EndConditions
         // Winning also needs the loan repaid.
         foreach (var group in Groups(WinGoals))
             if (WinScore(simulation, hospital, group) == 1m && hospital.Loan == 0)
-                return (EndOutcome.Win, null);
+                return (EndOutcome.Won, null);
 
         foreach (var group in Groups(LoseGoals))
         {
@@ -76,7 +76,7 @@ public sealed class EndConditions
             // Every limit in the group must be met. The goal returned is the last met one in
             // criterion order.
             if (met == group.Count)
-                return (EndOutcome.Lose, reached);
+                return (EndOutcome.Lost, reached);
         }
 
         return (EndOutcome.None, null);

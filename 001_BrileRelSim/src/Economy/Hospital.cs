@@ -1253,6 +1253,223 @@ public sealed class Hospital
 
     #region Reading
 
+    /// <summary>Writes the hospital in the newest layout, field for field in the order Read takes it.</summary>
+    internal void Write(SimWriter writer)
+    {
+        writer.WriteInt64(Balance);
+        writer.WriteInt32(_transactions.Count);
+        foreach (Transaction transaction in _transactions)
+        {
+            writer.WriteInt64(transaction.Hour);
+            writer.WriteByte((byte)transaction.Kind);
+            writer.WriteString(transaction.Subject);
+            writer.WriteInt32(transaction.Amount);
+            writer.WriteInt64(transaction.Balance);
+        }
+
+        writer.WriteInt32(Visitors);
+        writer.WriteInt32(Cured);
+        writer.WriteInt32(SodasSold);
+        writer.WriteInt32(Deaths);
+        writer.WriteInt32(NotCured);
+        writer.WriteInt32(Reputation);
+        writer.WriteInt32(InflationYears);
+        writer.WriteInt64(Value);
+        writer.WriteInt32(VisitorsThisYear);
+        writer.WriteInt32(CuredThisYear);
+        writer.WriteInt32(DeathsThisYear);
+        writer.WriteInt32(NotCuredThisYear);
+        writer.WriteInt32(LowestReputationThisYear);
+        writer.WriteInt32(_lastYearAwards.Count);
+        foreach (YearEndAward award in _lastYearAwards)
+        {
+            writer.WriteByte((byte)award.Kind);
+            writer.WriteInt32(award.Money);
+            writer.WriteInt32(award.Reputation);
+            writer.WriteInt32(award.Detail);
+        }
+
+        writer.WriteInt64(Loan);
+        writer.WriteInt32(InterestRate);
+        writer.WriteByte((byte)Outcome);
+        writer.WriteBool(LostTo is not null);
+        if (LostTo is { } goal)
+        {
+            writer.WriteByte((byte)goal.Criterion);
+            writer.WriteInt32(goal.Group);
+            writer.WriteBool(goal.AtLeast);
+            writer.WriteInt32(goal.Value);
+            writer.WriteInt32(goal.Bound);
+            writer.WriteInt32(goal.Start);
+        }
+
+        writer.WriteInt32(_discoveredRooms.Count);
+        foreach (string room in _discoveredRooms)
+        {
+            writer.WriteString(room);
+        }
+
+        writer.WriteInt64(MoneyInThisMonth);
+        writer.WriteInt64(MoneyOutThisMonth);
+        writer.WriteInt32(_statistics.Count);
+        foreach (MonthStatistics month in _statistics)
+        {
+            writer.WriteInt64(month.MoneyIn);
+            writer.WriteInt64(month.MoneyOut);
+            writer.WriteInt32(month.Wages);
+            writer.WriteInt64(month.Balance);
+            writer.WriteInt32(month.Visitors);
+            writer.WriteInt32(month.Cures);
+            writer.WriteInt32(month.Deaths);
+            writer.WriteInt32(month.Reputation);
+        }
+
+        writer.WriteBool(Cheated);
+        writer.WriteInt64(PlayerSalary);
+        writer.WriteInt64(SalaryOffer);
+        writer.WriteInt64(StartSalary);
+        writer.WriteInt32(SalaryOffers);
+        writer.WriteBool(IsSalaryOfferDeclined);
+        writer.WriteBool(SkipsNextSalaryOffer);
+        writer.WriteByte((byte)ActiveCheats);
+        writer.WriteInt64(SpawnAttempts);
+        writer.WriteInt32(RadiatorHeat);
+        writer.WriteBool(IsHeatingBroken);
+        writer.WriteInt32(SavedRadiatorHeat);
+        writer.WriteInt32(BoilerRepairCount);
+        writer.WriteInt32(DisasterlessDays);
+        writer.WriteDecimal(AccruedHeating);
+        writer.WriteBool(IsOpen);
+        writer.WriteInt32(OpenTimer);
+        writer.WriteInt32(OpenTickTimer);
+        Policies.Write(writer);
+        Vips.Write(writer);
+        Emergencies.Write(writer);
+        Epidemics.Write(writer);
+        writer.WriteInt32(_ratholes.Count);
+        foreach (Rathole hole in _ratholes)
+        {
+            Rat.WriteRathole(writer, hole);
+        }
+
+        for (int company = 0; company < InsuranceCompanies; company++)
+        {
+            for (int month = 0; month < InsuranceMonths; month++)
+            {
+                writer.WriteInt64(_insuranceOwed[company, month]);
+            }
+        }
+
+        writer.WriteInt32(_casebook.Count);
+        foreach (DiseaseCase entry in _casebook.Values)
+        {
+            writer.WriteString(entry.DiseaseId);
+            writer.WriteInt32(entry.PricePercent);
+            writer.WriteBool(entry.Discovered);
+            writer.WriteInt64(entry.MoneyEarned);
+            writer.WriteInt32(entry.CureEffectiveness);
+            writer.WriteInt32(entry.DrugCost);
+            writer.WriteInt32(entry.Recoveries);
+            writer.WriteInt32(entry.Fatalities);
+            writer.WriteBool(entry.Reputation is not null);
+            writer.WriteInt32(entry.Reputation ?? 0);
+            writer.WriteInt32(entry.TurnedAway);
+            // The flag Read drops.
+            writer.WriteBool(false);
+        }
+
+        Research.Write(writer);
+        writer.WriteInt32(AutopsiesDiscovered);
+        writer.WriteBool(Rebuild is not null);
+        Rebuild?.Write(writer);
+        writer.WriteBool(Littered);
+        writer.WriteBool(HandymanPrioritiesChanged);
+        writer.WriteBool(DidItOnFloor);
+        writer.WriteBool(IsOpeningWatchHeld);
+        writer.WriteInt32(Explosions);
+        writer.WriteInt32(PriceAdvices);
+        writer.WriteByte((byte)LastPriceJudgment);
+        writer.WriteString(LastPriceAdviceDisease);
+        writer.WriteInt32(NotPaying);
+        writer.WriteString(LastNotPayingDisease);
+        writer.WriteInt32(DiseaseReports.Count);
+        foreach (DiseaseReport report in DiseaseReports)
+        {
+            writer.WriteString(report.DiseaseId);
+            writer.WriteInt64(report.Expires);
+        }
+
+        writer.WriteBool(Epidemics.Report is not null);
+        if (Epidemics.Report is { } epidemic)
+        {
+            writer.WriteString(epidemic.DiseaseId);
+            writer.WriteByte((byte)epidemic.Outcome);
+            writer.WriteInt32(epidemic.Amount);
+            writer.WriteInt64(epidemic.Expires);
+        }
+
+        foreach (int insurer in _insurers)
+        {
+            writer.WriteByte((byte)insurer);
+        }
+
+        writer.WriteBool(LastPoach is not null);
+        if (LastPoach is { } poach)
+        {
+            writer.WriteInt32(poach.StaffId);
+            writer.WriteBool(poach.Listened);
+            writer.WriteInt64(poach.Tick);
+        }
+
+        writer.WriteBool(Carried is not null);
+        if (Carried is { } carried)
+        {
+            writer.WriteString(carried.ObjectType);
+            writer.WriteTile(carried.Tile);
+            writer.WriteByte((byte)carried.Orientation);
+            writer.WriteBool(carried.Plant is not null);
+            carried.Plant?.Write(writer);
+        }
+
+        writer.WriteString(Name);
+        writer.WriteInt64(ReputationScore);
+        writer.WriteInt32(ReputationVisits);
+        // In the casebook's ordinal order, as Read expects.
+        foreach (DiseaseCase entry in _casebook.Values)
+        {
+            writer.WriteInt64(entry.ReputationScore);
+            writer.WriteInt32(entry.ReputationVisits);
+        }
+
+        writer.WriteInt32(PriceLevel);
+        writer.WriteBool(LastLitterTile is not null);
+        if (LastLitterTile is { } litter)
+        {
+            writer.WriteTile(litter);
+        }
+
+        writer.WriteInt32(RatShotsThisYear);
+        writer.WriteInt32(RatsKilledThisYear);
+        writer.WriteInt32(PopulationPercent);
+        writer.WriteInt32(EmergenciesThisYear);
+        writer.WriteInt32(EmergencyVictimsThisYear);
+        writer.WriteInt32(EmergencySavedThisYear);
+        writer.WriteInt32(ResearchDistributedThisYear);
+        writer.WriteInt32(_awardMonths.Count);
+        foreach (AwardMonth month in _awardMonths)
+        {
+            writer.WriteInt32(month.Reputation);
+            writer.WriteInt32(month.StaffHappiness);
+            writer.WriteInt32(month.PatientHappiness);
+            writer.WriteInt32(month.PlantsWatered);
+            writer.WriteInt32(month.Waiting);
+        }
+
+        NetMission.Write(writer);
+        writer.WriteInt32(PlantCare);
+        writer.WriteBool(IsVacant);
+    }
+
     /// <summary>Reads a player's hospital from a saved game, leaving out what older versions did not write.</summary>
     internal static Hospital Read(SimReader reader, int player)
     {

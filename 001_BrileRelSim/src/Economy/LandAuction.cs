@@ -101,7 +101,7 @@ public sealed class LandAuction
             simulation.SetParcelOwner(auction.Parcel, auction.Leader + 1);
             // checked throws OverflowException if the bid exceeds int range, rather than charging
             // a wrapped amount.
-            simulation.Hospitals[auction.Leader].Spend(simulation.Hours, checked((int)auction.Bid), TransactionKind.Land, auction.Parcel.ToString(CultureInfo.InvariantCulture));
+            simulation.Hospitals[auction.Leader].Spend(simulation.Hours, checked((int)auction.Bid), TransactionKind.BuyLand, auction.Parcel.ToString(CultureInfo.InvariantCulture));
             simulation.Hospitals[auction.Leader].NetMission.Happened(NetCriterion.BuyPlot);
         }
         simulation.LastAuction = new AuctionResult(auction.Parcel, auction.Leader, auction.Bid);

@@ -74,9 +74,9 @@ public sealed class LevelRules
         BrileRel.Sim.People.PatientNeedsRules? needs = null, System.Collections.Generic.IEnumerable<NetMissionRule>? netMissions = null, System.Collections.Generic.IEnumerable<ParcelNeighbours>? parcelNeighbours = null)
     {
         var missions = new System.Collections.Generic.List<NetMissionRule>();
-        // The last row for an index is kept before Never rows are filtered out. A trailing Never
+        // The last row for an index is kept before None rows are filtered out. A trailing None
         // row therefore removes that index completely rather than falling back to an earlier row.
-        missions.AddRange((netMissions ?? System.Array.Empty<NetMissionRule>()).GroupBy(row => row.Index).Select(rows => rows.Last()).Where(row => row.Criterion != NetCriterion.Never).OrderBy(row => row.Index));
+        missions.AddRange((netMissions ?? System.Array.Empty<NetMissionRule>()).GroupBy(row => row.Index).Select(rows => rows.Last()).Where(row => row.Criterion != NetCriterion.None).OrderBy(row => row.Index));
         NetMissions = [.. missions];
         var neighbours = new System.Collections.Generic.List<ParcelNeighbours>();
         neighbours.AddRange((parcelNeighbours ?? System.Array.Empty<ParcelNeighbours>()).OrderBy(entry => entry.Parcel));
@@ -245,7 +245,7 @@ public sealed class LevelRules
     /// <summary>Whether every object a room needs is offered and available at the start.</summary>
     public bool IsRoomDiscoveredAtStart(RoomDefinition room) => Needed(room).All(needed => Availability(needed.Item1) is { ForLevel: true, AtStart: true });
     /// <summary>The objects a room needs, each entry one object and how many, in ordinal order.</summary>
-    public static System.Collections.Generic.IEnumerable<(string, int)> Needed(RoomDefinition room) =>
+    public static System.Collections.Generic.IEnumerable<(string ObjectId, int Count)> Needed(RoomDefinition room) =>
         (room.NeededObjects ?? new Dictionary<string, int>()).OrderBy(pair => pair.Key, System.StringComparer.Ordinal)
         .Select(pair => (pair.Key, pair.Value));
 
@@ -328,7 +328,7 @@ public sealed class LevelRules
         for (var index = 0; index < availability.Length; index++)
             availability[index] = new System.Collections.Generic.KeyValuePair<string, ObjectAvailability>(
                 reader.ReadString(256), new ObjectAvailability(reader.ReadBool(), reader.ReadBool()));
-        var staff = BrileRel.Sim.Staff.StaffRules.Read(reader);
+        var staff = StaffRules.Read(reader);
         var populationCount = reader.ReadCount(1024);
         var population = new BrileRel.Sim.People.PopulationChange[populationCount];
         for (var index = 0; index < population.Length; index++)
@@ -382,6 +382,69 @@ public sealed class LevelRules
             level = level.WithReserveCompetitors(System.Linq.Enumerable.ToList(
                 System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, reader.ReadCount(1024)), _ => ReadCompetitor(reader))));
         return freeBuild ? level.WithFreeBuild() : level;
+    }
+
+    /// <summary>
+    /// Writes every field in the order Read takes it. The start cash, end conditions and staff are
+    /// the paid level's own; the free-build flag that Read applies last restores the free copy.
+    /// </summary>
+    internal void Write(SimWriter writer)
+    {
+        writer.WriteInt32(_startCash); writer.WriteInt32(StartReputation); writer.WriteInt32(LandCostPerTile);
+        Awards.Write(writer);
+        _endConditions.Write(writer);
+        writer.WriteInt32(InterestRate); writer.WriteInt32(OverdraftDifferential);
+        WriteCosts(writer, _roomCosts);
+        WriteCosts(writer, _objectCosts);
+        writer.WriteInt32(_objectAvailability.Length);
+        foreach (var (id, availability) in _objectAvailability)
+        {
+            writer.WriteString(id); writer.WriteBool(availability.ForLevel); writer.WriteBool(availability.AtStart);
+        }
+        _staff.Write(writer);
+        writer.WriteInt32(Population.Count);
+        foreach (var change in Population)
+        {
+            writer.WriteInt32(change.Month); writer.WriteInt32(change.Change);
+        }
+        Diseases.Write(writer);
+        writer.WriteInt32(Earthquakes.Count);
+        foreach (var quake in Earthquakes)
+        {
+            writer.WriteInt32(quake.StartMonth); writer.WriteInt32(quake.EndMonth); writer.WriteInt32(quake.Severity);
+        }
+        writer.WriteInt32(MaxSalary);
+        Tiredness.Write(writer);
+        writer.WriteInt32(MayorLaunch);
+        writer.WriteInt32(Emergencies.Count);
+        foreach (var emergency in Emergencies)
+            emergency.Write(writer);
+        Epidemics.Write(writer);
+        WriteCompetitors(writer, Competitors);
+        writer.WriteInt32(ScoreMaxIncrease);
+        writer.WriteInt32(LevelNumber ?? 0);
+        writer.WriteBool(RandomEmergencies is not null);
+        if (RandomEmergencies is { } random)
+        {
+            writer.WriteInt32(random.Mean); writer.WriteInt32(random.Variance);
+        }
+        writer.WriteByte((byte)Difficulty);
+        writer.WriteInt32(SodaPrice);
+        Research.Write(writer);
+        Allocation.Write(writer);
+        Needs.Write(writer);
+        writer.WriteBool(FreeBuild);
+        writer.WriteInt32(NetMissions.Count);
+        foreach (var mission in NetMissions)
+            mission.Write(writer);
+        writer.WriteInt32(ParcelNeighbourLists.Count);
+        foreach (var entry in ParcelNeighbourLists)
+        {
+            writer.WriteInt32(entry.Parcel);
+            writer.WriteInt32(entry.AnyOf.Count);
+            foreach (var neighbour in entry.AnyOf) writer.WriteInt32(neighbour);
+        }
+        WriteCompetitors(writer, ReserveCompetitors);
     }
 
     /// <summary>

@@ -169,6 +169,17 @@ public sealed class NetMission
         }
     }
 
+    /// <summary>Writes the fields in the order Read takes them.</summary>
+    internal void Write(Serialization.SimWriter writer)
+    {
+        writer.WriteBool(Current is not null);
+        Current?.Write(writer);
+        writer.WriteInt32(Deadline);
+        writer.WriteBool(Done);
+        writer.WriteInt32(CuredAtStart);
+        writer.WriteInt32(GivenRows);
+    }
+
     /// <summary>
     /// Object initializers run in textual order, so this is the field order of the save. The bool
     /// flag says whether a rule follows.

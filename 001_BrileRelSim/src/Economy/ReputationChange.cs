@@ -4,8 +4,9 @@ namespace BrileRel.Sim.Economy
     public enum ReputationChange : byte
     {
         /// <summary>
-        /// Only two and three are defined. No member is zero, so a default value names no reason.
+        /// One to three are defined. No member is zero, so a default value names no reason.
         /// </summary>
+        DidNotLike = 1,
         Kicked = 2,
         OverPriced = 3
     }

@@ -404,6 +404,32 @@ public sealed partial class VipVisits
         }
     }
 
+    /// <summary>
+    /// Writes the current layout, in the order ReadCurrent takes it.
+    /// </summary>
+    internal void Write(
+        SimWriter writer)
+    {
+        writer.WriteByte((byte)State);
+        writer.WriteInt32(DaysSinceLast);
+        writer.WriteInt32(InvitedName);
+        writer.WriteInt64(InvitationExpires);
+        writer.WriteInt64(ArrivalTick);
+        writer.WriteInt32(Count);
+        writer.WriteInt32(ThisYear);
+        writer.WriteInt32(PleasedThisYear);
+        writer.WriteInt32(ScoreSumThisYear);
+        writer.WriteBool(Report is not null);
+        if (Report is { } report)
+        {
+            writer.WriteInt32(report.Name);
+            writer.WriteInt32(report.Score);
+            writer.WriteInt32(report.Grant);
+            writer.WriteInt32(report.ReputationPercent);
+            writer.WriteInt64(report.Expires);
+        }
+    }
+
     internal static VipVisits Read(
         SimReader reader)
     {

@@ -80,9 +80,9 @@ public sealed class EntranceDoor : Entity
     internal void Place(LevelMap map)
     {
         ref var tile = ref map[Tile.X, Tile.Y];
-        tile.Set((byte)Orientation == 0 ? TileFlags.EastEdge : TileFlags.SouthEdge);
+        tile.Set((byte)Orientation == 0 ? TileFlags.DoorNorth : TileFlags.DoorWest, true);
         tile.Set(TileFlags.Buildable, false);
-        tile.Set(TileFlags.DoNotIdle);
+        tile.Set(TileFlags.DoNotIdle, true);
         foreach (var clearTile in KeepClearTiles)
         {
             if (!map.Contains(clearTile.X, clearTile.Y))
@@ -91,7 +91,7 @@ public sealed class EntranceDoor : Entity
             }
 
             map[clearTile.X, clearTile.Y].Set(TileFlags.Buildable, false);
-            map[clearTile.X, clearTile.Y].Set(TileFlags.DoNotIdle);
+            map[clearTile.X, clearTile.Y].Set(TileFlags.DoNotIdle, true);
         }
     }
 

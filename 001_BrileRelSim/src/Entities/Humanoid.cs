@@ -204,7 +204,7 @@ public sealed class Humanoid : Entity
         Tile = tile;
     }
 
-    internal void SetActionAnimation(Simulation simulation, AnimationRef animation, bool flip, TilePosition tile, TilePosition drawTile, int hiddenObject, int speed = 1)
+    internal void SetActionAnimation(Simulation simulation, AnimationRef animation, bool flip, TilePosition tile, TilePosition drawTile, int hiddenObject = 0, int speed = 1)
     {
         ActionAnimation = animation;
         ActionAnimationFlip = flip;
@@ -504,13 +504,13 @@ public sealed class Humanoid : Entity
         LevelMap map = simulation.Map;
         (TilePosition location, EdgeOrientation orientation) = direction switch
         {
-            Direction.North => (start, EdgeOrientation.Vertical),
-            Direction.West => (start, EdgeOrientation.Horizontal),
-            Direction.South => (start with { Y = start.Y + 1 }, EdgeOrientation.Vertical),
-            _ => (start with { X = start.X + 1 }, EdgeOrientation.Horizontal)
+            Direction.North => (start, EdgeOrientation.North),
+            Direction.West => (start, EdgeOrientation.West),
+            Direction.South => (start with { Y = start.Y + 1 }, EdgeOrientation.North),
+            _ => (start with { X = start.X + 1 }, EdgeOrientation.West)
         };
 
-        TileFlags wall = orientation == EdgeOrientation.Vertical ? TileFlags.NorthWall : TileFlags.WestWall;
+        TileFlags wall = orientation == EdgeOrientation.North ? TileFlags.DoorNorth : TileFlags.DoorWest;
         // This check stops a step over the map edge from indexing outside the map.
         if (!map.Contains(location.X, location.Y) || !map[location.X, location.Y].Has(wall))
         {
@@ -579,6 +579,87 @@ public sealed class Humanoid : Entity
         // The value is always read to keep the stream aligned, but saves before version 109 get 0.
         // Version 0 is read like the newest layout throughout.
         return reader.Version is >= 109 or 0 ? discontent : 0;
+    }
+
+    /// The field order must match ReadState exactly, in the newest layout.
+    protected override void WriteState(SimWriter writer)
+    {
+        writer.WriteTile(Tile);
+        writer.WriteByte((byte)Type);
+        foreach (byte layer in _layers)
+        {
+            writer.WriteByte(layer);
+        }
+
+        writer.WriteInt32(Employer);
+        writer.WriteInt32(HospitalPlayer);
+        writer.WriteBool(Profile is not null);
+        Profile?.Write(writer);
+        writer.WriteByte((byte)Facing);
+        writer.WriteBool(IsStepping);
+        writer.WriteInt32(StepProgress);
+        writer.WriteBool(RawWalk);
+        writer.WriteBool(IsDespawning);
+        writer.WriteBool(IsHidden);
+        writer.WriteInt32(_doorTicks);
+        writer.WriteTile(_doorExit);
+        writer.WriteBool(_resumeTo is not null);
+        if (_resumeTo is { } resumeTo)
+        {
+            writer.WriteTile(resumeTo);
+        }
+
+        writer.WriteDecimal(Warmth);
+        writer.WriteDecimal(Happiness);
+        writer.WriteDecimal(Fatigue);
+        writer.WriteBool(WaitingForStaffRoom);
+        writer.WriteBool(IsTiredMoodShown);
+        writer.WriteBool(IsFired);
+        writer.WriteInt32(Discontent);
+        writer.WriteInt32(RaiseRequest);
+        writer.WriteInt32(QuittingIn);
+        writer.WriteBool(IsSlow);
+        writer.WriteBool(_skipStepTick);
+        writer.WriteBool(IsFast);
+        writer.WriteBool(_fastStep);
+        writer.WriteBool(IsCrazy);
+        writer.WriteInt32(PoachedBy);
+        writer.WriteBool(IsLeavingForPoacher);
+        writer.WriteInt64(HiredAt);
+        writer.WriteInt32(RaiseRequestCount);
+        writer.WriteByte((byte)RaiseReason);
+        writer.WriteInt32(FrameTicks);
+        writer.WriteInt32(_path.Count);
+        foreach (TilePosition step in _path)
+        {
+            writer.WriteTile(step);
+        }
+
+        // The morph is kept only beside an action animation, as ReadState reads it.
+        writer.WriteBool(ActionAnimation is not null);
+        if (ActionAnimation is { } action)
+        {
+            writer.WriteInt32(action.Id);
+            writer.WriteInt32(action.Length);
+            writer.WriteBool(ActionAnimationFlip);
+            writer.WriteInt64(ActionAnimationStart);
+            writer.WriteTile(ActionAnimationTile);
+            writer.WriteTile(ActionDrawTile);
+            writer.WriteInt32(HiddenObjectId);
+            writer.WriteBool(MorphAnimation is not null);
+            if (MorphAnimation is { } morph)
+            {
+                writer.WriteInt32(morph.Id);
+                writer.WriteInt32(morph.Length);
+                writer.WriteBool(MorphFlip);
+                writer.WriteInt32(MorphRounds);
+            }
+
+            writer.WriteInt32(ActionAnimationSpeed);
+            writer.WriteInt32(ActionAnimationFrameTicks);
+        }
+
+        HumanoidBehaviour.Write(writer, Behaviour);
     }
 
     internal static Humanoid ReadState(int id, SimReader reader)
@@ -841,7 +922,7 @@ public sealed class Humanoid : Entity
     public static Humanoid CreateVip(int id, TilePosition tile, int hospitalPlayer)
     {
         // The empty span leaves all layers 0; VIPs walk at half speed.
-        return new Humanoid(id, tile, HumanoidType.VipMr, [])
+        return new Humanoid(id, tile, HumanoidType.Vip, [])
         {
             HospitalPlayer = hospitalPlayer,
             IsSlow = true,

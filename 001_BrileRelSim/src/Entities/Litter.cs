@@ -8,31 +8,6 @@ using System.Linq;
 using BrileRel.Sim.Disasters;
 using BrileRel.Sim.Serialization;
 
-/// <summary>The kind of litter left on the floor.</summary>
-public enum LitterType : byte
-{
-    /// <summary>A soda can.</summary>
-    SodaCan = 1,
-    /// <summary>A banana peel.</summary>
-    Banana,
-    /// <summary>A crumpled sheet of paper.</summary>
-    Paper,
-    /// <summary>A glinting bottle.</summary>
-    Bottle,
-    /// <summary>A puddle of pee.</summary>
-    Pee,
-    /// <summary>A dead rat.</summary>
-    DeadRat,
-    /// <summary>A pool of vomit.</summary>
-    Puke,
-    /// <summary>Floor soot.</summary>
-    SootFloor,
-    /// <summary>Wall soot.</summary>
-    SootWall,
-    /// <summary>Window soot.</summary>
-    SootWindow,
-}
-
 /// <summary>
 /// One piece of litter on a tile. Removing it only sets IsRemoved, so the entity stays in the
 /// simulation's list, and At skips removed litter.

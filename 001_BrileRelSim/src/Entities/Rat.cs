@@ -7,17 +7,6 @@ using System.IO;
 using System.Linq;
 using BrileRel.Sim.Serialization;
 
-/// <summary>A rat's current part of its route: emerging from a hole, moving along the path, or diving back into a hole.</summary>
-public enum RatPhase
-{
-    /// <summary>Rising out of the hole before the first step.</summary>
-    Emerging,
-    /// <summary>Walking the pre-computed path between two rat holes.</summary>
-    Running,
-    /// <summary>Withdrawing into the final hole, out of view.</summary>
-    Entering,
-}
-
 /// <summary>A rat: a moving mischief entity that runs between two rat holes on the ward floor.</summary>
 public sealed class Rat : Entity
 {

@@ -50,6 +50,20 @@ public sealed class RoomObject : Entity
         // Only reception desks do per-tick work.
         if (this.Desk is not null) ReceptionDesks.Update(simulation, this);
     }
+    /// <inheritdoc/>
+    protected override void WriteState(SimWriter writer)
+    {
+        // The field order must match ReadState; each optional state is a flag, then its data.
+        writer.WriteString(this.ObjectType); writer.WriteTile(this.Tile);
+        writer.WriteByte((byte)this.Orientation); writer.WriteInt32(this.RoomId);
+        writer.WriteBool(this.Desk is not null); this.Desk?.Write(writer);
+        writer.WriteBool(this.HangingClothes is not null);
+        if (this.HangingClothes is { } hanging) writer.WriteByte(hanging);
+        writer.WriteBool(this.Plant is not null); this.Plant?.Write(writer);
+        writer.WriteBool(this.Machine is not null); this.Machine?.Write(writer);
+        writer.WriteBool(this.PurchasePrice is not null);
+        if (this.PurchasePrice is { } price) writer.WriteInt32(price);
+    }
     internal static RoomObject ReadState(int id, SimReader reader)
     {
         var objectType = reader.ReadString(256); var tile = reader.ReadTile();

@@ -124,7 +124,7 @@ public static class GameImport
         // Litter is dropped only on tiles within the map and outside any room.
         foreach (var (tile, kind) in game.Litter)
             if (simulation.Map.Contains(tile.X, tile.Y) && simulation.Map[tile.X, tile.Y].RoomId == 0)
-                Entities.Litter.Drop(simulation, 0, kind, tile, wasDroppedByPatient: false);
+                Entities.Litter.Drop(simulation, 0, kind, tile, isMirrored: false);
 
         // Take runs before the filter, so ratholes dropped by the filter still count toward the
         // 40.
@@ -535,7 +535,7 @@ public static class GameImport
             foreach (var dir in candidates)
             {
                 var at = new TilePosition(obj.Tile.X + dx, obj.Tile.Y + dy);
-                if (ObjectPlacer.Check(simulation, obj.ObjectType, at, dir, player) == ObjectPlacer.Result.Valid)
+                if (ObjectPlacer.Check(simulation, obj.ObjectType, at, dir, player) == ObjectPlacementProblem.None)
                 {
                     tile = at;
                     orientation = dir;

@@ -25,7 +25,7 @@ public sealed record ImportedCompetitorScenario(
     bool IsOpen,
     int Position,
     long TicksToAction,
-    IReadOnlyList<(StaffClass Class, int Equipment, int GoodEquipment)> Staff,
+    IReadOnlyList<(StaffClass Class, int Count, int Skill)> Staff,
     long Wages,
     int? PatientsInHospital,
     IReadOnlyList<string> Rooms,

@@ -74,6 +74,9 @@ public sealed class LevelMap
     /// </summary>
     public void KeepOriginalTiles() => _originalTiles = (MapTile[])_tiles.Clone();
 
+    /// <summary>The tile as the snapshot kept by KeepOriginalTiles holds it.</summary>
+    public MapTile OriginalTile(int x, int y) => _originalTiles![(y * Width) + x];
+
     public IReadOnlyList<TilePosition> SetParcelOwner(int parcel, int owner)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(owner);

@@ -301,7 +301,7 @@ internal static class Machines
             // Patients die uncured. Everyone else stops walking and despawns.
             if (humanoid.Behaviour is PatientBehaviour occupant)
             {
-                occupant.Die(simulation, humanoid, cured: false);
+                occupant.Die(simulation, humanoid, animated: false);
             }
             else
             {

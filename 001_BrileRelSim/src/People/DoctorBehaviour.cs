@@ -1119,8 +1119,8 @@ public sealed class DoctorBehaviour : HumanoidBehaviour, IRoomStaff
     {
         if (simulation.FindEntity(room.PatientId) is Humanoid humanoid
             && humanoid.Behaviour is PatientBehaviour patient)
-            return patient.Phase is PatientPhase.WalkingToTrolley or PatientPhase.GettingUndressed
-                or PatientPhase.Undressed;
+            return patient.Phase is PatientPhase.WalkingToTrolley or PatientPhase.Undressing
+                or PatientPhase.AtTrolley or PatientPhase.OnTrolley;
         return false;
     }
 
@@ -1149,6 +1149,46 @@ public sealed class DoctorBehaviour : HumanoidBehaviour, IRoomStaff
         var desk = RoomVisits.FindObject(simulation, room.Id, DeskType);
         if (desk != null)
             humanoid.WalkTo(simulation, RoomVisits.UseTile(simulation, desk));
+    }
+
+    /// <summary>
+    /// Writes the newest format, field for field in the order ReadState reads it.
+    /// </summary>
+    protected override void WriteState(SimWriter writer)
+    {
+        writer.WriteByte((byte)Phase);
+        writer.WriteInt32(RoomId);
+        writer.WriteInt32(DeskUseTime);
+        ObjectUse.WriteOptional(writer, Use);
+        Meander.Write(writer);
+        writer.WriteInt32(ResearchObjectId);
+        writer.WriteInt32(_previousResearchObject);
+        writer.WriteInt32(_researchRounds);
+        writer.WriteInt32(_researchMeanders);
+        writer.WriteInt32(_psychDuration);
+        writer.WriteInt32(_sequence.Count);
+        foreach (var animation in _sequence)
+        {
+            writer.WriteInt32(animation.Id);
+            writer.WriteInt32(animation.Length);
+        }
+        writer.WriteInt32(_sequenceTimer);
+        writer.WriteTile(_sequenceTile);
+        writer.WriteTile(_sequenceDrawTile);
+        writer.WriteInt32(_sequenceObject);
+        writer.WriteInt32(TrainingObjectId);
+        writer.WriteInt32(_nextAidId);
+        writer.WriteBool(_projectorOn);
+        writer.WriteByte((byte)_changeBack);
+        writer.WriteInt32(_changeTimer);
+        writer.WriteInt32(_changeScreen);
+        writer.WriteBool(_changeResume is not null);
+        if (_changeResume is { } resume)
+            writer.WriteTile(resume);
+        writer.WriteBool(_restAfterChange);
+        writer.WriteBool(PendingMove is not null);
+        if (PendingMove is { } move)
+            writer.WriteTile(move);
     }
 
     /// <summary>

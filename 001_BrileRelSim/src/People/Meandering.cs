@@ -1,4 +1,5 @@
 using BrileRel.Sim.Entities;
+using BrileRel.Sim.Maps;
 using BrileRel.Sim.Serialization;
 
 namespace BrileRel.Sim.People;

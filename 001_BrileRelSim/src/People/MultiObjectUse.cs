@@ -220,7 +220,7 @@ public sealed partial class MultiObjectUse
             && simulation.Content.FindObject(roomObject.ObjectType)?.Orientations.GetValueOrDefault(roomObject.Orientation)
                 is { } orientation)
         {
-            humanoid.PlaceAt(new TilePosition(roomObject.Tile.X + orientation.Use.X, roomObject.Tile.Y + orientation.Use.Y));
+            humanoid.PlaceAt(new TilePosition(roomObject.Tile.X + orientation.Use.dx, roomObject.Tile.Y + orientation.Use.dy));
         }
     }
 
@@ -270,16 +270,16 @@ public sealed partial class MultiObjectUse
         if (orientation.AnimateFromUsePosition)
         {
             primaryPosition = new TilePosition(
-                machine.Tile.X + orientation.Use.X,
-                machine.Tile.Y + orientation.Use.Y);
+                machine.Tile.X + orientation.Use.dx,
+                machine.Tile.Y + orientation.Use.dy);
             attachPosition = primaryPosition;
         }
         else
         {
             primaryPosition = machine.Tile;
             attachPosition = new TilePosition(
-                machine.Tile.X + orientation.RenderAttach.X,
-                machine.Tile.Y + orientation.RenderAttach.Y);
+                machine.Tile.X + orientation.RenderAttach.dx,
+                machine.Tile.Y + orientation.RenderAttach.dy);
         }
 
         bool cardioPhase = phase == animations.Begin.Count;
@@ -297,7 +297,7 @@ public sealed partial class MultiObjectUse
             useWith.IsHidden = false;
             if (sequence.SecondaryMorph is { } morph)
             {
-                useWith.SetMorph(morph, flip);
+                useWith.SetMorph(morph, flip, 1);
             }
         }
         else if (InvisiblePhases is { } range
@@ -333,7 +333,7 @@ public sealed partial class MultiObjectUse
             || simulation.Content.FindObject(machine.ObjectType) is not { } definition
             || definition.Orientations.GetValueOrDefault(machine.Orientation) is not { } orientation
             || definition.MultiUse(machine.Orientation, humanoid.Type, useWith.Type)
-                is not { Variants: var variants, AllowReverse: var flip })
+                is not { Animations: var variants, FlippedFromOpposite: var flip })
         {
             return null;
         }

@@ -5,7 +5,6 @@ using BrileRel.Sim.Economy;
 using BrileRel.Sim.Entities;
 using BrileRel.Sim.Maps;
 using BrileRel.Sim.Serialization;
-using BrileRel.Sim.Timeline;
 
 namespace BrileRel.Sim.People;
 

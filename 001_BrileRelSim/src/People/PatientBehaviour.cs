@@ -855,7 +855,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                 EndBench(simulation, humanoid);
                 return;
             }
-            _benchUse = ObjectUse.Start(simulation, humanoid, bench, useWith: true, freeLock: true);
+            _benchUse = ObjectUse.Start(simulation, humanoid, bench, prolonged: true, alwaysProlonged: true);
             return;
         }
         // Interrupting plays the stand-up animation before the use ends.
@@ -990,7 +990,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
             }
             else
             {
-                _drinkUse = ObjectUse.Start(simulation, humanoid, machine, useWith: true, freeLock: false);
+                _drinkUse = ObjectUse.Start(simulation, humanoid, machine, prolonged: true, alwaysProlonged: false);
             }
             return;
         }
@@ -1020,8 +1020,8 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
         {
             Hospital hospital = simulation.Hospitals[owner];
             int price = simulation.Rules.SodaPrice;
-            simulation.ShowFloatingDollarSign(humanoid, price, notPaid: false);
-            hospital.Receive(simulation.Hours, price, TransactionKind.Drinks);
+            simulation.ShowFloatingDollarSign(humanoid, price, insurance: false);
+            hospital.Receive(simulation.Hours, price, TransactionKind.Drinks, string.Empty);
             hospital.SodasSold++;
         }
     }
@@ -1107,8 +1107,8 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                     break;
                 }
                 bool loo = Phase == PatientPhase.WalkingToLoo;
-                // Sitting on a loo is a use-with; a sink is not.
-                Use = ObjectUse.Start(simulation, humanoid, current, useWith: loo, freeLock: false);
+                // Sitting on a loo is prolonged; a sink is not.
+                Use = ObjectUse.Start(simulation, humanoid, current, prolonged: loo, alwaysProlonged: false);
                 Phase = loo ? PatientPhase.UsingLoo : PatientPhase.UsingSink;
                 break;
             case PatientPhase.UsingLoo:
@@ -1295,6 +1295,22 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
             3 => 1,
             _ => HasFallen
         };
+    }
+
+    /// <summary>
+    /// An earthquake's tremor knocks the patient over: falling, on the ground, getting up, and a
+    /// shaken fist when the last fall was only a day or two ago. A patient already busy on the spot
+    /// or sitting on a bench keeps their footing.
+    /// </summary>
+    internal void Fall(Simulation simulation, Humanoid humanoid)
+    {
+        if (SpotAction != PatientSpotAction.None || BenchId != 0)
+        {
+            return;
+        }
+        _shakeFist = HasFallen != 1;
+        HasFallen = 2;
+        StartSpotAction(humanoid, PatientSpotAction.Falling);
     }
 
     /// <summary>
@@ -1605,7 +1621,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                 route.RemoveAt(i + 1);
             }
             Phase = PatientPhase.WalkingToReception;
-            humanoid.FollowPath(route, nextTileOnArrival: true);
+            humanoid.FollowPath(route, true);
         }
     }
 
@@ -1875,7 +1891,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
             Phase = PatientPhase.UsingObject;
             // A bed stay holds 150 to 600 work, worn down by the ward's healing each loop.
             _wardWork = simulation.Random.NextInclusive(150, 600);
-            Use = ObjectUse.Start(simulation, humanoid, wanted, useWith: true, freeLock: false);
+            Use = ObjectUse.Start(simulation, humanoid, wanted, prolonged: true, alwaysProlonged: false);
             return;
         }
         if (simulation.FindEntity(TargetId) is not Room room
@@ -1888,7 +1904,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
         {
             // At the pharmacy they only stand, facing east or south by the object's orientation.
             Phase = PatientPhase.StandingAtObject;
-            humanoid.Face(examining.Orientation == Orientation.Horizontal
+            humanoid.Face(examining.Orientation is Direction.North or Direction.South
                 ? Direction.East : Direction.South);
             return;
         }
@@ -1917,7 +1933,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
             // At the jelly vat they face west or north by the object's orientation.
             if (string.Equals(room.RoomType, "jelly_vat", StringComparison.Ordinal))
             {
-                humanoid.Face(examining.Orientation == Orientation.Horizontal
+                humanoid.Face(examining.Orientation is Direction.North or Direction.South
                     ? Direction.West : Direction.North);
             }
             // A doctor is told first, otherwise a nurse operator.
@@ -1936,7 +1952,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
         {
             Phase = PatientPhase.UsingObject;
             // Toilets were handled in EnterRoom, where there is a room rather than just an object.
-            Use = ObjectUse.Start(simulation, humanoid, examining, useWith: true, freeLock: false);
+            Use = ObjectUse.Start(simulation, humanoid, examining, prolonged: true, alwaysProlonged: false);
         }
     }
 
@@ -2037,7 +2053,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                     // The scanner is a plain object use, with the doctor shielding.
                     if (string.Equals(room.RoomType, "scanner", StringComparison.Ordinal))
                     {
-                        Use = ObjectUse.Start(simulation, humanoid, examiner, useWith: true, freeLock: false);
+                        Use = ObjectUse.Start(simulation, humanoid, examiner, prolonged: true, alwaysProlonged: false);
                         Phase = PatientPhase.OnTrolley;
                         diagnostician.StartShield(simulation, doctor1, room);
                     }
@@ -2045,8 +2061,8 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                     {
                         bool isCardiogram = string.Equals(room.RoomType, "cardiogram", StringComparison.Ordinal);
                         TrolleyUse = MultiObjectUse.Start(simulation, humanoid, examiner, doctor1,
-                            useWithId: -1, workDeltaSteps: 0, offset: null,
-                            targetIsUseWith: isCardiogram);
+                            layer3: -1, inUseRounds: 0, invisiblePhases: null,
+                            cardiogram: isCardiogram);
                         Phase = PatientPhase.OnTrolley;
                         // If the shared use cannot start, OnTrolley finds no use and goes straight
                         // to the examined ending.
@@ -2159,7 +2175,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                     {
                         // The use starts only once the nurse is at the station and standing still.
                         TrolleyUse = MultiObjectUse.Start(simulation, humanoid, machine!, nurses,
-                            useWithId: -1, workDeltaSteps: 0, offset: null, targetIsUseWith: false);
+                            layer3: -1, inUseRounds: 0, invisiblePhases: null, cardiogram: false);
                         Phase = PatientPhase.OnTrolley;
                     }
                     break;
@@ -2195,7 +2211,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                             humanoid.SetLayer(1, (byte)(simulation.Random.NextInclusive(0, 3) * 2));
                             humanoid.SetLayer(2, 0);
                         }
-                        Use = ObjectUse.Start(simulation, humanoid, machine!, useWith: true, freeLock: false);
+                        Use = ObjectUse.Start(simulation, humanoid, machine!, prolonged: true, alwaysProlonged: false);
                         diagnostician.StartShield(simulation, doctor, room);
                     }
                     else if (string.Equals(room.RoomType, "dna_fixer", StringComparison.Ordinal))
@@ -2203,14 +2219,14 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                         // A patient switched back to whichever of the two sexes is human-looking.
                         humanoid.Type = humanoid.Type == HumanoidType.AlienFemalePatient
                             ? HumanoidType.StandardFemalePatient : HumanoidType.StandardMalePatient;
-                        Use = ObjectUse.Start(simulation, humanoid, machine!, useWith: false, freeLock: false);
+                        Use = ObjectUse.Start(simulation, humanoid, machine!, prolonged: false, alwaysProlonged: false);
                         diagnostician.StartShield(simulation, doctor, room);
                     }
                     else if (string.Equals(room.RoomType, "hair_restoration", StringComparison.Ordinal))
                     {
                         // With 0 rounds, the first loop ends the hair restoration.
                         _machineRounds = 0;
-                        Use = ObjectUse.Start(simulation, humanoid, machine!, useWith: true, freeLock: false);
+                        Use = ObjectUse.Start(simulation, humanoid, machine!, prolonged: true, alwaysProlonged: false);
                         diagnostician.StartShield(simulation, doctor, room);
                     }
                     else if (string.Equals(room.RoomType, "x_ray", StringComparison.Ordinal))
@@ -2218,42 +2234,42 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                         decimal skill = (decimal)(doctor.Profile?.Skill ?? 0) / 1000;
                         // Skill 0.25 gives 1.75 × 2..4, so 3.5 to 7 rounds.
                         _machineRounds = simulation.Random.NextInclusive(2, 4) * (2 - skill);
-                        Use = ObjectUse.Start(simulation, humanoid, machine!, useWith: true, freeLock: false);
+                        Use = ObjectUse.Start(simulation, humanoid, machine!, prolonged: true, alwaysProlonged: false);
                         diagnostician.StartShield(simulation, doctor, room);
                     }
                     else if (string.Equals(room.RoomType, "decontamination", StringComparison.Ordinal))
                     {
                         decimal skill = (decimal)(doctor.Profile?.Skill ?? 0) / 1000;
                         // Example: a roll of 0.8 with skill 0.4 gives 2.0, so rounds become 0 and
-                        // the use-with flag is set. Any chance below 2 makes rounds negative, and
+                        // the use is prolonged. Any chance below 2 makes rounds negative, and
                         // the first loop stops the machine.
                         decimal chance = (decimal)simulation.Random.Next(1000000) / 1000000 * 3 - skill;
                         _machineRounds = chance - 2;
-                        Use = ObjectUse.Start(simulation, humanoid, machine!, useWith: chance >= 1, freeLock: false);
+                        Use = ObjectUse.Start(simulation, humanoid, machine!, prolonged: chance >= 1, alwaysProlonged: false);
                         diagnostician.StartShield(simulation, doctor, room);
                     }
                     else if (string.Equals(room.RoomType, "research", StringComparison.Ordinal))
                     {
                         // Here the doctor drives the use and the patient is the one used with.
                         TrolleyUse = MultiObjectUse.Start(simulation, doctor, machine!, humanoid,
-                            useWithId: -1, workDeltaSteps: 0, offset: (-4, 5), targetIsUseWith: false);
+                            layer3: -1, inUseRounds: 0, invisiblePhases: (-4, 5), cardiogram: false);
                     }
                     else if (string.Equals(room.RoomType, "jelly_vat", StringComparison.Ordinal))
                     {
                         TrolleyUse = MultiObjectUse.Start(simulation, doctor, machine!, humanoid,
-                            useWithId: -1, workDeltaSteps: 0, offset: (-3, 4), targetIsUseWith: false);
+                            layer3: -1, inUseRounds: 0, invisiblePhases: (-3, 4), cardiogram: false);
                     }
                     else if (string.Equals(room.RoomType, "blood_machine", StringComparison.Ordinal))
                     {
                         // The blood machine takes 2 to 4 work steps.
                         TrolleyUse = MultiObjectUse.Start(simulation, doctor, machine!, humanoid,
-                            useWithId: -1, workDeltaSteps: simulation.Random.NextInclusive(2, 4),
-                            offset: null, targetIsUseWith: false);
+                            layer3: -1, inUseRounds: simulation.Random.NextInclusive(2, 4),
+                            invisiblePhases: null, cardiogram: false);
                     }
                     else
                     {
                         TrolleyUse = MultiObjectUse.Start(simulation, humanoid, machine!, doctor,
-                            useWithId: -1, workDeltaSteps: 0, offset: null, targetIsUseWith: false);
+                            layer3: -1, inUseRounds: 0, invisiblePhases: null, cardiogram: false);
                     }
                     Phase = PatientPhase.OnTrolley;
                 }
@@ -2417,7 +2433,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
         Humanoid other = surgeons.First(s => s.Id != primary.Id);
         ((DoctorBehaviour)other.Behaviour).StartOperating(simulation, other, table);
         TrolleyUse = MultiObjectUse.Start(simulation, primary, table, humanoid,
-            useWithId: -1, workDeltaSteps: 0, offset: null, targetIsUseWith: false);
+            layer3: -1, inUseRounds: 0, invisiblePhases: null, cardiogram: false);
         Phase = PatientPhase.OnTrolley;
         IsExamined = TrolleyUse is null;
     }
@@ -2430,7 +2446,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
 
     private void UseScreen(Simulation simulation, Humanoid humanoid, RoomObject screen)
     {
-        Use = ObjectUse.Start(simulation, humanoid, screen, useWith: true, freeLock: false);
+        Use = ObjectUse.Start(simulation, humanoid, screen, prolonged: true, alwaysProlonged: false);
         // An Elvis patient comes out as a standard male patient.
         if (humanoid.Type == HumanoidType.ElvisPatient)
         {

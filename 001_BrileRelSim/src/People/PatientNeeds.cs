@@ -315,7 +315,7 @@ public static class PatientNeeds
         }
 
         // A patient already heading to a machine or busy with a spot action gets no new errand.
-        if (patient.DrinksMachineId != 0 || patient.SpotAction != SpotAction.None)
+        if (patient.DrinksMachineId != 0 || patient.SpotAction != PatientSpotAction.None)
             return;
 
         // Drinks take priority over the toilet. Once a machine is found, the toilet is not tried
@@ -331,7 +331,7 @@ public static class PatientNeeds
             }
         }
 
-        if (patient.Bowel > rules.BowelFull && patient.GoingToToilet == ToiletVisit.None && patient.BenchId == 0)
+        if (patient.Bowel > rules.BowelFull && patient.GoingToToilet == ToiletVisit.No && patient.BenchId == 0)
         {
             if (!RoomVisits.HasRoom(simulation, humanoid.HospitalPlayer, "toilets"))
             {

@@ -306,11 +306,11 @@ public sealed class RestingBehaviour : HumanoidBehaviour
         StaffClass? staffClass = humanoid.Profile?.Class;
 
         string kind = Sofa;
-        if (rnd == 0 && staffClass is StaffClass.Trainee or StaffClass.Receptionist)
+        if (rnd == 0 && staffClass is StaffClass.Doctor or StaffClass.Receptionist)
         {
             kind = PoolTable;
         }
-        else if (rnd == 1 && staffClass is StaffClass.Trainee or StaffClass.Nurse)
+        else if (rnd == 1 && staffClass is StaffClass.Doctor or StaffClass.Nurse)
         {
             kind = VideoGame;
         }

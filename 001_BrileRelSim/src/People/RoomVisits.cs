@@ -270,7 +270,7 @@ public static class RoomVisits
     internal static IEnumerable<Humanoid> WardPatients(Simulation simulation, Room room) =>
         simulation.Entities.OfType<Humanoid>()
             .Where(h => h.Behaviour is PatientBehaviour p && p.TargetId == room.Id &&
-                p.Phase >= PatientPhase.WalkingToQueueSpot && p.Phase < PatientPhase.LeavingAfterRecovery);
+                p.Phase >= PatientPhase.EnteringRoom && p.Phase < PatientPhase.LeavingRoom);
 
     /// <summary>
     /// Adds another staffer to a room that already has one. Only staff with no room are considered,
@@ -443,8 +443,8 @@ public static class RoomVisits
         // without a room-staff behaviour, nothing happens.
         BrileRel.Sim.Maps.TilePosition position = staff.Tile;
         if (!simulation.Map.Contains(position.X, position.Y) ||
-            simulation.Map[position.X, position.Y].RoomId is not int roomId || roomId == 0 ||
-            simulation.FindEntity(roomId) is not Room room ||
+            simulation.Map[position.X, position.Y].RoomId is 0 ||
+            simulation.FindEntity(simulation.Map[position.X, position.Y].RoomId) is not Room room ||
             simulation.FindEntity(room.DoorId) is not RoomDoor door ||
             staff.Behaviour is not IRoomStaff roomStaff)
         {
@@ -1023,11 +1023,11 @@ public static class RoomVisits
 
         foreach (Entity entity in simulation.Entities)
         {
-            // This is the same phase window as WardPatients, from WalkingToQueueSpot up to but not
-            // including LeavingAfterRecovery, so both depend on the order of PatientPhase.
+            // This is the same phase window as WardPatients, from EnteringRoom up to but not
+            // including LeavingRoom, so both depend on the order of PatientPhase.
             if (entity is Humanoid humanoid && humanoid.Behaviour is PatientBehaviour behaviour &&
                 behaviour.TargetId == room.Id &&
-                behaviour.Phase >= PatientPhase.WalkingToQueueSpot && behaviour.Phase < PatientPhase.LeavingAfterRecovery)
+                behaviour.Phase >= PatientPhase.EnteringRoom && behaviour.Phase < PatientPhase.LeavingRoom)
             {
                 admitted++;
                 if (behaviour.Phase == PatientPhase.UsingSink)

@@ -150,7 +150,7 @@ public sealed class ConstructionSite : Entity
         // Unmark sets IsDone before the checks, so a site that fails them is finished anyway and
         // never retried.
         Unmark(simulation);
-        if (RoomBuilder.Check(simulation.Map, simulation.Content, plan, Player) != RoomCheck.Ok)
+        if (RoomBuilder.Check(simulation.Map, simulation.Content, plan, Player) != RoomPlanProblem.None)
             return;
         if (simulation.Content.FindRoom(plan.RoomType) is not { } definition)
             return;

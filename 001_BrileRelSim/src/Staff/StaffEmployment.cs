@@ -381,7 +381,7 @@ internal static class StaffEmployment
 
         simulation.Hospitals[humanoid.Employer].Spend(
             simulation.Hours, profile.Wage,
-            TransactionKind.Redundancy, profile.Class.ToString());
+            TransactionKind.Severance, profile.Class.ToString());
 
         Quit(simulation, humanoid);
     }

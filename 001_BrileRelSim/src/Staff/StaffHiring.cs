@@ -171,7 +171,7 @@ public static class StaffHiring
         // Classes outside the four hireable ones get no behaviour.
         staff.Behaviour = NewBehaviour(profile.Class);
         Tiredness.UpdateSpeed(simulation, staff);
-        RoomVisits.SettleIdleStaff(simulation, staff, immediate: true);
+        RoomVisits.SettleIdleStaff(simulation, staff, placed: true);
         return staff;
     }
 

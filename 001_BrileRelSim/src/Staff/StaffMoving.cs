@@ -45,7 +45,7 @@ public static class StaffMoving
         }
 
         Tiredness.UpdateSpeed(simulation, staff);
-        RoomVisits.SettleIdleStaff(simulation, staff, immediate: true);
+        RoomVisits.SettleIdleStaff(simulation, staff, placed: true);
     }
 
     static bool IsOperating(Simulation simulation, Humanoid staff)

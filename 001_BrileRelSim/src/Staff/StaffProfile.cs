@@ -316,6 +316,38 @@ public sealed class StaffProfile
         return profile;
     }
 
+    internal void Write(SimWriter writer)
+    {
+        writer.WriteByte((byte)Class);
+        writer.WriteInt32(NameSeed);
+        writer.WriteInt32(AttentionToDetail);
+        writer.WriteInt32(Skill);
+        writer.WriteBool(IsPsychiatrist);
+        writer.WriteBool(IsSurgeon);
+        writer.WriteBool(IsResearcher);
+        writer.WriteBool(IsJunior);
+        writer.WriteBool(IsConsultant);
+        writer.WriteInt32(Wage);
+        writer.WriteInt32(HairIndex);
+        writer.WriteInt32(FaceIndex);
+        writer.WriteInt32(ChinIndex);
+        writer.WriteByte(Layer5);
+        foreach (int points in _specialismPoints)
+        {
+            writer.WriteInt32(points);
+        }
+
+        writer.WriteBool(ImportedName is not null);
+        if (ImportedName is { } name)
+        {
+            writer.WriteInt32(name.Initial);
+            writer.WriteInt32(name.NameStart);
+            writer.WriteInt32(name.NameEnd);
+            writer.WriteInt32(name.MiscDescription);
+            writer.WriteInt32(name.CharacterDescription);
+        }
+    }
+
     private void Randomise(int month, StaffRules rules, SimRandom random, bool superDoctor)
     {
         Skill = random.Next(MaxSkill);

@@ -136,6 +136,6 @@ internal static class Training
         StaffEmployment.Detach(simulation, humanoid);
         // Profile is assumed set for any doctor reaching here.
         humanoid.Behaviour = StaffHiring.NewBehaviour(humanoid.Profile!.Class);
-        RoomVisits.SettleIdleStaff(simulation, humanoid, badTeam: false);
+        RoomVisits.SettleIdleStaff(simulation, humanoid, placed: false);
     }
 }
