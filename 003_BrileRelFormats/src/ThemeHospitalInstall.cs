@@ -23,9 +23,6 @@ public sealed class ThemeHospitalInstall
 {
     private static readonly string[] RequiredFolders = ["DATA", "LEVELS", "QDATA"];
 
-    /// <summary>Folders of the game stores under which the game's own folder is looked for.</summary>
-    private static readonly string[] StoreFolders = ["GOG Galaxy/Games", "GOG Games", "GOG.com", "EA Games", "Origin Games"];
-
     private ThemeHospitalInstall(string rootPath) => RootPath = rootPath;
 
     /// <summary>The game's folder, a full path.</summary>
@@ -56,8 +53,8 @@ public sealed class ThemeHospitalInstall
     }
 
     /// <summary>
-    /// The game where it is usually found: the current folder, the program's, a folder of the game
-    /// stores (under the program folders, the home folder or Wine's drive C) or a CD; null when none.
+    /// The game where it is usually found: the current folder, the program's, a folder one or two levels
+    /// under the program folders, the home folder or Wine's drive C, or a CD; null when none.
     /// </summary>
     public static ThemeHospitalInstall? FindInUsualPlaces()
     {
@@ -76,7 +73,7 @@ public sealed class ThemeHospitalInstall
             .Where(drive => drive.DriveType == DriveType.CDRom && drive.IsReady)
             .SelectMany(drive => Subfolders(drive.RootDirectory.FullName).Prepend(drive.RootDirectory.FullName));
         IEnumerable<string> candidates = new[] { Environment.CurrentDirectory, AppContext.BaseDirectory }
-            .Concat(bases.SelectMany(path => StoreFolders.SelectMany(store => Subfolders(Path.Combine(path, store)))))
+            .Concat(bases.SelectMany(path => Subfolders(path).SelectMany(folder => Subfolders(folder).Prepend(folder))))
             .Concat(cds);
         foreach (string candidate in candidates)
         {
