@@ -2,6 +2,9 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using BrileRel.Sim.Definitions;
 using BrileRel.Sim.Entities;
+using SimFootprintFlags = BrileRel.Sim.Definitions.FootprintFlags;
+using SimFootprintTile = BrileRel.Sim.Definitions.FootprintTile;
+using SimHumanoidType = BrileRel.Sim.Entities.HumanoidType;
 
 namespace BrileRel.Content;
 
@@ -16,35 +19,41 @@ public static class BaseGameContent
 	/// Green (3) gives 141–144. Static fields initialise in textual order, so these must stay above
 	/// every room that uses them, or that room captures null.
 	/// </summary>
-	public static readonly WallSet WhiteWalls = new(0, 129, 130, 131, 132);
-	public static readonly WallSet YellowWalls = new(1, 133, 134, 135, 136);
-	public static readonly WallSet BlueWalls = new(2, 137, 138, 139, 140);
-	public static readonly WallSet GreenWalls = new(3, 141, 142, 143, 144);
+	public static readonly WallSet WhiteWalls = new(129, 130, 131, 132);
+	public static readonly WallSet YellowWalls = new(133, 134, 135, 136);
+	public static readonly WallSet BlueWalls = new(137, 138, 139, 140);
+	public static readonly WallSet GreenWalls = new(141, 142, 143, 144);
+
+	/// <summary>
+	/// Object ids by the catalogue's own numbers, filled as each object is defined. Like the wall
+	/// sets, it must stay above every object.
+	/// </summary>
+	static readonly Dictionary<int, string> Bases = [];
 
 	// ── Generic furniture objects ──
 
-	public static readonly ObjectDefinition Desk = new(23, MultiUse: true, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Desk = Define("desk", 0, 23, MultiUse: true, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0));
 
-	public static readonly ObjectDefinition Cabinet = new(27, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Cabinet = Define("cabinet", 0, 27, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0));
 
-	public static readonly ObjectDefinition Chair = new(319, MultiUse: true, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Chair = Define("chair", 0, 319, MultiUse: true, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0));
 
-	public static readonly ObjectDefinition ReceptionDesk = new(391, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition ReceptionDesk = Define("reception_desk", 10, 391, CorridorObject: true, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0));
 
 	/// <summary>
 	/// Only the origin tile blocks walking, and tile (1, 0) is part of the footprint without
 	/// obstructing. Each facing from SideOrientations supplies its own one-tile layout.
 	/// </summary>
-	public static readonly ObjectDefinition Bench = new(520, Default: true, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Bench = Define("bench", 0, 520, CorridorObject: true, Default: true, MultiUse: true, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(1, 0, Obstruction: FootprintFlags.None)
 		],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left),
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West),
 		MoveOnFrame: 0), UseAnimationsByHumanType: BenchUsage(north: false));
 
 	/// <summary>
@@ -52,43 +61,43 @@ public static class BaseGameContent
 	/// one cell with four directed entries, not four cells. Its use table fills only the in-use
 	/// slot.
 	/// </summary>
-	public static readonly ObjectDefinition DrinksMachine = new(410, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition DrinksMachine = Define("drinks_machine", 0, 410, CorridorObject: true, Default: true, Footprint: new FootprintDefinition(
 		[
-			new FootprintTile(0, 0, Direction.TopWithLowVector, FootprintFlags.ObstructWalk),
-			new FootprintTile(0, 0, Direction.BottomWithHighVector, FootprintFlags.ObstructWalk),
-			new FootprintTile(0, 0, Direction.RightWithHighVector, FootprintFlags.ObstructWalk),
-			new FootprintTile(0, 0, Direction.RightWithLowVector, FootprintFlags.ObstructWalk)
+			new FootprintTile(0, 0, Direction.North, FootprintFlags.ObstructWalk),
+			new FootprintTile(0, 0, Direction.South, FootprintFlags.ObstructWalk),
+			new FootprintTile(0, 0, Direction.East, FootprintFlags.ObstructWalk),
+			new FootprintTile(0, 0, Direction.East, FootprintFlags.ObstructWalk)
 		],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left),
-		MoveOnFrame: 0), UseAnimations: DrinksMachineUse(male: 954, maleLength: 18, female: 988, femaleLength: 22));
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West),
+		MoveOnFrame: 0), UseAnimationsByHumanType: DrinksMachineUse(male: 954, maleLength: 18, female: 988, femaleLength: 22));
 
-	public static readonly ObjectDefinition FireExtinguisher = new(403, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition FireExtinguisher = Define("extinguisher", 0, 403, CorridorObject: true, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]));
 
-	public static readonly ObjectDefinition Radiator = new(400, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Radiator = Define("radiator", 0, 400, CorridorObject: true, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]));
 
-	public static readonly ObjectDefinition Bin = new(365, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Bin = Define("bin", 50, 365, CorridorObject: true, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]));
 
-	public static readonly ObjectDefinition Plant = new(398, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Plant = Define("plant", 0, 398, CorridorObject: true, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0));
 
 	/// <summary>
 	/// Uses the bench's two-tile layout. One multi-use table serves both facings.
 	/// </summary>
-	public static readonly ObjectDefinition PharmacyCabinet = new(157, MultiUse: true, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition PharmacyCabinet = Define("pharmacy_cabinet", 39, 157, MultiUse: true, Default: true, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(1, 0, Obstruction: FootprintFlags.None)
 		],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left),
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West),
 		MoveOnFrame: 0), MultiUseAnimationsByTypeAndFacing: PharmacyMultiUsage());
 
-	public static readonly ObjectDefinition Screen = new(352, PatientUsable: true, MultiUse: true, PatientBlink: new PatientBlink(4, 28, 14, 20), PatientUseTable: 8, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Screen = Define("screen", 0, 352, PatientUsable: true, MultiUse: true, PatientBlink: new PatientBlink(4, 28, 14, 20), PatientUseTable: 8, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]));
 
-	public static readonly ObjectDefinition CrashTrolley = new(341, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition CrashTrolley = Define("crash_trolley", 20, 341, MultiUse: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]),
 		MultiUseAnimationsByTypeAndFacing: TrolleyMultiUsage());
 
@@ -96,13 +105,13 @@ public static class BaseGameContent
 	/// Must stay declared above the first room that passes it, because a room placed above this
 	/// line would receive null. Every room that passes it shares this one array instance.
 	/// </summary>
-	static readonly string[] AdditionalRoomObjects = ["Truss", "Fan Red", "Fan Yellow", "Fan Green", "Fan Blue", "Ultrascanner", "Document Scanner", "CT Scanner"];
+	static readonly string[] AdditionalRoomObjects = ["radiator", "plant", "bin", "extinguisher"];
 
 	/// <summary>
 	/// Four walk-blocking tiles: a column of three at x = 0 running from y = 0 to −2, plus (−1,
 	/// −1).
 	/// </summary>
-	public static readonly ObjectDefinition Loo = new(345, Default: true, Optimisation: OptimisationFlags.LastAnim, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Loo = Define("loo", 0, 345, Default: true, Optimisation: OptimisationFlags.LastAnim, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(0, -1, Obstruction: FootprintFlags.ObstructWalk),
@@ -110,22 +119,22 @@ public static class BaseGameContent
 			new FootprintTile(-1, -1, Obstruction: FootprintFlags.ObstructWalk)
 		], MoveOnFrame: 0), UseAnimationsByHumanType: LooUse());
 
-	public static readonly ObjectDefinition Sink = new(350, Default: true, Optimisation: OptimisationFlags.Split, BottomLayer: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Sink = Define("sink", 0, 350, Default: true, Optimisation: OptimisationFlags.Split, BottomLayer: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0), UseAnimationsByHumanType: SinkUse());
 
 	/// <summary>
-	/// Each FromBase id repeats the first constructor argument of an object above, here 345 for the
+	/// Each FromBase id repeats the catalogue number of an object above, here 345 for the
 	/// loo and 350 for the sink. Toilets fills the slots after the three zeros positionally with
 	/// 186 and an empty list, where most rooms pass defaultEntryCase: false.
 	/// </summary>
-	public static readonly RoomDefinition Toilets = new(61, "Toilets", YellowWalls, 10, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition Toilets = Room("toilets", 61, "Toilets", YellowWalls, 10, 0, 312, 313, 314, 315,
 		[FromBase(345), FromBase(350)], 0, 0, 0, 186, [], AdditionalObjects: AdditionalRoomObjects);
 
 	/// <summary>
 	/// In the default footprint the two front tiles are flagged h. The Bottom orientation lists the
 	/// same six cells with the same obstructions but without h on those two.
 	/// </summary>
-	public static readonly ObjectDefinition Ultrascanner = new(765, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Ultrascanner = Define("ultrascanner", 22, 765, MultiUse: true, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, FootprintFlags.None, h: true),
 			new FootprintTile(-1, 0, FootprintFlags.None, h: true),
@@ -134,7 +143,7 @@ public static class BaseGameContent
 			new FootprintTile(-1, 1, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(-1, 2, Obstruction: FootprintFlags.ObstructWalk)
 		],
-		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.Bottom, new ObjectOrientation(
+		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.South, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, FootprintFlags.None),
 				new FootprintTile(-1, 0, FootprintFlags.None),
@@ -142,8 +151,8 @@ public static class BaseGameContent
 				new FootprintTile(0, 2, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(-1, 1, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(-1, 2, Obstruction: FootprintFlags.ObstructWalk)
-			], (1, 1), null, null, null, false, null, Direction.Top, true)),
-			KeyValuePair.Create(Direction.Left, new ObjectOrientation(
+			], (1, 1), null, null, null, false, null, Direction.North, true)),
+			KeyValuePair.Create(Direction.West, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(1, 0, FootprintFlags.None),
@@ -151,86 +160,86 @@ public static class BaseGameContent
 				new FootprintTile(2, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(1, 1, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(2, 1, Obstruction: FootprintFlags.ObstructWalk)
-			], (1, 1), null, null, null, false, null, Direction.BottomWithHighVector, true))]), MoveOnFrame: 0));
+			], (1, 1), null, null, null, false, null, Direction.South, true))]), MoveOnFrame: 0), MultiUseAnimationsByTypeAndFacing: UltrascanMultiUsage());
 
-	public static readonly RoomDefinition Ultrascan = new(57, "Ultrascanner", YellowWalls, 9, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition Ultrascan = Room("ultrascan", 57, "Ultrascanner", YellowWalls, 9, 0, 312, 313, 314, 315,
 		[FromBase(350), FromBase(765)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Research room ──
 
-	public static readonly ObjectDefinition Computer = new(500, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Computer = Define("computer", 40, 500, MultiUse: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]));
 
-	public static readonly ObjectDefinition Analyser = new(397, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Analyser = Define("analyser", 41, 397, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]));
 
 	/// <summary>
 	/// Neither tile obstructs walking.
 	/// </summary>
-	public static readonly ObjectDefinition Autopsy = new(330, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Autopsy = Define("autopsy", 55, 330, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None), new FootprintTile(0, -1, FootprintFlags.None)]),
 		MultiUseAnimationsByTypeAndFacing: AutopsyMultiUsage());
 
-	public static readonly RoomDefinition ResearchRoom = new(59, "Research", YellowWalls, 8, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition ResearchRoom = Room("research", 59, "Research", YellowWalls, 8, 0, 312, 313, 314, 315,
 		[FromBase(397), FromBase(500)], 0, 0, 0, defaultEntryCase: false);
 
 	// ── X-Ray ──
 
-	public static readonly ObjectDefinition XRay = new(648, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition XRay = Define("x_ray", 27, 648, MultiUse: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left)), UseAnimationsByHumanType: XRayUse());
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West)), UseAnimationsByHumanType: XRayUse());
 
 	/// <summary>
 	/// Follows the drinks machine's pattern of one cell with four directed entries, using a
 	/// different set of directions.
 	/// </summary>
-	public static readonly ObjectDefinition RadiationShield = new(630,
+	public static readonly ObjectDefinition RadiationShield = Define("radiation_shield", 28, 630,
 		Footprint: new FootprintDefinition(
 			[
-				new FootprintTile(0, 0, Direction.BottomWithHighVector, FootprintFlags.ObstructWalk),
-				new FootprintTile(0, 0, Direction.TopWithLowVector, FootprintFlags.ObstructWalk),
-				new FootprintTile(0, 0, Direction.LeftWithHighVector, FootprintFlags.ObstructWalk),
-				new FootprintTile(0, 0, Direction.LeftWithLowVector, FootprintFlags.ObstructWalk)
+				new FootprintTile(0, 0, Direction.South, FootprintFlags.ObstructWalk),
+				new FootprintTile(0, 0, Direction.North, FootprintFlags.ObstructWalk),
+				new FootprintTile(0, 0, Direction.West, FootprintFlags.ObstructWalk),
+				new FootprintTile(0, 0, Direction.West, FootprintFlags.ObstructWalk)
 			],
-			OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left),
+			OrientationByFacing: SideOrientations(Direction.South, Direction.West),
 			MoveOnFrame: 0), UseAnimationsByHumanType: ShieldUse());
 
-	public static readonly RoomDefinition XRayRoom = new(55, "XRay", WhiteWalls, 12, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition XRayRoom = Room("x_ray", 55, "XRay", WhiteWalls, 12, 0, 312, 313, 314, 315,
 		[FromBase(350), FromBase(648), FromBase(630)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Inflation ──
 
-	public static readonly ObjectDefinition Inflator = new(447, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Inflator = Define("inflator", 9, 447, MultiUse: true, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(1, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(3, 0, Obstruction: FootprintFlags.ObstructWalk)
 		], MoveOnFrame: 0), MultiUseAnimationsByTypeAndFacing: InflatorMultiUsage());
 
-	public static readonly RoomDefinition Inflation = new(62, "Inflation", WhiteWalls, 11, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition Inflation = Room("inflation", 62, "Inflation", WhiteWalls, 11, 0, 312, 313, 314, 315,
 		[FromBase(345), FromBase(350), FromBase(447)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Psych ──
 
-	public static readonly ObjectDefinition Couch = new(322, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Couch = Define("couch", 18, 322, MultiUse: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk), new FootprintTile(0, -1, FootprintFlags.None)]),
 		UseAnimationsByHumanType: CouchUse());
 
-	public static readonly ObjectDefinition ComfortableChair = new(313, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition ComfortableChair = Define("comfortable_chair", 0, 313, MultiUse: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]), UseAnimationsByHumanType: ComfortableChairUse());
 
-	public static readonly ObjectDefinition Bookcase = new(51, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Bookcase = Define("bookcase", 0, 51, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]));
 
-	public static readonly ObjectDefinition Skeleton = new(645, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Skeleton = Define("skeleton", 0, 645, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)]));
 
-	public static readonly RoomDefinition Psych = new(60, "Psych", WhiteWalls, 13, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition Psych = Room("psych", 60, "Psych", WhiteWalls, 13, 0, 312, 313, 314, 315,
 		[FromBase(322), FromBase(313), FromBase(51), FromBase(645)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Ward ──
 
-	public static readonly ObjectDefinition Bed = new(358, Default: true, PatientUsable: true, UseAnimationsByHumanType: new Dictionary<HumanoidType, UseAnimations>
+	public static readonly ObjectDefinition Bed = Define("bed", 8, 358, Default: true, PatientUsable: true, UseAnimationsByHumanType: new Dictionary<HumanoidType, UseAnimations>
 	{
 		[HumanoidType.Male] = new(null, [new AnimationRef(538, 2), new AnimationRef(542, 2)],
 			new AnimationRef(596, 16), null, new AnimationRef(1336, 21)),
@@ -242,30 +251,30 @@ public static class BaseGameContent
 	/// Ward fills the same positional slots with null and two ParameterDefinitions. The sink is the
 	/// only object it lists.
 	/// </summary>
-	public static readonly RoomDefinition Ward = new(58, "Ward", GreenWalls, 1, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition Ward = Room("ward", 58, "Ward", GreenWalls, 1, 0, 312, 313, 314, 315,
 		[FromBase(350)], 0, 0, 0, null, [new ParameterDefinition(3, 0, 0, 32), new ParameterDefinition(7, -1, 0, 1)], AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Blood machine room ──
 
-	public static readonly ObjectDefinition BloodMachine = new(452, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition BloodMachine = Define("blood_machine", 42, 452, MultiUse: true, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, FootprintFlags.None, h: true),
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(0, 1, Obstruction: FootprintFlags.ObstructWalk)
 		],
-		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.Bottom, new ObjectOrientation(
+		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.South, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, FootprintFlags.None),
 				new FootprintTile(-1, 0, FootprintFlags.None, h: true),
 				new FootprintTile(-1, 1, Obstruction: FootprintFlags.ObstructWalk)
-			], (-1, 0), null, null, null, false, null, Direction.Bottom)),
-			KeyValuePair.Create(Direction.Left, new ObjectOrientation(
+			], (-1, 0), null, null, null, false, null, Direction.South)),
+			KeyValuePair.Create(Direction.West, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(1, 0, FootprintFlags.None, h: true),
 				new FootprintTile(2, 0, FootprintFlags.None),
 				new FootprintTile(0, -1, Obstruction: FootprintFlags.ObstructWalk)
-			], (1, 0), null, null, null, false, null, Direction.BottomWithLowVector))]), MoveOnFrame: 0),
+			], (1, 0), null, null, null, false, null, Direction.South))]), MoveOnFrame: 0),
 		MultiUseAnimationsByTypeAndFacing: BloodMachineMultiUsage());
 
 	/// <summary>
@@ -273,7 +282,7 @@ public static class BaseGameContent
 	/// other five tiles all block walking. Both orientations carry seven tiles as well, each with
 	/// its own layout.
 	/// </summary>
-	public static readonly ObjectDefinition JellyMoulder = new(776, MultiUse: true, Optimisation: OptimisationFlags.Split, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition JellyMoulder = Define("jelly_moulder", 47, 776, MultiUse: true, Optimisation: OptimisationFlags.Split, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, FootprintFlags.None, h: true),
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
@@ -283,7 +292,7 @@ public static class BaseGameContent
 			new FootprintTile(-1, -1, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(-2, -1, Obstruction: FootprintFlags.ObstructWalk)
 		],
-		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.Bottom, new ObjectOrientation(
+		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.South, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, FootprintFlags.None),
 				new FootprintTile(1, 0, FootprintFlags.None, h: true),
@@ -292,8 +301,8 @@ public static class BaseGameContent
 				new FootprintTile(1, -1, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(0, -1, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(1, 1, Obstruction: FootprintFlags.ObstructWalk)
-			], (1, 0), null, null, null, false, null, Direction.Bottom, true)),
-			KeyValuePair.Create(Direction.Left, new ObjectOrientation(
+			], (1, 0), null, null, null, false, null, Direction.South, true)),
+			KeyValuePair.Create(Direction.West, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, FootprintFlags.None),
 				new FootprintTile(1, 0, FootprintFlags.None),
@@ -302,265 +311,270 @@ public static class BaseGameContent
 				new FootprintTile(0, 1, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(2, -1, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(0, -1, Obstruction: FootprintFlags.ObstructWalk)
-			], (1, -1), null, null, null, false, null, Direction.Right, true))]), MoveOnFrame: 0),
+			], (1, -1), null, null, null, false, null, Direction.East, true))]), MoveOnFrame: 0),
 		MultiUseAnimationsByTypeAndFacing: JellyMoulderMultiUsage());
 
-	public static readonly RoomDefinition JellyVat = new(56, "Jelly Vat", WhiteWalls, 15, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition JellyVat = Room("jelly_vat", 56, "Jelly Vat", WhiteWalls, 15, 0, 312, 313, 314, 315,
 		[FromBase(350), FromBase(776)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
 
-	public static readonly RoomDefinition BloodMachineRoom = new(72, "Blood machine", WhiteWalls, 15, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition BloodMachineRoom = Room("blood_machine", 72, "Blood machine", WhiteWalls, 15, 0, 312, 313, 314, 315,
 		[FromBase(452)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Decontamination ──
 
-	public static readonly ObjectDefinition DoctorConsole = new(328, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition DoctorConsole = Define("console", 0, 328, Default: true, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(-1, 0, Obstruction: FootprintFlags.ObstructWalk)
 		],
-		OrientationByFacing: SideOrientations(Direction.Left, Direction.Top),
+		OrientationByFacing: SideOrientations(Direction.West, Direction.North),
 		MoveOnFrame: 0));
 
 	/// <summary>
 	/// A single tile flagged h that does not obstruct.
 	/// </summary>
-	public static readonly ObjectDefinition Shower = new(349, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Shower = Define("shower", 54, 349, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None, h: true)], MoveOnFrame: 0), UseAnimationsByHumanType: ShowerUse());
 
-	public static readonly RoomDefinition Decontamination = new(64, "Decontamination", WhiteWalls, 18, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition Decontamination = Room("decontamination", 64, "Decontamination", WhiteWalls, 18, 0, 312, 313, 314, 315,
 		[FromBase(350), FromBase(328), FromBase(349)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Cardiogram ──
 
-	public static readonly ObjectDefinition Cardio = new(386, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Cardio = Define("cardio", 13, 386, MultiUse: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left)),
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West)),
 		MultiUseAnimationsByTypeAndFacing: CardioMultiUsage());
 
-	public static readonly RoomDefinition Cardiogram = new(69, "Cardiogram", WhiteWalls, 22, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition Cardiogram = Room("cardiogram", 69, "Cardiogram", WhiteWalls, 22, 0, 312, 313, 314, 315,
 		[FromBase(350), FromBase(386)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Scanner ──
 
-	public static readonly ObjectDefinition Scanner = new(804, MultiUse: true, Optimisation: OptimisationFlags.Split, SurgeonScreensToLayer: 5, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Scanner = Define("scanner", 14, 804, MultiUse: true, Optimisation: OptimisationFlags.Split, SurgeonScreensToLayer: 5, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, FootprintFlags.None, h: true),
 			new FootprintTile(1, 0, FootprintFlags.None),
 			new FootprintTile(-1, 1, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(-1, 2, Obstruction: FootprintFlags.ObstructWalk)
 		],
-		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.Bottom, new ObjectOrientation(
+		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.South, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(1, 1, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(1, 2, Obstruction: FootprintFlags.ObstructWalk)
-			], ScreenOffset: (0, 0), ScreenFacing: Direction.Top, ScreenCoverageOnLayer: 5)),
-			KeyValuePair.Create(Direction.Left, new ObjectOrientation(
+			], (0, 0))),
+			KeyValuePair.Create(Direction.West, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, FootprintFlags.None, h: true),
 				new FootprintTile(1, 0, FootprintFlags.None),
 				new FootprintTile(-1, 1, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(-1, 2, Obstruction: FootprintFlags.ObstructWalk)
-			], (0, 0), null, null, null, false, ScreenCoverageOnLayer: 5))]), MoveOnFrame: 0));
+			], (0, 0), null, null, null, false))]), MoveOnFrame: 0), UseAnimationsByHumanType: ScannerUse());
 
-	public static readonly RoomDefinition ScannerRoom;
+	/// <summary>
+	/// The catalogue names no number or level-file room for it, so both are 0. It needs the
+	/// scanner, the doctor's console and the screen the patient changes behind.
+	/// </summary>
+	public static readonly RoomDefinition ScannerRoom = Room("scanner", 0, "Scanner", WhiteWalls, 0, 0, 312, 313, 314, 315,
+		[FromBase(804), FromBase(328), FromBase(352)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
 
-	public static readonly ObjectDefinition SurgeonScreen = new(793, MultiUse: true, Default: true, PatientUsable: true, PatientBlinkAlways: true, PatientUseTable: 3, SurgeonScreensToLayer: 5);
+	public static readonly ObjectDefinition SurgeonScreen = Define("surgeon_screen", 0, 793, MultiUse: true, Default: true, PatientUsable: true, PatientBlinkAlways: true, PatientUseTable: 3, SurgeonScreensToLayer: 5);
 
 	/// <summary>
 	/// Has the same two-tile layout as the bench. It takes its own SinkUse table, built separately
 	/// from the one the ordinary sink gets.
 	/// </summary>
-	public static readonly ObjectDefinition OperatingSink = new(812, Default: true, Optimisation: OptimisationFlags.Split, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition OperatingSink = Define("op_sink1", 0, 812, Default: true, Optimisation: OptimisationFlags.Split, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(1, 0, FootprintFlags.None)
 		],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left),
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West),
 		MoveOnFrame: 0), UseAnimationsByHumanType: SinkUse());
 
 	/// <summary>
 	/// A single non-obstructing tile, turned by SideOrientations into a sit-obstructing one for
 	/// each facing.
 	/// </summary>
-	public static readonly ObjectDefinition XRayViewer = new(810, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition XRayViewer = Define("x_ray_viewer", 0, 810, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left)));
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West)));
 
 	/// <summary>
 	/// The Left orientation marks all four tiles as non-obstructing. The default footprint and the
 	/// Bottom orientation each block walking on three of the four.
 	/// </summary>
-	public static readonly ObjectDefinition OperatingTable = new(807, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition OperatingTable = Define("operating_table", 30, 807, MultiUse: true, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(0, 1, FootprintFlags.None),
 			new FootprintTile(0, 2, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(0, 3, Obstruction: FootprintFlags.ObstructWalk)
 		],
-		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.Bottom, new ObjectOrientation(
+		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.South, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(1, 0, FootprintFlags.None),
 				new FootprintTile(2, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(3, 0, Obstruction: FootprintFlags.ObstructWalk)
-			], (1, 0), null, null, null, false, null, Direction.Right)),
-			KeyValuePair.Create(Direction.Left, new ObjectOrientation(
+			], (1, 0), null, null, null, false, null, Direction.East)),
+			KeyValuePair.Create(Direction.West, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, FootprintFlags.None),
 				new FootprintTile(0, -1, FootprintFlags.None),
 				new FootprintTile(0, -2, FootprintFlags.None),
 				new FootprintTile(0, 1, FootprintFlags.None)
-			], (0, 0), null, null, null, false, null, Direction.Bottom, true))]), MoveOnFrame: 0),
+			], (0, 0), null, null, null, false, null, Direction.South, true))]), MoveOnFrame: 0),
 		MultiUseAnimationsByTypeAndFacing: OperatingTableMultiUsage());
 
-	public static readonly RoomDefinition OperatingTheatre = new(70, "Operating Theatre", BlueWalls, 18, 0, 312, 313, 314, 315,
-		[FromBase(812), FromBase(348), FromBase(810), FromBase(807), FromBase(793), FromBase(804)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
+	public static readonly RoomDefinition OperatingTheatre = Room("operating_theatre", 70, "Operating Theatre", BlueWalls, 18, 0, 312, 313, 314, 315,
+		[FromBase(812), FromBase(810), FromBase(807), FromBase(793), FromBase(804)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Staff room ──
 
-	public static readonly ObjectDefinition Sofa = new(324, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Sofa = Define("sofa", 0, 324, Default: true, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(-1, 0, Obstruction: FootprintFlags.ObstructWalk)
 		],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left),
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West),
 		FlipHorizontalWithThis: 323, MoveOnFrame: 0));
 
 	/// <summary>
 	/// The Left orientation is a row of five tiles with the second one free. The default footprint
 	/// and the Bottom orientation are both a 2×2 walk-blocking block.
 	/// </summary>
-	public static readonly ObjectDefinition PoolTable = new(404, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition PoolTable = Define("pool_table", 0, 404, MultiUse: true, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(1, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(0, -1, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(1, -1, Obstruction: FootprintFlags.ObstructWalk)
 		],
-		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.Bottom, new ObjectOrientation(
+		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.South, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(1, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(0, 1, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(1, 1, Obstruction: FootprintFlags.ObstructWalk)
-			], (1, 1), null, null, null, false, null, Direction.Right, true)),
-			KeyValuePair.Create(Direction.Left, new ObjectOrientation(
+			], (1, 1), null, null, null, false, null, Direction.East, true)),
+			KeyValuePair.Create(Direction.West, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(-1, 0, FootprintFlags.None),
 				new FootprintTile(-2, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(-3, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(-4, 0, Obstruction: FootprintFlags.ObstructWalk)
-			], (1, -1), null, null, null, false, null, Direction.LeftWithHighVector))]), MoveOnFrame: 0),
+			], (1, -1), null, null, null, false, null, Direction.West))]), MoveOnFrame: 0),
 		UseAnimationsByHumanType: PoolTableUse());
 
 	/// <summary>
 	/// Both orientations list identical tiles, offset and facing. Each one is the default footprint
 	/// mirrored in y.
 	/// </summary>
-	public static readonly ObjectDefinition VideoGame = new(747, MultiUse: true, Optimisation: OptimisationFlags.Wall, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition VideoGame = Define("video_game", 0, 747, MultiUse: true, Optimisation: OptimisationFlags.Wall, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, FootprintFlags.None),
 			new FootprintTile(0, 1, FootprintFlags.None, h: true)
 		],
-		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.Bottom, new ObjectOrientation(
+		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.South, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, FootprintFlags.None),
 				new FootprintTile(0, -1, FootprintFlags.None, h: true)
-			], (0, -1), null, null, null, false, null, Direction.Bottom)),
-			KeyValuePair.Create(Direction.Left, new ObjectOrientation(
+			], (0, -1), null, null, null, false, null, Direction.South)),
+			KeyValuePair.Create(Direction.West, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, FootprintFlags.None),
 				new FootprintTile(0, -1, FootprintFlags.None, h: true)
-			], (0, -1), null, null, null, false, null, Direction.Bottom))]), MoveOnFrame: 0), UseAnimationsByHumanType: VideoGameUse());
+			], (0, -1), null, null, null, false, null, Direction.South))]), MoveOnFrame: 0), UseAnimationsByHumanType: VideoGameUse());
 
 	/// <summary>
 	/// FlipHorizontalWithThis names 748, one below this object's own 749. The sofa pairs 323 with
 	/// 324 in the same way.
 	/// </summary>
-	public static readonly ObjectDefinition Television = new(749, Default: true, Optimisation: OptimisationFlags.Wall, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Television = Define("tv", 0, 749, Default: true, Optimisation: OptimisationFlags.Wall, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(0, -1, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(-1, 0, Obstruction: FootprintFlags.ObstructWalk)
 		],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left),
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West),
 		FlipHorizontalWithThis: 748, MoveOnFrame: 0));
 
-	public static readonly RoomDefinition StaffRoom = new(63, "Staff Room", WhiteWalls, 14, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition StaffRoom = Room("staff_room", 63, "Staff Room", WhiteWalls, 14, 0, 312, 313, 314, 315,
 		[FromBase(324), FromBase(404), FromBase(747), FromBase(749)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Slack tongue ──
 
-	public static readonly ObjectDefinition Slicer = new(771, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Slicer = Define("slicer", 26, 771, MultiUse: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left)),
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West)),
 		MultiUseAnimationsByTypeAndFacing: SlicerMultiUsage());
 
-	public static readonly RoomDefinition SlackTongue = new(66, "Slack Tongue", WhiteWalls, 24, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition SlackTongue = Room("slack_tongue", 66, "Slack Tongue", WhiteWalls, 24, 0, 312, 313, 314, 315,
 		[FromBase(350), FromBase(771)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Hair ──
 
-	public static readonly ObjectDefinition HairRestorer = new(390, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition HairRestorer = Define("hair_restorer", 25, 390, MultiUse: true, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(0, -1, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(0, -2, Obstruction: FootprintFlags.ObstructWalk)
 		],
-		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.Bottom, new ObjectOrientation(
+		OrientationByFacing: ImmutableDictionary.CreateRange([KeyValuePair.Create(Direction.South, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(1, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(2, 0, Obstruction: FootprintFlags.ObstructWalk)
-			], (0, 0), null, null, null, false, null, Direction.Right)),
-			KeyValuePair.Create(Direction.Left, new ObjectOrientation(
+			], (0, 0), null, null, null, false, null, Direction.East)),
+			KeyValuePair.Create(Direction.West, new ObjectOrientation(
 			[
 				new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(0, 1, Obstruction: FootprintFlags.ObstructWalk),
 				new FootprintTile(0, 2, Obstruction: FootprintFlags.ObstructWalk)
-			], (0, 0), null, null, null, false, null, Direction.Bottom))]), MoveOnFrame: 0), UseAnimationsByHumanType: HairRestorerUse());
+			], (0, 0), null, null, null, false, null, Direction.South))]), MoveOnFrame: 0), UseAnimationsByHumanType: HairRestorerUse());
 
-	public static readonly RoomDefinition HairRestoration = new(68, "Hair restoration", WhiteWalls, 16, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition HairRestoration = Room("hair_restoration", 68, "Hair restoration", WhiteWalls, 16, 0, 312, 313, 314, 315,
 		[FromBase(350), FromBase(390)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Electrolysis ──
 
-	public static readonly ObjectDefinition Electrolyser = new(33, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Electrolyser = Define("electrolyser", 46, 33, MultiUse: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left)), UseAnimationsByHumanType: ElectrolyserUse());
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West)), UseAnimationsByHumanType: ElectrolyserUse());
 
-	public static readonly RoomDefinition Electrolysis = new(71, "Electrolysis", WhiteWalls, 19, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition Electrolysis = Room("electrolysis", 71, "Electrolysis", WhiteWalls, 19, 0, 312, 313, 314, 315,
 		[FromBase(350), FromBase(33)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── DNA fixer ──
 
-	public static readonly ObjectDefinition DnaFixer = new(156, AddInList: false, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition DnaFixer = Define("dna_fixer", 23, 156, AddInList: false, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left),
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West),
 		MoveOnFrame: 0), UseAnimationsByHumanType: DnaFixerUse());
 
-	public static readonly RoomDefinition DnaFixerRoom = new(73, "DNA Fixer", WhiteWalls, 23, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition DnaFixerRoom = Room("dna_fixer", 73, "DNA Fixer", WhiteWalls, 23, 0, 312, 313, 314, 315,
 		[FromBase(156)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Cast remover ──
 
-	public static readonly ObjectDefinition CastRemover = new(153, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition CastRemover = Define("cast_remover", 24, 153, MultiUse: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)],
-		OrientationByFacing: SideOrientations(Direction.Bottom, Direction.Left)),
+		OrientationByFacing: SideOrientations(Direction.South, Direction.West)),
 		MultiUseAnimationsByTypeAndFacing: CastRemoverMultiUsage());
 
-	public static readonly RoomDefinition FractureClinic = new(74, "Fracture clinic", BlueWalls, 17, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition FractureClinic = Room("fracture_clinic", 74, "Fracture clinic", BlueWalls, 17, 0, 312, 313, 314, 315,
 		[FromBase(350), FromBase(153)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Training ──
 
-	public static readonly ObjectDefinition LectureChair = new(641, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition LectureChair = Define("lecture_chair", 0, 641, MultiUse: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]),
 		UseAnimationsByHumanType: LectureChairUse());
 
-	public static readonly ObjectDefinition Projector = new(642, PatientUsable: true, MultiUse: true, PatientBlink: new PatientBlink(14, 20, 14, 20), Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Projector = Define("projector", 0, 642, PatientUsable: true, MultiUse: true, PatientBlink: new PatientBlink(14, 20, 14, 20), Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(-1, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
@@ -569,23 +583,23 @@ public static class BaseGameContent
 		],
 		Optimisation: OptimisationFlags.Remove), UseAnimationsByHumanType: ProjectorUse());
 
-	public static readonly RoomDefinition Training = new(67, "Training", WhiteWalls, 20, 0, 312, 313, 314, 315,
+	public static readonly RoomDefinition Training = Room("training", 67, "Training", WhiteWalls, 20, 0, 312, 313, 314, 315,
 		[FromBase(641), FromBase(642)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── GP Office (from AV.DAT) ──
 
-	public static readonly RoomDefinition GpOffice = new(53, "GP Office", GreenWalls, 4, 0, 312, 313, 314, 315,
-		[FromAv(125), FromAv(140)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+	public static readonly RoomDefinition GpOffice = Room("gp", 53, "GP Office", GreenWalls, 4, 0, 312, 313, 314, 315,
+		[FromBase(23), FromBase(27), FromBase(319)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Pharmacy (from AV.DAT) ──
 
-	public static readonly RoomDefinition Pharmacy = new(54, "Pharmacy", YellowWalls, 6, 0, 312, 313, 314, 315,
-		[FromAv(157)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+	public static readonly RoomDefinition Pharmacy = Room("pharmacy", 54, "Pharmacy", YellowWalls, 6, 0, 312, 313, 314, 315,
+		[FromBase(157)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── General Diagnosis (from AV.DAT) ──
 
-	public static readonly RoomDefinition GeneralDiagnosis = new(50, "General Diagnosis", GreenWalls, 2, 0, 312, 313, 314, 315,
-		[FromAv(343)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+	public static readonly RoomDefinition GeneralDiagnosis = Room("general_diag", 50, "General Diagnosis", GreenWalls, 2, 0, 312, 313, 314, 315,
+		[FromBase(352), FromBase(341)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── External walls ──
 
@@ -623,28 +637,28 @@ public static class BaseGameContent
 
 	/// <summary>
 	/// MaleDeath varies only fall and riseHell, and FemaleDeath varies only fall. Cat, Ghost,
-	/// Clowny, Bag and Robot call the constructor directly with between four and six refs. Types
-	/// not listed, such as Tramp, Table, Broom, Stork and Police, have no entry. As in the other
-	/// tables, a repeated key keeps its later value.
+	/// Clowny, Bag and Robot call the constructor directly with between four and six refs, the
+	/// rest left default. Types not listed, such as Tramp, Table, Broom, Stork and Police, have no
+	/// entry. As in the other tables, a repeated key keeps its later value.
 	/// </summary>
 	public static readonly IReadOnlyDictionary<HumanoidType, DeathAnimations> DeathAnimations = new Dictionary<HumanoidType, DeathAnimations>
 	{
 		[HumanoidType.Male] = MaleDeath(new(1809, 7), new(1816, 16)),
 		[HumanoidType.Female] = FemaleDeath(new(2456, 7)),
 		[HumanoidType.Terrorist] = MaleDeath(new(4166, 7), new(3712, 17)),
-		[HumanoidType.Cat] = new(new(3484, 7), new(3538, 6), new(3528, 16), new(3532, 6), new(3540, 5)),
+		[HumanoidType.Cat] = new(new(3484, 7), new(3538, 6), new(3528, 16), new(3532, 6), new(3540, 5), default),
 		[HumanoidType.Ghost] = new(new(3612, 7), new(3616, 6), new(3564, 16), new(3622, 6), new(3590, 13), new(3586, 4)),
 		[HumanoidType.Funky] = MaleDeath(new(4306, 7), new(4228, 17)),
 		[HumanoidType.Faith] = MaleDeath(new(4414, 7), new(3856, 17)),
 		[HumanoidType.DrCrippen] = MaleDeath(new(4320, 7), new(4134, 17)),
 		[HumanoidType.Lusty] = MaleDeath(new(2440, 7), new(2445, 17)),
 		[HumanoidType.Fireman] = MaleDeath(new(4294, 7), new(2390, 17)),
-		[HumanoidType.Clowny] = new(new(2415, 7), new(2423, 6), new(2431, 16), new(2427, 4)),
-		[HumanoidType.Bag] = new(new(2470, 7), new(2474, 6), new(2464, 16), new(2466, 4)),
+		[HumanoidType.Clowny] = new(new(2415, 7), new(2423, 6), new(2431, 16), new(2427, 4), default, default),
+		[HumanoidType.Bag] = new(new(2470, 7), new(2474, 6), new(2464, 16), new(2466, 4), default, default),
 		[HumanoidType.Terrorist3] = MaleDeath(new(4143, 7), new(4103, 17)),
 		[HumanoidType.Dragon] = MaleDeath(new(4262, 7), new(4191, 17)),
 		[HumanoidType.Fish] = MaleDeath(new(4238, 7), new(4253, 17)),
-		[HumanoidType.Robot] = new(new(2413, 4), new(2507, 6), new(2496, 16), new(2500, 6), new(2503, 4)),
+		[HumanoidType.Robot] = new(new(2413, 4), new(2507, 6), new(2496, 16), new(2500, 6), new(2503, 4), default),
 		[HumanoidType.Cactus] = FemaleDeath(new(2477, 7)),
 		[HumanoidType.Chewbacca] = FemaleDeath(new(4202, 7)),
 		[HumanoidType.XmasBoy] = MaleDeath(new(2398, 7), new(2406, 17)),
@@ -728,10 +742,10 @@ public static class BaseGameContent
 		// In this initialiser, the left DeathAnimations is the GameContent member and the right
 		// one is this class's static field. Each call builds fresh arrays and a fresh GameContent,
 		// but they all hold the same static definition instances.
-		return new(rooms, ExternalWalls, baseObjects, DoorAnimations, PatientAnimations)
+		return new(rooms, ExternalWalls, baseObjects, ToSim(DoorAnimations), ToSim(PatientAnimations))
 		{
 			SwingDoor = new SwingDoorAnimations(new(2032, 27), new(2034, 22), new(2048, 19), new(2052, 17)),
-			DeathAnimations = DeathAnimations,
+			DeathAnimations = ToSim(DeathAnimations),
 		};
 	}
 
@@ -759,25 +773,25 @@ public static class BaseGameContent
 		// The arguments to Use map positionally to begin, finish, idle, inUse. So (1638, 10) is
 		// the finish ref and (1662, 26) is the in-use ref.
 		a[(HumanoidType.Nurse, HumanoidType.Male)] = Use(new AnimationRef(1630, 25), new AnimationRef(1638, 10),
-			new AnimationRef(26), new AnimationRef(1662, 26));
+			new AnimationRef(26, 0), new AnimationRef(1662, 26));
 		a[(HumanoidType.Nurse, HumanoidType.Female)] = Use(new AnimationRef(3104, 25), new AnimationRef(3112, 10),
-			new AnimationRef(10), new AnimationRef(3108, 26));
+			new AnimationRef(10, 0), new AnimationRef(3108, 26));
 		// The fifth and sixth arguments fill morphInto and idle2. With idle2 given, the fixed tail
 		// phase no longer reuses idle.
 		a[(HumanoidType.Nurse, HumanoidType.Terrorist3)] = Use(new AnimationRef(1704, 25), new AnimationRef(1638, 10),
-			new AnimationRef(1842), new AnimationRef(1700, 26), new AnimationRef(1662, 26) , new AnimationRef(26));
+			new AnimationRef(1842, 0), new AnimationRef(1700, 26), new AnimationRef(1662, 26) , new AnimationRef(26, 0));
 		a[(HumanoidType.Nurse, HumanoidType.Lightning)] = Use(new AnimationRef(1686, 25), new AnimationRef(1638, 10),
-			new AnimationRef(1074), new AnimationRef(1694, 26), new AnimationRef(1662, 26), new AnimationRef(26));
+			new AnimationRef(1074, 0), new AnimationRef(1694, 26), new AnimationRef(1662, 26), new AnimationRef(26, 0));
 		a[(HumanoidType.Nurse, HumanoidType.Ghost)] = Use(new AnimationRef(3120, 25), new AnimationRef(3112, 10),
-			new AnimationRef(3022), new AnimationRef(3124, 26), new AnimationRef(3108, 26), new AnimationRef(10));
+			new AnimationRef(3022, 0), new AnimationRef(3124, 26), new AnimationRef(3108, 26), new AnimationRef(10, 0));
 
 		// Bottom and Left point at the same inner dictionary instance. The object therefore uses
 		// one table whichever way it faces, and a later change to one facing's table shows up in
 		// the other.
 		return new Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>
 		{
-			[Direction.Bottom] = a,
-			[Direction.Left] = a
+			[Direction.South] = a,
+			[Direction.West] = a
 		};
 	}
 
@@ -802,8 +816,8 @@ public static class BaseGameContent
 
 		return new Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>
 		{
-			[Direction.Bottom] = a,
-			[Direction.Left] = a
+			[Direction.South] = a,
+			[Direction.West] = a
 		};
 	}
 
@@ -828,8 +842,8 @@ public static class BaseGameContent
 
 		return new Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>
 		{
-			[Direction.Bottom] = a,
-			[Direction.Left] = a
+			[Direction.South] = a,
+			[Direction.West] = a
 		};
 	}
 
@@ -872,8 +886,8 @@ public static class BaseGameContent
 
 		return new Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>
 		{
-			[Direction.Bottom] = a,
-			[Direction.Left] = a
+			[Direction.South] = a,
+			[Direction.West] = a
 		};
 	}
 
@@ -907,8 +921,8 @@ public static class BaseGameContent
 
 		return new Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>
 		{
-			[Direction.Bottom] = a,
-			[Direction.Left] = a
+			[Direction.South] = a,
+			[Direction.West] = a
 		};
 	}
 
@@ -941,9 +955,9 @@ public static class BaseGameContent
 		// finish phase (4010, 10). The four arguments fill the slots between them.
 		static IReadOnlyList<MultiUseAnimations> Use(AnimationRef inviteIn, AnimationRef configure, AnimationRef takenIn, AnimationRef closing) =>
 		[
-			new([new(2154, 22), new(inviteIn), new(configure)],
+			new([new(new(2154, 22)), new(inviteIn), new(configure)],
 				new(takenIn),
-				[new(closing), new(4010, 10)])
+				[new(closing), new(new(4010, 10))])
 		];
 
 		// Female and SlackFemale share b's list instance. The Broom entry matches a's arguments
@@ -967,8 +981,8 @@ public static class BaseGameContent
 
 		return new Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>
 		{
-			[Direction.Bottom] = forDirection,
-			[Direction.Left] = forDirection
+			[Direction.South] = forDirection,
+			[Direction.West] = forDirection
 		};
 	}
 
@@ -1006,8 +1020,8 @@ public static class BaseGameContent
 
 		return new Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>
 		{
-			[Direction.Bottom] = forDirection,
-			[Direction.Left] = forDirection
+			[Direction.South] = forDirection,
+			[Direction.West] = forDirection
 		};
 	}
 
@@ -1068,8 +1082,8 @@ public static class BaseGameContent
 
 		return new Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>
 		{
-			[Direction.Bottom] = a,
-			[Direction.Left] = a
+			[Direction.South] = a,
+			[Direction.West] = a
 		};
 	}
 
@@ -1105,8 +1119,8 @@ public static class BaseGameContent
 
 		return new Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>
 		{
-			[Direction.Bottom] = a,
-			[Direction.Left] = a
+			[Direction.South] = a,
+			[Direction.West] = a
 		};
 	}
 
@@ -1163,8 +1177,8 @@ public static class BaseGameContent
 
 		return new Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>
 		{
-			[Direction.Bottom] = a,
-			[Direction.Left] = a
+			[Direction.South] = a,
+			[Direction.West] = a
 		};
 	}
 
@@ -1285,8 +1299,8 @@ public static class BaseGameContent
 
 		return new Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>
 		{
-			[Direction.Bottom] = forDirection,
-			[Direction.Left] = forDirection
+			[Direction.South] = forDirection,
+			[Direction.West] = forDirection
 		};
 	}
 
@@ -1339,4 +1353,165 @@ public static class BaseGameContent
 		new(begin.Select(a => new MultiUsePhase(a)).ToList().AsReadOnly(),
 		new(new AnimationRef(2566, 8)),
 		finish.Select(a => new MultiUsePhase(a)).ToList().AsReadOnly());
+
+	// ── The catalogue's entries as the Sim's records ──
+
+	/// <summary>
+	/// The looks this catalogue's animation tables are keyed by. A look the Sim has a type for takes
+	/// that type's number: the alternate, fat and skinny bodies are the three stripped patients and
+	/// the surgical ones the gowned patients. The others are numbered past the Sim's last type, so
+	/// they name no type of the Sim's and GameContent leaves their door and patient animations out.
+	/// </summary>
+	public enum HumanoidType : byte
+	{
+		Male = (byte)SimHumanoidType.StandardMalePatient,
+		Female = (byte)SimHumanoidType.StandardFemalePatient,
+		Doctor = (byte)SimHumanoidType.Doctor,
+		Nurse = (byte)SimHumanoidType.Nurse,
+		Handyman = (byte)SimHumanoidType.Handyman,
+		AlternateMale = (byte)SimHumanoidType.StrippedMalePatient,
+		AlternateFemale = (byte)SimHumanoidType.StrippedFemalePatient,
+		FatMale = (byte)SimHumanoidType.StrippedMalePatient2,
+		SkinnyMale = (byte)SimHumanoidType.StrippedMalePatient3,
+		FatFemale = (byte)SimHumanoidType.StrippedFemalePatient2,
+		SkinnyFemale = (byte)SimHumanoidType.StrippedFemalePatient3,
+		Surgeon = (byte)SimHumanoidType.Surgeon,
+		SurgicalMale = (byte)SimHumanoidType.GownedMalePatient,
+		SurgicalFemale = (byte)SimHumanoidType.GownedFemalePatient,
+		SlackMale = (byte)SimHumanoidType.SlackMalePatient,
+		SlackFemale = (byte)SimHumanoidType.SlackFemalePatient,
+		Chewbacca = (byte)SimHumanoidType.ChewbaccaPatient,
+		TransparentMale = (byte)SimHumanoidType.TransparentMalePatient,
+		TransparentFemale = (byte)SimHumanoidType.TransparentFemalePatient,
+		Tramp = 29,
+		Terrorist,
+		Cat,
+		Ghost,
+		Funky,
+		Faith,
+		DrCrippen,
+		Lusty,
+		Fireman,
+		Table,
+		Clowny,
+		Bag,
+		Terrorist3,
+		Dragon,
+		Fish,
+		Robot,
+		Cactus,
+		Broom,
+		Stork,
+		XmasBoy,
+		Police,
+		Lightning,
+	}
+
+	/// <summary>What a footprint tile of this catalogue obstructs.</summary>
+	private enum FootprintFlags
+	{
+		None,
+		ObstructWalk,
+		ObstructSit,
+	}
+
+	/// <summary>The catalogue's drawing hints. The Sim's records take none of them.</summary>
+	[Flags]
+	private enum OptimisationFlags
+	{
+		None = 0,
+		LastAnim = 1,
+		Split = 2,
+		Wall = 4,
+		Remove = 8,
+	}
+
+	/// <summary>The frames of a patient's blink, as the catalogue gives them.</summary>
+	private sealed record PatientBlink(params int[] Frames);
+
+	/// <summary>A room parameter, as the catalogue gives it.</summary>
+	private sealed record ParameterDefinition(params int[] Values);
+
+	/// <summary>
+	/// A footprint tile as this catalogue writes it: what it obstructs, its h mark, and for a tile
+	/// on one side of its cell, that side. As the Sim's tile, a tile that obstructs walking or
+	/// sitting is the object's body, one that obstructs nothing stays walkable (the Sim's use
+	/// position), and a sided tile needs that side of its cell.
+	/// </summary>
+	private readonly record struct FootprintTile(int X, int Y, FootprintFlags Obstruction = FootprintFlags.None, bool h = false, Direction? Side = null)
+	{
+		public FootprintTile(int x, int y, Direction side, FootprintFlags obstruction)
+			: this(x, y, obstruction, Side: side)
+		{
+		}
+
+		public static implicit operator SimFootprintTile(FootprintTile tile) => new(tile.X, tile.Y,
+			(tile.Obstruction == FootprintFlags.None ? SimFootprintFlags.UsePosition : SimFootprintFlags.None)
+			| tile.Side switch
+			{
+				Direction.North => SimFootprintFlags.NeedNorthSide,
+				Direction.East => SimFootprintFlags.NeedEastSide,
+				Direction.South => SimFootprintFlags.NeedSouthSide,
+				Direction.West => SimFootprintFlags.NeedWestSide,
+				_ => SimFootprintFlags.None,
+			});
+	}
+
+	/// <summary>
+	/// An object's tiles, and the facings that have a layout of their own. Every other facing
+	/// takes the tiles as they are.
+	/// </summary>
+	private sealed record FootprintDefinition(IReadOnlyList<SimFootprintTile> Tiles,
+		IReadOnlyDictionary<Direction, ObjectOrientation>? OrientationByFacing = null, int? MoveOnFrame = null,
+		int? FlipHorizontalWithThis = null, OptimisationFlags Optimisation = OptimisationFlags.None)
+	{
+		/// <summary>The layout for each of the four facings.</summary>
+		public IReadOnlyDictionary<Direction, ObjectOrientation> Orientations { get; } = Enum.GetValues<Direction>()
+			.ToDictionary(facing => facing, facing => OrientationByFacing?.GetValueOrDefault(facing) ?? new ObjectOrientation(Tiles));
+	}
+
+	/// <summary>
+	/// One object as the Sim's record. <paramref name="type"/> is its number in the level files
+	/// (objects[n]), 0 where the program names none; <paramref name="number"/> is the catalogue's
+	/// own, which <see cref="FromBase"/> finds it by. Its use table serves the north and east
+	/// facings, which the Sim mirrors for south and west. An object without a footprint takes no
+	/// tiles in any facing. The catalogue's multi-use, default, drawing, blink, layer and list
+	/// settings have no field in the Sim's record.
+	/// </summary>
+	static ObjectDefinition Define(string id, byte type, int number, bool CorridorObject = false, bool MultiUse = false,
+		bool Default = false, FootprintDefinition? Footprint = null,
+		Dictionary<HumanoidType, UseAnimations>? UseAnimationsByHumanType = null,
+		Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>? MultiUseAnimationsByTypeAndFacing = null,
+		OptimisationFlags Optimisation = OptimisationFlags.None, bool BottomLayer = false, bool PatientUsable = false,
+		PatientBlink? PatientBlink = null, int PatientUseTable = 0, bool PatientBlinkAlways = false,
+		int SurgeonScreensToLayer = 0, bool AddInList = true)
+	{
+		Bases.Add(number, id);
+		var usage = UseAnimationsByHumanType is null ? null : ToSim(UseAnimationsByHumanType);
+		return new(id, char.ToUpperInvariant(id[0]) + id[1..].Replace('_', ' '), type,
+			Footprint?.Orientations ?? Enum.GetValues<Direction>().ToDictionary(facing => facing, _ => new ObjectOrientation([])),
+			CorridorObject, usage, usage,
+			MultiUsage: MultiUseAnimationsByTypeAndFacing?.ToDictionary(facing => facing.Key,
+				facing => (IReadOnlyDictionary<(SimHumanoidType, SimHumanoidType), IReadOnlyList<MultiUseAnimations>>)facing.Value
+					.ToDictionary(pair => ((SimHumanoidType)pair.Key.Item1, (SimHumanoidType)pair.Key.Item2), pair => pair.Value)));
+	}
+
+	/// <summary>
+	/// One room as the Sim's record: its id, the catalogue's number, its name and walls, its room
+	/// in the level files (rooms[n]), minimum size, floor sprite, and the objects it needs, one
+	/// entry an object. The catalogue's other sprites and numbers, its parameters and
+	/// defaultEntryCase have no field in the Sim's record.
+	/// </summary>
+	static RoomDefinition Room(string id, int number, string name, WallSet walls, int levelConfigId, int minimumSize,
+		ushort floor, ushort sprite2, ushort sprite3, ushort sprite4, IReadOnlyList<string> needed, int number2, int number3,
+		int number4, int? number5 = null, IReadOnlyList<ParameterDefinition>? parameters = null, bool defaultEntryCase = true,
+		IReadOnlyList<string>? AdditionalObjects = null) =>
+		new(id, name, minimumSize, floor, walls, needed.CountBy(objectId => objectId).ToDictionary(), AdditionalObjects, levelConfigId);
+
+	/// <summary>The id of the object the catalogue numbers <paramref name="number"/>.</summary>
+	static string FromBase(int number) => Bases[number];
+
+	/// <summary>A table keyed by this catalogue's looks, keyed by the Sim's types.</summary>
+	static IReadOnlyDictionary<SimHumanoidType, T> ToSim<T>(IReadOnlyDictionary<HumanoidType, T> table) =>
+		table.ToDictionary(pair => (SimHumanoidType)pair.Key, pair => pair.Value);
 }

@@ -16,12 +16,12 @@ internal static class SeeThroughUsage
         AnimationRef transparentFemale,
         AnimationRef invisible)
     {
-        table[HumanoidType.BoSeeThroughMale] = new UseAnimations(
-            Standing: null, Walking: [transparentMale]);
-        table[HumanoidType.BoSeeThroughFemale] = new UseAnimations(
-            Standing: null, Walking: [transparentFemale]);
-        table[HumanoidType.BoInvisible] = new UseAnimations(
-            Standing: null, Walking: [invisible]);
+        table[HumanoidType.TransparentMalePatient] = new UseAnimations(
+            Begin: null, InUse: [transparentMale], Finish: null);
+        table[HumanoidType.TransparentFemalePatient] = new UseAnimations(
+            Begin: null, InUse: [transparentFemale], Finish: null);
+        table[HumanoidType.InvisiblePatient] = new UseAnimations(
+            Begin: null, InUse: [invisible], Finish: null);
         return table;
     }
 
@@ -31,8 +31,8 @@ internal static class SeeThroughUsage
     public static Dictionary<HumanoidType, UseAnimations> WithElvis(
         this Dictionary<HumanoidType, UseAnimations> table, AnimationRef elvis)
     {
-        table[HumanoidType.BoElvis] = new UseAnimations(
-            Standing: null, Walking: [elvis]);
+        table[HumanoidType.ElvisPatient] = new UseAnimations(
+            Begin: null, InUse: [elvis], Finish: null);
         return table;
     }
 }

@@ -28,7 +28,7 @@ public sealed class LockstepServer : IDisposable
     private readonly SortedDictionary<long, ulong> _hashes = [];
     private readonly List<DesyncMessage> _desyncs = [];
     private readonly IReadOnlyList<LobbyLevel> _levels;
-    private readonly GameClock _clock = new(GameSpeed.Faster);
+    private readonly GameClock _clock = new(GameSpeed.MaxSpeed);
     private TimeSpan _untilAuctionFrame = AuctionFrameInterval;
     private bool[] _seatsHeld = [];
     private long _restartTick;
@@ -337,7 +337,7 @@ public sealed class LockstepServer : IDisposable
         _restartTick = Simulation.Frame;
         _hashes[_restartTick] = Simulation.ComputeStateHash();
         Log?.Invoke($"{Describe(peer)} chose {level.Name}.");
-        SetSpeed(GameSpeed.Paused, player); // Everyone begins the new level paused.
+        SetSpeed(GameSpeed.Pause, player); // Everyone begins the new level paused.
         // One saved state is shared by every player.
         var state = SaveState();
         // They are all told which level it is to be, and each is sent its starting state.

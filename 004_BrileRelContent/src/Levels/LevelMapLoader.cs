@@ -89,28 +89,6 @@ public static class LevelMapLoader
                 MapFileTile source = file[x, y];
                 ref MapTile tile = ref map[x, y];
 
-                // Every edge may overhang, except along the map's border.
-                TileFlags edges = TileFlags.OverhangX0 | TileFlags.OverhangX1 | TileFlags.OverhangY0 | TileFlags.OverhangY1;
-
-                if (x == 0)
-                {
-                    edges &= ~TileFlags.OverhangX0;
-                }
-                else if (x == map.Width - 1)
-                {
-                    edges &= ~TileFlags.OverhangX1;
-                }
-
-                if (y == 0)
-                {
-                    edges &= ~TileFlags.OverhangY0;
-                }
-                else if (y == map.Height - 1)
-                {
-                    edges &= ~TileFlags.OverhangY1;
-                }
-
-                tile.Flags = edges;
                 // The pond constants are compared against this converted sprite, not the raw block
                 // code.
                 tile.Floor = (ushort)MapFile.BlockSprite(source.Floor);
@@ -147,16 +125,6 @@ public static class LevelMapLoader
                 else
                 {
                     tile.NorthWall = (ushort)MapFile.BlockSprite(source.NorthWall);
-
-                    // The wall stands on this tile's north edge, which is also the south edge of the tile above.
-                    tile.Set(TileFlags.OverhangY0, false);
-                    if (y != 0)
-                    {
-                        // The tile above was set up earlier in this row-major pass, so this clear
-                        // is not undone by its own Flags assignment. Reversing the loop order
-                        // would lose it.
-                        map[x, y - 1].Set(TileFlags.OverhangY1, false);
-                    }
                 }
 
                 if (source.WestWall == 0 || IsDividerWall(source.WestWall))
@@ -166,13 +134,6 @@ public static class LevelMapLoader
                 else
                 {
                     tile.WestWall = (ushort)MapFile.BlockSprite(source.WestWall);
-                    tile.Set(TileFlags.OverhangX0, false);
-                    if (x != 0)
-                    {
-                        // The left neighbour is already done for the same reason, so clearing its
-                        // OverhangX1 here sticks.
-                        map[x - 1, y].Set(TileFlags.OverhangX1, false);
-                    }
                 }
 
                 tile.Parcel = source.Parcel;
@@ -206,12 +167,14 @@ public static class LevelMapLoader
 
         // Parcel 0 is counted, so parcels 0 to 3 give a count of 4.
         map.ParcelCount = highestParcel + 1;
-        // Must come after the tile loop and before the dividers are written. That way dividers
-        // reach only the kept original tiles and never the working ones.
-        map.KeepOriginalTiles();
+        // Must come after the tile loop. Dividers reach only the kept original tiles and never the
+        // working ones: they are laid on the working tiles for the snapshot, and the walls they
+        // covered are put back after it.
+        List<ushort> covered = [];
         foreach ((int x, int y, bool north, ushort sprite) in dividers)
         {
-            ref MapTile tile = ref map.OriginalTile(x, y);
+            ref MapTile tile = ref map[x, y];
+            covered.Add(north ? tile.NorthWall : tile.WestWall);
             if (north)
             {
                 tile.NorthWall = sprite;
@@ -219,6 +182,20 @@ public static class LevelMapLoader
             else
             {
                 tile.WestWall = sprite;
+            }
+        }
+
+        map.KeepOriginalTiles();
+        for (int i = 0; i < dividers.Count; i++)
+        {
+            (int x, int y, bool north, _) = dividers[i];
+            if (north)
+            {
+                map[x, y].NorthWall = covered[i];
+            }
+            else
+            {
+                map[x, y].WestWall = covered[i];
             }
         }
 
@@ -242,7 +219,7 @@ public static class LevelMapLoader
     public static LoadedLevelMap LoadOriginal(
         ThemeHospitalInstall install,
         string fileName,
-        Difficulty difficulty = Difficulty.Normal)
+        Difficulty difficulty = Difficulty.Medium)
     {
         LoadedLevelMap level = Load(MapFile.Parse(install.ReadDataFile("LEVELS", fileName)));
         return level with

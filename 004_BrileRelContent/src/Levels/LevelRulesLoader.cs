@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using BrileRel.Formats;
+using BrileRel.Sim;
 using BrileRel.Sim.Definitions;
 using BrileRel.Sim.Disasters;
 using BrileRel.Sim.Diseases;
@@ -168,12 +169,12 @@ public static partial class LevelRulesLoader
         int startReputation = (levelNumber is { } l2 ? config.GetInt($"towns[{l2}].StartRep") : null)
             ?? config.GetInt("town.StartRep") ?? 500;
         // These queries are deferred: config is read again each time the result is enumerated.
-        // Rooms without an id or a Cost key are left out.
+        // Rooms without an id (0) or a Cost key, and objects without a StartCost key, are left out.
         var roomCost = content.Rooms
-            .Where(r => r.LevelConfigId is not null && config.GetInt($"rooms[{r.LevelConfigId.Value}].Cost") is not null)
+            .Where(r => r.LevelConfigId != 0 && config.GetInt($"rooms[{r.LevelConfigId}].Cost") is not null)
             .Select(room => KeyValuePair.Create(room.Id, config.GetInt($"rooms[{room.LevelConfigId}].Cost")!.Value));
         var objectCost = content.Objects
-            .Where(o => o.LevelConfigId is not null && config.GetInt($"objects[{o.ObjectType}].StartCost") is not null)
+            .Where(o => config.GetInt($"objects[{o.ObjectType}].StartCost") is not null)
             .Select(definition => KeyValuePair.Create(definition.Id, config.GetInt($"objects[{definition.ObjectType}].StartCost")!.Value));
 
         // Starting cash and reputation are passed on so that Bank and Reputation goals begin from
@@ -350,11 +351,11 @@ public static partial class LevelRulesLoader
             {
                 research.Add(KeyValuePair.Create(researchable.ObjectType, new ResearchObjectRules(
                     StartCost: config.GetInt($"{section}.StartCost") ?? 0,
-                    StartAvailable: config.GetInt($"{section}.StartAvail") == 1,
-                    WhenAvailable: config.GetInt($"{section}.WhenAvail") ?? 0,
+                    StartAvail: config.GetInt($"{section}.StartAvail") == 1,
+                    WhenAvail: config.GetInt($"{section}.WhenAvail") ?? 0,
                     StartStrength: config.GetInt($"{section}.StartStrength") ?? researchable.DefaultStrength,
-                    Available: availableLevel == 1,
-                    RschImprovementRequired: config.GetInt($"{section}.RschReqd"))));
+                    ForLevel: availableLevel == 1,
+                    ResearchRequired: config.GetInt($"{section}.RschReqd"))));
             }
         }
 
@@ -479,7 +480,7 @@ public static partial class LevelRulesLoader
             {
                 yield return KeyValuePair.Create(
                     definition.Id,
-                    new ObjectAvailability(AvailableForLevel: availableForLevel != 0, StartAvailable: startAvailable != 0));
+                    new ObjectAvailability(ForLevel: availableForLevel != 0, AtStart: startAvailable != 0));
             }
         }
     }
@@ -749,7 +750,7 @@ public static partial class LevelRulesLoader
             int initialValue = criterion switch
             {
                 EndCriterion.Reputation => startReputation,
-                EndCriterion.Bank => startCash,
+                EndCriterion.Balance => startCash,
                 _ => 0,
             };
             goals.Add(new EndGoal(

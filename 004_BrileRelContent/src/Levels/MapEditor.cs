@@ -355,21 +355,22 @@ public sealed class MapEditor
                     northWall = 0;
                 }
 
-                // The file stores these six flags inverted: start with all six bits set and clear
-                // each one the tile has. A passable, buildable tile with none of the others gives
-                // 63 ^ 1 ^ 2 = 60.
+                // The file stores these six flags inverted, as LevelMapLoader reads them
+                // (impassable, not buildable, and not buildable on the north, east, south and west
+                // sides): start with all six bits set and clear each one the tile has. A passable,
+                // buildable tile with none of the others gives 63 ^ 1 ^ 2 = 60.
                 int flags = 63;
                 flags ^= tile.Has(TileFlags.Passable) ? 1 : 0;
                 flags ^= tile.Has(TileFlags.Buildable) ? 2 : 0;
-                flags ^= tile.Has(TileFlags.OnePerHospital) ? 4 : 0;
-                flags ^= tile.Has(TileFlags.ExtraInfectionRate) ? 8 : 0;
-                flags ^= tile.Has(TileFlags.DisallowImmigration) ? 16 : 0;
-                flags ^= tile.Has(TileFlags.NeedsHospital) ? 32 : 0;
+                flags ^= tile.Has(TileFlags.BuildableNorth) ? 4 : 0;
+                flags ^= tile.Has(TileFlags.BuildableEast) ? 8 : 0;
+                flags ^= tile.Has(TileFlags.BuildableSouth) ? 16 : 0;
+                flags ^= tile.Has(TileFlags.BuildableWest) ? 32 : 0;
 
                 bool placed = _objects.TryGetValue(new TilePosition(x, y), out MapObjectPlacement placement);
                 // Tiles are laid out row by row, so (x, y) sits at y * 128 + x.
                 tiles[y * MapSize + x] = new MapFileTile(
-                    placed ? placement.Direction : (byte)(tile.Has(TileFlags.ForceDirection) ? 1 : 0),
+                    placed ? placement.Direction : (byte)0,
                     placed ? placement.ObjectType : (byte)0,
                     MapFile.BlockCode((byte)floor),
                     MapFile.BlockCode((byte)northWall),

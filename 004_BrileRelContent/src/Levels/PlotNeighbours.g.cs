@@ -1,6 +1,6 @@
-using Sim = BrileRel.Sim.Economy;
-
 namespace BrileRel.Content.Levels;
+
+using Sim = BrileRel.Sim.Economy;
 
 /// <summary>
 /// Neighbouring-plot table per campaign level.

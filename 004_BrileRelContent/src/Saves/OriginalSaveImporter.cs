@@ -57,7 +57,7 @@ public static class OriginalSaveImporter
     {
         "EASY" => Difficulty.Easy,
         "HARD" => Difficulty.Hard,
-        _ => Difficulty.Normal,
+        _ => Difficulty.Medium,
     };
 
     /// <summary>
@@ -138,7 +138,7 @@ public static class OriginalSaveImporter
         {
             // Type 4 is read as a doctor. Every other type is capped at 3 before the cast, so a
             // type of 7 becomes class 3.
-            StaffClass staffClass = member.Type == 4 ? StaffClass.Doctor : (StaffClass)Math.Min(member.Type, 3);
+            StaffClass staffClass = member.Type == 4 ? StaffClass.Doctor : (StaffClass)Math.Min(member.Type, (byte)3);
             int flags = member.StaffFlags;
             (byte diagnosis, byte surgery, byte psychiatry) = member.TrainingProgress;
             ImportedStaffName name = new(member.Initial, member.NameStart, member.NameEnd,
@@ -216,7 +216,7 @@ public static class OriginalSaveImporter
         // arrivals without the three being accounted for, and the worst reputation the months
         // behind this one already show, the hospital's own inside the record ahead of them.
         int currentMonth = 11 - Math.Clamp(save.Month, 0, 11);
-        int yearCures = save.Chart(OriginalSaveChart.Cured)[currentMonth];
+        int yearCures = save.Chart(OriginalSaveChart.Cures)[currentMonth];
         int yearDeaths = save.Chart(OriginalSaveChart.Deaths)[currentMonth];
         // The clamps keep each year figure between 0 and its all-time total, even when the stored
         // figures disagree.
@@ -265,7 +265,7 @@ public static class OriginalSaveImporter
             PlantCare = save.PlantCare,
             Litter = LitterOf(save),
             Ratholes = Enumerable.Range(0, Math.Min(hospital.RatholeCount, 40)).Select(hospital.Rathole)
-                .Select(hole => (new TilePosition(hole.X, hole.Y), (Direction)(byte)(hole.Wall & 3))).ToList(),
+                .Select(hole => (new TilePosition(hole.X, hole.Y), (Direction)(byte)(hole.Room & 3))).ToList(),
             InsuranceOwed = Enumerable.Range(0, 3).SelectMany(company => Enumerable.Range(0, 12),
                     (company, month) => new { company, month })
                 .Select(owed => new { owed, amount = hospital.InsuranceOwed(owed.company, owed.month) })
@@ -296,11 +296,11 @@ public static class OriginalSaveImporter
             Objects = objects,
             // The cuts are kept in tenths of a percentage point.
             Policies = [
-                (PolicyKind.SendHomeCut, hospital.SendHomePercent * 10),
-                (PolicyKind.GuessCut, hospital.GuessCurePercent * 10),
-                (PolicyKind.StopProcedures, hospital.StopProcedure),
-                (PolicyKind.PayForRest, hospital.StaffRestLevel),
-                (PolicyKind.LeaveRoomsToToilet, hospital.StaffLeaveRooms ? 1 : 0),
+                (PolicyKind.SendHome, hospital.SendHomePercent * 10),
+                (PolicyKind.GuessCure, hospital.GuessCurePercent * 10),
+                (PolicyKind.StopProcedure, hospital.StopProcedure),
+                (PolicyKind.GoToStaffRoom, hospital.StaffRestLevel),
+                (PolicyKind.StaffAllowedToMove, hospital.StaffLeaveRooms ? 1 : 0),
             ],
             // The charge set for each treatment.
             Prices = prices,
@@ -323,12 +323,12 @@ public static class OriginalSaveImporter
         for (int month = 0; month < 12; month++)
         {
             MonthStatistics entry = new(
-                charts[OriginalSaveChart.Income][month],
-                charts[OriginalSaveChart.Invested][month],
+                charts[OriginalSaveChart.MoneyIn][month],
+                charts[OriginalSaveChart.MoneyOut][month],
+                charts[OriginalSaveChart.Wages][month],
+                charts[OriginalSaveChart.Balance][month],
                 charts[OriginalSaveChart.Visitors][month],
-                charts[OriginalSaveChart.Salaries][month],
-                charts[OriginalSaveChart.Liquidity][month],
-                charts[OriginalSaveChart.Cured][month],
+                charts[OriginalSaveChart.Cures][month],
                 charts[OriginalSaveChart.Deaths][month],
                 charts[OriginalSaveChart.Reputation][month]);
             // An all-zero month is left out, so the list can be shorter than twelve, and a missing
@@ -379,20 +379,20 @@ public static class OriginalSaveImporter
     /// <summary>The money an original kind of statement entry stands for, or none.</summary>
     private static TransactionKind? KindOf(byte kind) => kind switch
     {
-        1 => TransactionKind.Donation,
+        1 => TransactionKind.AwardBonus,
         3 => TransactionKind.Wages,
-        4 => TransactionKind.Supplies,
+        4 => TransactionKind.DrugCost,
         7 => TransactionKind.Treatment,
-        13 => TransactionKind.Building,
-        16 => TransactionKind.Buyout,
-        17 => TransactionKind.Fine,
-        18 => TransactionKind.TraineeFee,
-        20 => TransactionKind.Objects,
-        22 => TransactionKind.EmergencyIncome,
-        23 => TransactionKind.VipFee,
+        13 => TransactionKind.BuildRoom,
+        16 => TransactionKind.Severance,
+        17 => TransactionKind.EpidemicFine,
+        18 => TransactionKind.Wages,
+        20 => TransactionKind.BuyObject,
+        22 => TransactionKind.EmergencyBonus,
+        23 => TransactionKind.VipAward,
         27 => TransactionKind.Heating,
         34 => TransactionKind.Loan,
-        35 => TransactionKind.Repayment,
+        35 => TransactionKind.LoanRepayment,
         _ => null,
     };
 
@@ -412,9 +412,9 @@ public static class OriginalSaveImporter
                 LitterType? kind = code switch
                 {
                     1 or 2 or 3 => (LitterType)(byte)code,
-                    4 => LitterType.Vomit,
-                    5 => LitterType.Puddle,
-                    6 => LitterType.Sick,
+                    4 => LitterType.Puke,
+                    5 => LitterType.Pee,
+                    6 => LitterType.Puke,
                     _ => null,
                 };
                 if (kind is { } known)
@@ -453,13 +453,13 @@ public static class OriginalSaveImporter
     private static CompetitorAction? CompetitorTask((int Kind, int Argument, int Extra) task) => task.Kind switch
     {
         1 when task.Argument is >= 0 and <= 3 => CompetitorAction.HireOf((StaffClass)(byte)task.Argument, AbilityOf(task.Extra)),
-        4 => new CompetitorAction(CompetitorActionKind.BeginConstruction, string.Empty),
+        4 => new CompetitorAction(CompetitorActionKind.Loan, string.Empty),
         _ => null,
     };
 
     /// <summary>The specialism a rival's hire is asked for, from its own bits.</summary>
-    private static Specialism? AbilityOf(int bits) => (bits & 0x20) != 0 ? Specialism.Psychiatry
-        : (bits & EmergencyPatientFlag) != 0 ? Specialism.Surgery : null;
+    private static Specialism? AbilityOf(int bits) => (bits & 0x20) != 0 ? Specialism.Psychiatrist
+        : (bits & EmergencyPatientFlag) != 0 ? Specialism.Surgeon : null;
 
     /// <summary>The rival's own queue head, rendered as a rails' action where it has one.</summary>
     private static CompetitorAction? CompetitorPending(OriginalSaveHospital h, GameContent content)
@@ -473,7 +473,7 @@ public static class OriginalSaveImporter
         // or when the action is not from the start.
         if (fromStart)
             for (int slot = 0; slot < h.CompetitorQueue.Count; slot++)
-                removeSlot = h.CompetitorQueue[slot].Kind == kind ? slot : removeSlot;
+                removeSlot = h.CompetitorQueue[slot].StaffClass == kind ? slot : removeSlot;
         // The hire's specialism is read from the extra bits only for an action taken from the
         // start.
         return kind switch
@@ -481,10 +481,10 @@ public static class OriginalSaveImporter
             1 when argument <= 3 => CompetitorAction.HireOf((StaffClass)(byte)argument, fromStart ? AbilityOf(extra) : null) with
                 { Slot = removeSlot, FromStart = fromStarters },
             2 when content.Rooms.FirstOrDefault(r => r.LevelConfigId == argument) is { } room =>
-                new CompetitorAction(CompetitorActionKind.BuildRoom, room.Id, FromStart: fromStarters),
+                new CompetitorAction(CompetitorActionKind.Build, room.Id, FromStart: fromStarters),
             3 when content.Objects.FirstOrDefault(o => o.ObjectType == argument && !o.Id.EndsWith("_b", StringComparison.Ordinal)) is { } machine =>
-                new CompetitorAction(CompetitorActionKind.BuyObject, machine.Id, Math.Max(1, extra), FromStart: fromStarters),
-            4 => new CompetitorAction(CompetitorActionKind.BeginConstruction, string.Empty, FromStart: fromStarters),
+                new CompetitorAction(CompetitorActionKind.Buy, machine.Id, Math.Max(1, extra), FromStart: fromStarters),
+            4 => new CompetitorAction(CompetitorActionKind.Loan, string.Empty, FromStart: fromStarters),
             _ => null,
         };
     }
@@ -494,11 +494,11 @@ public static class OriginalSaveImporter
     {
         ImportedEmergencyStage? stage = hospital.EmergencyState switch
         {
-            >= 6 and <= 10 => ImportedEmergencyStage.Killing,
-            4 or 5 => ImportedEmergencyStage.Plagued,
-            3 => ImportedEmergencyStage.Vaccinating,
-            2 => ImportedEmergencyStage.MakingCure,
-            1 => ImportedEmergencyStage.GatheringPatients,
+            >= 6 and <= 10 => ImportedEmergencyStage.WaitingForHelicopter,
+            4 or 5 => ImportedEmergencyStage.HelicopterOnWay,
+            3 => ImportedEmergencyStage.UnderWay,
+            2 => ImportedEmergencyStage.TimeUp,
+            1 => ImportedEmergencyStage.Result,
             _ => null,
         };
         if (stage is not { } taken)
@@ -540,10 +540,10 @@ public static class OriginalSaveImporter
         int dx = room.Outside.X - room.Door.X, dy = room.Outside.Y - room.Door.Y;
         return (dx, dy) switch
         {
-            (0, -1) => new DoorPlacement(new TilePosition(room.Door.X, room.Door.Y), EdgeOrientation.Vertical),
-            (-1, 0) => new DoorPlacement(new TilePosition(room.Door.X, room.Door.Y), EdgeOrientation.Horizontal),
-            (0, 1) => new DoorPlacement(new TilePosition(room.Outside.X, room.Outside.Y), EdgeOrientation.Vertical),
-            _ => new DoorPlacement(new TilePosition(room.Outside.X, room.Outside.Y), EdgeOrientation.Horizontal),
+            (0, -1) => new DoorPlacement(new TilePosition(room.Door.X, room.Door.Y), EdgeOrientation.North),
+            (-1, 0) => new DoorPlacement(new TilePosition(room.Door.X, room.Door.Y), EdgeOrientation.West),
+            (0, 1) => new DoorPlacement(new TilePosition(room.Outside.X, room.Outside.Y), EdgeOrientation.North),
+            _ => new DoorPlacement(new TilePosition(room.Outside.X, room.Outside.Y), EdgeOrientation.West),
         };
     }
 

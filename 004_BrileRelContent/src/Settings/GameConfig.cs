@@ -227,7 +227,7 @@ public sealed record GameConfig
     /// The font file set for the first of the language's names that has one, or
     /// nothing.
     /// </summary>
-    public string LanguageFont(IEnumerable<string> names) =>
+    public string? LanguageFont(IEnumerable<string> names) =>
         names.Select(name => LanguageFonts.GetValueOrDefault(name.Trim()))
             .FirstOrDefault(path => !string.IsNullOrWhiteSpace(path));
 
@@ -899,8 +899,8 @@ public sealed record GameConfig
 
     /// <summary>The edge, momentum and wheel-dolly values.</summary>
     public ScrollSettings ScrollSettings() => new(
-        Speed: (double)ScrollSpeed,
-        ShiftSpeed: (double)ShiftScrollSpeed,
+        ScrollSpeed: (double)ScrollSpeed,
+        ShiftScrollSpeed: (double)ShiftScrollSpeed,
         ZoomSpeed: (double)ZoomSpeed,
         Momentum: (double)ScrollingMomentum,
         PreventEdgeScrolling);
