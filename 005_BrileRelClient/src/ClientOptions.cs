@@ -134,7 +134,7 @@ internal sealed record ClientOptions
     /// Start-up computer-opponent difficulty from <c>--difficulty=N</c>.
     /// Human-controlled players remain NoHandicap.
     /// </summary>
-    public Difficulty Difficulty { get; init; } = Difficulty.Normal;
+    public Difficulty Difficulty { get; init; } = Difficulty.Medium;
 
     /// <summary>
     /// File or directory to write a screenshot to on boot, set by

@@ -1,3 +1,6 @@
+using System.Runtime.InteropServices;
+using Microsoft.Xna.Framework;
+
 namespace BrileRel.Client;
 
 /// <summary>
@@ -12,6 +15,42 @@ internal static class MouseCapture
         ["SDL2", "SDL2.dll", "libSDL2-2.0.so.0", "libSDL2-2.0.0.dylib", "libSDL2.so"];
 
     private static bool _looked, _grabbed;
+
+    /// <summary>
+    /// The SDL 2 library once found (the one MonoGame has loaded), or zero.
+    /// </summary>
+    private static nint _library;
+
+    /// <summary>
+    /// The SDL 2 function of that name, or zero where the library cannot be loaded.
+    /// </summary>
+    public static nint Function(string name)
+    {
+        // The library is looked for once; the first of its names that loads is kept.
+        if (!_looked)
+        {
+            _looked = true;
+            foreach (string library in LibraryNames)
+            {
+                if (NativeLibrary.TryLoad(library, typeof(MouseCapture).Assembly, null, out _library))
+                    break;
+            }
+        }
+        return _library != 0 && NativeLibrary.TryGetExport(_library, name, out nint function) ? function : 0;
+    }
+
+    /// <summary>
+    /// Keeps the mouse inside <paramref name="window"/> or lets it go; SDL is told only when that changes.
+    /// </summary>
+    public static unsafe void Grab(GameWindow window, bool grab)
+    {
+        if (grab == _grabbed)
+            return;
+        _grabbed = grab;
+        nint setWindowGrab = Function("SDL_SetWindowGrab");
+        if (setWindowGrab != 0)
+            ((delegate* unmanaged<nint, int, void>)setWindowGrab)(window.Handle, grab ? 1 : 0);
+    }
 }
 
 /// <summary>

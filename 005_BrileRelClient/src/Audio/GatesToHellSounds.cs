@@ -23,10 +23,10 @@ internal sealed class GatesToHellSounds
         {
             if (entity is not Humanoid reaper || reaper.Behaviour is not GrimReaperBehaviour behaviour)
                 continue;
-            if (behaviour.Phase == GrimReaperPhase.Faded)
+            if (behaviour.Phase == GrimReaperPhase.Closing)
                 continue;
             open.Add(reaper.Id);
-            if (speed == GameSpeed.Paused)
+            if (speed == GameSpeed.Pause)
                 continue;
             if (!_next.TryGetValue(reaper.Id, out long at) || now >= at)
             {
@@ -44,9 +44,9 @@ internal sealed class GatesToHellSounds
     private static int TickRate(GameSpeed speed) => speed switch
     {
         GameSpeed.Slowest => 56,
-        GameSpeed.Slow => 12,
-        GameSpeed.Fast => 3,
-        GameSpeed.Faster => 2,
+        GameSpeed.Slower => 12,
+        GameSpeed.Normal => 3,
+        GameSpeed.MaxSpeed => 2,
         _ => 1,
     };
 

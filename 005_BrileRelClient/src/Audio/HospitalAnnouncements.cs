@@ -124,8 +124,7 @@ internal sealed class HospitalAnnouncements
 
         // Fires once, on the frame the ended epidemic stops being Current, whether it was replaced
         // or cleared to null.
-        if (_watching && _epidemic is { Outcome: EpidemicOutcome.Contained or EpidemicOutcome.Cured
-                or EpidemicOutcome.Misdiagnosed or EpidemicOutcome.Chaos }
+        if (_watching && _epidemic is { Outcome: not EpidemicOutcome.None }
             && !ReferenceEquals(epidemic, _epidemic))
         {
             // "epid005".."epid008" — the outbreak has ended.
@@ -177,13 +176,13 @@ internal sealed class HospitalAnnouncements
             // Staff already fired at the first scan are recorded silently and never announced.
             if (_watching && !_fired.Contains(staff.Id))
             {
-                string[]? lines = LeaveSounds(staff.Profile!.Class);
+                string[]? lines = LeaveSounds(staff.Profile!);
                 // Classes without lines get an empty array, so nothing is queued for them.
                 if (lines is { Length: > 0 })
                 {
                     // Sacking a consultant gets a higher priority.
                     _announcements.Add((lines[_random.Next(lines.Length)],
-                        staff.Profile.Class == StaffClass.Consultant
+                        staff.Profile.IsConsultant
                             ? AnnouncementPriority.High : AnnouncementPriority.Normal));
                 }
             }
@@ -257,13 +256,13 @@ internal sealed class HospitalAnnouncements
             && map.GetParcelOwner(map[tile.X, tile.Y].Parcel) == player + 1;
     }
 
-    /// <summary>The departure lines by staff class — empty for a class with no line.</summary>
-    private static string[]? LeaveSounds(StaffClass staffClass) => staffClass switch
+    /// <summary>The departure lines by staff class, a consultant's apart — empty for a class with no line.</summary>
+    private static string[]? LeaveSounds(StaffProfile profile) => profile switch
     {
-        StaffClass.Nurse => new[] { "sack001.wav", "sack002.wav", "sack003.wav" },
-        StaffClass.Doctor => new[] { "sack004.wav", "sack005.wav" },
-        StaffClass.Receptionist => new[] { "sack006.wav" },
-        StaffClass.Consultant => new[] { "sack007.wav", "sack008.wav" },
+        { IsConsultant: true } => new[] { "sack007.wav", "sack008.wav" },
+        { Class: StaffClass.Nurse } => new[] { "sack001.wav", "sack002.wav", "sack003.wav" },
+        { Class: StaffClass.Doctor } => new[] { "sack004.wav", "sack005.wav" },
+        { Class: StaffClass.Receptionist } => new[] { "sack006.wav" },
         _ => Array.Empty<string>(),
     };
 

@@ -27,7 +27,8 @@ internal static class SoundFonts
                 Path.Combine(gameFolder, "FluidR3.sf3"),
                 "/usr/share/soundfonts/default.sf2",
                 "/usr/share/sounds/sf2/FluidR3_GM.sf2",
-                "/usr/share/soundfonts/FluidR3_GM.sf2"
+                "/usr/share/soundfonts/FluidR3_GM.sf2",
+                "/usr/share/sounds/sf2/default-GM.sf2"
             }
             .FirstOrDefault(path => path is not null && exists(path));
     }

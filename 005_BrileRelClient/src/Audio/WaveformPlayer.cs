@@ -23,6 +23,36 @@ internal sealed class WaveformPlayer : IDisposable
 	/// </summary>
 	public bool IsPlaying => _source != null;
 
+	/// <summary>
+	/// Plays <paramref name="source" /> from where it stands, in place of whatever played; the
+	/// player owns it from here on. Without audio hardware nothing plays.
+	/// </summary>
+	public void Play(IPcmSource source)
+	{
+		Stop();
+		_finished = false;
+		_source = source;
+		_decoded = new float[BufferFrames * source.Channels];
+		_bytes = new byte[_decoded.Length * 2];
+
+		try
+		{
+			_stream = new DynamicSoundEffectInstance(source.SampleRate,
+				source.Channels == 1 ? AudioChannels.Mono : AudioChannels.Stereo);
+		}
+		catch (NoAudioHardwareException)
+		{
+			Stop();
+
+			return;
+		}
+
+		_stream.BufferNeeded += OnBufferNeeded;
+		_stream.Volume = _volume;
+		Fill();
+		_stream.Play();
+	}
+
 	public void Pause()
 	{
 		_stream?.Pause();

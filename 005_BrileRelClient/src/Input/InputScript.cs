@@ -296,7 +296,17 @@ internal sealed class InputScript
         }
     }
 
-    private static Keys ParseKey(string name) => Enum.Parse<Keys>(name.Trim(), ignoreCase: true);
+    /// <summary>
+    /// A key by the names shortcuts use ("ctrl", "shift", "alt", "p", "5", "f3", "escape" ...), else by
+    /// its name in <see cref="Keys"/> ("PageDown").
+    /// </summary>
+    private static Keys ParseKey(string name) => name.Trim().ToLowerInvariant() switch
+    {
+        "ctrl" => Keys.LeftControl,
+        "shift" => Keys.LeftShift,
+        "alt" => Keys.LeftAlt,
+        var key => HotkeyInput.ToKeys(key) ?? Enum.Parse<Keys>(key, ignoreCase: true),
+    };
 
     private abstract record Step;
 

@@ -152,7 +152,7 @@ internal sealed class BuildRoomTool
                 (true, _) => TutorialBlueprint.TooSmall,
                 (_, true) => TutorialBlueprint.Invalid,
                 _ => _problem == RoomPlanProblem.None
-                    ? TutorialBlueprint.Ok
+                    ? TutorialBlueprint.Fine
                     : TutorialBlueprint.Invalid,
             };
         }
@@ -209,7 +209,7 @@ internal sealed class BuildRoomTool
         {
             var map = simulation!.Map;
             // These problems concern the room as a whole, so every tile is drawn as bad.
-            bool allBad = _problem is RoomPlanProblem.UnknownRoom or RoomPlanProblem.TooSmall;
+            bool allBad = _problem is RoomPlanProblem.UnknownRoomType or RoomPlanProblem.TooSmall;
 
             return RoomBlueprint.Create(area, tile =>
                 !allBad && map.Contains(tile.X, tile.Y) &&
@@ -217,7 +217,7 @@ internal sealed class BuildRoomTool
         }
 
         // Past the blueprint step the area was accepted, so every tile is drawn as good.
-        var blueprint = RoomBlueprint.Create(area, _ => true, markAll: true);
+        var blueprint = RoomBlueprint.Create(area, _ => true, placed: true);
 
         if (_phase == Phase.Door)
         {
@@ -552,7 +552,8 @@ internal sealed class BuildRoomTool
         // copy still being put down.
         _copy = null;
 
-        if (Submit(simulation, player) is not { } command)
+        BuildRoomCommand? command = Submit(simulation, player);
+        if (command is null)
         {
             // Submit refused, so the copy is put back and the player can still put it down
             // elsewhere.
@@ -790,8 +791,8 @@ internal sealed class BuildRoomTool
         }
 
         _door = input.Hovered is { } at ? RoomBuilder.WallNear(area, at, input.FractionX, input.FractionY) : null;
-        // With nothing hovered there is no door, and NoDoor keeps the click from being accepted.
-        _problem = _door is { } door ? RoomBuilder.CheckDoor(simulation.Map, simulation.Content, area, door, _room!.SwingDoors) : RoomPlanProblem.NoDoor;
+        // With nothing hovered there is no door, and DoorNotOnPerimeter keeps the click from being accepted.
+        _problem = _door is { } door ? RoomBuilder.CheckDoor(simulation.Map, simulation.Content, area, door, _room!.SwingDoors) : RoomPlanProblem.DoorNotOnPerimeter;
 
         if (!input.LeftPressed || _door is null || _problem != RoomPlanProblem.None)
         {
@@ -1126,11 +1127,11 @@ internal sealed class BuildRoomTool
             (_ghostTile, _orientation) = ObjectPlacer.SnapToWall(simulation, _placing, room.Area, tile, player);
         }
 
-        // With no ghost tile the cursor is off the room, and OutsideRoom gives the player that
+        // With no ghost tile the cursor is off the room, and NotAllowedHere gives the player that
         // reason.
         _placeProblem = _ghostTile is { } ghost
             ? ObjectPlacer.Check(simulation, _placing.Id, ghost, _orientation, player)
-            : ObjectPlacementProblem.OutsideRoom;
+            : ObjectPlacementProblem.NotAllowedHere;
 
         if (input.LeftPressed && _ghostTile is { } placeAt && _placeProblem == ObjectPlacementProblem.None)
         {
@@ -1209,7 +1210,7 @@ internal sealed class BuildRoomTool
     private List<(string ObjectType, int Missing)> Remaining(global::BrileRel.Sim.Simulation simulation, Room room)
     {
         var remaining = RoomBuilder.MissingObjects(simulation, room)
-            .ToDictionary(m => m.ObjectType, m => m.Missing, StringComparer.Ordinal);
+            .ToDictionary(m => m.Type, m => m.Count, StringComparer.Ordinal);
 
         // Don't count what is already on its way, so it is not put in twice.
         foreach (var pending in _pending)
@@ -1392,21 +1393,21 @@ internal sealed class BuildRoomTool
         string? reason = problem switch
         {
             RoomPlanProblem.TooSmall => UiText.Get("brilerel.build_tool.too_small", "too small"),
-            RoomPlanProblem.Outside => UiText.Get("brilerel.build_tool.outside_map", "outside the map"),
-            RoomPlanProblem.InvalidTile => UiText.Get("brilerel.build_tool.not_buildable", "cannot build there"),
+            RoomPlanProblem.OutsideMap => UiText.Get("brilerel.build_tool.outside_map", "outside the map"),
+            RoomPlanProblem.NotBuildable => UiText.Get("brilerel.build_tool.not_buildable", "cannot build there"),
             RoomPlanProblem.NotOwned => UiText.Get("brilerel.build_tool.not_owned", "not your land"),
-            RoomPlanProblem.Occupied => UiText.Get("brilerel.build_tool.overlaps_room", "overlaps a room"),
-            RoomPlanProblem.NotBuildable => UiText.Get("brilerel.build_tool.wall_inside", "a wall is in the way"),
-            RoomPlanProblem.NoDoor or RoomPlanProblem.WindowNotOnPerimeter => UiText.Get("brilerel.build_tool.not_on_perimeter", "point at the room's walls"),
-            RoomPlanProblem.CornerDoor or RoomPlanProblem.CornerWindow => UiText.Get("brilerel.build_tool.in_corner", "not in a corner"),
-            RoomPlanProblem.DoorInCorner => UiText.Get("brilerel.build_tool.door_in_wall", "cannot put a door in that wall"),
-            RoomPlanProblem.WindowInCorner => UiText.Get("brilerel.build_tool.window_in_wall", "cannot put a window in that wall"),
+            RoomPlanProblem.OverlapsRoom => UiText.Get("brilerel.build_tool.overlaps_room", "overlaps a room"),
+            RoomPlanProblem.WallInside => UiText.Get("brilerel.build_tool.wall_inside", "a wall is in the way"),
+            RoomPlanProblem.DoorNotOnPerimeter or RoomPlanProblem.WindowNotOnPerimeter => UiText.Get("brilerel.build_tool.not_on_perimeter", "point at the room's walls"),
+            RoomPlanProblem.DoorInCorner or RoomPlanProblem.WindowInCorner => UiText.Get("brilerel.build_tool.in_corner", "not in a corner"),
+            RoomPlanProblem.DoorInWall => UiText.Get("brilerel.build_tool.door_in_wall", "cannot put a door in that wall"),
+            RoomPlanProblem.WindowInWall => UiText.Get("brilerel.build_tool.window_in_wall", "cannot put a window in that wall"),
             RoomPlanProblem.WindowOnDoor => UiText.Get("brilerel.build_tool.window_on_door", "the door is there"),
             RoomPlanProblem.DoorBlocked => UiText.Get("brilerel.build_tool.door_blocked", "the door would open onto a blocked tile"),
-            RoomPlanProblem.NoWindow => UiText.Get("brilerel.build_tool.no_windows", "this room has no windows"),
+            RoomPlanProblem.NoWindows => UiText.Get("brilerel.build_tool.no_windows", "this room has no windows"),
             RoomPlanProblem.TooManyWindows => UiText.Get("brilerel.build_tool.too_many_windows", "too many windows"),
-            RoomPlanProblem.ParticipantsConfined => UiText.Get("adviser.room_forbidden_non_reachable_parts", "Placing the room in this location would result in parts of the hospital not being reachable."),
-            RoomPlanProblem.UnknownRoom => UiText.Get("brilerel.build_tool.unknown_room", "unknown room"),
+            RoomPlanProblem.BlocksOffParts => UiText.Get("adviser.room_forbidden_non_reachable_parts", "Placing the room in this location would result in parts of the hospital not being reachable."),
+            RoomPlanProblem.UnknownRoomType => UiText.Get("brilerel.build_tool.unknown_room", "unknown room"),
             _ => null,
         };
 
@@ -1417,12 +1418,12 @@ internal sealed class BuildRoomTool
     {
         string? reason = problem switch
         {
-            ObjectPlacementProblem.OutsideRoom => UiText.Get("brilerel.build_tool.point_into_room", "point into the room"),
-            ObjectPlacementProblem.AtEdge => UiText.Get("brilerel.build_tool.must_stand_inside", "must stand inside the room"),
+            ObjectPlacementProblem.NotAllowedHere => UiText.Get("brilerel.build_tool.point_into_room", "point into the room"),
+            ObjectPlacementProblem.OutsideMap => UiText.Get("brilerel.build_tool.must_stand_inside", "must stand inside the room"),
             ObjectPlacementProblem.NotOwned => UiText.Get("brilerel.build_tool.not_owned", "not your land"),
             ObjectPlacementProblem.Blocked => UiText.Get("brilerel.build_tool.blocked", "something is in the way"),
             ObjectPlacementProblem.WouldBlockAccess => UiText.Get("brilerel.build_tool.would_block_access", "would block access"),
-            ObjectPlacementProblem.NeedsAdjacentWall => UiText.Get("brilerel.build_tool.needs_wall", "must stand with its head against a wall"),
+            ObjectPlacementProblem.NeedsWall => UiText.Get("brilerel.build_tool.needs_wall", "must stand with its head against a wall"),
             _ => null,
         };
 

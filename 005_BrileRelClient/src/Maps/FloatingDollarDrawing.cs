@@ -24,8 +24,7 @@ internal sealed class FloatingDollarDrawing : IDisposable
         // Same sprites with the banknote palette turned blue, used for insurance payments.
         _blue = new SpriteAtlas(device, sheets,
             Palette.Parse(BanknotePalette.MakeBlue(
-                install.ReadDataFile("DATA", "MPALETTE.DAT")),
-                hasAlwaysTransparentFirstEntry: false, hasAnimatedEntries: true), scale);
+                install.ReadDataFile("DATA", "MPALETTE.DAT"))), scale);
     }
 
     public void SetScale(int scale) { _green.SetScale(scale); _blue.SetScale(scale); }
@@ -53,5 +52,21 @@ internal sealed class FloatingDollarDrawing : IDisposable
     {
         _green.Dispose();
         _blue.Dispose();
+    }
+}
+
+/// <summary>The game palette with its greens turned blue, for the insurance banknote.</summary>
+internal static class BanknotePalette
+{
+    /// <summary>A copy of the RGB palette data in which every entry that is more green than red
+    /// and blue has its green and blue swapped.</summary>
+    public static byte[] MakeBlue(byte[] palette)
+    {
+        byte[] blue = (byte[])palette.Clone();
+        int stride = palette.Length / Palette.Size;
+        for (int i = 0; i + 2 < blue.Length; i += stride)
+            if (blue[i + 1] > blue[i] && blue[i + 1] > blue[i + 2])
+                (blue[i + 1], blue[i + 2]) = (blue[i + 2], blue[i + 1]);
+        return blue;
     }
 }

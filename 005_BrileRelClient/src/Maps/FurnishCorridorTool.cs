@@ -35,14 +35,14 @@ internal sealed class FurnishCorridorTool
     private readonly Queue<BrileRel.Sim.Definitions.ObjectDefinition> _queue = new();
 
     private static readonly Direction[] Turns =
-        [Direction.SouthEast, Direction.SouthWest, Direction.NorthWest, Direction.NorthEast];
+        [Direction.East, Direction.South, Direction.West, Direction.North];
 
     public bool IsActive => _placing is not null;
     public int MovingId { get; private set; }
     public bool IsCarrying { get; private set; }
     public string? PlacingId => _placing?.Id;
 
-    public (string Id, TilePosition Tile, Direction Orientation, Color Tint)? Ghost => _placing is null || _ghostTile is null ? null
+    public (string ObjectType, TilePosition Tile, Direction Orientation, Color Tint)? Ghost => _placing is null || _ghostTile is null ? null
         : (_placing.Id, _ghostTile.Value, _orientation,
             _problem == ObjectPlacementProblem.None && !_cannotAfford ? Color.White : BlockedGhost);
 
@@ -122,7 +122,7 @@ internal sealed class FurnishCorridorTool
         {
             // Once the hospital holds the piece, it is no longer tracked by id; with neither, the
             // tool stops.
-            Person? carried = player >= 0 && player < simulation.Hospitals.Count
+            CarriedObject? carried = player >= 0 && player < simulation.Hospitals.Count
                 ? simulation.Hospitals[player].Carried : null;
             if (carried is not null)
                 MovingId = 0;
@@ -165,12 +165,12 @@ internal sealed class FurnishCorridorTool
         _ghostTile = input.Hovered;
 
         RoomObject? carriedObject = simulation.FindEntity(MovingId) as RoomObject;
-        // Nothing hovered counts as NoSuchFloor, which Status leaves unmentioned.
+        // Nothing hovered counts as OutsideMap, which Status leaves unmentioned.
         _problem = _ghostTile is { } tile
             ? carriedObject is not null
                 ? BrileRel.Sim.Objects.CorridorObjects.CheckMove(simulation, carriedObject, tile, _orientation, player)
                 : ObjectPlacer.Check(simulation, _placing.Id, tile, _orientation, player)
-            : ObjectPlacementProblem.NoSuchFloor;
+            : ObjectPlacementProblem.OutsideMap;
         // A piece being carried is already owned, so only buying checks money.
         _cannotAfford = !IsCarrying && !RoomPurchases.CanAffordObject(simulation, _placing.Id, player);
 
@@ -209,7 +209,7 @@ internal sealed class FurnishCorridorTool
             return string.Empty;
         if (IsCarrying)
         {
-            var note = _problem is ObjectPlacementProblem.None or ObjectPlacementProblem.NoSuchFloor
+            var note = _problem is ObjectPlacementProblem.None or ObjectPlacementProblem.OutsideMap
                 ? string.Empty : "  " + BuildRoomTool.ExplainPlacement(_problem);
             return UiText.Format("brilerel.build_tool.move_object",
                 "%1%: click to put it down, right click turns it, Delete sells it%2%   Esc: put it back",
@@ -219,7 +219,7 @@ internal sealed class FurnishCorridorTool
         // problem.
         var cost = simulation is null ? string.Empty : " (" + MoneyText.Format(simulation.Rules.ObjectCost(_placing.Id)) + ")";
         var warning = _cannotAfford ? "   (" + UiText.Get("brilerel.build_tool.not_enough_money", "not enough money") + ")"
-            : _problem is ObjectPlacementProblem.None or ObjectPlacementProblem.NoSuchFloor ? string.Empty
+            : _problem is ObjectPlacementProblem.None or ObjectPlacementProblem.OutsideMap ? string.Empty
             : "  " + BuildRoomTool.ExplainPlacement(_problem);
         return UiText.Format("brilerel.build_tool.corridor_object",
             "%1%%2%: click to buy and place it, right click turns it, Tab: next item%3%   Esc: cancel",

@@ -17,40 +17,12 @@ internal sealed partial class HumanoidDrawing(AnimationRenderer renderer)
 {
     /// <summary>
     /// Animation ids per direction: north, south, east, west. The fourth is also the standing pose
-    /// in DrawPlacing and DrawIdle. Types not listed fall back to the nurse set, and several types
-    /// share one set.
+    /// in DrawPlacing and DrawIdle. Types not listed fall back to the nurse set.
     /// </summary>
     private static readonly Dictionary<HumanoidType, (int North, int South, int East, int West)> WalkAnimations =
         new()
         {
             [HumanoidType.Nurse] = (16, 18, 24, 26),
-            [HumanoidType.PumpAttendant] = (0, 2, 8, 10),
-            [HumanoidType.Firefighter] = (32, 34, 40, 42),
-            [HumanoidType.Cleaner] = (1206, 1208, 1650, 1652),
-            [HumanoidType.Plumber] = (1858, 1860, 1866, 1868),
-            [HumanoidType.Security] = (3668, 3670, 3676, 3678),
-            [HumanoidType.Painter] = (818, 820, 826, 828),
-            [HumanoidType.EquipmentTechnician] = (818, 820, 826, 828),
-            [HumanoidType.Electrician] = (818, 820, 826, 828),
-            [HumanoidType.Stoker] = (834, 836, 842, 844),
-            [HumanoidType.TrashDriver] = (834, 836, 842, 844),
-            [HumanoidType.WasteJobber] = (834, 836, 842, 844),
-            [HumanoidType.AmbulanceDriver] = (2288, 2290, 2296, 2298),
-            [HumanoidType.GardenerFrontEntrance] = (1484, 1486, 1492, 1494),
-            [HumanoidType.CleanerOutsideArea] = (0, 2, 8, 10),
-            [HumanoidType.DogSecurity] = (858, 860, 866, 868),
-            [HumanoidType.DogMadSecurity] = (1064, 1066, 1072, 1074),
-            [HumanoidType.Dog] = (3012, 3014, 3020, 3022),
-            [HumanoidType.Ghost] = (1642, 1644, 1840, 1842),
-            [HumanoidType.Paramedic] = (978, 980, 986, 988),
-            [HumanoidType.PoliceFemale] = (2704, 2706, 2712, 2714),
-            [HumanoidType.PoliceMale1] = (3598, 3600, 3606, 3608),
-            [HumanoidType.PoliceMale2] = (3598, 3600, 3606, 3608),
-            [HumanoidType.UnionMale1] = (406, 408, 414, 416),
-            [HumanoidType.UnionMale2] = (2876, 2878, 2884, 2886),
-            [HumanoidType.MiningMale] = (266, 268, 274, 276),
-            [HumanoidType.MiningMale2] = (266, 268, 274, 276),
-            [HumanoidType.Foreman] = (994, 996, 1002, 1004),
         };
 
     /// <summary>Where a humanoid is drawn moves while it is walking (one tile earlier), so a map
@@ -62,10 +34,10 @@ internal sealed partial class HumanoidDrawing(AnimationRenderer renderer)
         if (humanoid.ActionAnimation is not null)
             return humanoid.ActionDrawTile;
 
-        // Only north-east and north-west steps are drawn at the target tile; every other facing
+        // Only north and west steps are drawn at the target tile; every other facing
         // uses the current tile.
         return humanoid is
-            { IsStepping: true, Facing: Direction.NorthEast or Direction.NorthWest } ? humanoid.StepTarget : humanoid.Tile;
+            { IsStepping: true, Facing: Direction.North or Direction.West } ? humanoid.StepTarget : humanoid.Tile;
     }
 
     private readonly Dictionary<int, (int Animation, bool Flip, long Started)> _current = [];
@@ -214,6 +186,43 @@ internal sealed partial class HumanoidDrawing(AnimationRenderer renderer)
 
         DrawFrame(batch, humanoid, animation, x, y, layers, humanoid.ActionAnimationFlip, tick);
         return new(x, y, action.Id, frame, set.Length(first), humanoid.ActionAnimationFlip);
+    }
+
+    /// <summary>The humanoid's action where one plays; else its walk for the way it faces, moved
+    /// along the step under way, or the walk's first frame while it stands.</summary>
+    private Drawn DrawHumanoid(SpriteBatch batch, Humanoid humanoid, int anchorX, int anchorY, long tick)
+    {
+        if (humanoid.ActionAnimation is { } action)
+            return DrawAction(batch, humanoid, action, tick);
+
+        var walk = WalkAnimations.GetValueOrDefault(humanoid.Type, WalkAnimations[HumanoidType.Nurse]);
+        // One tile's step on the screen: north is up and to the right, west up and to the left.
+        (int animation, int stepX, int stepY) = humanoid.Facing switch
+        {
+            Direction.North => (walk.North, 32, -16),
+            Direction.East => (walk.East, 32, 16),
+            Direction.South => (walk.South, -32, 16),
+            _ => (walk.West, -32, -16),
+        };
+        // A walk starts from its first frame whenever the animation changes.
+        if (!_current.TryGetValue(humanoid.Id, out var current) || current.Animation != animation)
+            _current[humanoid.Id] = current = (animation, false, tick);
+
+        AnimationSet set = renderer.Animations;
+        int first = set.FirstFrame(animation);
+        int length = set.Length(first);
+        int frame = humanoid.IsStepping ? (int)((tick - current.Started) / System.Math.Max(1, humanoid.FrameTicks) % length) : 0;
+        // The anchor is DrawTile's: the step's start, or its end for north and west steps.
+        int progress = !humanoid.IsStepping ? 0
+            : DrawTile(humanoid) == humanoid.Tile ? humanoid.StepProgress : humanoid.StepProgress - humanoid.StepTicks;
+        int x = anchorX + stepX * progress / humanoid.StepTicks,
+            y = anchorY + stepY * progress / humanoid.StepTicks;
+        Span<byte> layers = stackalloc byte[6];
+        for (int i = 0; i < layers.Length; i++)
+            layers[i] = humanoid.Layers[i];
+
+        DrawFrame(batch, humanoid, set.Advance(first, frame), x, y, layers, false, tick);
+        return new(x, y, animation, frame, length, false);
     }
 
     /// <summary>How long the action has been playing on the given tick — counted from the tick after

@@ -52,13 +52,13 @@ internal static class HumanoidMoods
 
         if (humanoid.Behaviour is PatientBehaviour patient)
         {
-            bool dying = patient.Phase == PatientPhase.Dying, leaving = patient.Phase == PatientPhase.RetiredHome;
+            bool dying = patient.Phase == PatientPhase.Dying, leaving = patient.Phase == PatientPhase.GoingHome;
             // Dying, cured and complaining share priority 60, so the first active one wins. Only
             // the door queue (70) outranks them.
             Raise(dying, 4046, 60);
             Raise(leaving && patient.IsCured, 4048, 60);
-            Raise(leaving && patient.HomeMood == PatientHomeMood.ComplainsAboutNotBeingCured, 4052, 60);
-            Raise(leaving && patient.HomeMood == PatientHomeMood.Complimentary, 4018, 55);
+            Raise(leaving && patient.HomeMood == PatientHomeMood.Exit, 4052, 60);
+            Raise(leaving && patient.HomeMood == PatientHomeMood.SadMoney, 4018, 55);
             Raise(patient.EmergencyIndex != 0, 3914, 50);
             // Standing in the door queue of the given room.
             Raise(queueRoomId != 0 && simulation.FindEntity(queueRoomId) is Room { DoorQueue: { } queue }
@@ -89,7 +89,7 @@ internal static class HumanoidMoods
             }
 
             Raise(patient.IsSad, 4578, 40);
-            Raise(patient.Phase == PatientPhase.NotListedWaiting, 5006, 39);
+            Raise(patient.Phase == PatientPhase.Waiting, 5006, 39);
             Raise(patient.IsNeedingToilet, 3996, 5);
             Raise(patient.IsThirsty, 3986, 4);
         }
@@ -112,8 +112,8 @@ internal static class HumanoidMoods
                     && consulted.Behaviour is PatientBehaviour treated)
                 {
                     // A treated patient in any room but toilets puts 4054 over the staff member.
-                    Raise(treated.Phase == PatientPhase.Treated && room.RoomType != "toilets", 4054, 20);
-                    if (room.RoomType == "gp" && treated.Phase == PatientPhase.WaitingForDoctor)
+                    Raise(treated.Phase == PatientPhase.LeavingRoom && room.RoomType != "toilets", 4054, 20);
+                    if (room.RoomType == "gp" && treated.Phase == PatientPhase.UsingObject)
                     {
                         Raise(treated.IsDiagnosed, 4044, 12);
                         Raise(!treated.IsDiagnosed && treated.WillSeekRoom, 4020, 5);

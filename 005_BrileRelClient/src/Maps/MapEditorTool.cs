@@ -15,6 +15,9 @@ internal sealed class MapEditorTool(MapEditor editor)
 
     public Action? Changed { get; set; }
 
+    /// <summary>A button went down on the map and has not come up yet.</summary>
+    public bool IsDragging => _left is not null || _right is not null;
+
     // Drag state.
     private TilePosition? _left;
     private TilePosition? _right;
@@ -226,7 +229,7 @@ internal sealed class MapEditorTool(MapEditor editor)
                     {
                         EditorSpriteKind.Road => EditorFloorKind.Road,
                         EditorSpriteKind.Hospital => EditorFloorKind.Hospital,
-                        _ => EditorFloorKind.Floor,
+                        _ => EditorFloorKind.Outside,
                     };
                     Editor.PaintFloor([target], part.Sprite, kind);
                     break;

@@ -143,9 +143,9 @@ internal sealed class MapRenderer(SpriteAtlas blocks)
         // up.
         _blocks.Draw(batch, tile.Floor, originX, originY - height + 32, Color.White);
         // A full shadow takes precedence over the half one.
-        if (tile.Has(TileFlags.Shadow))
+        if (tile.Has(TileFlags.ShadowFull))
             _blocks.Draw(batch, ShadowFullSprite, originX, originY, ShadowTint);
-        else if (tile.Has(TileFlags.HalfShadow))
+        else if (tile.Has(TileFlags.ShadowHalf))
             _blocks.Draw(batch, ShadowHalfSprite, originX, originY, ShadowTint);
     }
 
@@ -155,7 +155,7 @@ internal sealed class MapRenderer(SpriteAtlas blocks)
         var tile = map[x, y];
         var height = DrawLayer(batch, tile.NorthWall, x, y);
         // The shadow is drawn only when a wall was drawn.
-        if (height > 0 && tile.Has(TileFlags.WallShadow))
+        if (height > 0 && tile.Has(TileFlags.ShadowWall))
         {
             var (originX, originY) = TileOrigin(x, y);
             // Clipped to start four pixels below the top of the wall just drawn.

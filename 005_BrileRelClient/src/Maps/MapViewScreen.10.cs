@@ -11,8 +11,10 @@ using BrileRel.Client.Sessions;
 using BrileRel.Client.Ui;
 using BrileRel.Client.Ui.Windows;
 using BrileRel.Content;
+using BrileRel.Content.Audio;
 using BrileRel.Content.Interface;
 using BrileRel.Content.Languages;
+using BrileRel.Content.Levels;
 using BrileRel.Content.Saves;
 using BrileRel.Content.Settings;
 using BrileRel.Formats;
@@ -139,7 +141,7 @@ sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         // The old session is disposed first, and only then replaced. The error and the pending
         // demo steps are cleared because they belonged to the game that was just dropped.
         _session?.Dispose();
-        replay.SetSpeed(GameSpeed.Faster);
+        replay.SetSpeed(GameSpeed.MaxSpeed);
         _session = replay;
         _error = null;
         _demoPending = _demoDeskPending = _demoDiagnosisPending = _demoMachinePending = _demoToiletsPending = false;
@@ -512,7 +514,7 @@ sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     private BackgroundMusic CreateMusic(GameConfig config)
     {
         // The player's own music is used only when it is enabled and a folder is given.
-        IReadOnlyList<string> tracks = config.PlayOwnMusic && config.AudioMusic.Length > 0
+        IReadOnlyList<MusicTrack> tracks = config.PlayOwnMusic && config.AudioMusic.Length > 0
             ? ThemeHospitalInstall.OwnMusicTracks(config.AudioMusic, PcmSources.Extensions, BackgroundMusic.InstructionalExtensions)
             : _install.MusicTracks();
         MidiPlayer midi = NewMidiPlayer(config);
@@ -575,6 +577,50 @@ sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         // While the scan is running, or if it failed, the list is empty. The cached task is never
         // started again, so a failed scan stays empty.
         return new LanguageFontChoices(entry is { UsesGameFont: false } ? "System" : "Game font", scan.IsCompletedSuccessfully ? scan.Result : []);
+    }
+
+    /// <summary>The translations, read once from the Languages folder beside the program.</summary>
+    private static readonly string LanguagesDirectory = Path.Combine(AppContext.BaseDirectory, "Languages");
+    private static readonly Lazy<CorsixLanguages> TranslationFiles = new(() => CorsixLanguages.Load(LanguagesDirectory));
+
+    /// <summary>The game's strings for the configured language: its own LANG-n.DAT where installed,
+    /// else English or the first one installed, with the translation laid over them.</summary>
+    private static OriginalTexts LoadTexts(ThemeHospitalInstall install, GameConfig config)
+    {
+        StringTable Table(int number) => StringTable.Parse(install.ReadDataFile("DATA", $"LANG-{number}.DAT"));
+        int wanted = config.OriginalLanguageNumber() ?? TranslationFiles.Value.OriginalStringsNumber(config.Language) ?? 0;
+        int number = new[] { wanted, 0, 1, 2, 3, 4, 5 }.First(n => install.FileExists("DATA", $"LANG-{n}.DAT"));
+        return new OriginalTexts(Table(number), TranslationFiles.Value.Load(config.Language, Table));
+    }
+
+    /// <summary>The languages to choose from: the game's own that are installed, then the translations.</summary>
+    private static IReadOnlyList<string> InstalledLanguageNames(ThemeHospitalInstall install) =>
+        Enumerable.Range(0, 6).Where(n => install.FileExists("DATA", $"LANG-{n}.DAT")).Select(n => GameConfig.OriginalLanguageName(n)!)
+            .Concat(TranslationFiles.Value.Languages.Select(language => language.NativeName))
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+
+    /// <summary>The translation's recorded announcements for the configured language, if it has any.</summary>
+    private static LanguageVoice VoiceOf(GameConfig config) =>
+        LanguageVoice.Load(TranslationFiles.Value.VoiceDirectory(LanguagesDirectory, config.Language));
+
+    /// <summary>The campaign difficulties whose level settings are installed.</summary>
+    private static IReadOnlyList<Difficulty> AvailableDifficulties(ThemeHospitalInstall install) =>
+        new[] { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard }
+            .Where(difficulty => install.FileExists("LEVELS", LevelRulesLoader.FilePrefix(difficulty) + "00.SAM")).ToList();
+
+    /// <summary>Draws the texts in the font the language needs: the game's bitmap fonts, or a TrueType
+    /// face where the player chose one for the language or the language needs one.</summary>
+    private void ApplyLanguageFont()
+    {
+        CorsixLanguage entry = TranslationFiles.Value.Find(_config.Language);
+        string chosen = _config.LanguageFont(entry?.Names ?? [_config.Language]);
+        TrueTypeFace face = chosen is not null ? _unicodeFonts.Chosen(chosen)
+            : entry is { UsesGameFont: false } ? _unicodeFonts.Find(entry.NativeName + string.Concat(_texts.Language?.Strings.Values ?? []))?.Face
+            : null;
+        _text.UseTrueType(face, chosen: chosen is not null);
+        _blackText?.UseTrueType(face, chosen: chosen is not null);
+        _bottomPanel?.UseTrueType(face, chosen: chosen is not null);
+        _graphics.UseTrueType(face, chosen: chosen is not null);
     }
 
     /// <summary>Saves the hotkeys next to the config file, or says why it could not.</summary>

@@ -20,6 +20,7 @@ using BrileRel.Sim.Economy;
 using BrileRel.Sim.Entities;
 using BrileRel.Sim.Maps;
 using BrileRel.Sim.Objects;
+using BrileRel.Sim.Rooms;
 using BrileRel.Sim.Staff;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -73,11 +74,10 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             return null;
         }
         int player = session.Player;
-        // Owner ids are one above the player index, so player 0 owns entities with OwnerId 1.
+        // Parcel owners are one above the player index, so player 0 owns parcels marked 1.
         int owner = player + 1;
-        MapModel map = simulation.Map;
         List<Humanoid> staff = simulation.Entities.OfType<Humanoid>()
-            .Where(h => h.OwnerId == owner && !h.IsPatient)
+            .Where(h => h.Profile is not null && h.Employer == player)
             .ToList();
         var (stage, roomType, blueprint, valid, missing) = _buildTool.TutorialState(simulation, player);
         bool? hiringValid = null;
@@ -97,14 +97,14 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                 ? c == Color.White
                 : _furnishTool.IsActive && _furnishTool.PlacingId == "reception_desk" ? false : null,
             ReceptionDesks = simulation.Entities.OfType<RoomObject>()
-                .Count(o => o.OwnerId == owner && o.ObjectType == 10 &&
-                    simulation.Objects.Get(o.ObjectType) is { } d && d.Location == ObjectLocation.Room),
+                .Count(o => o.ObjectType == "reception_desk" &&
+                    simulation.Map.GetParcelOwner(simulation.Map[o.Tile.X, o.Tile.Y].Parcel) == owner),
             HireWindowOpen = _windows.Windows.OfType<HireWindow>().Any(),
             HireCategory = _windows.Windows.OfType<HireWindow>().FirstOrDefault()?.Category,
             HiringClass = _hiring?.Class,
             HiringValid = hiringValid == true,
-            Receptionists = staff.Count(h => h.Profile.Class == StaffClass.Receptionist),
-            Doctors = staff.Count(h => h.Profile.Class == StaffClass.Doctor),
+            Receptionists = staff.Count(h => h.Profile!.Class == StaffClass.Receptionist),
+            Doctors = staff.Count(h => h.Profile!.Class == StaffClass.Doctor),
             RoomListOpen = _roomList || _windows.Windows.Any(w => w is BuildRoomWindow),
             BuildStage = stage,
             BuildRoomType = roomType,
@@ -112,8 +112,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             PlacementValid = valid,
             MissingObjects = missing,
             ActiveGpOffices = simulation.Entities.OfType<Room>().Count(r =>
-                r.OwnerId == owner && r.RoomType == 1 && r.Actions.Status == RoomStatus.Working &&
-                simulation.FindPlacedObject(r, 24) is { } machine && machine.State == 2),
+                r is { RoomType: "gp", IsActive: true } && RoomBuilder.IsOwnedBy(simulation.Map, r, player)),
             InformationWindowOpen = _windows.Windows.OfType<InformationWindow>().Any(),
         };
     }
@@ -149,18 +148,14 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     // drawn one on top.
     private RoomObject? GrabbableObjectAt(Simulation simulation, TilePosition tile)
     {
-        RoomObject? Of(int x, int y, Direction? facing)
-        {
-            var anchor = MapProjection.MapToScreen(x, y);
-            return RoomEntities.MachineAt(simulation, anchor.X + HalfTileWidth, anchor.Y + HalfTileHeight,
-                t => _animations.MoveObjectThere(t.X, t.Y, anchor.X, anchor.Y)
-                    ? (2 - Animations.DirectionOf(_animations.FrameAt(anchor.X, anchor.Y) - 134) % 4) * 3
-                    : null,
-                facing, _demoGrab);
-        }
+        // The last in entity order is the one drawn on top. Only what the player may pick up
+        // counts.
+        RoomObject? Of(int x, int y, Direction? facing) => simulation.Entities.OfType<RoomObject>().LastOrDefault(o =>
+            o.Tile == new TilePosition(x, y) && (facing is null || o.Orientation == facing)
+            && CorridorObjects.CanPickUp(simulation, o.Id, _session!.Player));
         // Candidates are tried in this order and the first hit wins: the tile itself with no
-        // facing, then the tile at y + 1 as south-west, then the tile at x + 1 as south-east.
-        return Of(tile.X, tile.Y, null) ?? Of(tile.X, tile.Y + 1, Direction.SouthWest) ?? Of(tile.X + 1, tile.Y, Direction.SouthEast);
+        // facing, then the tile at y + 1 facing south, then the tile at x + 1 facing east.
+        return Of(tile.X, tile.Y, null) ?? Of(tile.X, tile.Y + 1, Direction.South) ?? Of(tile.X + 1, tile.Y, Direction.East);
     }
 
     private void StartUpdateCheck()
@@ -282,7 +277,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             // The file is read when its level is picked.
             () => LevelMapLoader.LoadFile(path, _install)))];
         _levelList = false;
-        _campaignMovies = movie ? CampaignMovies.CustomMovies : CampaignMovies.None;
+        _campaignMovies = movie ? CampaignMovies.Custom : CampaignMovies.None;
         SelectLevel(0);
         if (movie)
         {

@@ -254,13 +254,13 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
             int waiting = simulation.Entities.Count(entity => entity is Humanoid humanoid &&
                 humanoid.Behaviour is PatientBehaviour { Question: not PatientQuestion.None } &&
                 humanoid.HospitalPlayer == player);
-            return patient.Question == PatientQuestion.NeedsDiagnosis
+            return patient.Question == PatientQuestion.NoDiagnosisRoom
                 ? UiText.Format("brilerel.status.status_asking_diagnosis",
                     "   %1% ASKING: no diagnosis room for %2% (%3% %) (K wait, Shift+K send home, Ctrl+K guess cure)",
-                    waiting, DiseaseText.Name(patient.DiseaseId), patient.DiagnosisProgress / 10)
+                    waiting, (UiText.Current?.DiseaseName(patient.DiseaseId) ?? patient.DiseaseId), patient.DiagnosisProgress / 10)
                 : UiText.Format("brilerel.status.status_asking_treatment",
                     "   %1% ASKING: no room to treat %2% (K wait, Shift+K send home)", waiting,
-                    DiseaseText.Name(patient.DiseaseId));
+                    (UiText.Current?.DiseaseName(patient.DiseaseId) ?? patient.DiseaseId));
         }
         string VipText(Hospital hospital) =>
             !hospital.Vips.IsInvitationPending ? string.Empty : UiText.Format(
@@ -280,7 +280,7 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
                 ? UiText.Format(
                     "brilerel.status.status_emergency_offer",
                     "   EMERGENCY: %1% with %2%, %3% % to cure (E accept, Shift+E refuse)",
-                    emergency.Victims, DiseaseText.Name(emergency.DiseaseId), emergency.Percentage)
+                    emergency.Victims, (UiText.Current?.DiseaseName(emergency.DiseaseId) ?? emergency.DiseaseId), emergency.Percentage)
                 : UiText.Format("brilerel.status.status_emergency",
                     "   EMERGENCY: cured %1%, lost %2% of %3%, %4%/13 left", emergency.Cured, emergency.Killed,
                     emergency.Victims, emergency.WatchTimer + 1);
@@ -303,7 +303,7 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
                 : UiText.Format(
                     "brilerel.status.status_epidemic_offer",
                     "   EPIDEMIC of %1%: declare for %2% (Shift+I) or cover up (I)",
-                    DiseaseText.Name(epidemic.DiseaseId), MoneyText.Format(epidemic.DeclareFine));
+                    (UiText.Current?.DiseaseName(epidemic.DiseaseId) ?? epidemic.DiseaseId), MoneyText.Format(epidemic.DeclareFine));
         }
         static string OutcomeText(Hospital hospital)
         {
@@ -319,7 +319,7 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
         if (_editorTool is { } editor)
         {
             string file = _editorPath is null ? UiText.Get("brilerel.status.new_map", "new map") : Path.GetFileName(_editorPath);
-            Point cursor = editor.Cursor;
+            TilePosition cursor = editor.Cursor;
             MapTile tile = editor.Editor.Map[cursor.X, cursor.Y];
             return string.Create(CultureInfo.InvariantCulture,
                 $"MAP EDITOR   {file}   tile ({cursor.X}, {cursor.Y})   floor {tile.Floor}   north {tile.NorthWall}   west {tile.WestWall}   parcel {tile.Parcel}   Esc: editor window");
@@ -351,6 +351,76 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
                    $"   {_session.Status}   {UiText.Format("brilerel.status.line", "%1% people%2%   overlay %3%   zoom x%4%   upscale x%5%%6%   O: overlay   U: upscale   Esc: quit", people, _wander ? UiText.Get("brilerel.status.wandering", " wandering") : string.Empty, _overlay, _camera.Zoom.ToString("0.00", CultureInfo.InvariantCulture), _blocks.Scale, levels)}";
         })();
         return status;
+    }
+
+    /// <summary>What the player is told just now: a notice while it lasts, the reminder to finish
+    /// building, or the active tool's instructions; null when there is nothing.</summary>
+    private string BriefText()
+    {
+        long now = Environment.TickCount64;
+        if (_notice is not null && now < _noticeUntil)
+        {
+            return _notice;
+        }
+        if (now < _buildReminderUntil)
+        {
+            return UiText.Get("brilerel.status.build_reminder", "Finish or cancel the building first");
+        }
+        return _buildTool.IsActive ? _buildTool.Status(Simulation)
+            : _furnishTool.IsActive ? _furnishTool.Status(Simulation) : null;
+    }
+
+    /// <summary>The status bar's second line: what the player is told, or the tile under the pointer
+    /// and what is on it.</summary>
+    private string TileLine() => BriefText() ?? (_hoveredTile is { } tile
+        ? string.Create(CultureInfo.InvariantCulture, $"tile ({tile.X}, {tile.Y})   {HoverInfo()}")
+        : string.Empty);
+
+    /// <summary>One line along the bottom of the window, in the build colour while building, for
+    /// what the player is told or the hovered thing, when no bottom panel shows it.</summary>
+    private void DrawBriefLine(SpriteBatch batch, Viewport viewport, bool buildMode)
+    {
+        if (_mainMenu is not null || (BriefText() ?? HoverInfo()) is not { } line)
+        {
+            return;
+        }
+        int height = _text.LineHeight + BriefLinePadding;
+        batch.Draw(_pixel, new Rectangle(0, viewport.Height - height, viewport.Width, height),
+            buildMode ? BuildModeColor : DatePanelColor);
+        _text.Draw(batch, line, new Vector2(BriefLinePadding, viewport.Height - height + BriefLinePadding / 2));
+    }
+
+    /// <summary>The debug window (--debug-status): the status line wrapped in a panel at the bottom
+    /// left, above the bottom panel with room for the faxes rising over it.</summary>
+    private void DrawDebugWindow(SpriteBatch batch, Viewport viewport)
+    {
+        int width = Math.Clamp(viewport.Width / 3, DebugWindowMinWidth, DebugWindowMaxWidth);
+        IReadOnlyList<string> lines = WrapToWidth(StatusLine(), width - 16, text => _text.Measure(text).Width);
+        int height = lines.Count * _text.LineHeight + 8;
+        int bottom = viewport.Height - (_bottomPanel is null ? 0 : OriginalBottomPanel.Height + DebugWindowFaxRoom);
+        Rectangle panel = new Rectangle(8, bottom - height - 8, width, height);
+        batch.Draw(_pixel, panel, MoneyPanelColor);
+        for (int i = 0; i < lines.Count; i++)
+        {
+            _text.Draw(batch, lines[i], new Vector2(panel.X + 8, panel.Y + 4 + i * _text.LineHeight));
+        }
+    }
+
+    /// <summary>The original control panel with the player's money, reputation, date, faxes and what
+    /// is under the pointer; true when it was drawn, since it carries the clock.</summary>
+    private bool DrawBottomPanel(SpriteBatch batch, Viewport viewport, Point mouse)
+    {
+        if (_bottomPanel is null || _session is null || Simulation is not { } simulation
+            || _session.Player >= simulation.Hospitals.Count)
+        {
+            return false;
+        }
+        Hospital hospital = simulation.Hospitals[_session.Player];
+        _bottomPanel.Draw(batch, viewport, new BottomPanelState(hospital.Balance, hospital.Reputation,
+            DateText(simulation.Date), HoverPanelInfo()!,
+            _session.IsPaused ? UiText.Get("brilerel.status.paused", "Game paused") : null,
+            PanelFaxes(), PanelDialogOpen, Tutorial.Lit, Hint: BriefText()), mouse, InputScript.Mouse());
+        return true;
     }
 
     /// <summary>Clock and game speed shown in a panel of its own at the top right corner of the window.</summary>
@@ -432,7 +502,7 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
 
             bool current = i == _levelIndex;
             _text.Draw(batch, (current ? "> " : "  ") + labels[i], new Vector2(panel.X + 12, row.Y + 2),
-                color: current ? LevelListCurrent : Color.White);
+                tint: current ? LevelListCurrent : Color.White);
         }
     }
 

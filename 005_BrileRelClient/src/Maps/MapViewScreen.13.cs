@@ -2,40 +2,25 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using BrileRel.Content.Catalog;
 using BrileRel.Content.Interface;
 using BrileRel.Formats;
-using BrileRel.Formats.Ani;
 using BrileRel.Net;
 using BrileRel.Net.Protocol;
 using BrileRel.Sim;
 using BrileRel.Sim.Calendar;
 using BrileRel.Sim.Definitions;
-using BrileRel.Sim.Diagnosis;
 using BrileRel.Sim.Economy;
 using BrileRel.Sim.Entities;
-using BrileRel.Sim.Gamebase;
 using BrileRel.Sim.Maps;
-using BrileRel.Sim.Persistence;
-using BrileRel.Sim.Random;
-using BrileRel.Client.Assets;
-using BrileRel.Client.Content;
-using BrileRel.Client.Orders;
 using BrileRel.Client.Rendering;
-using BrileRel.Client.Savescum;
 using BrileRel.Client.Sessions;
 using BrileRel.Client.Ui;
 using BrileRel.Client.Ui.Windows;
 using BrileRel.Client.Input;
-using BrileRel.Client.Maps.Editing;
-using BrileRel.Client.Menus.Overlays;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using static BrileRel.Client.Maps.MapViewData;
-using static BrileRel.Client.Maps.MapViewInput;
-using static BrileRel.Client.Maps.MapViewPanel;
 
 namespace BrileRel.Client.Maps;
 
@@ -282,7 +267,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         // leaves the game paused.
         if (modal && !session.IsPaused)
         {
-            session.SetSpeed(GameSpeed.Paused);
+            session.SetSpeed(GameSpeed.Pause);
             _pausedForWindow = true;
         }
         else if (!modal && _pausedForWindow)

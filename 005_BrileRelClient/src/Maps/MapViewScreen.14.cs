@@ -3,16 +3,12 @@ using System.Linq;
 using BrileRel.Client.Input;
 using BrileRel.Formats;
 using BrileRel.Content;
-using BrileRel.Content.People;
 using BrileRel.Content.Levels;
-using BrileRel.Content.Strings;
 using BrileRel.Sim;
 using BrileRel.Sim.Definitions;
 using BrileRel.Sim.Diseases;
 using BrileRel.Sim.Entities;
 using BrileRel.Sim.Economy;
-using BrileRel.Sim.Economy.Research;
-using BrileRel.Sim.Events;
 using BrileRel.Sim.Maps;
 using BrileRel.Sim.People;
 using BrileRel.Sim.Rooms;
@@ -20,11 +16,8 @@ using BrileRel.Sim.Staff;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
-using BrileRel.Client.Assets;
 using BrileRel.Client.Ui;
-using BrileRel.Client.Ui.TitleMenu;
 using BrileRel.Client.Ui.Windows;
-using BrileRel.Client.Fonts;
 using BrileRel.Content.Languages;
 
 namespace BrileRel.Client.Maps;
@@ -56,7 +49,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         // patients waiting on the other kind of question. Only a diagnosis question gets the
         // diagnosis line; any other question gets the treatment line. Only the diagnosis line
         // shows progress, printed as DiagnosisProgress / 10 before the % sign.
-        return asking.Question != PatientQuestion.Diagnosis
+        return asking.Question != PatientQuestion.NoDiagnosisRoom
             ? UiText.Format("brilerel.status.status_asking_treatment", "   %1% ASKING: no room to treat %2% (K wait, Shift+K send home)", waiting, DiseaseNameOrId(asking.DiseaseId))
             : UiText.Format("brilerel.status.status_asking_diagnosis", "   %1% ASKING: no diagnosis room for %2% (%3% %) (K wait, Shift+K send home, Ctrl+K guess cure)", waiting, DiseaseNameOrId(asking.DiseaseId), asking.DiagnosisProgress / 10);
     }

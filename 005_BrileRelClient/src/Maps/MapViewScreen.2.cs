@@ -2,32 +2,15 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using BrileRel.Client.Audio;
-using BrileRel.Client.Construction;
-using BrileRel.Client.Editing;
-using BrileRel.Client.Filesystem;
-using BrileRel.Client.Gameplay;
 using BrileRel.Client.Input;
 using BrileRel.Client.Movies;
 using BrileRel.Client.Rendering;
-using BrileRel.Client.Resources;
-using BrileRel.Client.Runtime;
 using BrileRel.Client.Sessions;
 using BrileRel.Client.Ui;
-using BrileRel.Client.Ui.Console;
-using BrileRel.Client.Ui.Controls;
-using BrileRel.Client.Ui.Primitives;
-using BrileRel.Client.Ui.Setup;
 using BrileRel.Client.Ui.Windows;
 using BrileRel.Content;
-using BrileRel.Content.Definitions;
 using BrileRel.Content.Interface;
 using BrileRel.Content.Settings;
-using BrileRel.Formats.Content;
-using BrileRel.Formats.NitroFamily;
-using BrileRel.Formats.Sounds;
-using BrileRel.Formats.Video;
-using BrileRel.Net.Multiplayer;
-using BrileRel.Net.Profiles;
 using BrileRel.Net.Protocol;
 using BrileRel.Sim;
 using BrileRel.Sim.Disasters;
@@ -38,10 +21,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using CashAudit = BrileRel.Sim.Records.CashAudit;
-using MusicLoop = BrileRel.Client.Audio.BackgroundMusic.Loop;
-using Patient = BrileRel.Sim.Scripts.Patient;
-using Popup = BrileRel.Client.Movies.MoviePlayer.Popup;
 
 namespace BrileRel.Client.Maps;
 
@@ -249,7 +228,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 			|| bottomPanelHandled;
 		_cursorOverWindow = handledByWindow;
 		// Циклический звук исследования длится, пока окно исследования открыто.
-		_sounds.SetLoop(_windows.Windows.Any(window => window is TeachingLabWindow) ? "Research.wav" : null);
+		_sounds.SetLoop(_windows.Windows.Any(window => window is ResearchWindow) ? "Research.wav" : null);
 		if (handledByWindow)
 		{
 			// Every button is masked here, middle included, so a window under the cursor also
@@ -300,7 +279,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 		if (rightDrag && wasRightDrag)
 		{
 			var (dragX, dragY) = _scrolling.Drag(mouse.X - _previousMouse.X, mouse.Y - _previousMouse.Y, _camera.Zoom);
-			_camera.Center += new Vector2(dragX, dragY);
+			_camera.Center += new Vector2((float)dragX, (float)dragY);
 		}
 
 		int wheelDelta = mouse.ScrollWheelValue - _previousMouse.ScrollWheelValue;
@@ -328,7 +307,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 
 			_scrollMilliseconds -= 18d;
 			ScrollStep step = _scrolling.Tick(new ScrollInput(scrollX, scrollY, precise, edgeX, edgeY, rightDrag));
-			_camera.Center += new Vector2(step.X, step.Y);
+			_camera.Center += new Vector2((float)step.X, (float)step.Y);
 			// A zoom step that would go below the minimum for this view size is skipped.
 			if (step.Zoom != 0 && _scrolling.Zoomed(_camera.Zoom, step.Zoom, _device.Viewport.Width) is { } zoom && zoom >= MinimumZoom(viewSize))
 			{
@@ -360,6 +339,29 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 		_previousMouse = rawMouse;
 	}
 
+	/// <summary>A key that went down this frame, or has been held past the repeat delay and is due
+	/// to repeat again.</summary>
+	private bool KeyPressedRepeating(Keys key)
+	{
+		if (!InputScript.Keyboard().IsKeyDown(key))
+		{
+			_keyRepeats.Remove(key);
+			return false;
+		}
+		long now = Environment.TickCount64;
+		if (!_previousKeys.IsKeyDown(key))
+		{
+			_keyRepeats[key] = now + KeyRepeatDelay;
+			return true;
+		}
+		if (!_keyRepeats.TryGetValue(key, out long due) || now < due)
+		{
+			return false;
+		}
+		_keyRepeats[key] = now + KeyRepeatEvery;
+		return true;
+	}
+
 	/// <summary>Смещение камеры-тряски в зависимости от интенсивности землетрясения.</summary>
 	private Point ShakeOffset()
 	{
@@ -368,9 +370,9 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 		float intensity = _config.EnableScreenShake && _session is { IsPaused: false } session && session.Simulation is { } simulation
 			? simulation.Earthquakes.Shake switch
 			{
-				EarthquakeShake.Light => 0.2f,
-				EarthquakeShake.Medium => 0.5f,
-				EarthquakeShake.Strong => 1.0f,
+				EarthquakeShake.Warning => 0.2f,
+				EarthquakeShake.Small => 0.5f,
+				EarthquakeShake.Large => 1.0f,
 				_ => 0,
 			}
 			: 0;

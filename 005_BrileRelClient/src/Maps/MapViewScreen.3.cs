@@ -55,7 +55,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             // The ghost is drawn inside the tile callback at its draw tile, so it sorts with the
             // walls and people around it.
             TilePosition? ghostTile = ghost is { } g && Simulation is { } sim
-                ? ObjectDrawing.DrawTile(sim.Content, g.Type, g.Tile, g.Facing) : null;
+                ? ObjectDrawing.DrawTile(sim.Content, g.ObjectType, g.Tile, g.Orientation) : null;
             var blueprint = _buildTool.Blueprint;
             // While staff are being placed, the tile under the pointer is
             // seen through.
@@ -64,7 +64,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                     ? new BrileRel.Sim.Maps.TilePosition(arrival.X, arrival.Y)
                     : ghostTile);
             _renderer.Draw(batch, map, visible,
-                drawTile: (tile, anchorX, anchorY) =>
+                drawEntities: (tile, anchorX, anchorY) =>
                 {
                     if (blueprint is not null)
                         _blueprints.DrawTile(batch, blueprint, tile, anchorX, anchorY);
@@ -73,17 +73,17 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                     // The ghost is drawn once, after the tile's entities, so it lies over them.
                     if (tile != ghostTile || ghost is null)
                         return;
-                    _objects.Draw(batch, ghost.Value.Type, ghost.Value.Tile,
-                        ghost.Value.Facing, Simulation.Tick, ghost.Value.Tint, null, null, null);
+                    _objects.Draw(batch, ghost.Value.ObjectType, ghost.Value.Tile,
+                        ghost.Value.Orientation, Simulation.Tick, ghost.Value.Tint, null, null, null);
                 },
                 // Only people and rats count as a tile's content.
-                tileHasContent: tile => _entitiesByTile.TryGetValue(tile, out var all)
+                isAnimated: tile => _entitiesByTile.TryGetValue(tile, out var all)
                     && all.Any(e => e is Humanoid or Rat),
-                overlayEarlyTile: (tile, anchorX, anchorY) =>
+                drawEarlyEntities: (tile, anchorX, anchorY) =>
                 {
                     DrawEarlyEntities(batch, tile, anchorX, anchorY);
                 },
-                tileHasEarlyContent: tile => _earlyByTile.TryGetValue(tile, out var late)
+                hasEarly: tile => _earlyByTile.TryGetValue(tile, out var late)
                     && late.Count > 0);
             DrawOverlay(batch, map, visible);
             DrawPlacingStaff(batch);
@@ -314,7 +314,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             }
             // A rat under the pointer, or one near it, shows the rat cursors.
             if (play.Entities.OfType<Rat>().Any(
-                rat => !rat.IsGone && RatDrawing(rat).tile == tile))
+                rat => !rat.IsGone && RatDrawing(rat).Tile == tile))
                 return GameCursor.KillRatHover;
             if (RatNear(play, _session.Player, point) is not null)
                 return GameCursor.KillRat;
@@ -358,6 +358,25 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         _music.Dispose();
         _movie.Dispose();
         _menuBackground?.Dispose();
+    }
+
+    /// <summary>A white 64 by 32 tile diamond, tinted when drawn.</summary>
+    private static Texture2D CreateDiamond(GraphicsDevice device) => CreateTileTexture(device, inside => inside <= 1f);
+
+    /// <summary>The rim of the tile diamond, one pixel wide.</summary>
+    private static Texture2D CreateCellOutline(GraphicsDevice device) => CreateTileTexture(device, inside => inside is <= 1f and > 1f - 1f / 16f);
+
+    /// <summary>A 64 by 32 texture, white where the pixel's diamond distance from the centre (1 on
+    /// the rim) passes the test and clear elsewhere.</summary>
+    private static Texture2D CreateTileTexture(GraphicsDevice device, Func<float, bool> test)
+    {
+        var pixels = new Color[64 * 32];
+        for (int y = 0; y < 32; y++)
+            for (int x = 0; x < 64; x++)
+                pixels[y * 64 + x] = test(Math.Abs(x - 31.5f) / 32f + Math.Abs(y - 15.5f) / 16f) ? Color.White : Color.Transparent;
+        var texture = new Texture2D(device, 64, 32);
+        texture.SetData(pixels);
+        return texture;
     }
 
     /// <summary>Where a tile's centre is on screen.</summary>
@@ -490,7 +509,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         _session?.Dispose();
         var session = new LocalSession(saved.LevelName, saved.Simulation, _saves, _config.AutosaveFrequency);
         // A stopped speed is raised to normal, so a loaded game never starts paused.
-        session.SetSpeed(speed == GameSpeed.Stop ? GameSpeed.Normal : speed);
+        session.SetSpeed(speed == GameSpeed.Pause ? GameSpeed.Normal : speed);
         _session = session;
         _error = null;
         // The level index is matched by exact name. Without a match, the previous index stays.

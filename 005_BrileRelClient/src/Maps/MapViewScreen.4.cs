@@ -51,8 +51,8 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, BrileRel.Cli
                     int x = centre.X + dx;
                     int y = centre.Y + dy;
                     // Contains is tested first so the map indexer is never read outside the map.
-                    if (!simulation.Map.Contains(x, y) || !simulation.Map[x, y].Has(TileFlags.WalkableByPeople)
-                        || !simulation.Map[x, y].Has(TileFlags.BuildingNotCarryingPeopleInto))
+                    if (!simulation.Map.Contains(x, y) || !simulation.Map[x, y].Has(TileFlags.Passable)
+                        || !simulation.Map[x, y].Has(TileFlags.Hospital))
                     {
                         continue;
                     }
@@ -128,8 +128,8 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, BrileRel.Cli
             ("ingame_gamespeed_slowest", GameSpeed.Slowest),
             ("ingame_gamespeed_slower", GameSpeed.Slower),
             ("ingame_gamespeed_normal", GameSpeed.Normal),
-            ("ingame_gamespeed_max", GameSpeed.Max),
-            ("ingame_gamespeed_thensome", GameSpeed.ThenSome)
+            ("ingame_gamespeed_max", GameSpeed.MaxSpeed),
+            ("ingame_gamespeed_thensome", GameSpeed.AndThenSomeMore)
         })
         {
             if (Input.HotkeyInput.Pressed(_hotkeys[hotkey], keys, pressed))
@@ -138,10 +138,10 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, BrileRel.Cli
             }
         }
 
-        // The 6 key picks the secret speed only while neither Ctrl nor Alt is held.
+        // The 6 key picks the insane speed only while neither Ctrl nor Alt is held.
         if (!turboModifier && !moreModifier && pressed(Keys.D6))
         {
-            session.SetSpeed(GameSpeed.Secret);
+            session.SetSpeed(GameSpeed.Insane);
         }
         bool rotateWhilePlacing = IsPlacingObject
             && Input.HotkeyInput.Pressed(_hotkeys["ingame_rotateobject"], keys, pressed);
@@ -158,7 +158,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, BrileRel.Cli
             }
             else
             {
-                session.SetSpeed(GameSpeed.Paused);
+                session.SetSpeed(GameSpeed.Pause);
             }
         }
 

@@ -96,7 +96,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                 // Control takes priority over shift when both are held.
                 _session.Submit(new AnswerPatientCommand(
                     question.Id,
-                    control ? PatientAnswer.YesWithCloseUp : shift ? PatientAnswer.Yes : PatientAnswer.No));
+                    control ? PatientAnswer.GuessCure : shift ? PatientAnswer.SendHome : PatientAnswer.Wait));
             }
         }
 
@@ -120,8 +120,8 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                 {
                     // M while carrying behaves like an unmodified right click.
                     PutDownCarried(Simulation, staff, where, StaffPlacing.Click(
-                        leftClick: false, rightClick: true, modifierHeld: false,
-                        isPaused: _session.IsPaused));
+                        candidateGone: false, left: false, right: true,
+                        paused: _session.IsPaused));
                 }
                 else
                 {
@@ -350,19 +350,19 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                 buildTile,
                 _hoveredFraction.X,
                 _hoveredFraction.Y,
-                MouseDown: mouseDown,
-                MouseStarted: mouseDown && !mousePressed,
-                MouseEnded: !mouseDown && mousePressed,
-                RightClick: rightClicked,
-                Enter: pressed(Keys.Enter)
+                LeftDown: mouseDown,
+                LeftPressed: mouseDown && !mousePressed,
+                LeftReleased: !mouseDown && mousePressed,
+                RightClicked: rightClicked,
+                Confirm: pressed(Keys.Enter)
                        || TakeButton(BuildButton.Confirm),
                 Back: backRequested
                       || TakeButton(BuildButton.Back),
                 PickUp: pressed(Keys.P)
                         || TakeButton(BuildButton.PickUp),
-                RotateObject: IsPlacingObject
+                Rotate: IsPlacingObject
                               && HotkeyInput.Pressed(_hotkeys["ingame_rotateobject"], keys, pressed),
-                SellObject: _furnishTool.IsActive && !_buildTool.IsActive
+                Sell: _furnishTool.IsActive && !_buildTool.IsActive
                             && HotkeyInput.Pressed(_hotkeys["ingame_sellPickedUpItem"], keys, pressed));
             // If both tools are active, the build tool gets the input and the furnish tool does
             // not update.
@@ -424,7 +424,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                     0, where, _session.Player);
                 if (why == StaffHireProblem.None)
                 {
-                    _session.Submit(new HireStaffCommand(cls, ReplacingStaffId: 0, where));
+                    _session.Submit(new HireStaffCommand(cls, 0, where));
                     // The hiring sound.
                     _sounds.Play("plac_st2.wav");
                 }

@@ -78,6 +78,11 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         => tile == door.Tile || tile == WallSideTile(door, door.Tile)
            || (door.IsSwing && (tile == door.SlaveTile || tile == WallSideTile(door, door.SlaveTile)));
 
+    /// <summary>The tile across the door's wall from the given one: north of it for a north door,
+    /// west of it for a west one.</summary>
+    private static TilePosition WallSideTile(RoomDoor door, TilePosition tile)
+        => door.Edge == EdgeOrientation.North ? tile with { Y = tile.Y - 1 } : tile with { X = tile.X - 1 };
+
     /// <summary>Where the cursor is for <c>WM_MOUSEMOVE</c>: the room under it, and the humanoid facing it.</summary>
     private void UpdateHover()
     {
@@ -102,7 +107,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             roomId = DoorRoomUnderCursor(simulation)?.Id
                      ?? simulation.Entities.OfType<RoomDoor>()
                          .FirstOrDefault(door => door.Tile == tile
-                             || (door.Edge != EdgeOrientation.Horizontal ? new TilePosition(door.Tile.X - 1, door.Tile.Y)
+                             || (door.Edge != EdgeOrientation.North ? new TilePosition(door.Tile.X - 1, door.Tile.Y)
                                 : new TilePosition(door.Tile.X, door.Tile.Y - 1)) == tile)?.RoomId ?? 0;
         }
 
@@ -257,7 +262,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             if ((entity is RoomObject placedObject && IsEarlyObject(simulation, placedObject))
                 || (entity is Humanoid { ActionAnimation: not null } acting
                     && _earlyObjectTiles.Contains(acting.ActionAnimationTile))
-                || entity is RoomDoor { Edge: EdgeOrientation.Horizontal })
+                || entity is RoomDoor { Edge: EdgeOrientation.North })
             {
                 // Early-draw objects, the humanoids using them and doors on this edge are drawn
                 // ahead of the tile's other entities (<c>CSimulator::CreateDrawData</c>).
@@ -338,7 +343,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             // receptionist, desk], a north- or west-facing receptionist gets [litter, desk,
             // receptionist], so the desk is drawn first. Other facings get [litter, receptionist,
             // desk].
-            if (entity is Humanoid { Behaviour: ReceptionistBehaviour { Phase: ReceptionistPhase.TalkedAndLeaving } reception } receptionist
+            if (entity is Humanoid { Behaviour: ReceptionistBehaviour { Phase: ReceptionistPhase.Staffing } reception } receptionist
                 && simulation.FindEntity(reception.DeskId) as RoomObject is { } desk
                 && _entitiesByTile.TryGetValue(receptionist.Tile, out var onTile) && onTile.Remove(desk))
             {
@@ -382,10 +387,10 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     {
         switch (rat.Phase)
         {
-            case RatPhase.LeaveHole:
+            case RatPhase.Emerging:
                 return (rat.Origin.Tile, RatLeaveHole, 0, 0);
 
-            case RatPhase.Gone:
+            case RatPhase.Entering:
                 return (rat.Target.Tile, rat.Target.Wall == Direction.West ? RatEnterWestHole : RatEnterNorthHole, 0, 0);
 
             default:
@@ -464,7 +469,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                     if (rathole.IsVisible && rathole.Tile == tile)
                     {
                         _animations.DrawFrame(batch, _animations.Animations.FirstFrame(RatholeAnimation),
-                            anchorX, anchorY, NoLayers, mirror: rathole.Wall == Direction.West);
+                            anchorX, anchorY, NoLayers, flipHorizontally: rathole.Wall == Direction.West);
                     }
                 }
             }

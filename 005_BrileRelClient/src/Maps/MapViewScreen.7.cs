@@ -13,7 +13,6 @@ using BrileRel.Sim.Entities;
 using BrileRel.Sim.Maps;
 using BrileRel.Sim;
 using BrileRel.Sim.Economy;
-using BrileRel.Sim.Machines;
 using BrileRel.Sim.People;
 using BrileRel.Sim.Staff;
 using BrileRel.Sim.Rooms;
@@ -104,7 +103,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                 DrawSwingDoor(batch, simulation, door, tile, anchorX, anchorY); return;
             case RoomDoor roomDoor:
                 DrawDoorFrame(batch, roomDoor, _animations!.Animations.FirstFrame(
-                    roomDoor.Edge == EdgeOrientation.NorthEast ? RoomDoorNorth : RoomDoorWest), anchorX, anchorY, false);
+                    roomDoor.Edge == EdgeOrientation.North ? RoomDoorNorth : RoomDoorWest), anchorX, anchorY, false);
                 return;
         }
     }
@@ -137,7 +136,8 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             // object's room. Zero gives SurgeonScreenGreens, one gives SurgeonScreenBoth, and two
             // or more give SurgeonScreenWhites.
             int operating = simulation.Entities.Count(e =>
-                e is Humanoid { Behaviour: OperatingBehaviour });
+                e is Humanoid { Behaviour: DoctorBehaviour doctor }
+                && simulation.FindEntity(doctor.RoomId) is Room { RoomType: "operating_theatre" });
             int screen = operating < 2
                 ? (operating > 0 ? SurgeonScreenBoth : SurgeonScreenGreens)
                 : SurgeonScreenWhites;
@@ -187,11 +187,11 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     private void DrawSwingDoor(SpriteBatch batch, Simulation simulation, RoomDoor door, TilePosition tile,
         int anchorX, int anchorY)
     {
-        bool west = door.Edge == EdgeOrientation.WestSouth;
+        bool west = door.Edge == EdgeOrientation.West;
         bool slave = tile == door.SlaveTile;
-        // The master's idle frame is always the north one; west-south doors get it mirrored below.
+        // The master's idle frame is always the north one; west doors get it mirrored below.
         int idle = slave ? (west ? SwingDoorLeftWest : SwingDoorLeftNorth) : SwingDoorRightNorth;
-        // Idle, only the master leaf of a west-south door is drawn mirrored; the
+        // Idle, only the master leaf of a west door is drawn mirrored; the
         // slave leaf has its own west frame.
         bool flip = west && !slave;
         if (simulation.Content.SwingDoor is { } swing && door.SwingStart >= 0)
@@ -299,9 +299,9 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         // Body pieces tile leftward every 16px with width included. Width 40 draws pieces at 0, 16
         // and 32.
         for (int segment = 0; segment <= width; segment += 16)
-            _panelSprites.Draw(batch, 38, origin.X + 139 - segment, origin.Y - 25);
-        _panelSprites.Draw(batch, 37, left - 16, origin.Y - 25);
-        _panelSprites.Draw(batch, 39, origin.X + 155, origin.Y - 40);
+            _panelSprites.Draw(batch, 38, origin.X + 139 - segment, origin.Y - 25, Color.White);
+        _panelSprites.Draw(batch, 37, left - 16, origin.Y - 25, Color.White);
+        _panelSprites.Draw(batch, 39, origin.X + 155, origin.Y - 40, Color.White);
         int lineY = origin.Y - 20;
         // Trailing slashes are stripped before wrapping. Wrapping allows 60px beyond the balloon
         // width.
@@ -350,6 +350,21 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         else if (_adviser.Queued > 0) _adviser.Next(now);
         else { _adviser.Next(now); _adviserFigure.Hide(now); }
         return true;
+    }
+
+    /// <summary>Packs whole segments into lines no wider than the width, three spaces apart; a
+    /// segment wider than the width has a line of its own.</summary>
+    internal static IReadOnlyList<string> PackSegments(IEnumerable<string> segments, int width, Func<string, int> measure)
+    {
+        var lines = new List<string>();
+        foreach (string segment in segments)
+        {
+            if (lines.Count > 0 && measure(lines[^1] + "   " + segment) <= width)
+                lines[^1] += "   " + segment;
+            else
+                lines.Add(segment);
+        }
+        return lines;
     }
 
     /// <summary>Greedy word wrap bounded by pixel width: words join a line
@@ -440,20 +455,20 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     }
 
     /// <summary>
-    /// Temperature only tints tiles carrying the temperature flag. In the hospital overlay,
-    /// HospitalPart wins over Temperature.
+    /// Temperature only tints tiles carrying the hospital flag. In the hospital overlay, a room
+    /// wins over the rest of the hospital.
     /// </summary>
     private Color OverlayTint(MapTile tile, int x, int y) => _overlay switch
     {
-        MapOverlay.Temperature when tile.Has(TileFlags.Temperature) && Simulation is { } simulation
+        MapOverlay.Temperature when tile.Has(TileFlags.Hospital) && Simulation is { } simulation
             => TemperatureColor(simulation.Temperatures[x, y], _temperatureTheme) * 0.6f,
         MapOverlay.Passable
-            => tile.Has(TileFlags.Walkable)
+            => tile.Has(TileFlags.Passable)
                 ? new Color(0, 200, 0) * 0.4f
                 : new Color(200, 0, 0) * 0.4f,
         MapOverlay.Hospital
-            => tile.Has(TileFlags.HospitalPart) ? new Color(0, 120, 255) * 0.45f
-                : tile.Has(TileFlags.Temperature) ? new Color(255, 200, 0) * 0.45f
+            => tile.Has(TileFlags.Room) ? new Color(0, 120, 255) * 0.45f
+                : tile.Has(TileFlags.Hospital) ? new Color(255, 200, 0) * 0.45f
                 : Color.Transparent,
         MapOverlay.Parcels
             => tile.Parcel == 0 ? Color.Transparent : ParcelColor(tile.Parcel) * 0.45f,

@@ -5,21 +5,11 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using BrileRel.Client;
 using BrileRel.Client.Audio;
-using BrileRel.Client.Characters;
 using BrileRel.Client.Input;
-using BrileRel.Client.Save;
-using BrileRel.Client.Net;
-using BrileRel.Client.Scripting;
 using BrileRel.Client.Sessions;
 using BrileRel.Client.Ui;
-using BrileRel.Client.Ui.Controls;
 using BrileRel.Client.Ui.Windows;
 using BrileRel.Content;
-using BrileRel.Formats.Assets;
-using BrileRel.Formats.Disks;
-using BrileRel.Formats.Disks.MacBinary;
-using BrileRel.Formats.Maps;
-using BrileRel.Formats.Sprites;
 using BrileRel.Sim;
 using BrileRel.Sim.Calendar;
 using BrileRel.Sim.Commands;
@@ -27,7 +17,6 @@ using BrileRel.Sim.Definitions;
 using BrileRel.Sim.Disasters;
 using BrileRel.Sim.Economy;
 using BrileRel.Sim.Entities;
-using BrileRel.Sim.Map;
 using BrileRel.Sim.Maps;
 using BrileRel.Sim.People;
 using BrileRel.Sim.Rooms;
@@ -70,7 +59,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         // This tells the announcer whether one of the player's own receptionists is watching the
         // desk. It is passed with every request and update this pass.
         var staffed = Simulation.Entities.Any(
-            e => e is Humanoid h && h.Behaviour is ReceptionistBehaviour { Phase: ReceptionistPhase.Watching }
+            e => e is Humanoid h && h.Behaviour is ReceptionistBehaviour { Phase: ReceptionistPhase.Staffing }
                 && h.Employer == _session.Player);
         foreach (var line in _repairs.Update(Simulation, _session.Player))
         {
@@ -244,7 +233,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         // The outcome must differ from the last pass, so each ending opens its windows once. A win
         // goes through the fax as a win letter when the fax is available; otherwise the level end
         // window opens, and a loss adds the movie and the lines naming who won.
-        if (hospital.Outcome != EndOutcome.Playing && hospital.Outcome != _lastOutcome)
+        if (hospital.Outcome != EndOutcome.None && hospital.Outcome != _lastOutcome)
         {
             if (hospital.Outcome == EndOutcome.Won && FaxScreen.IsAvailable(this))
             {

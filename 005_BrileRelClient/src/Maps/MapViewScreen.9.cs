@@ -85,7 +85,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                 break;
         }
         else if (next && _campaignMovies != CampaignMovies.None)
-            PlayMovie(_movieFiles.WinGame);
+            PlayMovie(_movieFiles.WinGame, true);
     }
 
     void IWindowHost.UnlockCheatsMenu() => _cheatsMenuUnlocked = true; // OPTIONS ▸ CHEATS appears
@@ -146,7 +146,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                 Speed("menu_options_game_speed.slowest", "SLOWEST", GameSpeed.Slowest),
                 Speed("menu_options_game_speed.slower", "SLOWER", GameSpeed.Slower),
                 Speed("menu_options_game_speed.normal", "NORMAL", GameSpeed.Normal),
-                Speed("menu_options_game_speed.max_speed", "MAX SPEED", GameSpeed.Max),
+                Speed("menu_options_game_speed.max_speed", "MAX SPEED", GameSpeed.MaxSpeed),
                 Speed("menu_options_game_speed.and_then_some_more", "AND THEN SOME MORE", GameSpeed.AndThenSomeMore),
                 Speed("brilerel.menu.insane_speed", "Insane", GameSpeed.Insane),
             }),
@@ -179,7 +179,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                 } : Array.Empty<MenuBarItem>(),
                 new MenuBarItem(Original("menu_debug.transparent_walls", "TRANSPARENT WALLS"), () => _wallsTransparentToggled = !_wallsTransparentToggled, () => _wallsTransparentToggled),
                 new MenuBarItem(Original("menu_debug.limit_camera", "LIMIT CAMERA"), () => _limitCamera = !_limitCamera, () => _limitCamera),
-                new MenuBarItem(Original("menu_debug.disable_salary_raise", "DISABLE SALARY RAISE"), () => _session?.Submit(new CheatCommand(CheatKind.SalaryDisable)),
+                new MenuBarItem(Original("menu_debug.disable_salary_raise", "DISABLE SALARY RAISE"), () => _session?.Submit(new CheatCommand(CheatKind.ToggleSalaryRaise)),
                     () => Simulation is { } sim && _session is { } debugged && debugged.Player < sim.Hospitals.Count && Cheats.SalaryRaiseDisabled(sim, sim.Hospitals[debugged.Player])),
                 Window("menu_debug.make_debug_patient", "MAKE DEBUG PATIENT", () => new DebugPatientWindow(MakeDebugPatient)),
                 Do("menu_debug.make_debug_rat", "MAKE DEBUG RAT", "debugrat"),
@@ -206,6 +206,13 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 
         return menus;
     }
+
+    /// <summary>A menu label from the language strings, or the fallback, without the padding the
+    /// original's labels carry.</summary>
+    private static string Original(string key, string fallback) => UiText.Get(key, fallback).Trim();
+
+    /// <summary>A menu item that opens a window.</summary>
+    private MenuBarItem Window(string key, string fallback, Func<UiWindow> open) => new(Original(key, fallback), () => _windows.Open(open()));
 
     /// <summary>
     /// Item k is labelled "k*10%" and sets the volume to k/10. Its check compares against the

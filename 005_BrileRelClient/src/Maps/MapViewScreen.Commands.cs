@@ -31,7 +31,7 @@ internal sealed partial class MapViewScreen
         _hospitalTiles.Clear();
         for (var y = 0; y < loaded.Height; y++)
         for (var x = 0; x < loaded.Width; x++)
-            if (loaded[x, y].Has(TileFlags.Build | TileFlags.Wall)) _hospitalTiles.Add(new TilePosition(x, y));
+            if (loaded[x, y].Has(TileFlags.Passable | TileFlags.Hospital)) _hospitalTiles.Add(new TilePosition(x, y));
         ResetCamera();
         if (_demoPending)
         {
@@ -54,7 +54,7 @@ internal sealed partial class MapViewScreen
         for (var x = Math.Max(0, start.X - 12); x <= Math.Min(map.Width - 1, start.X + 12); x++)
         {
             var tile = map[x, y];
-            if (tile.Has(TileFlags.Build) && !tile.Has(TileFlags.Wall)) publicTiles.Add(new TilePosition(x, y));
+            if (tile.Has(TileFlags.Passable) && !tile.Has(TileFlags.Hospital)) publicTiles.Add(new TilePosition(x, y));
         }
         var roomDefinition = Simulation?.Content.FindRoom("gp");
         var roomPlan = roomDefinition is null ? null : FindRoomSpot(map, roomDefinition, start);
@@ -112,6 +112,9 @@ internal sealed partial class MapViewScreen
             return;
         }
     }
+
+    /// <summary>The radiators each demo room is given after its own furniture.</summary>
+    static readonly string[] DemoRadiators = ["radiator", "radiator"];
 
     void EnqueueDemoRadiators()
     {
@@ -218,7 +221,7 @@ internal sealed partial class MapViewScreen
         // to it.
         var area = new TileRect(room.Area.X - 1, room.Area.Y - 1, room.Area.Width + 2, room.Area.Height + 2);
         var entrance = _hospitalTiles
-            .Where(tile => !area.Contains(tile) && simulation.Map[tile.X, tile.Y].Has(TileFlags.Build) &&
+            .Where(tile => !area.Contains(tile) && simulation.Map[tile.X, tile.Y].Has(TileFlags.Passable) &&
                 simulation.Map[tile.X, tile.Y].RoomId == 0)
             .OrderBy(tile => Math.Abs(tile.X - start.X) + Math.Abs(tile.Y - start.Y))
             .ThenBy(tile => tile.Y).ThenBy(tile => tile.X).FirstOrDefault();
@@ -246,9 +249,9 @@ internal sealed partial class MapViewScreen
             foreach (var door in new[]
             {
                 new DoorPlacement(new(area.X + step, area.Bottom), EdgeOrientation.North),
-                new DoorPlacement(new(area.Right, area.Y + step), EdgeOrientation.East),
+                new DoorPlacement(new(area.Right, area.Y + step), EdgeOrientation.West),
                 new DoorPlacement(new(area.X + step, area.Y), EdgeOrientation.North),
-                new DoorPlacement(new(area.X, area.Y + step), EdgeOrientation.East)
+                new DoorPlacement(new(area.X, area.Y + step), EdgeOrientation.West)
             })
             {
                 var plan = new RoomPlan(room.Id, area, door);

@@ -55,6 +55,24 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     private const int SwingDoorLeftWest = 1998;
     private const int SwingDoorRightNorth = 2006;
     private const long ReplaySeekMonth = 1500;
+    private const long KeyRepeatDelay = 300, KeyRepeatEvery = 80;
+    private static readonly Color Background = Color.Black;
+    private static readonly Color BuildModeColor = new(0, 96, 160);
+    private static readonly Color CellOutlineColor = Color.White;
+    // The panels are translucent black, so the map shows through them
+    private static readonly Color DatePanelColor = Color.Black * 0.6f;
+    private static readonly Color MoneyPanelColor = Color.Black * 0.75f;
+    private static readonly Color RoomListHover = Color.White * 0.25f;
+    private static readonly Color RoomListHoverBlocked = Color.Red * 0.25f;
+    private static readonly Color RoomListBlocked = Color.Gray;
+    private static readonly Color LevelListCurrent = Color.Yellow;
+    private static readonly Color HoverTint = Color.White * 0.35f;
+    private static readonly Color PickUpTint = new(160, 160, 255);
+    private static readonly Color StaffBlockedTint = new(255, 96, 96);
+    private static readonly byte[] NoLayers = [];
+    private static readonly byte[] NoAdviserLayers = [];
+    // The viewer's light is on the second layer, as a screen's clothes are
+    private static readonly byte[] XRayViewerLit = [0, 1];
     private readonly GraphicsDevice _device;
     /// <summary>
     /// Keys compare without regard to case, and each entry holds a pending task
@@ -99,6 +117,10 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     private MapOverlay _overlay;
     private RenderTarget2D _target;
     private KeyboardState _previousKeys;
+    /// <summary>
+    /// When each held key next repeats, on the monotonic tick count
+    /// </summary>
+    private readonly Dictionary<Keys, long> _keyRepeats = new();
     private MouseState _previousMouse;
     private Point? _hoveredTile;
     private Point? _staffTile;
@@ -107,7 +129,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     private bool _buildBack;
     private readonly WindowLayer _windows;
     private BuildButton? _buildButton;
-    private (StaffClass, StaffProfile)? _hiring;
+    private (StaffClass Class, StaffProfile Profile)? _hiring;
     private int? _lastYearSeen;
     private EndOutcome _lastOutcome;
     private int _lastSalaryOffers;
@@ -200,14 +222,14 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     private readonly Random _adviserRandom = new();
     private readonly HashSet<string> _roomsDescribed = new(StringComparer.Ordinal);
     private int _temperatureTheme = 1;
-    private readonly List<(Rectangle Rectangle, int Level)> _levelListRows = new();
-    private readonly List<(Rectangle Rectangle, RoomDefinition Room)> _roomListRows = new();
+    private readonly List<(Rectangle Row, int Index)> _levelListRows = new();
+    private readonly List<(Rectangle Bounds, RoomDefinition Room)> _roomListRows = new();
     private readonly Adviser _adviser = new();
     private readonly AdviserFigure _adviserFigure = new();
     /// <summary>
     /// Ten slots, with null marking an empty one
     /// </summary>
-    private readonly (Vector2 WorldCentre, float Previous)?[] _recallPositions = new (Vector2 WorldCentre, float Previous)?[10];
+    private readonly (Vector2 Center, float Zoom)?[] _recallPositions = new (Vector2 Center, float Zoom)?[10];
     private bool _limitCamera = true;
     private readonly List<(int Layer, int Row, int X, int Y, bool IsTall)> _drawnDoors = new();
     private readonly OriginalMenuBar _menuBar = new();
@@ -396,7 +418,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         // session
         if (mapEditor)
         {
-            StartMapEditor(MapEditor.Blank());
+            StartMapEditor(MapEditor.Blank(), null);
         }
         else if (mainMenu && _session is LocalSession)
         {
@@ -436,7 +458,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     private LevelMap Map => _session?.Simulation?.Map;
 
     public static IReadOnlyList<LevelSource> OriginalLevels(
-        ThemeHospitalInstall install, Difficulty difficulty = Difficulty.Normal)
+        ThemeHospitalInstall install, Difficulty difficulty = Difficulty.Medium)
     {
         string levelsDirectory = install.FindDirectory("LEVELS");
 

@@ -45,14 +45,14 @@ internal static class MoneyPanels {
 		TransactionKind.BuildRoom => UiText.Get("transactions.build_room", "Build") + ": " + UiText.RoomName(transaction.Subject),
 		TransactionKind.HireStaff => UiText.Get("transactions.hire_staff", "Hire staff"),
 		TransactionKind.Wages => UiText.Get("transactions.wages", "Wages"),
-		TransactionKind.Cure => UiText.Get("transactions.cure_colon", "Treatment:") + " " + (UiText.Current?.DiseaseName(transaction.Subject) ?? transaction.Subject),
+		TransactionKind.Treatment => UiText.Get("transactions.cure_colon", "Treatment:") + " " + (UiText.Current?.DiseaseName(transaction.Subject) ?? transaction.Subject),
 		TransactionKind.Insurance => UiText.Get("transactions.insurance_colon", "Insurance:") + " " + (int.TryParse(transaction.Subject, out int company)
 			? InsuranceCompanyName(UiText.Current, hospital, company) ?? transaction.Subject
 			: transaction.Subject),
 		TransactionKind.DrugCost => UiText.Get("transactions.drug_cost", "Drug costs"),
-		TransactionKind.EoyTrophyBonus => UiText.Get("transactions.eoy_trophy_bonus", "Trophy money"),
-		TransactionKind.EoyBonusPenalty => UiText.Get("transactions.eoy_bonus_penalty", "Awards and fines"),
-		TransactionKind.BankLoan => UiText.Get("transactions.bank_loan", "Bank loan"),
+		TransactionKind.TrophyBonus => UiText.Get("transactions.eoy_trophy_bonus", "Trophy money"),
+		TransactionKind.AwardBonus => UiText.Get("transactions.eoy_bonus_penalty", "Awards and fines"),
+		TransactionKind.Loan => UiText.Get("transactions.bank_loan", "Bank loan"),
 		TransactionKind.LoanRepayment => UiText.Get("transactions.loan_repayment", "Loan repayment"),
 		TransactionKind.LoanInterest => UiText.Get("transactions.loan_interest", "Loan interest"),
 		TransactionKind.Overdraft => UiText.Get("transactions.overdraft", "Overdraft"),

@@ -6,9 +6,9 @@ internal abstract record MoodMarker
 	public abstract (int X, int Y) At(int frame, int length);
 
 	public static MoodMarker Static(int x, int y) => new StaticMarker((x, y));
-	public static MoodMarker PerFrame((int X, int Y)[] positions) => new PerFrameMarker(positions);
+	public static MoodMarker PerFrame(params (int X, int Y)[] positions) => new PerFrameMarker(positions);
 	public static MoodMarker Linear((int X, int Y) from, (int X, int Y) to) => new LinearMarker(from, to);
-	public static MoodMarker Keyframes((int X, int Y) start, (int Frame, int X, int Y)[] keys) => new KeyframeMarker(start, keys);
+	public static MoodMarker Keyframes((int X, int Y) start, params (int Frame, int X, int Y)[] keys) => new KeyframeMarker(start, keys);
 
 	private sealed record StaticMarker((int X, int Y) Position) : MoodMarker
 	{

@@ -35,7 +35,7 @@ internal sealed partial class RoomBlueprint
 
     /// Frame the area: floor on every tile, the corner at the top, and the walls along both
     /// axes. A wall is invalid when the tile beside it is not good, unless the room is placed.
-    public static RoomBlueprint Create(TileRect area, Func<TilePosition, bool> isGood, bool placed)
+    public static RoomBlueprint Create(TileRect area, Func<TilePosition, bool> isGood, bool placed = false)
     {
         // Once placed, no tile counts as bad, so no wall is marked invalid.
         bool Bad(int x, int y) => !placed && !isGood(new TilePosition(x, y));
@@ -125,6 +125,12 @@ internal sealed partial class RoomBlueprint
     }
 
     private enum Side { North, East, South, West }
+
+    /// The floor tile behind a wall piece, and which of the room's sides that wall is: the far
+    /// walls sit one tile outside the area, so their floor is one tile back.
+    private (TilePosition Inside, Side Side) InsideOf(DoorPlacement edge) => edge.Edge == EdgeOrientation.West
+        ? edge.Tile.X == _area.Right ? (new TilePosition(edge.Tile.X - 1, edge.Tile.Y), Side.East) : (edge.Tile, Side.West)
+        : edge.Tile.Y == _area.Bottom ? (new TilePosition(edge.Tile.X, edge.Tile.Y - 1), Side.South) : (edge.Tile, Side.North);
 
     /// A wall piece's animation id and validity, when the piece sits on the placement's side.
     private bool SetWall(DoorPlacement edge, int animation, bool valid)

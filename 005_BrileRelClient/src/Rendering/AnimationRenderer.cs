@@ -50,7 +50,7 @@ internal sealed class AnimationRenderer : IDisposable
     /// Draws a frame with the point <paramref name="x"/>, <paramref name="y"/>
     /// at the frame's own origin. Mirroring keeps the origin and swaps the sprites side for side.
     /// </summary>
-    public void DrawFrame(SpriteBatch batch, int frame, int x, int y, ReadOnlySpan<byte> layers, bool flipHorizontally)
+    public void DrawFrame(SpriteBatch batch, int frame, int x, int y, ReadOnlySpan<byte> layers, bool flipHorizontally = false)
         => DrawFrame(batch, frame, x, y, layers, flipHorizontally, Color.White);
 
     /// <summary>

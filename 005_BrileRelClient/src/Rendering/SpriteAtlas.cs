@@ -123,6 +123,8 @@ internal sealed class SpriteAtlas : IDisposable
     public int WidthOf(int index) => IsValid(index) ? Sheet[index].Width : 0;
     public int HeightOf(int index) => IsValid(index) ? Sheet[index].Height : 0;
 
+    public void Draw(SpriteBatch batch, int index, int x, int y) => Draw(batch, index, x, y, Color.White);
+
     public void Draw(SpriteBatch batch, int index, int x, int y, Color tint)
     {
         Draw(batch, index, new Vector2(x, y), tint, SpriteEffects.None);

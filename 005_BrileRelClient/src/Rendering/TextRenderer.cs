@@ -78,7 +78,7 @@ internal sealed class TextRenderer : IDisposable
     /// face or size drops the cached rasterisations and remeasures the line and the
     /// baseline shift.
     /// </summary>
-    public void UseTrueType(TrueTypeFace? face, int minimumSize = 8, bool chosen = false)
+    public void UseTrueType(TrueTypeFace? face = null, int minimumSize = 8, bool chosen = false)
     {
         _faceOverMadeLetters = chosen;
         // The choice flag is stored before this check, so switching it always takes effect even
@@ -145,8 +145,18 @@ internal sealed class TextRenderer : IDisposable
         return (line.Width, line.Height);
     }
 
-    public void Draw(SpriteBatch batch, string text, Vector2 position, int scale = 1, Color? tint = null)
+    public void Draw(SpriteBatch batch, string text, Vector2 position, int scale = 1, Color? tint = null,
+        Color? outline = null)
     {
+        // An outline is the text drawn in its colour one pixel out on every side, under the text.
+        if (outline is { } edge)
+        {
+            foreach ((int dx, int dy) in new[] { (-1, -1), (0, -1), (1, -1), (-1, 0), (1, 0), (-1, 1), (0, 1), (1, 1) })
+            {
+                Draw(batch, text, position + new Vector2(dx * scale, dy * scale), scale, edge);
+            }
+        }
+
         if (_face != null)
         {
             if (IsTrueTypeFor(text))

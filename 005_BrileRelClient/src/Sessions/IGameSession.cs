@@ -11,7 +11,7 @@ namespace BrileRel.Client.Sessions;
 internal interface IGameSession : IDisposable
 {
     string Name { get; }
-    Simulation Simulation { get; }
+    Simulation? Simulation { get; }
     int Player { get; }
 
     /// <summary>Whether the player may change the game speed.</summary>
@@ -36,7 +36,7 @@ internal interface IGameSession : IDisposable
     bool IsShared => false;
 
     /// <summary>Whether time has stopped.</summary>
-    bool IsPaused => Speed == GameSpeed.Paused;
+    bool IsPaused => Speed == GameSpeed.Pause;
 
     /// <summary>The recording of the game, or null when the session keeps none.</summary>
     Replay? Recording => null;

@@ -1,12 +1,18 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using BrileRel.Client.Maps;
+using BrileRel.Content;
 using BrileRel.Content.Interface;
+using BrileRel.Content.Levels;
 using BrileRel.Content.Saves;
+using BrileRel.Formats;
 using BrileRel.Net.Lockstep;
 using BrileRel.Net.Protocol;
+using BrileRel.Net.Transport;
 using BrileRel.Sim;
 using BrileRel.Sim.Commands;
+using BrileRel.Sim.Economy;
 
 namespace BrileRel.Client.Sessions;
 
@@ -28,6 +34,40 @@ internal sealed class NetworkSession : IGameSession
         _name = name;
         _client = client;
         _hostedServer = hostedServer;
+    }
+
+    /// <summary>
+    /// Hosts <paramref name="level"/>, one of the original levels, on <paramref name="port"/> (to other
+    /// machines too when <paramref name="publicHost"/>), with the original levels in its lobby, and
+    /// joins it as <paramref name="player"/>.
+    /// </summary>
+    public static NetworkSession Host(ThemeHospitalInstall install, string level, Difficulty difficulty,
+        int port, bool publicHost, bool computers, GameSpeed speed, string player)
+    {
+        List<LobbyLevel> lobby = [.. MapViewScreen.OriginalLevels(install, difficulty)
+            .Select(source => new LobbyLevel(source.Name, () => source.Load()!.StartSimulation(1)))];
+        LockstepServer server = new(LevelMapLoader.LoadOriginal(install, level, difficulty).StartSimulation(1), level, lobby)
+        {
+            ComputerOpponents = computers
+        };
+        // The speed is set before the runner starts; from then on only its thread touches the server.
+        server.SetSpeed(speed);
+        ServerRunner runner = new(server, new TcpConnectionListener(port, publicHost));
+        // The same content as the server's simulation, else the fingerprints differ and the join is refused.
+        LockstepClient client = new(new TcpConnection("127.0.0.1", runner.Port), player, BaseGameContent.Create());
+        return new NetworkSession(level, client, runner);
+    }
+
+    /// <summary>
+    /// Joins the game at <paramref name="address"/>, HOST or HOST:PORT, as <paramref name="player"/>.
+    /// </summary>
+    public static NetworkSession Connect(string address, string player)
+    {
+        int colon = address.LastIndexOf(':');
+        (string host, int port) = colon > 0 && int.TryParse(address.AsSpan(colon + 1), NumberStyles.None, CultureInfo.InvariantCulture, out int given)
+            ? (address[..colon], given)
+            : (address, ClientCommandLine.DefaultPort);
+        return new NetworkSession(address, new LockstepClient(new TcpConnection(host, port), player, BaseGameContent.Create()));
     }
 
     /// <summary>

@@ -20,9 +20,9 @@ internal sealed class ReplaySession : IGameSession
     private readonly Replay _replay;
     private readonly GameContent _content;
     /// <summary>
-    /// Playback starts at the fast speed.
+    /// Playback starts at normal speed.
     /// </summary>
-    private readonly GameClock _clock = new(GameSpeed.Fast);
+    private readonly GameClock _clock = new(GameSpeed.Normal);
     private int _next;
 
     // A snapshot of the game at a tick, with how far into the recording's commands it had gone.
@@ -44,7 +44,7 @@ internal sealed class ReplaySession : IGameSession
     public string Name { get; }
     public Simulation Simulation { get; private set; }
     public long StartTick => _keyframes.Keys.First();
-    public long EndTick => _replay.End.Tick;
+    public long EndTick => _replay.End.Frame;
     Simulation? IGameSession.Simulation => Simulation;
     public int Player => 0;
     public bool CanChangeSpeed => true;
@@ -62,14 +62,14 @@ internal sealed class ReplaySession : IGameSession
     /// <summary>
     /// Both must hold: every recorded command handed over and the end tick reached.
     /// </summary>
-    public bool IsFinished => _next >= _replay.Commands.Count && Simulation.Frame >= _replay.End.Tick;
+    public bool IsFinished => _next >= _replay.Commands.Count && Simulation.Frame >= _replay.End.Frame;
 
     public string Status => Matches switch
     {
         true => string.Create(CultureInfo.InvariantCulture, $"replay tick {Simulation.Frame}: played out as recorded"),
         false => string.Create(CultureInfo.InvariantCulture, $"replay tick {Simulation.Frame}: OUT OF STEP with the recording"),
         _ => string.Create(CultureInfo.InvariantCulture,
-            $"replay tick {Simulation.Frame} of {_replay.End.Tick}   [ ]: a month back or on, with Shift a year"),
+            $"replay tick {Simulation.Frame} of {_replay.End.Frame}   [ ]: a month back or on, with Shift a year"),
     };
 
     public void Submit(Command command)
@@ -146,7 +146,7 @@ internal sealed class ReplaySession : IGameSession
     {
         // Checked only once, on reaching the end tick. Later passes after winding back keep the
         // first result. An end tick of 0 is never checked.
-        if (Matches is null && _replay.End.Tick > 0 && Simulation.Frame == _replay.End.Tick)
+        if (Matches is null && _replay.End.Frame > 0 && Simulation.Frame == _replay.End.Frame)
             Matches = Simulation.ComputeStateHash() == _replay.End.Hash;
     }
 

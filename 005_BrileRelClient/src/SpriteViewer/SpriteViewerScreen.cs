@@ -77,7 +77,7 @@ internal sealed class SpriteViewerScreen : IScreen
             return;
         }
 
-        var keys = Keyboard.GetState();
+        var keys = InputScript.Keyboard();
         var mouse = InputScript.Mouse();
         var shift = keys.IsKeyDown(Keys.LeftShift) || keys.IsKeyDown(Keys.RightShift);
         // This is the visible content height less 40, floored at 40 so that PgUp/PgDn still move

@@ -284,8 +284,8 @@ internal sealed class AdviserChecks(Adviser adviser, Random random)
             string drug = texts?.DiseaseName(hospital.LastPriceAdviceDisease) ?? hospital.LastPriceAdviceDisease;
             Advice judged = hospital.LastPriceJudgment switch
             {
-                PriceJudgment.Low => LowPrices,
-                PriceJudgment.High => HighPrices,
+                PriceJudgment.Under => LowPrices,
+                PriceJudgment.Over => HighPrices,
                 _ => FairPrices,
             };
 
@@ -602,7 +602,7 @@ internal sealed class AdviserChecks(Adviser adviser, Random random)
             }
             else if (!humanoid.IsMoving && !patient.IsSidetracked
                 && simulation.Map[humanoid.Tile.X, humanoid.Tile.Y].RoomId == 0
-                && patient.Phase is PatientPhase.QueueingAtReception or PatientPhase.WaitingForRoom or PatientPhase.WaitingForCure)
+                && patient.Phase is PatientPhase.InReceptionQueue or PatientPhase.InDoorQueue or PatientPhase.Waiting)
             {
                 standing++;
             }
@@ -1243,160 +1243,160 @@ internal sealed class AdviserChecks(Adviser adviser, Random random)
     }
 
     // MONEY.
-    public static readonly Advice MoneyLow = new(group: 11, index: 2, @default: "Money is running low.");
-    public static readonly Advice MoneyVeryLowTakeLoan = new(group: 11, index: 73, @default: "Money is very low. Think about a loan.");
-    public static readonly Advice CashLowConsiderLoan = new(group: 28, index: 16, @default: "Cash is low. A loan from the bank could help.");
-    public static readonly Advice BankruptcyImminent = new(group: 11, index: 3, @default: "The hospital is about to go bankrupt!");
-    public static readonly Advice PayBackLoan = new(group: 28, index: 57, @default: "You have money to spare: pay back some of the loan.");
+    public static readonly Advice MoneyLow = new(11, 2, "Money is running low.");
+    public static readonly Advice MoneyVeryLowTakeLoan = new(11, 73, "Money is very low. Think about a loan.");
+    public static readonly Advice CashLowConsiderLoan = new(28, 16, "Cash is low. A loan from the bank could help.");
+    public static readonly Advice BankruptcyImminent = new(11, 3, "The hospital is about to go bankrupt!");
+    public static readonly Advice PayBackLoan = new(28, 57, "You have money to spare: pay back some of the loan.");
     // STAFF.
-    public static readonly Advice BuildStaffroom = new(group: 28, index: 10, @default: "Build a staff room so your staff can rest.");
-    public static readonly Advice NeedStaffroom = new(group: 11, index: 74, @default: "Your staff need a staff room.");
-    public static readonly Advice StaffOverworked = new(group: 11, index: 17, @default: "Your staff are overworked.");
-    public static readonly Advice StaffTired = new(group: 28, index: 9, @default: "Your staff are getting tired.");
-    public static readonly Advice DoctorCrazyOverwork = new(group: 11, index: 95, @default: "Oh no! One of your doctors has gone crazy from overwork. He'll get better if you let him rest straight away.");
+    public static readonly Advice BuildStaffroom = new(28, 10, "Build a staff room so your staff can rest.");
+    public static readonly Advice NeedStaffroom = new(11, 74, "Your staff need a staff room.");
+    public static readonly Advice StaffOverworked = new(11, 17, "Your staff are overworked.");
+    public static readonly Advice StaffTired = new(28, 9, "Your staff are getting tired.");
+    public static readonly Advice DoctorCrazyOverwork = new(11, 95, "Oh no! One of your doctors has gone crazy from overwork. He'll get better if you let him rest straight away.");
     // THE HOSPITAL.
-    public static readonly Advice PlaceRadiators = new(group: 62, index: 14, @default: "Place some radiators to keep the hospital warm.");
+    public static readonly Advice PlaceRadiators = new(62, 14, "Place some radiators to keep the hospital warm.");
     // THE PATIENTS.
-    public static readonly Advice NeedToilets = new(group: 11, index: 20, @default: "Patients need toilets.");
-    public static readonly Advice BuildToilets = new(group: 28, index: 11, @default: "Build some toilets.");
-    public static readonly Advice BuildToiletNow = new(group: 28, index: 39, @default: "Build a toilet now!");
+    public static readonly Advice NeedToilets = new(11, 20, "Patients need toilets.");
+    public static readonly Advice BuildToilets = new(28, 11, "Build some toilets.");
+    public static readonly Advice BuildToiletNow = new(28, 39, "Build a toilet now!");
     // Patients too cold.
-    public static readonly Advice IncreaseHeating = new(group: 62, index: 13, @default: "Patients are cold: turn the heating up.");
-    public static readonly Advice PatientsVeryCold = new(group: 28, index: 54, @default: "Patients are very cold.");
-    public static readonly Advice PeopleFreezing = new(group: 28, index: 14, @default: "People are freezing in the hospital.");
+    public static readonly Advice IncreaseHeating = new(62, 13, "Patients are cold: turn the heating up.");
+    public static readonly Advice PatientsVeryCold = new(28, 54, "Patients are very cold.");
+    public static readonly Advice PeopleFreezing = new(28, 14, "People are freezing in the hospital.");
     // Patients too hot.
-    public static readonly Advice DecreaseHeating = new(group: 62, index: 15, @default: "Patients are hot: turn the heating down.");
-    public static readonly Advice PatientsTooHot = new(group: 11, index: 18, @default: "Patients are too hot.");
-    public static readonly Advice PatientsGettingHot = new(group: 28, index: 53, @default: "Patients are getting hot.");
+    public static readonly Advice DecreaseHeating = new(62, 15, "Patients are hot: turn the heating down.");
+    public static readonly Advice PatientsTooHot = new(11, 18, "Patients are too hot.");
+    public static readonly Advice PatientsGettingHot = new(28, 53, "Patients are getting hot.");
     // Staff too cold or too hot.
-    public static readonly Advice StaffVeryCold = new(group: 28, index: 55, @default: "Your staff are very cold.");
-    public static readonly Advice StaffTooHot = new(group: 11, index: 19, @default: "Your staff are too hot.");
+    public static readonly Advice StaffVeryCold = new(28, 55, "Your staff are very cold.");
+    public static readonly Advice StaffTooHot = new(11, 19, "Your staff are too hot.");
     // THE BOILER.
-    public static readonly Advice BoilerMaximum = new(group: 21, index: 11, @default: "The boiler has broken: the heating is stuck at full.");
-    public static readonly Advice BoilerMinimum = new(group: 21, index: 12, @default: "The boiler has broken: the heating is off.");
-    public static readonly Advice BoilerResolved = new(group: 21, index: 13, @default: "The boiler has been repaired.");
+    public static readonly Advice BoilerMaximum = new(21, 11, "The boiler has broken: the heating is stuck at full.");
+    public static readonly Advice BoilerMinimum = new(21, 12, "The boiler has broken: the heating is off.");
+    public static readonly Advice BoilerResolved = new(21, 13, "The boiler has been repaired.");
     // PLANTS.
-    public static readonly Advice NeedHandymanPlants = new(group: 11, index: 93, @default: "Hire a handyman to water the plants.");
-    public static readonly Advice DesperateNeedForWatering = new(group: 28, index: 40, @default: "You badly need a handyman to look after your plants.");
-    public static readonly Advice ChangePrioritiesToPlants = new(group: 28, index: 41, @default: "Change your handymen's priorities so that they water the plants more.");
-    public static readonly Advice PlantsDying = new(group: 28, index: 42, @default: "Your plants are dying for want of water. Put more handymen on it.");
-    public static readonly Advice PlantsThirsty = new(group: 11, index: 91, @default: "You need to look after your plants. They are thirsty.");
-    public static readonly Advice PlantsThriving = new(group: 28, index: 44, @default: "Very good: your plants are thriving.");
-    public static readonly Advice TooManyPlants = new(group: 11, index: 92, @default: "You have far too many plants.");
+    public static readonly Advice NeedHandymanPlants = new(11, 93, "Hire a handyman to water the plants.");
+    public static readonly Advice DesperateNeedForWatering = new(28, 40, "You badly need a handyman to look after your plants.");
+    public static readonly Advice ChangePrioritiesToPlants = new(28, 41, "Change your handymen's priorities so that they water the plants more.");
+    public static readonly Advice PlantsDying = new(28, 42, "Your plants are dying for want of water. Put more handymen on it.");
+    public static readonly Advice PlantsThirsty = new(11, 91, "You need to look after your plants. They are thirsty.");
+    public static readonly Advice PlantsThriving = new(28, 44, "Very good: your plants are thriving.");
+    public static readonly Advice TooManyPlants = new(11, 92, "You have far too many plants.");
     // QUEUES.
-    public static readonly Advice QueueTooLongSendDoctor = new(group: 11, index: 132, @default: "The queue for your %s is too long. Send another doctor there.");
-    public static readonly Advice NeedDoctors = new(group: 11, index: 8, @default: "You need more doctors.");
-    public static readonly Advice QueuesTooLong = new(group: 11, index: 12, @default: "Your queues are too long.");
+    public static readonly Advice QueueTooLongSendDoctor = new(11, 132, "The queue for your %s is too long. Send another doctor there.");
+    public static readonly Advice NeedDoctors = new(11, 8, "You need more doctors.");
+    public static readonly Advice QueuesTooLong = new(11, 12, "Your queues are too long.");
     // PATIENT COMFORT.
-    public static readonly Advice MoreBenches = new(group: 28, index: 25, @default: "Think about placing more benches. Sick people resent being forced to stand up.");
-    public static readonly Advice PeopleHaveToStand = new(group: 28, index: 28, @default: "Suffering folk are having to stand up. Get some more seating down now.");
-    public static readonly Advice ManyBenches = new(group: 11, index: 76, @default: "Patients have enough seating now. Nice one.");
-    public static readonly Advice PlentyOfBenches = new(group: 28, index: 26, @default: "There's plenty of seating, so that's not a problem.");
-    public static readonly Advice FewHaveToStand = new(group: 28, index: 27, @default: "Hardly anyone has to stand in your hospital. The patients will be pleased about that.");
-    public static readonly Advice PeopleDidItOnTheFloor = new(group: 28, index: 13, @default: "Some of your patients couldn't hold it. Build more toilets.");
+    public static readonly Advice MoreBenches = new(28, 25, "Think about placing more benches. Sick people resent being forced to stand up.");
+    public static readonly Advice PeopleHaveToStand = new(28, 28, "Suffering folk are having to stand up. Get some more seating down now.");
+    public static readonly Advice ManyBenches = new(11, 76, "Patients have enough seating now. Nice one.");
+    public static readonly Advice PlentyOfBenches = new(28, 26, "There's plenty of seating, so that's not a problem.");
+    public static readonly Advice FewHaveToStand = new(28, 27, "Hardly anyone has to stand in your hospital. The patients will be pleased about that.");
+    public static readonly Advice PeopleDidItOnTheFloor = new(28, 13, "Some of your patients couldn't hold it. Build more toilets.");
     // WHILE THE GAME RUNS.
-    public static readonly Advice FaxReceived = new(group: 11, index: 136, @default: "The icon that just popped up on the bottom panel is a fax: click it to read it.");
-    public static readonly Advice EmergencyArrived = new(group: 11, index: 22, @default: "The emergency patients have arrived. Treat them quickly.");
-    public static readonly Advice EpidemicHealthInspector = new(group: 21, index: 10, @default: "The Health Inspector has heard about your epidemic and is on the way.");
+    public static readonly Advice FaxReceived = new(11, 136, "The icon that just popped up on the bottom panel is a fax: click it to read it.");
+    public static readonly Advice EmergencyArrived = new(11, 22, "The emergency patients have arrived. Treat them quickly.");
+    public static readonly Advice EpidemicHealthInspector = new(21, 10, "The Health Inspector has heard about your epidemic and is on the way.");
     // RECEPTION.
-    public static readonly Advice ReceptionNeedReceptionist = new(group: 11, index: 106, @default: "You need to hire a receptionist to greet your patients.");
-    public static readonly Advice ReceptionBottleneck = new(group: 11, index: 134, @default: "There is a bottleneck at Reception. Hire another Receptionist.");
-    public static readonly Advice QueueTooLongAtReception = new(group: 11, index: 133, @default: "You have too many patients waiting at Reception desks. Place another Reception desk and hire another Receptionist.");
-    public static readonly Advice AnotherDesk = new(group: 0, index: 0, @default: "You'll need to build another desk for that new receptionist.", path: "adviser.warnings.another_desk");
-    public static readonly Advice NoDesk5 = new(group: 0, index: 0, @default: "Well it's about time, you should start to see some patients arriving soon!", path: "adviser.warnings.no_desk_5");
+    public static readonly Advice ReceptionNeedReceptionist = new(11, 106, "You need to hire a receptionist to greet your patients.");
+    public static readonly Advice ReceptionBottleneck = new(11, 134, "There is a bottleneck at Reception. Hire another Receptionist.");
+    public static readonly Advice QueueTooLongAtReception = new(11, 133, "You have too many patients waiting at Reception desks. Place another Reception desk and hire another Receptionist.");
+    public static readonly Advice AnotherDesk = new(0, 0, "You'll need to build another desk for that new receptionist.", "adviser.warnings.another_desk");
+    public static readonly Advice NoDesk5 = new(0, 0, "Well it's about time, you should start to see some patients arriving soon!", "adviser.warnings.no_desk_5");
 
     // HANDYMEN.
-    public static readonly Advice HandymanAdjust = new(group: 11, index: 71, @default: "You can make handymen clean better by setting their priorities.");
+    public static readonly Advice HandymanAdjust = new(11, 71, "You can make handymen clean better by setting their priorities.");
     /// <summary>The player has no handyman at all and mess is lying on the floor.</summary>
-    public static readonly Advice NeedHandymanLitter = new(group: 11, index: 70, @default: "Patients have started to make a mess of your hospital: hire a handyman to clean up.");
+    public static readonly Advice NeedHandymanLitter = new(11, 70, "Patients have started to make a mess of your hospital: hire a handyman to clean up.");
     /// <summary>A new machine has been placed and there is no handyman to keep it.</summary>
-    public static readonly Advice NeedHandymanMachines = new(group: 11, index: 94, @default: "Hire a handyman to keep your machines in order.");
+    public static readonly Advice NeedHandymanMachines = new(11, 94, "Hire a handyman to keep your machines in order.");
     /// <summary>A machine is nearly worn out.</summary>
-    public static readonly Advice MachinesFallingApart = new(group: 11, index: 4, @default: "Your machines are falling apart: get your handymen to fix them!");
+    public static readonly Advice MachinesFallingApart = new(11, 4, "Your machines are falling apart: get your handymen to fix them!");
     /// <summary>A machine has broken or called for repair, and there is no handyman.</summary>
-    public static readonly Advice MachineryDamaged2 = new(group: 28, index: 34, @default: "Your machinery is damaged: hire a handyman to repair it.");
+    public static readonly Advice MachineryDamaged2 = new(28, 34, "Your machinery is damaged: hire a handyman to repair it.");
 
     // DRINKS.
-    public static readonly Advice PatientsVeryThirsty = new(group: 28, index: 6, @default: "Patients are very thirsty.");
-    public static readonly Advice PatientsThirsty = new(group: 11, index: 16, @default: "Patients are thirsty: place drinks machines.");
-    public static readonly Advice PatientsThirsty2 = new(group: 28, index: 5, @default: "Patients are getting thirsty.");
+    public static readonly Advice PatientsVeryThirsty = new(28, 6, "Patients are very thirsty.");
+    public static readonly Advice PatientsThirsty = new(11, 16, "Patients are thirsty: place drinks machines.");
+    public static readonly Advice PatientsThirsty2 = new(28, 5, "Patients are getting thirsty.");
 
     // CURES AND DEATHS.
-    public static readonly Advice FirstCure = new(group: 11, index: 83, @default: "Your first patient has been cured.");
-    public static readonly Advice FirstDeath = new(group: 11, index: 72, @default: "Your first patient has died.");
-    public static readonly Advice AnotherPatientCured = new(group: 28, index: 37, @default: "Another patient cured: that makes %d.");
-    public static readonly Advice PatientsCured = new(group: 11, index: 82, @default: "%d patients cured so far.");
-    public static readonly Advice ManyKilled = new(group: 11, index: 77, @default: "%d patients have died.");
-    public static readonly Advice AnotherPatientKilled = new(group: 28, index: 38, @default: "Another patient has died: that makes %d.");
+    public static readonly Advice FirstCure = new(11, 83, "Your first patient has been cured.");
+    public static readonly Advice FirstDeath = new(11, 72, "Your first patient has died.");
+    public static readonly Advice AnotherPatientCured = new(28, 37, "Another patient cured: that makes %d.");
+    public static readonly Advice PatientsCured = new(11, 82, "%d patients cured so far.");
+    public static readonly Advice ManyKilled = new(11, 77, "%d patients have died.");
+    public static readonly Advice AnotherPatientKilled = new(28, 38, "Another patient has died: that makes %d.");
 
     // VIPS, PAY AND DISASTERS.
-    public static readonly Advice FirstVip = new(group: 62, index: 9, @default: "Your first VIP has arrived. Make a good impression!");
-    public static readonly Advice VipArrived = new(group: 21, index: 9, @default: "%s has arrived.");
-    public static readonly Advice PayRise = new(group: 11, index: 29, @default: "A member of staff wants a pay rise. Agree, or they will leave.");
-    public static readonly Advice EarthquakeAlert = new(group: 11, index: 107, @default: "An earthquake is coming!");
-    public static readonly Advice EarthquakeEnded = new(group: 11, index: 78, @default: "The earthquake is over. It measured %d on the Richter scale.");
-    public static readonly Advice AutopsyDiscovered = new(group: 11, index: 123, @default: "Your Automatic Autopsy Machine has been discovered. Expect an adverse reaction from the public.");
+    public static readonly Advice FirstVip = new(62, 9, "Your first VIP has arrived. Make a good impression!");
+    public static readonly Advice VipArrived = new(21, 9, "%s has arrived.");
+    public static readonly Advice PayRise = new(11, 29, "A member of staff wants a pay rise. Agree, or they will leave.");
+    public static readonly Advice EarthquakeAlert = new(11, 107, "An earthquake is coming!");
+    public static readonly Advice EarthquakeEnded = new(11, 78, "The earthquake is over. It measured %d on the Richter scale.");
+    public static readonly Advice AutopsyDiscovered = new(11, 123, "Your Automatic Autopsy Machine has been discovered. Expect an adverse reaction from the public.");
 
     // PROMOTIONS.
-    public static readonly Advice PromotionToDoctor = new(group: 11, index: 23, @default: "One of your junior doctors has become a doctor.");
-    public static readonly Advice PromotionToSpecialist = new(group: 11, index: 69, @default: "One of your doctors has become a %s.");
-    public static readonly Advice PromotionToConsultant = new(group: 11, index: 138, @default: "One of your doctors has become a consultant.");
+    public static readonly Advice PromotionToDoctor = new(11, 23, "One of your junior doctors has become a doctor.");
+    public static readonly Advice PromotionToSpecialist = new(11, 69, "One of your doctors has become a %s.");
+    public static readonly Advice PromotionToConsultant = new(11, 138, "One of your doctors has become a consultant.");
 
     // STAFF PLACEMENT.
-    public static readonly Advice NotEnoughLectureChairs = new(group: 0, index: 0, @default: "Each student doctor needs a lecture chair to sit in!", path: "adviser.staff_place_advice.not_enough_lecture_chairs");
-    public static readonly Advice OnlyResearchers = new(group: 11, index: 124, @default: "Only doctors with a research qualification can work in the research department.");
-    public static readonly Advice OnlySurgeons = new(group: 11, index: 125, @default: "Only doctors with a surgeon qualification can work in the operating theatre.");
-    public static readonly Advice OnlyPsychiatrists = new(group: 11, index: 126, @default: "Only doctors with a psychiatry qualification can work in psychiatry.");
-    public static readonly Advice OnlyNursesInRoom = new(group: 11, index: 127, @default: "Only nurses can work in the %s.");
-    public static readonly Advice DoctorsCannotWorkInRoom = new(group: 11, index: 128, @default: "Doctors cannot work in the %s.");
-    public static readonly Advice NursesCannotWorkInRoom = new(group: 11, index: 129, @default: "Nurses cannot work in the %s.");
-    public static readonly Advice OnlyDoctorsInRoom = new(group: 11, index: 130, @default: "Only doctors can work in the %s.");
+    public static readonly Advice NotEnoughLectureChairs = new(0, 0, "Each student doctor needs a lecture chair to sit in!", "adviser.staff_place_advice.not_enough_lecture_chairs");
+    public static readonly Advice OnlyResearchers = new(11, 124, "Only doctors with a research qualification can work in the research department.");
+    public static readonly Advice OnlySurgeons = new(11, 125, "Only doctors with a surgeon qualification can work in the operating theatre.");
+    public static readonly Advice OnlyPsychiatrists = new(11, 126, "Only doctors with a psychiatry qualification can work in psychiatry.");
+    public static readonly Advice OnlyNursesInRoom = new(11, 127, "Only nurses can work in the %s.");
+    public static readonly Advice DoctorsCannotWorkInRoom = new(11, 128, "Doctors cannot work in the %s.");
+    public static readonly Advice NursesCannotWorkInRoom = new(11, 129, "Nurses cannot work in the %s.");
+    public static readonly Advice OnlyDoctorsInRoom = new(11, 130, "Only doctors can work in the %s.");
     /// <summary>
     /// A researcher placed in a research department with no desk left for him.
     /// </summary>
     public static readonly Advice[] ResearcherNeedsDesk = [
-        new(group: 0, index: 0, @default: "A Researcher needs to have a desk to work at.", path: "adviser.warnings.researcher_needs_desk_1"),
-        new(group: 0, index: 0, @default: "Your Researcher is pleased that you have allowed him to have a break. If you were intending to have more staff researching, then you need to provide them each with a desk to work from.", path: "adviser.warnings.researcher_needs_desk_2"),
-        new(group: 0, index: 0, @default: "Each Researcher needs to have his own desk to work from.", path: "adviser.warnings.researcher_needs_desk_3")];
+        new(0, 0, "A Researcher needs to have a desk to work at.", "adviser.warnings.researcher_needs_desk_1"),
+        new(0, 0, "Your Researcher is pleased that you have allowed him to have a break. If you were intending to have more staff researching, then you need to provide them each with a desk to work from.", "adviser.warnings.researcher_needs_desk_2"),
+        new(0, 0, "Each Researcher needs to have his own desk to work from.", "adviser.warnings.researcher_needs_desk_3")];
     /// <summary>A nurse placed in a ward with no desk left for her.</summary>
     public static readonly Advice[] NurseNeedsDesk = [
-        new(group: 0, index: 0, @default: "Each Nurse needs to have her own desk to work from.", path: "adviser.warnings.nurse_needs_desk_1"),
-        new(group: 0, index: 0, @default: "Your Nurse is pleased that you have allowed her to have a break. If you were intending to have more than one working in the ward, then you need to provide them each with a desk to work from.", path: "adviser.warnings.nurse_needs_desk_2")];
+        new(0, 0, "Each Nurse needs to have her own desk to work from.", "adviser.warnings.nurse_needs_desk_1"),
+        new(0, 0, "Your Nurse is pleased that you have allowed her to have a break. If you were intending to have more than one working in the ward, then you need to provide them each with a desk to work from.", "adviser.warnings.nurse_needs_desk_2")];
 
     // ROOM REQUIREMENTS.
-    public static readonly Advice PsychiatryNeedPsychiatrist = new(group: 11, index: 79, @default: "You need to employ a psychiatrist for the psychiatric room.");
-    public static readonly Advice PharmacyNeedNurse = new(group: 11, index: 80, @default: "You need to employ a nurse for the pharmacy.");
-    public static readonly Advice TrainingRoomNeedConsultant = new(group: 11, index: 81, @default: "You need to employ a consultant to teach in the training room.");
-    public static readonly Advice OpNeedTwoSurgeons = new(group: 11, index: 85, @default: "You need to employ two surgeons for the operating theatre.");
-    public static readonly Advice OpNeedAnotherSurgeon = new(group: 11, index: 86, @default: "You need to employ another surgeon for the operating theatre.");
-    public static readonly Advice OpNeedWard = new(group: 11, index: 87, @default: "You need to build a ward for patients to recover in after an operation.");
-    public static readonly Advice WardNeedNurse = new(group: 11, index: 88, @default: "You need to employ a nurse for the ward.");
-    public static readonly Advice GpsOfficeNeedDoctor = new(group: 11, index: 105, @default: "You need to employ a doctor for the GP's office.");
-    public static readonly Advice NewMachineResearched = new(group: 11, index: 24, @default: "Research has produced a new %s.");
+    public static readonly Advice PsychiatryNeedPsychiatrist = new(11, 79, "You need to employ a psychiatrist for the psychiatric room.");
+    public static readonly Advice PharmacyNeedNurse = new(11, 80, "You need to employ a nurse for the pharmacy.");
+    public static readonly Advice TrainingRoomNeedConsultant = new(11, 81, "You need to employ a consultant to teach in the training room.");
+    public static readonly Advice OpNeedTwoSurgeons = new(11, 85, "You need to employ two surgeons for the operating theatre.");
+    public static readonly Advice OpNeedAnotherSurgeon = new(11, 86, "You need to employ another surgeon for the operating theatre.");
+    public static readonly Advice OpNeedWard = new(11, 87, "You need to build a ward for patients to recover in after an operation.");
+    public static readonly Advice WardNeedNurse = new(11, 88, "You need to employ a nurse for the ward.");
+    public static readonly Advice GpsOfficeNeedDoctor = new(11, 105, "You need to employ a doctor for the GP's office.");
+    public static readonly Advice NewMachineResearched = new(11, 24, "Research has produced a new %s.");
 
     // RESEARCH RESULTS.
-    public static readonly Advice DrugImproved = new(group: 11, index: 26, @default: "The %s drug has been improved by your Research Department.");
-    public static readonly Advice MachineImproved = new(group: 11, index: 27, @default: "The %s has been improved by your Research Department.");
-    public static readonly Advice DrugFullyResearched = new(group: 11, index: 122, @default: "You've researched %s to 100%.");
+    public static readonly Advice DrugImproved = new(11, 26, "The %s drug has been improved by your Research Department.");
+    public static readonly Advice MachineImproved = new(11, 27, "The %s has been improved by your Research Department.");
+    public static readonly Advice DrugFullyResearched = new(11, 122, "You've researched %s to 100%.");
 
     // EPIDEMICS.
-    public static readonly Advice EpidemicSeriousWarning = new(group: 28, index: 2, @default: "That contagious disease is getting serious. You need to do something about it!");
-    public static readonly Advice EpidemicHurryUp = new(group: 28, index: 3, @default: "If you don't deal with that epidemic now, you're going to be in big trouble. Hurry!");
+    public static readonly Advice EpidemicSeriousWarning = new(28, 2, "That contagious disease is getting serious. You need to do something about it!");
+    public static readonly Advice EpidemicHurryUp = new(28, 3, "If you don't deal with that epidemic now, you're going to be in big trouble. Hurry!");
 
     // PRICES.
-    public static readonly Advice LowPrices = new(group: 0, index: 0, @default: "You're charging too little for %s. This will bring people to your hospital, but you won't make a lot of profit from each one.", path: "adviser.warnings.low_prices");
-    public static readonly Advice HighPrices = new(group: 0, index: 0, @default: "Your charges for %s are high. This will make big profits in the short-term, but ultimately you'll start to drive people away.", path: "adviser.warnings.high_prices");
-    public static readonly Advice FairPrices = new(group: 0, index: 0, @default: "Your charges for %s seem fair and balanced.", path: "adviser.warnings.fair_prices");
-    public static readonly Advice PatientNotPaying = new(group: 0, index: 0, @default: "A patient left without paying for %s because it's too expensive!", path: "adviser.warnings.patient_not_paying");
-    public static readonly Advice ResearchRoomNeedResearcher = new(group: 11, index: 84, @default: "The research department needs a doctor who is a researcher: nobody else can work there.");
+    public static readonly Advice LowPrices = new(0, 0, "You're charging too little for %s. This will bring people to your hospital, but you won't make a lot of profit from each one.", "adviser.warnings.low_prices");
+    public static readonly Advice HighPrices = new(0, 0, "Your charges for %s are high. This will make big profits in the short-term, but ultimately you'll start to drive people away.", "adviser.warnings.high_prices");
+    public static readonly Advice FairPrices = new(0, 0, "Your charges for %s seem fair and balanced.", "adviser.warnings.fair_prices");
+    public static readonly Advice PatientNotPaying = new(0, 0, "A patient left without paying for %s because it's too expensive!", "adviser.warnings.patient_not_paying");
+    public static readonly Advice ResearchRoomNeedResearcher = new(11, 84, "The research department needs a doctor who is a researcher: nobody else can work there.");
 
     // A FIRST YEAR WITHOUT A STAFFED RECEPTION.
-    public static readonly Advice NoDesk = new(group: 0, index: 0, @default: "You should build a reception desk and hire a receptionist at some point!", path: "adviser.warnings.no_desk");
-    public static readonly Advice NoDesk1 = new(group: 0, index: 0, @default: "If you want patients to come to your hospital, you will need to hire a receptionist and build a desk to work at!", path: "adviser.warnings.no_desk_1");
-    public static readonly Advice NoDesk2 = new(group: 0, index: 0, @default: "Well done, that must be a world record: nearly a year and no patients! If you want to continue as Manager of this hospital, you will need to hire a receptionist and build a reception desk to work from!", path: "adviser.warnings.no_desk_2");
-    public static readonly Advice NoDesk3 = new(group: 0, index: 0, @default: "That's just brilliant, nearly a year and you don't have a staffed reception! How do you expect to get any patients? Now get it sorted out and stop messing around!", path: "adviser.warnings.no_desk_3");
-    public static readonly Advice NoDesk6 = new(group: 0, index: 0, @default: "You have a receptionist, so how about building a reception desk to work from?", path: "adviser.warnings.no_desk_6");
-    public static readonly Advice NoDesk7 = new(group: 0, index: 0, @default: "You've built the reception desk, so how about hiring a receptionist? You won't see any patients until you get this sorted out you know!", path: "adviser.warnings.no_desk_7");
+    public static readonly Advice NoDesk = new(0, 0, "You should build a reception desk and hire a receptionist at some point!", "adviser.warnings.no_desk");
+    public static readonly Advice NoDesk1 = new(0, 0, "If you want patients to come to your hospital, you will need to hire a receptionist and build a desk to work at!", "adviser.warnings.no_desk_1");
+    public static readonly Advice NoDesk2 = new(0, 0, "Well done, that must be a world record: nearly a year and no patients! If you want to continue as Manager of this hospital, you will need to hire a receptionist and build a reception desk to work from!", "adviser.warnings.no_desk_2");
+    public static readonly Advice NoDesk3 = new(0, 0, "That's just brilliant, nearly a year and you don't have a staffed reception! How do you expect to get any patients? Now get it sorted out and stop messing around!", "adviser.warnings.no_desk_3");
+    public static readonly Advice NoDesk6 = new(0, 0, "You have a receptionist, so how about building a reception desk to work from?", "adviser.warnings.no_desk_6");
+    public static readonly Advice NoDesk7 = new(0, 0, "You've built the reception desk, so how about hiring a receptionist? You won't see any patients until you get this sorted out you know!", "adviser.warnings.no_desk_7");
 
     /// <summary>A doctor's grade and specialisms.</summary>
     private readonly record struct Rank(bool Junior, bool Consultant, bool Surgeon, bool Psychiatrist, bool Researcher);
@@ -1505,9 +1505,9 @@ internal sealed class AdviserChecks(Adviser adviser, Random random)
                 simulation.Entities.OfType<Humanoid>()
                     .Where(h => h.Behaviour is PatientBehaviour
                         {
-                            // Queueing counts as seeking too, so a patient moving from one phase
-                            // to the other is not new.
-                            Phase: PatientPhase.SeekingReception or PatientPhase.QueueingAtReception
+                            // Walking to the desk and queueing count as seeking too, so a patient
+                            // moving from one phase to another is not new.
+                            Phase: PatientPhase.SeekReception or PatientPhase.WalkingToReception or PatientPhase.InReceptionQueue
                         } && h.HospitalPlayer == player)
                     .Select(h => h.Id)
                     .ToHashSet(),

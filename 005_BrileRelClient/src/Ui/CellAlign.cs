@@ -1,5 +1,6 @@
 namespace BrileRel.Client.Ui;
 
+/// <summary>How a cell's text lines up in its column.</summary>
 internal enum CellAlign
 {
 	/// <summary>

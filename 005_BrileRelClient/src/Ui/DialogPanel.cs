@@ -4,7 +4,8 @@ namespace BrileRel.Client.Ui;
 
 /// <summary>
 /// One element of a dialog laid on the resizable window: an area, a label,
-/// a fill colour and bevel state, and an optional click handler and tooltip.
+/// a fill colour and bevel state, and an optional click handler, tooltip and
+/// label colour.
 /// </summary>
 internal sealed record DialogPanel(
     Rectangle Area,
@@ -16,7 +17,8 @@ internal sealed record DialogPanel(
     bool Enabled = true,
     Color? Highlight = null,
     Color? Shadow = null,
-    bool LeftAligned = false)
+    bool LeftAligned = false,
+    Color? Tint = null)
 {
     /// <summary>The colour of a caption tile.</summary>
     public static readonly Color CaptionColour = new(134, 126, 178);

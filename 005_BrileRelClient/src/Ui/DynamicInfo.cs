@@ -80,7 +80,7 @@ internal static class DynamicInfo
             case PatientBehaviour patient:
                 // A recovered or dying patient shows the diagnosis line instead of a bar, even
                 // when undiagnosed.
-                var diagnosing = !patient.IsDiagnosed && patient.Phase is not (PatientPhase.Recovered or PatientPhase.Dying);
+                var diagnosing = !patient.IsDiagnosed && patient.Phase is not (PatientPhase.GoingHome or PatientPhase.Dying);
                 // Max keeps a zero policy from dividing by zero. For example, progress 600 with a
                 // stop of 800 gives a bar of 0.75, and progress 900 is capped at 1.
                 var stop = Math.Max(1, hospital?.Policies.StopProcedure ?? 1000);
@@ -100,7 +100,7 @@ internal static class DynamicInfo
 
         // Without original texts, staff are named by class and id.
         var name = texts?.Staff.FullName(profile) ?? UiText.Format("brilerel.staff.unnamed", "%1% %2%", profile.Class, humanoid.Id);
-        var janitor = profile.Class == StaffClass.Janitor;
+        var janitor = profile.Class == StaffClass.Handyman;
         // A janitor's tiredness line is empty and has no bar.
         return new DynamicInfoLines(
             [name, StaffLabels.Doing(simulation, humanoid), janitor ? string.Empty : S(29, "Tiredness")],
@@ -129,11 +129,11 @@ internal static class DynamicInfo
         return patient.Phase switch
         {
             PatientPhase.Dying => s(5, "Dying"),
-            PatientPhase.Recovered => patient.IsCured ? s(9, "Cured") : patient.HomeMood == PatientHomeMood.TooDear ? s(20, "Prices too high") : s(11, "Sent home"),
-            PatientPhase.WaitingAfterFinishedTreatment => s(6, "Awaiting decision"),
+            PatientPhase.GoingHome => patient.IsCured ? s(9, "Cured") : patient.HomeMood == PatientHomeMood.SadMoney ? s(20, "Prices too high") : s(11, "Sent home"),
+            PatientPhase.Waiting => s(6, "Awaiting decision"),
             // '000_007' prints "Queueing for %s" and '000_008' "On my way to %s" (UIF pages 44–45).
-            PatientPhase.WaitingForTreatment when destination is not null => Format(s(7, "Queueing for %s"), destination),
-            PatientPhase.WalkingToFurthestDestination when destination is not null => Format(s(8, "On my way to %s"), destination),
+            PatientPhase.InDoorQueue when destination is not null => Format(s(7, "Queueing for %s"), destination),
+            PatientPhase.WalkingToRoom when destination is not null => Format(s(8, "On my way to %s"), destination),
             _ => string.Empty,
         };
     }
@@ -150,7 +150,7 @@ internal static class DynamicInfo
 
     private static string Diagnosis(PatientBehaviour patient, OriginalTexts? texts, Func<int, string, string> s)
     {
-        if (patient.Phase is PatientPhase.Recovered or PatientPhase.Dying)
+        if (patient.Phase is PatientPhase.GoingHome or PatientPhase.Dying)
             return string.Empty;
         if (patient.IsDiagnosed && patient.Disease is { } disease)
         {

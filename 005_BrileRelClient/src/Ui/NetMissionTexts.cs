@@ -24,7 +24,7 @@ internal static class NetMissionTexts
         var index = mission.Criterion switch
         {
             NetCriterion.Reputation => 23,
-            NetCriterion.Acceptance => 25,
+            NetCriterion.NotLowestReputation => 25,
             _ => (int)mission.Criterion * 3 - 1,
         };
         var opening = Original(host, MissionsSection, index);

@@ -57,7 +57,7 @@ internal sealed class OriginalBottomPanel : IDisposable
 
     public OriginalBottomPanel(GraphicsDevice device, ThemeHospitalInstall install, Palette palette)
     {
-        _sprites = new SpriteAtlas(device, install.LoadSpriteSheet("DATA", "PANEL02V", keyColored: true), palette);
+        _sprites = new SpriteAtlas(device, install.LoadSpriteSheet("DATA", "PANEL02V", complex: true), palette);
         _moneyFont = Font(device, install, "FONT05V", palette);
         _dateFont = Font(device, install, "FONT16V", palette, new Color(175, 50, 15));
         _whiteFont = Font(device, install, "FONT01V", palette);
@@ -126,7 +126,7 @@ internal sealed class OriginalBottomPanel : IDisposable
     }
 
     /// <summary>Swaps this panel's bitmap text, the budget digits excepted, for a TrueType face.</summary>
-    public void UseTrueType(TrueTypeFace face, int minimumSize = 8, bool chosen = false)
+    public void UseTrueType(TrueTypeFace? face = null, int minimumSize = 8, bool chosen = false)
     {
         // The money font is left out, so the budget digits stay bitmap.
         _dateFont.UseTrueType(face, minimumSize, chosen);
@@ -167,6 +167,30 @@ internal sealed class OriginalBottomPanel : IDisposable
             string.Equals(candidate.Button.Label, label, StringComparison.OrdinalIgnoreCase));
         PanelButton? button = placed.Button;
         return button is null ? null : new Point(bounds.X + placed.X + button.Hit.Center.X, bounds.Y + button.Hit.Center.Y);
+    }
+
+    /// <summary>The mouse on the panel: a left press arms the button, fax or money field under it, and the release over
+    /// the same one hands <paramref name="click"/> its key (a button's key, "fax:N", or "bankstats" for the money field);
+    /// a right click on a fax hands "faxdismiss:N". Gives whether the cursor is over the panel or a fax.</summary>
+    public bool Update(Viewport viewport, MouseState mouse, MouseState previous, int faxCount, Action<string> click)
+    {
+        Point at = new(mouse.X, mouse.Y);
+        Rectangle bounds = Bounds(viewport);
+        bool inside = bounds.Contains(at);
+        string? key = FaxKey(viewport, at, faxCount) ?? ButtonAt(viewport, at, inside)?.Key;
+        if (key is null && new Rectangle(bounds.X + 40, bounds.Y, _sprites.WidthOf(3), _sprites.HeightOf(3)).Contains(at))
+            key = "bankstats";
+        if (mouse.LeftButton == ButtonState.Pressed && previous.LeftButton == ButtonState.Released) _pressed = key;
+        else if (mouse.LeftButton == ButtonState.Released && previous.LeftButton == ButtonState.Pressed)
+        {
+            // A press dragged off its button and released elsewhere does nothing.
+            if (_pressed is not null && _pressed == key) click(key);
+            _pressed = null;
+        }
+        if (mouse.RightButton == ButtonState.Pressed && previous.RightButton == ButtonState.Released
+            && FaxAt(viewport, at, faxCount) is { } fax)
+            click("faxdismiss:" + fax.ToString(CultureInfo.InvariantCulture));
+        return inside || key is not null;
     }
 
     public void Draw(SpriteBatch batch, Viewport viewport, BottomPanelState state, Point mouse, MouseState buttons)
@@ -212,10 +236,10 @@ internal sealed class OriginalBottomPanel : IDisposable
 
         // budget, date and reputation face
         foreach ((char digit, int x) in BalanceDigits(state.Balance))
-            _moneyFont.Draw(batch, digit.ToString(), new Vector2(left + x, top + 9), anchor: 1);
+            _moneyFont.Draw(batch, digit.ToString(), new Vector2(left + x, top + 9), scale: 1);
         int dateWidth = _dateFont.Measure(state.Date).Width;
         // The date is centred in a 60-px field at x=140, e.g. a 40-px date starts at x=150.
-        _dateFont.Draw(batch, state.Date, new Vector2(left + 140 + ((60 - dateWidth) / 2), top + 20), anchor: 1);
+        _dateFont.Draw(batch, state.Date, new Vector2(left + 140 + ((60 - dateWidth) / 2), top + 20), scale: 1);
 
         // the dynamic info window shown while the pointer is outside the panel
         if (!inside) DrawDynamicInfo(batch, left + 364, top, PanelWidth(viewport), state);
@@ -271,7 +295,7 @@ internal sealed class OriginalBottomPanel : IDisposable
         int x = Math.Clamp(mouse.X - (width / 2), 0, Math.Max(0, viewport.Width - width));
         int y = Math.Max(0, mouse.Y - height - 4);
         batch.Draw(pixel, new Rectangle(x, y, width, height), TooltipColor);
-        text.Draw(batch, tooltip, new Vector2(x + 4, y + 3), anchor: 1);
+        text.Draw(batch, tooltip, new Vector2(x + 4, y + 3), scale: 1);
     }
 
     public void Dispose()
@@ -299,12 +323,12 @@ internal sealed class OriginalBottomPanel : IDisposable
         {
             IReadOnlyList<string> hintLines = HintLines(hint, HintWidth(width), text => _whiteFont.Measure(text).Width);
             for (int row = 0; row < hintLines.Count; row++)
-                _whiteFont.Draw(batch, hintLines[row], new Vector2(x + InfoTextLeft, y + (10 * (row + 1))), anchor: 1);
+                _whiteFont.Draw(batch, hintLines[row], new Vector2(x + InfoTextLeft, y + (10 * (row + 1))), scale: 1);
         }
         else if (state.Pause is { } pause)
         {
             int pauseWidth = _pauseFont.Measure(pause).Width;
-            _pauseFont.Draw(batch, pause, new Vector2(x + 10 + ((255 - pauseWidth) / 2), y + 14), anchor: 1);
+            _pauseFont.Draw(batch, pause, new Vector2(x + 10 + ((255 - pauseWidth) / 2), y + 14), scale: 1);
         }
         else if (state.Info is { } info)
         {
@@ -316,7 +340,7 @@ internal sealed class OriginalBottomPanel : IDisposable
             for (int line = 1; line <= lines.Count; line++)
             {
                 foreach (string row in MapViewScreen.WrapToWidth(lines[line - 1], InfoTextWidth, text => _whiteFont.Measure(text).Width).Take(1))
-                    _whiteFont.Draw(batch, row, new Vector2(x + InfoTextLeft, y + (10 * line)), anchor: 1);
+                    _whiteFont.Draw(batch, row, new Vector2(x + InfoTextLeft, y + (10 * line)), scale: 1);
                 if (line == lines.Count && info.Progress is { } percentage && _pixel is not null)
                 {
                     const int width0 = 98;     // the original's progress bar
@@ -355,7 +379,7 @@ internal sealed class OriginalBottomPanel : IDisposable
             for (int fill = 0; fill < frame; fill += 10) _sprites.Draw(batch, 13, x + 13 + fill, y, Color.White);
             _sprites.Draw(batch, 14, x + 13 + frame, y, Color.White);
             for (int line = 0; line < InfoLinesPerStrip && (strip * InfoLinesPerStrip) + line < lines.Count; line++)
-                _whiteFont.Draw(batch, lines[(strip * InfoLinesPerStrip) + line], new Vector2(x + InfoTextLeft, y + (10 * (line + 1))), anchor: 1);
+                _whiteFont.Draw(batch, lines[(strip * InfoLinesPerStrip) + line], new Vector2(x + InfoTextLeft, y + (10 * (line + 1))), scale: 1);
         }
     }
 

@@ -84,7 +84,7 @@ internal sealed class OriginalGraphics : IDisposable
     }
 
     /// <summary>The TrueType face the fonts may draw with, and the smallest size it is used at: handed at once to every font already loaded, and to those loaded later.</summary>
-    public void UseTrueType(TrueTypeFace? face, int minimumSize = 8, bool chosen = false)
+    public void UseTrueType(TrueTypeFace? face = null, int minimumSize = 8, bool chosen = false)
     {
         _face = face;
         _minimumSize = minimumSize;

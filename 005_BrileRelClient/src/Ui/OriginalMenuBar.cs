@@ -51,7 +51,7 @@ internal sealed class OriginalMenuBar
         // The sheet is requested as optional and the fonts are not, but all three must come back
         // non-null for the bar to count as available.
         return host.Graphics is { } graphics &&
-               graphics.Sheet("PULLDV", "MPALETTE", "DATA", optional: true) != null &&
+               graphics.Sheet("PULLDV", "MPALETTE", "DATA", complex: true) != null &&
                graphics.Font("FONT01V", "MPALETTE") != null &&
                graphics.Font("FONT02V", "MPALETTE") != null;
     }
@@ -261,7 +261,7 @@ internal sealed class OriginalMenuBar
         var graphics = host.Graphics;
         // The sheet and fonts are used unchecked, so callers must first see IsAvailable return
         // true.
-        var sheet = graphics.Sheet("PULLDV", "MPALETTE", "DATA", optional: true);
+        var sheet = graphics.Sheet("PULLDV", "MPALETTE", "DATA", complex: true);
         var white = graphics.Font("FONT01V", "MPALETTE");
         var blue = graphics.Font("FONT02V", "MPALETTE");
         // The bar's frame: the left pieces, a middle run every ten pixels,

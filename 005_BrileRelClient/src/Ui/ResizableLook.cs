@@ -161,7 +161,7 @@ internal sealed class ResizableLook : IDisposable
             foreach (var line in lines)
             {
                 string printed = ClipLine(line, area.Width - 4, text => size.Measure(text).Width);
-                size.Draw(batch, printed, new Vector2(area.X + 2 + (leftAligned ? 0 : (area.Width - 4 - size.Measure(printed).Width) / 2), topLine), colour: tint);
+                size.Draw(batch, printed, new Vector2(area.X + 2 + (leftAligned ? 0 : (area.Width - 4 - size.Measure(printed).Width) / 2), topLine), tint: tint);
                 topLine += size.LineHeight;
             }
         }

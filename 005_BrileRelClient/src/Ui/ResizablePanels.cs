@@ -61,7 +61,7 @@ internal sealed class ResizablePanels
             bool down = held && _pressed == i && panel.Area.Contains(local);
             look.DrawBevel(
                 batch, area, panel.Colour, panel.Lowered != down,
-                panel.Label, font, highlight: panel.Highlight, shadow: panel.Shadow,
+                panel.Label, font, tint: panel.Tint, highlight: panel.Highlight, shadow: panel.Shadow,
                 leftAligned: panel.LeftAligned);
         }
     }

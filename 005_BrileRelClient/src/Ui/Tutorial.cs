@@ -226,7 +226,7 @@ internal sealed class Tutorial {
         if (!IsActive) { _last = view; return; }
         // A desk, a hire or a build in hand keeps the grace from running out.
         if (view.ReceptionDeskValid is not null || view.HiringClass is not null
-            || view.BuildStage != TutorialBuildStage.Idle)
+            || view.BuildStage != TutorialBuildStage.None)
             _grace = 0;
         switch (Chapter) {
         case 1: ReceptionDesk(view); break;

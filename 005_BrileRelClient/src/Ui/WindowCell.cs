@@ -1,8 +1,5 @@
 namespace BrileRel.Client.Ui;
 
-/// <summary>How a cell's text lines up in its column.</summary>
-internal enum CellAlign { Left, Right }
-
 /// <summary>One cell of a line in the management windows' grids: a label
 /// column, then figures that must line up.</summary>
 /// <param name="Text">The cell's words.</param>

@@ -434,7 +434,7 @@ internal sealed class WindowLayer
                 int measured = _measure(cell.Text);
                 int x = cell.IsButton ? rect.X + (rect.Width - measured) / 2
                       : cell.Align == CellAlign.Right ? rect.Right - measured : rect.X;
-                text.Draw(batch, cell.Text, new Vector2(x, rect.Y + 3), color: color);
+                text.Draw(batch, cell.Text, new Vector2(x, rect.Y + 3), tint: color);
             }
 
             if (open.Layout.Canvas != Rectangle.Empty)
@@ -496,7 +496,7 @@ internal sealed class WindowLayer
             {
                 int width = _measure(cell.Text);
                 int x = cell.Align == CellAlign.Right ? rect.Right - width : rect.X;
-                text.Draw(batch, cell.Text, new Vector2(x, rect.Y + 3), color: color);
+                text.Draw(batch, cell.Text, new Vector2(x, rect.Y + 3), tint: color);
                 continue;
             }
 

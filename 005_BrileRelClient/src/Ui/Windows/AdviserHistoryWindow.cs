@@ -15,7 +15,7 @@ internal sealed class AdviserHistoryWindow : UiWindow {
 		Adviser adviser = host.Adviser;
 		// With no messages, only the notice is shown, and no Delete all button.
 		if (adviser.History.Count == 0) {
-			yield return WindowCell.Line(UiText.Get("brilerel.adviser_history.none", "The adviser has said nothing yet."), colour: true);
+			yield return WindowCell.Line(UiText.Get("brilerel.adviser_history.none", "The adviser has said nothing yet."), highlight: true);
 			yield break;
 		}
 
@@ -26,7 +26,7 @@ internal sealed class AdviserHistoryWindow : UiWindow {
 			IReadOnlyList<string> lines = BottomPanel.Wrap(adviser.History[i], 110);
 			yield return WindowRow.Of(
 				WindowCell.Button(UiText.Get("brilerel.adviser_history.delete", "Delete"),
-					() => adviser.RemoveFromHistory(index), colour: true).WithTooltip(UiText.Get("tooltip.adviser_history.delete_message", "Click to dismiss this message")),
+					() => adviser.RemoveFromHistory(index), highlight: true).WithTooltip(UiText.Get("tooltip.adviser_history.delete_message", "Click to dismiss this message")),
 				WindowCell.Line(lines[0]));
 			// Continuation lines get an empty first cell so the wrapped text stays in the column
 			// after the Delete button.
@@ -37,6 +37,6 @@ internal sealed class AdviserHistoryWindow : UiWindow {
 		yield return WindowRow.Gap;
 		yield return WindowRow.Of(
 			WindowCell.Button(UiText.Get("brilerel.adviser_history.delete_all", "Delete all"),
-				adviser.ClearHistory, colour: true).WithTooltip(UiText.Get("tooltip.adviser_history.header.delete_message", "Click to delete all messages")));
+				adviser.ClearHistory, highlight: true).WithTooltip(UiText.Get("tooltip.adviser_history.header.delete_message", "Click to delete all messages")));
 	}
 }

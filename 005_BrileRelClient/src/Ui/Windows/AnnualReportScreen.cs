@@ -44,30 +44,32 @@ internal sealed class AnnualReportScreen
     public static bool IsTrophy(YearEndAwardKind kind) => YearEndAwards.IsTrophy(kind);
 
     /// <summary>
-    /// Returns the text table and line for a prize's citation. Kinds not listed fall back to (56,
-    /// 14).
+    /// Returns the text table and line for a prize's citation: the trophies read table 27, and each
+    /// award shares its line with its penalty, 55 for the award and 56 for the penalty. Kinds not
+    /// listed (DeathsOverCures) fall back to (56, 14).
     /// </summary>
     public static (int Band, int Text) Text(YearEndAwardKind kind) => kind switch
     {
-        YearEndAwardKind.FinancialWellbeing => (27, 5), YearEndAwardKind.NeverLostInvestor => (27, 30),
-        YearEndAwardKind.FromDuskUntilDawn => (27, 14), YearEndAwardKind.CullingSpreeThanks => (27, 2),
-        YearEndAwardKind.ViableNonSurgical => (27, 11), YearEndAwardKind.CommunityLeader => (27, 26),
-        YearEndAwardKind.OrganTransplant => (55, 2), YearEndAwardKind.OrganDonor => (56, 2),
-        YearEndAwardKind.ForensicExpert => (55, 20), YearEndAwardKind.ResearchCredit => (56, 20),
-        YearEndAwardKind.GetBetterWards => (55, 5), YearEndAwardKind.EmergencySurgeryLeader => (56, 5),
-        YearEndAwardKind.HealthCareChampion => (27, 29),
-        YearEndAwardKind.Genetics1500 => (55, 8), YearEndAwardKind.Genetics3000 => (56, 8),
-        YearEndAwardKind.MinorWards => (55, 14), YearEndAwardKind.InfectiousDiseasesSpecialist => (27, 8),
-        YearEndAwardKind.Acclaim => (27, 17), YearEndAwardKind.SpecialisedCare => (27, 20),
-        YearEndAwardKind.CommunityCare => (27, 24), YearEndAwardKind.Quackery1500 => (55, 11),
-        YearEndAwardKind.Quackery3000 => (56, 11), YearEndAwardKind.BedshapingCare1500 => (55, 17),
-        YearEndAwardKind.BedshapingCare3000 => (56, 17), YearEndAwardKind.DayshapingCare1500 => (55, 23),
-        YearEndAwardKind.DayshapingCare3000 => (56, 23), YearEndAwardKind.QuickCare1500 => (55, 26),
-        YearEndAwardKind.QuickCare3000 => (56, 26), YearEndAwardKind.Psychiatry1500 => (55, 29),
-        YearEndAwardKind.Psychiatry3000 => (56, 29), YearEndAwardKind.Cosmetology1500 => (55, 32),
-        YearEndAwardKind.Cosmetology3000 => (56, 32), YearEndAwardKind.BrainResearch1500 => (55, 35),
-        YearEndAwardKind.BrainResearch3000 => (56, 35), YearEndAwardKind.Gynaecology1500 => (55, 38),
-        YearEndAwardKind.Gynaecology3000 => (56, 38), _ => (56, 14)
+        YearEndAwardKind.ConsistentReputation => (27, 2), YearEndAwardKind.AllCuredTrophy => (27, 5),
+        YearEndAwardKind.NoDeathsTrophy => (27, 8), YearEndAwardKind.ManyCuredTrophy => (27, 11),
+        YearEndAwardKind.AllCures => (27, 14), YearEndAwardKind.HappyVips => (27, 17),
+        YearEndAwardKind.DrinksSoldTrophy => (27, 20), YearEndAwardKind.HappyStaffTrophy => (27, 24),
+        YearEndAwardKind.RatsKilledTrophy => (27, 26), YearEndAwardKind.RatAccuracyTrophy => (27, 29),
+        YearEndAwardKind.HealthyPlantsTrophy => (27, 30),
+        YearEndAwardKind.HighReputation => (55, 2), YearEndAwardKind.PoorReputation => (56, 2),
+        YearEndAwardKind.HighValue => (55, 5), YearEndAwardKind.LowValue => (56, 5),
+        YearEndAwardKind.ManyCures => (55, 8), YearEndAwardKind.FewCures => (56, 8),
+        YearEndAwardKind.FewDeaths => (55, 11), YearEndAwardKind.ManyDeaths => (56, 11),
+        YearEndAwardKind.CuresOverDeaths => (55, 14),
+        YearEndAwardKind.HighPopulationShare => (55, 17), YearEndAwardKind.LowPopulationShare => (56, 17),
+        YearEndAwardKind.HappyPatients => (55, 20), YearEndAwardKind.UnhappyPatients => (56, 20),
+        YearEndAwardKind.HappyStaff => (55, 23), YearEndAwardKind.UnhappyStaff => (56, 23),
+        YearEndAwardKind.Clean => (55, 26), YearEndAwardKind.Dirty => (56, 26),
+        YearEndAwardKind.ShortWaits => (55, 29), YearEndAwardKind.LongWaits => (56, 29),
+        YearEndAwardKind.EmergenciesSaved => (55, 32), YearEndAwardKind.EmergenciesLost => (56, 32),
+        YearEndAwardKind.GoodResearch => (55, 35), YearEndAwardKind.PoorResearch => (56, 35),
+        YearEndAwardKind.WellKeptMachines => (55, 38), YearEndAwardKind.NeglectedMachines => (56, 38),
+        _ => (56, 14)
     };
 
     /// <summary>

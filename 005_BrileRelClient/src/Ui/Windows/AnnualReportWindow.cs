@@ -41,7 +41,7 @@ internal sealed class AnnualReportWindow : UiWindow
         // every row is exactly one of the two.
         bool warning = award.Money < 0 || award.Reputation < 0;
         yield return WindowRow.Of(
-          new WindowCell(Describe(award.Kind), onClick: null, warning, disabled: !warning, hint: CellAlign.Left),
+          new WindowCell(Describe(award.Kind), Dim: !warning, Highlight: warning, Align: CellAlign.Left),
           WindowCell.Number(award.Money == 0 ? string.Empty : Maps.MoneyText.Format(award.Money)),
           WindowCell.Number(award.Reputation == 0 ? string.Empty : award.Reputation
             .ToString("+0'%';-0'%'", CultureInfo.InvariantCulture)));

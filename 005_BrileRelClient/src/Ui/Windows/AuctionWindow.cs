@@ -43,7 +43,7 @@ internal sealed class AuctionWindow : UiWindow
                 "Plot %1%: no bids yet", auction.Parcel)
             : UiText.Format("brilerel.auction.lot",
                 "Plot %1%: bid $%2% by %3%", auction.Parcel, auction.Bid,
-                ProgressReportScreen.HospitalName(host, auction.Leader)), bold: true);
+                ProgressReportScreen.HospitalName(host, auction.Leader)), highlight: true);
 
         int player = host.Player;
         // Bidding needs a player index inside the hospital list and a balance that covers Price,
@@ -59,7 +59,7 @@ internal sealed class AuctionWindow : UiWindow
                 if (canBid) host.Submit(new BidForParcelCommand(auction.Parcel));
                 else host.PlaySound("wrong2.wav");
             },
-            warning: true, enabled: canBid));
+            highlight: true, enabled: canBid));
     }
 
     /// <summary>Draws the anvil and the hammer, lifted until it strikes.</summary>

@@ -48,7 +48,7 @@ internal sealed class BankManagerScreen
         // Draw uses all five of these assets without null checks, so callers check this first.
         return graphics != null && graphics.Picture(Palette) != null
             && graphics.Picture(StatPalette) != null
-            && graphics.Sheet("BANK02V", Palette, "QDATA", transparent: true) != null
+            && graphics.Sheet("BANK02V", Palette, "QDATA", complex: true) != null
             && graphics.Font("FONT36V", Palette) != null
             && graphics.Font("FONT37V", StatPalette) != null;
     }
@@ -127,7 +127,7 @@ internal sealed class BankManagerScreen
         }
 
         batch.Draw(graphics.Picture(Palette)!, origin.ToVector2(), Color.White);
-        var smiley = graphics.Sheet("BANK02V", Palette, "QDATA", transparent: true)!;
+        var smiley = graphics.Sheet("BANK02V", Palette, "QDATA", complex: true)!;
         var (texture, eyes, mouth) = Face((Environment.TickCount64 - _opened) / TickMilliseconds);
         // the mouth, then the face texture, then the eyes
         smiley.Draw(batch, mouth, origin.X + 303, origin.Y + 199, Color.White);
@@ -300,7 +300,7 @@ internal sealed class BankManagerScreen
     /// </summary>
     public GameCursor? Cursor(Point local) =>
         new Rectangle(0, 0, 640, 480).Contains(local)
-            ? (_statement ? GameCursor.Magnifier : GameCursor.Cross)
+            ? (_statement ? GameCursor.BankSummary : GameCursor.Bank)
             : null;
 
     /// <summary>The statement page: the column headings, up to twenty transactions
@@ -352,7 +352,7 @@ internal sealed class BankManagerScreen
         // Buttons with sprite 0 have no pressed frame. The frame shows only while the pointer is
         // still over the pressed button.
         if (ButtonAt(local) is not { Sprite: > 0 } button || button.Key != _pressed) return;
-        graphics.Sheet("BANK02V", Palette, "QDATA", transparent: true).Draw(batch,
+        graphics.Sheet("BANK02V", Palette, "QDATA", complex: true).Draw(batch,
             button.Sprite, origin.X + button.Area.X, origin.Y + button.Area.Y, Color.White);
     }
 

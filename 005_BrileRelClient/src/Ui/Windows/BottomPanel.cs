@@ -1,4 +1,5 @@
 using System.Text;
+using BrileRel.Sim;
 
 namespace BrileRel.Client.Ui.Windows;
 
@@ -49,26 +50,26 @@ internal sealed class BottomPanel : UiWindow
             // The balance leads the row.
             new WindowCell(
                 Maps.MoneyText.Format(hospital.Balance),
-                align: CellAlign.Left, bright: true)
+                Align: CellAlign.Left, Highlight: true)
             {
                 Tooltip = UiText.Get("tooltip.toolbar.balance", "Balance")
             },
             WindowCell.Button(
-                    UiText.Get("brilerel.toolbar.build", "Build"), () => _action("rooms"), tutorialKey: Tutorial.Lit("build")) with
+                    UiText.Get("brilerel.toolbar.build", "Build"), () => _action("rooms"), highlight: Tutorial.Lit("build")) with
                 { Tooltip = Shortcut("tooltip.toolbar.rooms", "Build rooms", null, "B") },
             WindowCell.Button(UiText.Get("brilerel.toolbar.corridor", "Corridor"), () => _action("corridor"),
-                    tutorialKey: Tutorial.Lit("corridor")) with
+                    highlight: Tutorial.Lit("corridor")) with
             { Tooltip = Shortcut("tooltip.toolbar.objects", "Furnish corridor") },
             WindowCell.Button(UiText.Get("brilerel.toolbar.edit", "Edit room"), () => _action("edit")) with
             { Tooltip = Shortcut("tooltip.toolbar.edit", "Edit rooms/items") },
             // Hiring opens a window rather than a map tool.
-            WindowCell.Button(UiText.Get("brilerel.toolbar.hire", "Hire"), () => host.Open(new HireWindow()), tutorialKey: Tutorial.Lit("hire")) with
+            WindowCell.Button(UiText.Get("brilerel.toolbar.hire", "Hire"), () => host.Open(new HireWindow()), highlight: Tutorial.Lit("hire")) with
             { Tooltip = Shortcut("tooltip.toolbar.hire", "Hire staff", "ingame_panel_hireStaff") },
             WindowCell.Button(
                     unread > 0
                         ? UiText.Format("brilerel.toolbar.faxes_count", "Faxes (%1%)", unread)
                         : UiText.Get("brilerel.toolbar.faxes", "Faxes"),
-                    () => host.Open(new FaxWindow()), raised: unread > 0)
+                    () => host.Open(new FaxWindow()), highlight: unread > 0)
                 with
                 { Tooltip = Shortcut(
                     "brilerel.toolbar.faxes_tooltip", "Faxes waiting for an answer", "ingame_openFirstMessage") },

@@ -93,7 +93,7 @@ internal sealed class BuildRoomWindow : UiWindow
         .Select(simulation.Content.FindRoom).OfType<RoomDefinition>()
         .Where(room => simulation.Rules.IsRoomAvailable(room) && RoomPurchases.CanBuild(simulation, room, player))
         .ToList();
-    public override GameCursor? FullscreenCursor(IWindowHost host, Point local) => GameCursor.Pointer;
+    public override GameCursor? FullscreenCursor(IWindowHost host, Point local) => GameCursor.Default;
     public override void DrawFullscreen(
         SpriteBatch batch, IWindowHost host, Point origin, MouseState mouse)
     {

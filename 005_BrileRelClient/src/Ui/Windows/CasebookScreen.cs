@@ -234,7 +234,7 @@ internal sealed class CasebookScreen
         var research = Part(Tip(154, "Research"), rooms.Where(room => !hospital.IsRoomDiscovered(room)).Select(room => UiText.RoomName(host.Simulation.Content, room)));
         var build = Part(Tip(155, "Build"), rooms.Select(room => UiText.RoomName(host.Simulation.Content, room)));
         var hire = Part(UiText.Get("tooltip.casebook.cure_requirement.hire_staff", "You need to employ staff to handle this treatment"),
-            staff.Select(required => string.Create(CultureInfo.InvariantCulture, $"{FaxWindow.StaffTitle(host, required.Title)}: {required.Count}")));
+            staff.Select(required => string.Create(CultureInfo.InvariantCulture, $"{FaxWindow.StaffTitle(host, required.Kind)}: {required.Count}")));
         // Each non-empty part ends in ". ", and the trim removes the final trailing space.
         return (research + build + hire).TrimEnd();
     }

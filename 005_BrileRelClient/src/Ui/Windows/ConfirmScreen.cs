@@ -37,7 +37,7 @@ internal sealed class ConfirmScreen
     public void Measure(IWindowHost host, string question)
     {
         TextRenderer font = host.Graphics.Font("FONT01V", "MPALETTE")!;
-        int lines = MapViewScreen.WrapToWidth(question, TextWidth, text => font.Measure(text).X).Count;
+        int lines = MapViewScreen.WrapToWidth(question, TextWidth, text => font.Measure(text).Width).Count;
         // Rounds up to whole strips and never goes below one, even with an empty question. For
         // example, 3 lines at 8 px: 24 / 11 rounds up to 3.
         _middles = Math.Max(1, (int)Math.Ceiling(lines * font.LineHeight / 11.0));
@@ -67,7 +67,7 @@ internal sealed class ConfirmScreen
         Sprite(down && _pressed == "cancel" && CancelArea.Contains(cursor) ? 361 : 360, 0, LastY + 10);
         Sprite(down && _pressed == "ok" && OkArea.Contains(cursor) ? 363 : 362, 90, LastY + 10);
         int line = origin.Y + 17;
-        foreach (string text in MapViewScreen.WrapToWidth(question, TextWidth, t => font.Measure(t).X))
+        foreach (string text in MapViewScreen.WrapToWidth(question, TextWidth, t => font.Measure(t).Width))
         {
             font.Draw(batch, text, new Vector2(origin.X + 17, line), 1);
             line += font.LineHeight;

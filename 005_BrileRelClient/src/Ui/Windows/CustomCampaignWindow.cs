@@ -39,7 +39,7 @@ internal sealed class CustomCampaignWindow : UiWindow
                 "No campaigns found: put .campaign.yaml files in the campaigns folder (campaigns in config.yaml)."));
         foreach (var campaign in _campaigns)
             yield return WindowRow.Of(
-                WindowCell.Button(Name(campaign), () => _selected = campaign, selected: campaign == _selected)
+                WindowCell.Button(Name(campaign), () => _selected = campaign, highlight: campaign == _selected)
                     with { Tooltip = UiText.Get("tooltip.custom_campaign_window.choose_campaign", "Choose a campaign to read more about it") });
         // A missing or empty description adds neither the gap nor any lines.
         string? description = _selected?.Campaign.Description;

@@ -33,13 +33,13 @@ internal sealed class CustomLevelWindow : UiWindow
         // disabled.
         if (_levels.Count == 0)
         {
-            yield return WindowCell.Line(UiText.Get("brilerel.custom_game.none", "No levels found: put .level and .map files in the levels folder (levels in config.yaml)."), colour: true);
+            yield return WindowCell.Line(UiText.Get("brilerel.custom_game.none", "No levels found: put .level and .map files in the levels folder (levels in config.yaml)."), highlight: true);
         }
 
         foreach (var level in _levels)
         {
             // Clicking a level only selects it; Start is what loads it.
-            yield return WindowRow.Of(WindowCell.Button(level.Info.Name, () => _selected = level, selected: level == _selected)
+            yield return WindowRow.Of(WindowCell.Button(level.Info.Name, () => _selected = level, highlight: level == _selected)
                 with { Tooltip = UiText.Get("tooltip.custom_game_window.choose_game", "Click a level to read more about it") });
         }
 
@@ -51,7 +51,7 @@ internal sealed class CustomLevelWindow : UiWindow
             yield return WindowRow.Gap;
             foreach (var line in BottomPanel.Wrap(briefing, 60))
             {
-                yield return WindowCell.Line(line, colour: true);
+                yield return WindowCell.Line(line, highlight: true);
             }
         }
 
@@ -60,7 +60,7 @@ internal sealed class CustomLevelWindow : UiWindow
         // closes the window before starting and relies on being disabled while nothing is selected
         // for its '!'.
         yield return WindowRow.Of(
-            WindowCell.Button(UiText.Get("custom_game_window.free_build", "Free Build"), () => _freeBuild = !_freeBuild, selected: _freeBuild)
+            WindowCell.Button(UiText.Get("custom_game_window.free_build", "Free Build"), () => _freeBuild = !_freeBuild, highlight: _freeBuild)
                 with { Tooltip = UiText.Get("tooltip.custom_game_window.free_build", "Tick this box if you want to play without money or winning and losing conditions") },
             WindowCell.Button(UiText.Get("custom_game_window.load_selected_level", "Start"), () => { host.Close(this); _start(_selected!, _freeBuild); }, _selected is not null)
                 with { Tooltip = UiText.Get("tooltip.custom_game_window.load_selected_level", "Load and play the selected level") },

@@ -32,18 +32,18 @@ internal sealed class DebugConsoleWindow : UiWindow, ITextInputWindow, IKeyCaptu
     private static readonly (string Name, CheatKind? Kind, int CheatLimit)[] Commands =
     [
         ("money", CheatKind.Money, 100),
-        ("patient", CheatKind.Patient, 50),
+        ("patient", CheatKind.CreatePatient, 50),
         ("vip", CheatKind.Vip, 1),
         ("emergency", CheatKind.Emergency, 1),
         ("epidemic", CheatKind.Epidemic, 1),
         ("earthquake", CheatKind.Earthquake, 1),
-        ("reputation", CheatKind.Reputation, 1),
-        ("research", CheatKind.Research, 1),
-        ("repair", CheatKind.Repair, 1),
+        ("reputation", CheatKind.MaxReputation, 1),
+        ("research", CheatKind.AllResearch, 1),
+        ("repair", CheatKind.RepairAllMachines, 1),
         ("endmonth", CheatKind.EndMonth, 12),
         ("endyear", CheatKind.EndYear, 10),
-        ("win", CheatKind.Win, 1),
-        ("lose", CheatKind.Lose, 1),
+        ("win", CheatKind.WinLevel, 1),
+        ("lose", CheatKind.LoseLevel, 1),
         ("rat", null, 1),
         ("help", null, 1),
         ("clear", null, 1),
@@ -210,8 +210,8 @@ internal sealed class DebugConsoleWindow : UiWindow, ITextInputWindow, IKeyCaptu
         // History lines wrap to the box width minus 4 px padding on each side. The input line is
         // passed through ClipLine instead and always comes last. The trailing underscore marks
         // capture.
-        List<string> visible = _lines.SelectMany(line => MapViewScreen.WrapToWidth(line, TextBox.Width - 8, text => font.Measure(text).X))
-            .Append(ResizableLook.ClipLine("- " + _text + (IsCapturing ? "_" : string.Empty), TextBox.Width - 8, text => font.Measure(text).X))
+        List<string> visible = _lines.SelectMany(line => MapViewScreen.WrapToWidth(line, TextBox.Width - 8, text => font.Measure(text).Width))
+            .Append(ResizableLook.ClipLine("- " + _text + (IsCapturing ? "_" : string.Empty), TextBox.Width - 8, text => font.Measure(text).Width))
             .ToList();
         // For example, with a 10 px line height (140 - 4) / 10 gives 13 visible lines. Only the
         // newest 13 are drawn, so the input line always shows.

@@ -261,7 +261,7 @@ internal sealed class DirectoryBrowserWindow : UiWindow
             string glyph = !node.HasChildren ? " " : node.IsExpanded ? "-" : "+";
             yield return WindowRow.Of(
                 WindowCell.Button(new string(' ', node.Level * 2) + glyph, () => ClickRow(host, node, onSprite: true)),
-                WindowCell.Button(node.Label, () => ClickRow(host, node, onSprite: false), selected: node == Selected));
+                WindowCell.Button(node.Label, () => ClickRow(host, node, onSprite: false), highlight: node == Selected));
         }
 
         yield return WindowRow.Gap;

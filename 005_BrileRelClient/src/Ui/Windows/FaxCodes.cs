@@ -9,10 +9,10 @@ namespace BrileRel.Client.Ui.Windows;
 internal static class FaxCodes {
 	/// <summary>The on-off cheats: the range the formula must land in, what they switch and what they say on and off.</summary>
 	private static readonly (double Low, double High, CheatKind Kind, ToggleCheats Engine, string OnText, string OffText)[] Toggles = [
-		(27868.3, 27868.4, CheatKind.NoMonthlyBalance, ToggleCheats.NoMonthlyBalance, "Marlowe's challenge activated! Good luck in the coming months...", "Marlowe's challenge deactivated. Everything will be back to normal soon."),
-		(185.5, 185.6, CheatKind.CaffeineRest, ToggleCheats.CaffeineRest, "Oh no! It appears your staff have consumed too much caffeine and no longer feel a need to rest.", "Phew! Looks like that buzz finally wore off. Your staff will now rest properly."),
-		(200.5, 200.6, CheatKind.UknownSelfishness, ToggleCheats.UknownSelfishness, "Your patients know how to queue. They let nearly dead patients go to the front of the line.", "People have turned selfish and are no longer letting nearly dead patients jump the queues."),
-		(301.5, 301.6, CheatKind.HireSpecialists, ToggleCheats.HireSpecialists, "A superb medical school has recommended you to their graduates! Check the staff for hire.", "The medical school chief no longer recommends you to their graduates.")];
+		(27868.3, 27868.4, CheatKind.ToggleSpawnRate, ToggleCheats.SpawnRate, "Marlowe's challenge activated! Good luck in the coming months...", "Marlowe's challenge deactivated. Everything will be back to normal soon."),
+		(185.5, 185.6, CheatKind.ToggleNoRest, ToggleCheats.NoRest, "Oh no! It appears your staff have consumed too much caffeine and no longer feel a need to rest.", "Phew! Looks like that buzz finally wore off. Your staff will now rest properly."),
+		(200.5, 200.6, CheatKind.ToggleQueueJump, ToggleCheats.QueueJump, "Your patients know how to queue. They let nearly dead patients go to the front of the line.", "People have turned selfish and are no longer letting nearly dead patients jump the queues."),
+		(301.5, 301.6, CheatKind.ToggleSuperDoctor, ToggleCheats.SuperDoctor, "A superb medical school has recommended you to their graduates! Check the staff for hire.", "The medical school chief no longer recommends you to their graduates.")];
 
 	/// <summary>What the code typed on a fax stands for: the cheat list, a greeting, an on-off cheat, or nothing known.</summary>
 	public static FaxCode Check(string code) => code switch
@@ -20,7 +20,7 @@ internal static class FaxCodes {
 		"24328" => FaxCode.Cheats,
 		"112" => FaxCode.Hello,
 		_ when ToggleCheat(code) is not null => FaxCode.Toggle,
-		_ => FaxCode.Unknown
+		_ => FaxCode.None
 	};
 
 	/// <summary>The on-off cheat the typed number selects, with what it switches and what it says as it goes on or off, or null when it selects none.</summary>

@@ -139,7 +139,7 @@ internal sealed class FaxWindow : UiWindow
             lines.AddRange(EmergencyReportLines(host, emergencyReport));
             messages.Add(new FaxMessage(
                 lines,
-                new[] { (host.Texts?.String(44, 38) ?? "Close", true, (Action)(() => host.Submit(new CloseReportCommand(FaxReport.EmergencyResult)))) }));
+                new[] { (host.Texts?.String(44, 38) ?? "Close", true, (Action)(() => host.Submit(new CloseReportCommand(FaxReport.Emergency)))) }));
         }
         foreach (var report in hospital.DiseaseReports)
         {
@@ -190,7 +190,7 @@ internal sealed class FaxWindow : UiWindow
             int id = patient.Id;
             // Every answer is sent with the patient's id, not the entity.
             void Answer(PatientAnswer answer) => host.Submit(new AnswerPatientCommand(id, answer));
-            if (behaviour.Question == PatientQuestion.WantsDiagnosis)
+            if (behaviour.Question == PatientQuestion.NoDiagnosisRoom)
             {
                 // The guess-cure choice is enabled only when the patient's disease has been
                 // discovered in this hospital.
@@ -269,7 +269,7 @@ internal sealed class FaxWindow : UiWindow
         {
             any = true;
             foreach (var line in EmergencyReportLines(host, emergencyReport)) yield return WindowCell.Line(line);
-            yield return WindowCell.Button(host.Texts?.String(44, 38) ?? "Close", () => host.Submit(new CloseReportCommand(FaxReport.EmergencyResult))) with
+            yield return WindowCell.Button(host.Texts?.String(44, 38) ?? "Close", () => host.Submit(new CloseReportCommand(FaxReport.Emergency))) with
             {
                 Tooltip = UiText.Get("brilerel.fax.close_tooltip", "Close this fax"),
             };
@@ -312,7 +312,7 @@ internal sealed class FaxWindow : UiWindow
         {
             any = true;
             var behaviour = (PatientBehaviour)patient.Behaviour;
-            bool wantsDiagnosis = behaviour.Question == PatientQuestion.WantsDiagnosis;
+            bool wantsDiagnosis = behaviour.Question == PatientQuestion.NoDiagnosisRoom;
             var text = wantsDiagnosis
                 ? UiText.Format("brilerel.fax.patient_no_diagnosis", "Patient %1%: no diagnosis room left, diagnosed %2% %%.", patient.Id, Math.Min(100, behaviour.DiagnosisProgress / 10))
                 : UiText.Format("brilerel.fax.patient_no_treatment", "Patient %1%: no room to treat %2%.", patient.Id, DiseaseName(host, behaviour.DiseaseId));
@@ -332,7 +332,7 @@ internal sealed class FaxWindow : UiWindow
             yield return new WindowRow(cells);
         }
         // The placeholder shows only when no fax produced a row. The keypad always follows.
-        if (!any) yield return WindowCell.Line(UiText.Get("brilerel.fax.none", "No faxes waiting."), muted: true);
+        if (!any) yield return WindowCell.Line(UiText.Get("brilerel.fax.none", "No faxes waiting."), dim: true);
 
         yield return WindowRow.Gap;
         yield return WindowRow.Of(UiText.Get("brilerel.fax.code", "Code"), _code.Length > 0 ? _code : "-");
@@ -631,11 +631,11 @@ internal sealed class FaxWindow : UiWindow
         }
         yield return new Advice(44, 175, "The epidemic of %s was not contained.", null).Text(host.Texts, disease);
         yield return new Advice(44, 176, "The health inspector has reported your hospital.", null).Text(host.Texts);
-        // Any outcome other than Determined or Severe gets the plain fine text.
+        // Any outcome other than FinedWithReputation or Evacuated gets the plain fine text.
         yield return report.Outcome switch
         {
-            EpidemicOutcome.Determined => new Advice(44, 181, "You have been fined %d and your reputation has suffered.", null).Text(host.Texts, report.Amount),
-            EpidemicOutcome.Severe => new Advice(44, 182, "Your hospital is being evacuated.", null).Text(host.Texts),
+            EpidemicOutcome.FinedWithReputation => new Advice(44, 181, "You have been fined %d and your reputation has suffered.", null).Text(host.Texts, report.Amount),
+            EpidemicOutcome.Evacuated => new Advice(44, 182, "Your hospital is being evacuated.", null).Text(host.Texts),
             _ => new Advice(44, 180, "You have been fined %d.", null).Text(host.Texts, report.Amount),
         };
     }
@@ -678,9 +678,9 @@ internal sealed class FaxWindow : UiWindow
                     // Any cheat not listed uses the "superdoctor" text keys.
                     var cheatName = cheat switch
                     {
-                        CheatKind.Computoget => "roujin",
-                        CheatKind.Loobylemonade => "norest",
-                        CheatKind.Queuejump => "queuejump",
+                        CheatKind.ToggleSpawnRate => "roujin",
+                        CheatKind.ToggleNoRest => "norest",
+                        CheatKind.ToggleQueueJump => "queuejump",
                         _ => "superdoctor",
                     };
                     host.Adviser.Say(wasOn ? UiText.Get("adviser.cheats." + cheatName + "_off_cheat", offSpeech) : UiText.Get("adviser.cheats." + cheatName + "_on_cheat", onSpeech), Environment.TickCount64);

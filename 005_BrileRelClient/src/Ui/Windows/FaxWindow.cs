@@ -41,7 +41,7 @@ internal sealed class FaxScreen
     {
         var graphics = host.Graphics;
         return graphics is not null && graphics.Picture(Palette) is not null
-            && graphics.Sheet("FAX02V", Palette, "QDATA", keyZeroTransparent: true) is not null
+            && graphics.Sheet("FAX02V", Palette, "QDATA", complex: true) is not null
             && graphics.Font("FONT51V", Palette) is not null;
     }
 
@@ -54,7 +54,7 @@ internal sealed class FaxScreen
     public void Draw(SpriteBatch batch, IWindowHost host, Point origin, MouseState mouse, FaxMessage? message)
     {
         var graphics = host.Graphics!;
-        var sheet = graphics.Sheet("FAX02V", Palette, "QDATA", keyZeroTransparent: true)!;
+        var sheet = graphics.Sheet("FAX02V", Palette, "QDATA", complex: true)!;
         var font = graphics.Font("FONT51V", Palette)!;
         var local = new Point(mouse.X, mouse.Y) - origin;
         bool held = mouse.LeftButton == ButtonState.Pressed;

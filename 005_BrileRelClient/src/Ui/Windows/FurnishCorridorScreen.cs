@@ -100,7 +100,7 @@ internal sealed class FurnishCorridorScreen
             sheet.Draw(batch, sprite, origin.X + left, origin.Y + y, Color.White);
         bool Down(string key, Rectangle area) => held && _pressed == key && area.Contains(local);
         void Text(TextRenderer f, string text, int x, int y) =>
-            f.Draw(batch, text, new Vector2(origin.X + x, origin.Y + y), size: 1);
+            f.Draw(batch, text, new Vector2(origin.X + x, origin.Y + y), scale: 1);
 
         // The page panel and its background strips.
         Panel(228, 0, 0);

@@ -1,3 +1,10 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using BrileRel.Sim;
+using BrileRel.Sim.Definitions;
+using BrileRel.Sim.Entities;
+
 namespace BrileRel.Client.Ui.Windows;
 
 /// <summary>
@@ -80,7 +87,7 @@ internal sealed class FurnishCorridorWindow : UiWindow
                         _buy(definition);
                     },
                     enabled: balance >= price,
-                    tutorialKey: Tutorial.Lit("buy:" + definition.Id)));
+                    highlight: Tutorial.Lit("buy:" + definition.Id)));
         }
     }
 

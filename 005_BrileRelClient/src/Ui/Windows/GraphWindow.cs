@@ -128,7 +128,7 @@ internal sealed class GraphWindow : UiWindow
             text.Draw(batch, formatted + " " + lineName, new Vector2(area.X + right + 6, top), tint: colour);
         }
     }
-    private WindowCell Toggle(IWindowHost host, int line) => WindowCell.Button(LineName(line), () => _shown[line] = !_shown[line], enabled: true, depressed: _shown[line])
+    private WindowCell Toggle(IWindowHost host, int line) => WindowCell.Button(LineName(line), () => _shown[line] = !_shown[line], enabled: true, highlight: _shown[line])
         .WithTooltip(line == 7
             ? UiText.Get("tooltip.graphs.reputation", "Toggle reputation")
             : OriginalTooltips.Get(host, 178 + line, "Toggle " + Lines[line].Label.ToLowerInvariant()));

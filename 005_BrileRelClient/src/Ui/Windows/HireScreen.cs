@@ -51,7 +51,7 @@ internal sealed class HireScreen
     /// area and its count.
     /// </summary>
     private static readonly (StaffClass Staff, int Sprite, int Y)[] Tabs =
-    [(StaffClass.Doctor, 264, 8), (StaffClass.Nurse, 266, 87), (StaffClass.Porter, 268, 166), (StaffClass.Receptionist, 270, 245)];
+    [(StaffClass.Doctor, 264, 8), (StaffClass.Nurse, 266, 87), (StaffClass.Handyman, 268, 166), (StaffClass.Receptionist, 270, 245)];
 
     /// <summary>
     /// Hit is relative to the button's X and the button row at y 277. Ids must stay apart from

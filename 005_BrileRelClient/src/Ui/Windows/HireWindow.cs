@@ -142,7 +142,7 @@ internal sealed class HireWindow : UiWindow
     {
         StaffClass.Doctor => UiText.Get("brilerel.staff.doctors", "Doctors"),
         StaffClass.Nurse => UiText.Get("brilerel.staff.nurses", "Nurses"),
-        StaffClass.Porter => UiText.Get("brilerel.staff.handymen", "Handymen"),
+        StaffClass.Handyman => UiText.Get("brilerel.staff.handymen", "Handymen"),
         _ => UiText.Get("brilerel.staff.receptionists", "Receptionists"),
     };
 

@@ -49,7 +49,7 @@ internal sealed class HotkeyAssignWindow : UiWindow, IKeyCaptureWindow {
     public override IEnumerable<WindowRow> Rows(IWindowHost host) {
         List<WindowCell> buttons = Panes
             .Select(pane => WindowCell.Button(Translated(pane.Caption), () => ShowPane(pane.Id),
-                selected: pane.Id == _pane) with { Tooltip = Translated(pane.Tooltip) })
+                highlight: pane.Id == _pane) with { Tooltip = Translated(pane.Tooltip) })
             .ToList();
 
         // Pane buttons are laid out three per row; seven panes give rows of 3, 3 and 1.
@@ -60,7 +60,7 @@ internal sealed class HotkeyAssignWindow : UiWindow, IKeyCaptureWindow {
         // always exists.
         foreach ((string title, IReadOnlyList<string> keys) in Panes.First(pane => pane.Id == _pane).Sections) {
             yield return WindowRow.Gap;
-            yield return WindowCell.Line(Translated(title), emphasized: true);
+            yield return WindowCell.Line(Translated(title), highlight: true);
 
             foreach (string action in keys) {
                 // Clicking the binding that is listening cancels the capture. Clicking another
@@ -68,7 +68,7 @@ internal sealed class HotkeyAssignWindow : UiWindow, IKeyCaptureWindow {
                 bool listening = _listening == action;
                 yield return WindowRow.Of(
                     (WindowCell)Label(action), WindowCell.Button(
-                        listening ? "..." : _draft[action]?.ToString().ToUpperInvariant() ?? string.Empty, () => _listening = listening ? null : action, selected: listening));
+                        listening ? "..." : _draft[action]?.ToString().ToUpperInvariant() ?? string.Empty, () => _listening = listening ? null : action, highlight: listening));
             }
         }
 

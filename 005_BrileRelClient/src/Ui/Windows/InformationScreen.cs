@@ -42,7 +42,7 @@ internal sealed class InformationScreen
         // Callers check IsAvailable first; the ! assumes the font is present.
         TextRenderer font = host.Graphics.Font("FONT00V", "MPALETTE")!;
         int lines = paragraphs.Sum(paragraph => MapViewScreen.WrapToWidth(paragraph, TextWidth,
-            text => font.Measure(text).X).Count);
+            text => font.Measure(text).Width).Count);
         // Width stays 330, which is 300 of text plus 15 on each side. Height for 4 lines at 12 px:
         // 15 + 48 + 33 = 96.
         Size = new Point(330, Margin + lines * font.LineHeight + Bottom);
@@ -66,7 +66,7 @@ internal sealed class InformationScreen
         // Wraps with the same width and measure as Measure, so the line count matches the sized
         // height.
         foreach (string paragraph in paragraphs)
-            foreach (string text in MapViewScreen.WrapToWidth(paragraph, TextWidth, t => font.Measure(t).X))
+            foreach (string text in MapViewScreen.WrapToWidth(paragraph, TextWidth, t => font.Measure(t).Width))
             {
                 font.Draw(batch, text, new Vector2(origin.X + Margin, line), 1);
                 line += font.LineHeight;

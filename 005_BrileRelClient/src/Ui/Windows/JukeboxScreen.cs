@@ -37,7 +37,7 @@ internal sealed class JukeboxScreen
     {
         OriginalGraphics? support = host.Graphics;
         return support is not null &&
-            support.Sheet("REQ13V", "MPALETTE", "QDATA", tolerant: true) is not null &&
+            support.Sheet("REQ13V", "MPALETTE", "QDATA", complex: true) is not null &&
             support.Font("FONT01V", "MPALETTE") is not null &&
             support.Font("FONT02V", "MPALETTE") is not null;
     }
@@ -58,7 +58,7 @@ internal sealed class JukeboxScreen
         BrileRel.Client.Audio.BackgroundMusic? music = host.Music;
         OriginalGraphics? support = host.Graphics;
         if (music is null || support is null) return;
-        SpriteAtlas sheet = support.Sheet("REQ13V", "MPALETTE", "QDATA", tolerant: true)!;
+        SpriteAtlas sheet = support.Sheet("REQ13V", "MPALETTE", "QDATA", complex: true)!;
         TextRenderer font = support.Font("FONT01V", "MPALETTE")!;
         TextRenderer italic = support.Font("FONT02V", "MPALETTE")!;
         // Made window-local so the fixed rectangles can be hit-tested directly.

@@ -82,7 +82,7 @@ internal sealed class LevelEndWindow : UiWindow
       EndCriterion.PercentageKilled => ("percentage_killed", "You killed more than %d percent of the patients."),
       EndCriterion.StaffHappiness => ("staff_happiness", "Your average staff happiness fell below %d%."),
       EndCriterion.PatientHappiness => ("patient_happiness", "Your average patient happiness fell below %d%."),
-      EndCriterion.MonthsElapsed => ("months_played", "You didn't meet the level goals within %d months."),
+      EndCriterion.MonthsPlayed => ("months_played", "You didn't meet the level goals within %d months."),
       _ => (string.Empty, string.Empty),
     };
     // An empty key marks a criterion with no sentence, such as NumberCured or HospitalValue, which

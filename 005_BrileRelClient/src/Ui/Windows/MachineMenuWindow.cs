@@ -2,10 +2,8 @@ using System.Globalization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using BrileRel.Client.Cameras;
 using BrileRel.Client.Input;
 using BrileRel.Client.Rendering;
-using BrileRel.Client.Ui.Original;
 using BrileRel.Sim;
 using BrileRel.Sim.Entities;
 using BrileRel.Sim.People;
@@ -245,7 +243,7 @@ internal sealed class MachineMenuWindow : UiWindow
         Rectangle bar = this.ScrollbarBase;
         look.Fill(batch, new Rectangle(origin + bar.Location, bar.Size), ShadowColour);
         var thumb = ScrollbarRange(bar, rows.Count, this.VisibleRows, this._value).Thumb;
-        look.DrawBevel(batch, new Rectangle(origin + thumb.Location, thumb.Size), Background);
+        look.DrawBevel(batch, new Rectangle(origin + thumb.Location, thumb.Size), Background, false);
         Point p = new Point(mouse.X, mouse.Y) - origin;
         // The pressed close image shows only while a press that began on the button is still held
         // over it.
@@ -327,17 +325,17 @@ internal sealed class MachineMenuWindow : UiWindow
         }
     }
     private WindowCell Header(string text, MachineSort sort, string tooltip) =>
-        WindowCell.Button(text, () => this.Sort = sort, selected: this.Sort == sort)
+        WindowCell.Button(text, () => this.Sort = sort, highlight: this.Sort == sort)
             with { Tooltip = tooltip.TrimEnd('.') + ". " + UiText.Get("tooltip.machine_menu.sort", "Click to sort by this value.") };
     public static List<MachineListEntry> List(Simulation simulation, int player, MachineSort sort)
     {
         // This maps a machine id to the handyman assigned to it. Only handymen who are not fired
-        // and are in the Seek, Walk, Queue or Repair phase count. If several target one machine,
+        // and are in the GoingToRepair, WalkingToMachine, WaitingToRepair or Repairing phase count. If several target one machine,
         // the first in entity order wins.
         var assigned = new Dictionary<int, int>();
         foreach (Entity e in simulation.Entities)
             if (e is Humanoid h && h.Behaviour is HandymanBehaviour { TargetId: not 0 } behaviour && !h.IsFired &&
-                behaviour.Phase is HandymanPhase.Seek or HandymanPhase.Walk or HandymanPhase.Queue or HandymanPhase.Repair)
+                behaviour.Phase is HandymanPhase.GoingToRepair or HandymanPhase.WalkingToMachine or HandymanPhase.WaitingToRepair or HandymanPhase.Repairing)
                 assigned.TryAdd(behaviour.TargetId, h.Id);
         var entries = new List<MachineListEntry>();
         foreach (Entity entity in simulation.Entities)

@@ -271,7 +271,7 @@ internal sealed class MachineWindow : UiWindow
             WindowCell.Number(UiText.Format("brilerel.machines.uses_of", "%1% of %2%", Math.Max(0, state.RemainingUses), state.Strength), true));
         if (state.IsBreaking)
         {
-            yield return WindowCell.Line(UiText.Get("brilerel.machines.smoking", "Smoking: it needs a handyman soon."), colour: true);
+            yield return WindowCell.Line(UiText.Get("brilerel.machines.smoking", "Smoking: it needs a handyman soon."), highlight: true);
         }
 
         yield return WindowRow.Gap;

@@ -123,6 +123,6 @@ internal sealed class MainMenuWindow : UiWindow
             with { Tooltip = CorsixText.Get(host, "tooltip.main_menu.exit", "No, no, please don't leave!") });
 
         yield return WindowRow.Gap;
-        yield return WindowCell.Line(CorsixText.Get(host, "main_menu.version", "Version: ") + _version, colour: true);
+        yield return WindowCell.Line(CorsixText.Get(host, "main_menu.version", "Version: ") + _version, highlight: true);
     }
 }

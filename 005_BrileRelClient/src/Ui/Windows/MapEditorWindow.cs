@@ -94,29 +94,29 @@ internal sealed class MapEditorWindow : UiWindow, IKeyCaptureWindow
             count == 1
                 ? UiText.Get("brilerel.map_editor.one_player", "1 player")
                 : UiText.Format("brilerel.map_editor.players", "%1% players", count),
-            () => _tool.Editor.Map.SetPlayerCount(count), selected: players == count))]);
+            () => _tool.Editor.Map.SetPlayerCount(count), highlight: players == count))]);
         yield return WindowRow.Of(
             WindowCell.Button(UiText.Get("map_editor_window.pages.paste", "Paste"),
                 () => Text(EditorMode.Paste), enabled: _tool.Clip is not null,
-                selected: _tool.Mode == EditorMode.Paste),
+                highlight: _tool.Mode == EditorMode.Paste),
             WindowCell.Button(UiText.Get("map_editor_window.pages.delete_wall", "Delete wall"),
-                () => Text(EditorMode.DeleteWall), selected: _tool.Mode == EditorMode.DeleteWall));
+                () => Text(EditorMode.DeleteWall), highlight: _tool.Mode == EditorMode.DeleteWall));
         // Players are numbered from zero here but labelled from one.
         yield return new WindowRow([.. Enumerable.Range(0, 4).Select(player => WindowCell.Button(
             UiText.Get("map_editor_window.pages.camera_" + (player + 1), $"Camera {player + 1}"),
             () => Text(EditorMode.Camera, player), enabled: player < players,
-            selected: _tool.Mode == EditorMode.Camera && _tool.Number == player))]);
+            highlight: _tool.Mode == EditorMode.Camera && _tool.Number == player))]);
         yield return new WindowRow([.. Enumerable.Range(0, 4).Select(player => WindowCell.Button(
             UiText.Get("map_editor_window.pages.heliport_" + (player + 1), $"Heliport {player + 1}"),
             () => Text(EditorMode.Heliport, player), enabled: player < players,
-            selected: _tool.Mode == EditorMode.Heliport && _tool.Number == player))]);
+            highlight: _tool.Mode == EditorMode.Heliport && _tool.Number == player))]);
         // Two rows of five fixed parcels, 0 to 9. Higher parcels come from the typed field, which
         // shows as selected whenever the chosen parcel is 10 or more.
         for (int first = 0; first < 10; first += 5)
             yield return new WindowRow([.. Enumerable.Range(first, 5).Select(parcel => WindowCell.Button(
                 UiText.Format("map_editor_window.pages.parcel", "Parcel %d", parcel),
                 () => Text(EditorMode.Parcel, parcel),
-                selected: _tool.Mode == EditorMode.Parcel && _tool.Number == parcel))]);
+                highlight: _tool.Mode == EditorMode.Parcel && _tool.Number == parcel))]);
         // Clicking toggles the field; while it is open the label shows the digits with a trailing
         // cursor.
         yield return WindowRow.Of(WindowCell.Button(
@@ -124,7 +124,7 @@ internal sealed class MapEditorWindow : UiWindow, IKeyCaptureWindow
                 ? UiText.Format("brilerel.map_editor.parcel_typing", "Parcel: %1%_", _parcelText)
                 : UiText.Format("brilerel.map_editor.set_parcel", "Set parcel: %1%", _parcelText),
             () => _typingParcel = !_typingParcel,
-            selected: _typingParcel || (_tool.Mode == EditorMode.Parcel
+            highlight: _typingParcel || (_tool.Mode == EditorMode.Parcel
                 && _tool.Number >= 10))
             with { Tooltip = UiText.Get("map_editor_window.pages.set_parcel_tooltip", "Type a parcel number and press Return") });
         yield return WindowRow.Of(
@@ -198,7 +198,7 @@ internal sealed class MapEditorWindow : UiWindow, IKeyCaptureWindow
             _page = index;
             // Switching pages clears the tool, so no block from the page left behind stays chosen.
             _tool.Choose(EditorMode.None, null, 0);
-        }, selected: _page == index);
+        }, highlight: _page == index);
 
     /// <summary>Select a text mode — and close the page list, to see the working area.</summary>
     private void Text(EditorMode mode, int number = 0)

@@ -462,8 +462,8 @@ internal sealed class OptionsWindow : UiWindow
     /// </summary>
     private static WindowRow Switch(string label, bool on, Action<bool> set, string? tooltip = null) =>
         WindowRow.Of([new WindowCell(label) { Tooltip = tooltip },
-            WindowCell.Button(UiText.Get("options_window.option_on", "On"), () => set(true), enabled: !on, toggled: on),
-            WindowCell.Button(UiText.Get("options_window.option_off", "Off"), () => set(false), enabled: on, toggled: !on)]);
+            WindowCell.Button(UiText.Get("options_window.option_on", "On"), () => set(true), enabled: !on, highlight: on),
+            WindowCell.Button(UiText.Get("options_window.option_off", "Off"), () => set(false), enabled: on, highlight: !on)]);
 
     /// <summary>
     /// Layout: label, minus, value, plus.

@@ -252,11 +252,11 @@ internal sealed class PatientWindow(int patientId) : UiWindow
     /// <summary>The original patient history lines (diagnosis history / treatment history).</summary>
     private static string History(Simulation simulation, IWindowHost host, TreatmentHistoryEntry entry)
     {
-        // Any kind other than Room or Diagnosed is shown as cured.
+        // Any kind other than Room or Diagnosis is shown as cured.
         return entry.Kind switch
         {
             TreatmentHistoryKind.Room => UiText.RoomName(simulation.Content, entry.Id),
-            TreatmentHistoryKind.Diagnosed => UiText.Format("brilerel.patient.diagnosed", "diagnosed %1%",
+            TreatmentHistoryKind.Diagnosis => UiText.Format("brilerel.patient.diagnosed", "diagnosed %1%",
                 host.Texts?.DiseaseName(entry.Id) ?? entry.Id),
             _ => "cured"
         };
@@ -278,7 +278,7 @@ internal sealed class PatientWindow(int patientId) : UiWindow
     /// another player's hospital. IsDone then closes the window.
     /// </summary>
     private Humanoid? Patient(IWindowHost host) =>
-        host.Simulation.FindEntity(PatientId) is Humanoid { Behaviour: PatientBehaviour { Phase: not PatientPhase.Dead } } humanoid
+        host.Simulation.FindEntity(PatientId) is Humanoid { Behaviour: PatientBehaviour { Phase: not PatientPhase.Dying } } humanoid
         && !humanoid.IsDespawning
         && humanoid.HospitalPlayer == host.Player
             ? humanoid

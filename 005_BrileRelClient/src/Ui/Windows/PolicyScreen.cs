@@ -39,7 +39,7 @@ internal sealed class PolicyScreen
         OriginalGraphics? graphics = host.Graphics;
         return graphics is not null
                && graphics.Picture(Palette) is not null
-               && graphics.Sheet("POL02V", Palette, "QDATA", reserveIndexZero: true) is not null
+               && graphics.Sheet("POL02V", Palette, "QDATA", complex: true) is not null
                && graphics.Font("FONT74V", Palette) is not null
                && graphics.Font("FONT105V", Palette) is not null;
     }
@@ -71,7 +71,7 @@ internal sealed class PolicyScreen
         HospitalPolicies policies = host.Simulation.Hospitals[host.Player].Policies;
 
         batch.Draw(graphics.Picture(Palette)!, origin.ToVector2(), Color.White);
-        SpriteAtlas icons = graphics.Sheet("POL02V", Palette, "QDATA", reserveIndexZero: true)!;
+        SpriteAtlas icons = graphics.Sheet("POL02V", Palette, "QDATA", complex: true)!;
         Rendering.TextRenderer small = graphics.Font("FONT74V", Palette)!;
         Rendering.TextRenderer big = graphics.Font("FONT105V", Palette)!;
         void Text(string text, int x, int y) => big.Draw(batch, text, new Vector2(origin.X + x, origin.Y + y));
@@ -200,21 +200,21 @@ internal sealed class PolicyScreen
         int min = slider.Left;
         int max = slider.Left + slider.Range;
         // The send home knob stops at the guess cure knob, and the converse.
-        if (slider.Policy == PolicyKind.PercentCertainToSendHome)
-            max = SliderX(PolicyKind.PercentCertainBeforeGuess, policies.GuessCure);
-        else if (slider.Policy == PolicyKind.PercentCertainBeforeGuess)
-            min = SliderX(PolicyKind.PercentCertainToSendHome, policies.SendHome);
+        if (slider.Policy == PolicyKind.SendHome)
+            max = SliderX(PolicyKind.GuessCure, policies.GuessCure);
+        else if (slider.Policy == PolicyKind.GuessCure)
+            min = SliderX(PolicyKind.SendHome, policies.SendHome);
         return (min, max);
     }
 
     /// <summary>
-    /// The default arm serves StaffGoToSleepWhenThisTired. Only slider policies are passed in.
+    /// The default arm serves GoToStaffRoom. Only slider policies are passed in.
     /// </summary>
     private static int Value(HospitalPolicies policies, PolicyKind policy) => policy switch
     {
-        PolicyKind.PercentCertainToSendHome => policies.SendHome,
-        PolicyKind.PercentCertainBeforeGuess => policies.GuessCure,
-        PolicyKind.PercentCertainToTerminateProcedure => policies.StopProcedure,
+        PolicyKind.SendHome => policies.SendHome,
+        PolicyKind.GuessCure => policies.GuessCure,
+        PolicyKind.StopProcedure => policies.StopProcedure,
         _ => policies.GoToStaffRoom,
     };
 
@@ -236,10 +236,10 @@ internal sealed class PolicyScreen
     /// </summary>
     private static readonly Slider[] Sliders =
     [
-        new(PolicyKind.PercentCertainToSendHome, 1, 135, 82, 28, 129, 299, 0, 7, "Send home"),
-        new(PolicyKind.PercentCertainBeforeGuess, 2, 119, 82, 44, 129, 299, 0, 6, "Guess cure"),
-        new(PolicyKind.PercentCertainToTerminateProcedure, 3, 210, 92, 28, 124, 299, 1000, 8, "Stop procedure"),
-        new(PolicyKind.StaffGoToSleepWhenThisTired, 3, 285, 92, 28, 149, 250, 0, 9, "Staff room"),
+        new(PolicyKind.SendHome, 1, 135, 82, 28, 129, 299, 0, 7, "Send home"),
+        new(PolicyKind.GuessCure, 2, 119, 82, 44, 129, 299, 0, 6, "Guess cure"),
+        new(PolicyKind.StopProcedure, 3, 210, 92, 28, 124, 299, 1000, 8, "Stop procedure"),
+        new(PolicyKind.GoToStaffRoom, 3, 285, 92, 28, 149, 250, 0, 9, "Staff room"),
     ];
 
     private static readonly Rectangle Close = new(607, 447, 26, 26);

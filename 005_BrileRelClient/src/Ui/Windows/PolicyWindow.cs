@@ -42,14 +42,14 @@ internal sealed class PolicyWindow : UiWindow
         string certainty = OriginalTooltips.Get(host, 233,
             "Patients less certainly diagnosed than this are sent home, those more certain than the guess get the cure");
 
-        yield return WindowCell.Line(UiText.Get("brilerel.policy.diagnosis", "Diagnosis"), bold: true);
-        yield return Slider(host, UiText.Get("brilerel.policy.send_home", "Send home below"), PolicyKind.PercentCertainToSendHome, p.SendHome, Percent(p.SendHome), certainty);
-        yield return Slider(host, UiText.Get("brilerel.policy.guess_cure", "Guess cure from"), PolicyKind.PercentCertainBeforeGuess, p.GuessCure, Percent(p.GuessCure), certainty);
-        yield return Slider(host, UiText.Get("brilerel.policy.stop_procedure", "Stop procedure at"), PolicyKind.PercentCertainToTerminateProcedure, p.StopProcedure, Percent(p.StopProcedure),
+        yield return WindowCell.Line(UiText.Get("brilerel.policy.diagnosis", "Diagnosis"), highlight: true);
+        yield return Slider(host, UiText.Get("brilerel.policy.send_home", "Send home below"), PolicyKind.SendHome, p.SendHome, Percent(p.SendHome), certainty);
+        yield return Slider(host, UiText.Get("brilerel.policy.guess_cure", "Guess cure from"), PolicyKind.GuessCure, p.GuessCure, Percent(p.GuessCure), certainty);
+        yield return Slider(host, UiText.Get("brilerel.policy.stop_procedure", "Stop procedure at"), PolicyKind.StopProcedure, p.StopProcedure, Percent(p.StopProcedure),
             OriginalTooltips.Get(host, 234, "Diagnosis goes on until the doctors are this certain"));
         yield return WindowRow.Gap;
-        yield return WindowCell.Line(UiText.Get("brilerel.menu.staff", "Staff"), bold: true);
-        yield return Slider(host, UiText.Get("brilerel.policy.staff_room", "Staff room when tired"), PolicyKind.StaffGoToSleepWhenThisTired, p.GoToStaffRoom, Percent(p.GoToStaffRoom),
+        yield return WindowCell.Line(UiText.Get("brilerel.menu.staff", "Staff"), highlight: true);
+        yield return Slider(host, UiText.Get("brilerel.policy.staff_room", "Staff room when tired"), PolicyKind.GoToStaffRoom, p.GoToStaffRoom, Percent(p.GoToStaffRoom),
             OriginalTooltips.Get(host, 235, "How tired staff are before they rest in the staff room"));
         yield return WindowRow.Of(
             (WindowCell)UiText.Get("brilerel.policy.staff_leave", "Staff leave their rooms"),
@@ -93,5 +93,5 @@ internal sealed class PolicyWindow : UiWindow
     /// or 0.
     /// </summary>
     private static WindowCell Switch(IWindowHost host, string text, PolicyKind policy, bool current, bool on)
-        => WindowCell.Button(text, () => host.Submit(new SetPolicyCommand(policy, on ? 1 : 0)), enabled: current != on, active: current == on);
+        => WindowCell.Button(text, () => host.Submit(new SetPolicyCommand(policy, on ? 1 : 0)), enabled: current != on, highlight: current == on);
 }

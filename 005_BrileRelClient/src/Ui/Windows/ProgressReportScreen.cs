@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using BrileRel.Client.Maps;
 using BrileRel.Client.Rendering;
-using BrileRel.Client.Ui.Menus;
 using BrileRel.Content;
 using BrileRel.Sim;
 using BrileRel.Sim.Calendar;
@@ -39,14 +38,14 @@ internal sealed class ProgressReportScreen
     /// <summary>Progress icon sheets and sprites.</summary>
     public static (string Sheet, int Sprite) Icon(EndCriterion criterion) => criterion switch
     {
-        EndCriterion.Patients => ("REP02V", 10),
-        EndCriterion.Income => ("REP02V", 11),
-        EndCriterion.Rating => ("REP02V", 12),
-        EndCriterion.Staff => ("REP02V", 13),
-        EndCriterion.Drugs => ("REP02V", 14),
-        EndCriterion.Research => ("REP02V", 15),
-        EndCriterion.Births => ("MPOINTER", 16),
-        EndCriterion.Deaths => ("MPOINTER", 18),
+        EndCriterion.Reputation => ("REP02V", 10),
+        EndCriterion.Balance => ("REP02V", 11),
+        EndCriterion.PercentageCured => ("REP02V", 12),
+        EndCriterion.NumCured => ("REP02V", 13),
+        EndCriterion.PercentageKilled => ("REP02V", 14),
+        EndCriterion.Value => ("REP02V", 15),
+        EndCriterion.StaffHappiness => ("MPOINTER", 16),
+        EndCriterion.PatientHappiness => ("MPOINTER", 18),
         _ => ("FONT04V", 46)
     };
 

@@ -47,7 +47,7 @@ internal sealed class ProgressReportWindow : UiWindow
       // so a target of at least 60 is met at exactly 60.
       bool met = value.HasValue && (goal.AtLeast ? value.Value >= goal.Value : value.Value <= goal.Value);
       string name = Name(goal.Criterion);
-      WindowCell title = new WindowCell(name, onClick: null, warning: false, disabled: entry.IsLoseGoal, hint: CellAlign.Left)
+      WindowCell title = new WindowCell(name, OnClick: null, Highlight: false, Dim: entry.IsLoseGoal, Align: CellAlign.Left)
         .WithTooltip(Tooltip(host, goal.Criterion, entry.IsLoseGoal, goal.Value, value ?? 0m));
       yield return WindowRow.Of(
         title,
@@ -78,9 +78,9 @@ internal sealed class ProgressReportWindow : UiWindow
     EndCriterion.Reputation => UiText.Get("graphs.reputation", "Reputation"),
     EndCriterion.Balance => UiText.Get("brilerel.progress.bank_balance", "Bank balance"),
     EndCriterion.PercentageCured => UiText.Get("brilerel.progress.patients_cured", "Patients cured"),
-    EndCriterion.NumberCured => UiText.Get("brilerel.progress.number_cured", "Number cured"),
+    EndCriterion.NumCured => UiText.Get("brilerel.progress.number_cured", "Number cured"),
     EndCriterion.PercentageKilled => UiText.Get("brilerel.progress.patients_killed", "Patients killed"),
-    EndCriterion.HospitalValue => UiText.Get("bank_manager.hospital_value", "Hospital value"),
+    EndCriterion.Value => UiText.Get("bank_manager.hospital_value", "Hospital value"),
     EndCriterion.StaffHappiness => UiText.Get("brilerel.progress.staff_happiness", "Staff happiness"),
     EndCriterion.PatientHappiness => UiText.Get("brilerel.progress.patient_happiness", "Patient happiness"),
     _ => UiText.Get("brilerel.progress.months_played", "Months played"),
@@ -110,9 +110,9 @@ internal sealed class ProgressReportWindow : UiWindow
     {
       EndCriterion.Reputation => UiText.Format("tooltip.status.reputation", "Your Reputation should not be less than %d. Currently it's %d", goal, current),
       EndCriterion.Balance => UiText.Format("tooltip.status.balance", "Your bank balance should not be less than %d. Currently it's %d", goal, current),
-      EndCriterion.NumberCured => Original(4, "You need to cure %d patients. Currently you have cured %d"),
+      EndCriterion.NumCured => Original(4, "You need to cure %d patients. Currently you have cured %d"),
       EndCriterion.PercentageKilled => Original(5, "You should kill less than %d% of your patients. Currently you have killed %d%"),
-      EndCriterion.HospitalValue => Original(6, "Your hospital should be worth at least %d. Currently it's worth %d"),
+      EndCriterion.Value => Original(6, "Your hospital should be worth at least %d. Currently it's worth %d"),
       EndCriterion.PercentageCured => Original(7,
         "You need to cure %d% of the patients who come to your hospital. Currently you have cured %d%"),
       EndCriterion.StaffHappiness => wantedAbove
@@ -176,7 +176,7 @@ internal sealed class ProgressReportWindow : UiWindow
   /// with their sign, and a plain number for the rest.</summary>
   private static string Format(EndCriterion criterion, decimal value) => criterion switch
   {
-    EndCriterion.Balance or EndCriterion.HospitalValue => Maps.MoneyText.Format((long)value),
+    EndCriterion.Balance or EndCriterion.Value => Maps.MoneyText.Format((long)value),
     EndCriterion.PercentageCured or EndCriterion.PercentageKilled or EndCriterion.StaffHappiness or EndCriterion.PatientHappiness
       => string.Create(CultureInfo.InvariantCulture, $"{(int)value} %"),
     _ => ((long)value).ToString(CultureInfo.InvariantCulture),

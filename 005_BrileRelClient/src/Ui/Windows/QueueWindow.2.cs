@@ -35,6 +35,9 @@ internal sealed class QueueScreen
 
     public QueueScreen(int ownerId) => roomId = ownerId;
 
+    /// <summary>A patient is being dragged out of the row.</summary>
+    public bool IsDragging => dragged is not null;
+
     public static bool IsAvailable(IWindowHost host)
     {
         OriginalGraphics? art = host.Graphics;
@@ -132,6 +135,60 @@ internal sealed class QueueScreen
         }
     }
 
+    /// <summary>
+    /// The dialog (sprite 364), a held button pressed (365 smaller, 366 larger, 367 close), the
+    /// four counters, and the patients standing along the row: the hovered one steps Gap pixels
+    /// right and those after it twice that, the dragged one follows the pointer.
+    /// </summary>
+    public void Draw(SpriteBatch batch, IWindowHost host, Point origin, MouseState mouse)
+    {
+        HumanoidQueue? queue = QueueWindow.QueueOf(host.Simulation, roomId);
+        if (queue is null) return;
+        // IsAvailable is checked before the window draws this screen.
+        SpriteAtlas sheet = host.Graphics!.Sheet("REQ06V", "MPALETTE", "QDATA")!;
+        TextRenderer font = host.Graphics.Font("FONT01V", "MPALETTE")!;
+        Point local = new Point(mouse.X, mouse.Y) - origin;
+        bool down = mouse.LeftButton == ButtonState.Pressed;
+        sheet.Draw(batch, 364, origin.X, origin.Y, Color.White);
+        if (down && pressed == "smaller" && Smaller.Contains(local)) sheet.Draw(batch, 365, origin.X + Smaller.X, origin.Y + Smaller.Y, Color.White);
+        if (down && pressed == "larger" && Larger.Contains(local)) sheet.Draw(batch, 366, origin.X + Larger.X, origin.Y + Larger.Y, Color.White);
+        if (down && pressed == "close" && Close.Contains(local)) sheet.Draw(batch, 367, origin.X + Close.X, origin.Y + Close.Y, Color.White);
+
+        // Each counter's label sits at the left of its box and its figure in the column between
+        // the two size buttons, x 114 to 144.
+        (string Label, int Value, int Y)[] counters =
+        [
+            (UiText.Get("queue_window.num_in_queue", "Queue size"), queue.Count, 19),
+            (UiText.Get("queue_window.num_expected", "Expected"), Expected(host.Simulation, queue), 43),
+            (UiText.Get("queue_window.num_entered", "Visitors"), queue.VisitorCount, 66),
+            (UiText.Get("queue_window.max_queue_size", "Max size"), queue.MaxSize, 91),
+        ];
+        foreach ((string label, int value, int y) in counters)
+        {
+            font.Draw(batch, label, new Vector2(origin.X + 20, origin.Y + y));
+            string figure = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            font.Draw(batch, figure, new Vector2(origin.X + 114 + (30 - font.Measure(figure).Width) / 2, origin.Y + y));
+        }
+
+        var members = Members(host.Simulation, queue);
+        int spacing = Spacing(members.Count, hovered is not null), shift = 0;
+        for (int index = 0; index < members.Count; index++)
+        {
+            Humanoid member = members[index];
+            if (dragged is { } drag && drag.Id == member.Id) continue;
+            int x = RowX + index * spacing + shift;
+            if (member.Id == hovered)
+            {
+                x += Gap;
+                shift = 2 * Gap;
+            }
+            host.DrawIdle(batch, member, origin + new Point(x, RowY));
+        }
+
+        if (dragged is { } held && host.Simulation.FindEntity(held.Id) is Humanoid carried)
+            host.DrawIdle(batch, carried, new Point(mouse.X, mouse.Y));
+    }
+
     public static string? Tooltip(IWindowHost host, Point local)
     {
         string Tip(int index, string fallback) => OriginalTooltips.Get(host, index, fallback);
@@ -214,7 +271,7 @@ internal sealed class QueuePopupWindow(int patientId, Point at) : UiWindow
     /// exists. The popup therefore ends once the patient is gone or has left the waiting, queueing
     /// and reception phases.
     /// </summary>
-    public override bool IsDone(IWindowHost host) => host.Simulation.FindEntity(PatientId) is Humanoid { Behaviour: PatientBehaviour { Phase: PatientPhase.WaitingPeriod or PatientPhase.InQueue or PatientPhase.Receptioned or PatientPhase.Receptioning } } == false;
+    public override bool IsDone(IWindowHost host) => host.Simulation.FindEntity(PatientId) is Humanoid { Behaviour: PatientBehaviour { Phase: PatientPhase.Waiting or PatientPhase.InDoorQueue or PatientPhase.InReceptionQueue or PatientPhase.WalkingToReception } } == false;
 
     public override void DrawFullscreen(SpriteBatch batch, IWindowHost host, Point origin, MouseState mouse)
     {
@@ -268,17 +325,17 @@ internal sealed class CheatsWindow : UiWindow
     {
         Hospital hospital = host.Simulation.Hospitals[host.Player];
         // The first line reflects hospital.Cheated as read each time the rows are built.
-        yield return hospital.Cheated ? WindowCell.Line(UiText.Get("cheats_window.cheated.yes", "This hospital has cheated."), enabled: false, indented: true) : WindowCell.Line(UiText.Get("brilerel.cheats.marked", "Cheats are marked on the hospital once used."));
-        yield return WindowRow.Of(Cheat(host, UiText.Get("cheats_window.cheats.money", "Money +$10,000"), CheatKind.AddMoney), Cheat(host, UiText.Get("cheats_window.cheats.all_research", "All research"), CheatKind.ResearchEverything), Cheat(host, UiText.Get("cheats_window.cheats.create_patient", "Create patient"), CheatKind.CreatePatient));
-        yield return WindowRow.Of(Cheat(host, UiText.Get("cheats_window.cheats.vip", "VIP"), CheatKind.CreateVip), Cheat(host, UiText.Get("cheats_window.cheats.emergency", "Emergency"), CheatKind.CreateEmergency), Cheat(host, UiText.Get("cheats_window.cheats.epidemic", "Epidemic"), CheatKind.CreateEpidemic));
-        yield return WindowRow.Of(Cheat(host, UiText.Get("cheats_window.cheats.earthquake", "Earthquake"), CheatKind.CreateEarthquake), Cheat(host, UiText.Get("cheats_window.cheats.toggle_earthquake", "Earthquakes on/off"), CheatKind.ToggleEarthquakes), Cheat(host, UiText.Get("cheats_window.cheats.toggle_epidemic", "Epidemics on/off"), CheatKind.ToggleEpidemics));
+        yield return hospital.Cheated ? WindowCell.Line(UiText.Get("cheats_window.cheated.yes", "This hospital has cheated."), dim: true) : WindowCell.Line(UiText.Get("brilerel.cheats.marked", "Cheats are marked on the hospital once used."));
+        yield return WindowRow.Of(Cheat(host, UiText.Get("cheats_window.cheats.money", "Money +$10,000"), CheatKind.Money), Cheat(host, UiText.Get("cheats_window.cheats.all_research", "All research"), CheatKind.AllResearch), Cheat(host, UiText.Get("cheats_window.cheats.create_patient", "Create patient"), CheatKind.CreatePatient));
+        yield return WindowRow.Of(Cheat(host, UiText.Get("cheats_window.cheats.vip", "VIP"), CheatKind.Vip), Cheat(host, UiText.Get("cheats_window.cheats.emergency", "Emergency"), CheatKind.Emergency), Cheat(host, UiText.Get("cheats_window.cheats.epidemic", "Epidemic"), CheatKind.Epidemic));
+        yield return WindowRow.Of(Cheat(host, UiText.Get("cheats_window.cheats.earthquake", "Earthquake"), CheatKind.Earthquake), Cheat(host, UiText.Get("cheats_window.cheats.toggle_earthquake", "Earthquakes on/off"), CheatKind.ToggleEarthquakes), Cheat(host, UiText.Get("cheats_window.cheats.toggle_epidemic", "Epidemics on/off"), CheatKind.ToggleEpidemics));
         yield return WindowRow.Of(Cheat(host, UiText.Get("cheats_window.cheats.increase_prices", "Prices +50 %"), CheatKind.IncreasePrices), Cheat(host, UiText.Get("cheats_window.cheats.decrease_prices", "Prices -50 %"), CheatKind.DecreasePrices), Cheat(host, UiText.Get("cheats_window.cheats.max_reputation", "Max reputation"), CheatKind.MaxReputation));
-        yield return WindowRow.Of(Cheat(host, UiText.Get("cheats_window.cheats.reset_death_count", "Reset deaths"), CheatKind.ResetDeaths), Cheat(host, UiText.Get("cheats_window.cheats.end_month", "End month"), CheatKind.EndMonth), Cheat(host, UiText.Get("cheats_window.cheats.end_year", "End year"), CheatKind.EndYear));
+        yield return WindowRow.Of(Cheat(host, UiText.Get("cheats_window.cheats.reset_death_count", "Reset deaths"), CheatKind.ResetDeathCount), Cheat(host, UiText.Get("cheats_window.cheats.end_month", "End month"), CheatKind.EndMonth), Cheat(host, UiText.Get("cheats_window.cheats.end_year", "End year"), CheatKind.EndYear));
         // Toggle labels read ActiveCheats when the rows are built, so the on/off text follows the
         // hospital's state.
-        yield return WindowRow.Of(Toggle(host, UiText.Get("brilerel.cheats.roujin", "Roujin's challenge"), CheatKind.ToggleRoujin, hospital.ActiveCheats.HasFlag(ToggleCheats.Roujin)), Toggle(host, UiText.Get("brilerel.cheats.no_rest", "No rest"), CheatKind.ToggleNoRest, hospital.ActiveCheats.HasFlag(ToggleCheats.NoRest)), Toggle(host, UiText.Get("brilerel.cheats.queue_jump", "Queue jump"), CheatKind.ToggleAlwaysFrontOfQueue, hospital.ActiveCheats.HasFlag(ToggleCheats.QueueJump)));
-        yield return WindowRow.Of(Toggle(host, UiText.Get("brilerel.cheats.super_doctors", "Super doctors"), CheatKind.ToggleDrSkill, hospital.ActiveCheats.HasFlag(ToggleCheats.SuperDoctors)), Cheat(host, UiText.Get("cheats_window.cheats.win_level", "Win level"), CheatKind.WinLevel), Cheat(host, UiText.Get("cheats_window.cheats.lose_level", "Lose level"), CheatKind.LoseLevel));
-        yield return WindowRow.Of(Cheat(host, UiText.Get("cheats_window.cheats.repair_all_machines", "Repair all machines"), CheatKind.RepairAllMachines), Toggle(host, UiText.Get("cheats_window.cheats.toggle_invulnerable_machines", "Invulnerable machines"), CheatKind.ToggleInvulnerableMachines, hospital.ActiveCheats.HasFlag(ToggleCheats.InvulnerableMachines)), Cheat(host, UiText.Get("cheats_window.cheats.show_infected", "Show infected"), CheatKind.ShowAllInfection));
+        yield return WindowRow.Of(Toggle(host, UiText.Get("brilerel.cheats.roujin", "Roujin's challenge"), CheatKind.ToggleSpawnRate, hospital.ActiveCheats.HasFlag(ToggleCheats.SpawnRate)), Toggle(host, UiText.Get("brilerel.cheats.no_rest", "No rest"), CheatKind.ToggleNoRest, hospital.ActiveCheats.HasFlag(ToggleCheats.NoRest)), Toggle(host, UiText.Get("brilerel.cheats.queue_jump", "Queue jump"), CheatKind.ToggleQueueJump, hospital.ActiveCheats.HasFlag(ToggleCheats.QueueJump)));
+        yield return WindowRow.Of(Toggle(host, UiText.Get("brilerel.cheats.super_doctors", "Super doctors"), CheatKind.ToggleSuperDoctor, hospital.ActiveCheats.HasFlag(ToggleCheats.SuperDoctor)), Cheat(host, UiText.Get("cheats_window.cheats.win_level", "Win level"), CheatKind.WinLevel), Cheat(host, UiText.Get("cheats_window.cheats.lose_level", "Lose level"), CheatKind.LoseLevel));
+        yield return WindowRow.Of(Cheat(host, UiText.Get("cheats_window.cheats.repair_all_machines", "Repair all machines"), CheatKind.RepairAllMachines), Toggle(host, UiText.Get("cheats_window.cheats.toggle_invulnerable_machines", "Invulnerable machines"), CheatKind.ToggleInvulnerableMachines, hospital.ActiveCheats.HasFlag(ToggleCheats.InvulnerableMachines)), Cheat(host, UiText.Get("cheats_window.cheats.show_infected", "Show infected"), CheatKind.ShowInfected));
     }
 
     /// <summary>
@@ -286,14 +343,14 @@ internal sealed class CheatsWindow : UiWindow
     /// </summary>
     internal static string Tooltip(CheatKind cheat) => cheat switch
     {
-        CheatKind.AddMoney => UiText.Get("tooltip.cheats_window.cheats.money", "Adds $10,000 to your bank balance"),
-        CheatKind.ResearchEverything => UiText.Get("tooltip.cheats_window.cheats.all_research", "Completes all research"),
-        CheatKind.CreateEmergency => UiText.Get("tooltip.cheats_window.cheats.emergency", "Creates an emergency"),
-        CheatKind.CreateVip => UiText.Get("tooltip.cheats_window.cheats.vip", "Creates a VIP"),
+        CheatKind.Money => UiText.Get("tooltip.cheats_window.cheats.money", "Adds $10,000 to your bank balance"),
+        CheatKind.AllResearch => UiText.Get("tooltip.cheats_window.cheats.all_research", "Completes all research"),
+        CheatKind.Emergency => UiText.Get("tooltip.cheats_window.cheats.emergency", "Creates an emergency"),
+        CheatKind.Vip => UiText.Get("tooltip.cheats_window.cheats.vip", "Creates a VIP"),
         CheatKind.ToggleEarthquakes => UiText.Get("tooltip.cheats_window.cheats.toggle_earthquake", "Toggle earthquakes"),
-        CheatKind.CreateEarthquake => UiText.Get("tooltip.cheats_window.cheats.earthquake", "Creates an earthquake"),
+        CheatKind.Earthquake => UiText.Get("tooltip.cheats_window.cheats.earthquake", "Creates an earthquake"),
         CheatKind.ToggleEpidemics => UiText.Get("tooltip.cheats_window.cheats.toggle_epidemic", "Toggle whether epidemics can happen"),
-        CheatKind.CreateEpidemic => UiText.Get("tooltip.cheats_window.cheats.epidemic", "Creates a contagious patient who may cause an epidemic to happen"),
+        CheatKind.Epidemic => UiText.Get("tooltip.cheats_window.cheats.epidemic", "Creates a contagious patient who may cause an epidemic to happen"),
         CheatKind.CreatePatient => UiText.Get("tooltip.cheats_window.cheats.create_patient", "Creates a Patient at the map border"),
         CheatKind.EndMonth => UiText.Get("tooltip.cheats_window.cheats.end_month", "Jumps to the end of the month"),
         CheatKind.EndYear => UiText.Get("tooltip.cheats_window.cheats.end_year", "Jumps to the end of the year"),
@@ -301,15 +358,15 @@ internal sealed class CheatsWindow : UiWindow
         CheatKind.WinLevel => UiText.Get("tooltip.cheats_window.cheats.win_level", "Win the current level"),
         CheatKind.IncreasePrices => UiText.Get("tooltip.cheats_window.cheats.increase_prices", "Increase all prices by 50% (max. 200%)"),
         CheatKind.DecreasePrices => UiText.Get("tooltip.cheats_window.cheats.decrease_prices", "Decrease all prices by 50% (min. 50%)"),
-        CheatKind.ResetDeaths => UiText.Get("tooltip.cheats_window.cheats.reset_death_count", "Reset the hospital death count to zero"),
+        CheatKind.ResetDeathCount => UiText.Get("tooltip.cheats_window.cheats.reset_death_count", "Reset the hospital death count to zero"),
         CheatKind.MaxReputation => UiText.Get("tooltip.cheats_window.cheats.max_reputation", "Set the hospital reputation to the maximum"),
         CheatKind.RepairAllMachines => UiText.Get("tooltip.cheats_window.cheats.repair_all_machines", "Repairs all machines in the hospital"),
         CheatKind.ToggleInvulnerableMachines => UiText.Get("tooltip.cheats_window.cheats.toggle_invulnerable_machines", "Toggle whether machines wear down when used"),
-        CheatKind.ShowAllInfection => UiText.Get("tooltip.cheats_window.cheats.show_infected", "Shows all infected patients' contagious icon"),
-        CheatKind.ToggleRoujin => UiText.Get("brilerel.cheats.roujin_tooltip", "Toggle Roujin's challenge: many more patients arrive"),
+        CheatKind.ShowInfected => UiText.Get("tooltip.cheats_window.cheats.show_infected", "Shows all infected patients' contagious icon"),
+        CheatKind.ToggleSpawnRate => UiText.Get("brilerel.cheats.roujin_tooltip", "Toggle Roujin's challenge: many more patients arrive"),
         CheatKind.ToggleNoRest => UiText.Get("brilerel.cheats.no_rest_tooltip", "Toggle whether staff never get tired"),
-        CheatKind.ToggleAlwaysFrontOfQueue => UiText.Get("brilerel.cheats.queue_jump_tooltip", "Toggle whether new patients go to the front of every queue"),
-        CheatKind.ToggleDrSkill => UiText.Get("brilerel.cheats.super_doctors_tooltip", "Toggle whether doctors have the best skills"),
+        CheatKind.ToggleQueueJump => UiText.Get("brilerel.cheats.queue_jump_tooltip", "Toggle whether new patients go to the front of every queue"),
+        CheatKind.ToggleSuperDoctor => UiText.Get("brilerel.cheats.super_doctors_tooltip", "Toggle whether doctors have the best skills"),
         _ => cheat.ToString(),
     };
 

@@ -67,7 +67,7 @@ internal sealed class RoomEditScreen
     {
         var simulation = host.Simulation;
         var lines = _tool.Missing(simulation)
-            .Select(missing => (definition: simulation.Content.FindObject(missing.Object), missing.Count))
+            .Select(missing => (definition: simulation.Content.FindObject(missing.ObjectType), Count: missing.Missing))
             .Where(line => line.definition is not null)
             .Select(line => (line.definition!, line.Count))
             .ToList();

@@ -1,3 +1,9 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using BrileRel.Sim;
+using BrileRel.Sim.Definitions;
+
 namespace BrileRel.Client.Ui.Windows;
 
 /// <summary>
@@ -99,7 +105,7 @@ internal sealed class RoomEditWindow : UiWindow
         if (extras is not null && extras.Count > 0)
         {
             yield return WindowRow.Gap;
-            yield return WindowCell.Line(UiText.Get("brilerel.build.buy_more", "Buy more:"), dimmed: true);
+            yield return WindowCell.Line(UiText.Get("brilerel.build.buy_more", "Buy more:"), dim: true);
             Sim.Research.ResearchDepartment research = simulation.Hospitals[host.Player].Research;
             // Extra names that FindObject cannot match drop out here, along with any that research
             // holds back.
@@ -137,7 +143,7 @@ internal sealed class RoomEditWindow : UiWindow
                 () => _press(BuildButton.Confirm), _tool.CanConfirm(simulation), Tutorial.Lit("confirm")),
             WindowCell.Button(
                 _tool.IsPickingUp ? UiText.Get("brilerel.build.stop_picking_up", "Stop picking up") : UiText.Get("tooltip.staff_window.pick_up", "Pick up"),
-                () => _press(BuildButton.PickUp), enabled: true, raised: _tool.IsPickingUp),
+                () => _press(BuildButton.PickUp), enabled: true, highlight: _tool.IsPickingUp),
             WindowCell.Button(UiText.Get("brilerel.build.take_down", "Take down"), () => _press(BuildButton.Back))
             );
     }

@@ -89,9 +89,9 @@ internal sealed class SaveLoadWindow(SaveGameStore store, bool saving,
             ? UiText.Get("save_game_window.save_button", "Save")
             : UiText.Get("load_game_window.load_button", "Load");
         return _browser.Panels(caption, saving, _name, _typing, button,
-            onLeft: () => host.Close(this),
-            onRight: () => Confirm(host),
-            onTyping: () => _typing = !_typing);
+            back: () => host.Close(this),
+            ok: () => Confirm(host),
+            startTyping: () => _typing = !_typing);
     }
 
     private void Confirm(IWindowHost host)
@@ -109,8 +109,8 @@ internal sealed class SaveLoadWindow(SaveGameStore store, bool saving,
             return;
         }
         if (saving)
-            host.Open(new InformationWindow(UiText.Get("save_game_window.missing_filename",
-                "Please enter the name of the new save or select the save to overwrite.")));
+            host.Open(new InformationWindow([UiText.Get("save_game_window.missing_filename",
+                "Please enter the name of the new save or select the save to overwrite.")]));
     }
 
     private void Choose(IWindowHost host, string path)
@@ -198,7 +198,7 @@ internal sealed class SaveLoadWindow(SaveGameStore store, bool saving,
             yield return WindowRow.Of(WindowCell.Button(
                 _typing ? "Name: " + _name + "_" :
                 _name.Length > 0 ? "Name: " + _name + " (click to edit, Return to save)" : "Type a name for a new save",
-                () => _typing = !_typing, enabled: true, selected: _typing));
+                () => _typing = !_typing, enabled: true, highlight: _typing));
 
             GameDate date = host.Simulation.Date;
             // For example, with the default text, year 1 month 3 day 5 gives "Year 1 month 3 day

@@ -81,12 +81,12 @@ internal sealed class SettingsDialog(
             yield return WindowRow.Of(
                 new WindowCell(setting.Label),
                 WindowCell.Button(setting.Value, () => setting.Change(1),
-                    primary: true, accent: setting.On) with
+                    highlight: setting.On) with
                 { Tooltip = setting.Tooltip });
         }
         yield return WindowRow.Gap;
         yield return WindowRow.Of(Navigation(host)
-            .Select(nav => WindowCell.Button(nav.Label, nav.Click, primary: true)
+            .Select(nav => WindowCell.Button(nav.Label, nav.Click)
                 with
             { Tooltip = nav.Tooltip })
             .ToArray());
@@ -435,7 +435,7 @@ internal sealed class SettingsDialog(
     /// default.</summary>
     private GameConfig NextFont(LanguageFontChoices choices, int step)
     {
-        List<string?> choices2 = [null, .. choices.Fonts.Select(choice => choice.Path)];
+        List<string?> choices2 = [null, .. choices.Fonts.Select(choice => choice.File)];
         string? chosen = Config.LanguageFont([Config.Language]);
         int index = choices2.FindIndex(path =>
             string.Equals(path, chosen, StringComparison.OrdinalIgnoreCase));
@@ -452,7 +452,7 @@ internal sealed class SettingsDialog(
             // The face's own name when the language offers it, its file name
             // otherwise.
             string? chosen = choices.Fonts
-                .FirstOrDefault(choice => string.Equals(choice.Path, path,
+                .FirstOrDefault(choice => string.Equals(choice.File, path,
                     StringComparison.OrdinalIgnoreCase))
                 .Name;
             return chosen ?? Path.GetFileNameWithoutExtension(path);

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrileRel.Content.Localization;
 using BrileRel.Sim;
 using BrileRel.Sim.Entities;
-using BrileRel.Sim.Messages;
 using BrileRel.Sim.People;
 using BrileRel.Sim.Staff;
 

@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using BrileRel.Client.Rendering;
+using BrileRel.Sim.Commands;
 using BrileRel.Sim.Entities;
 using BrileRel.Sim.Staff;
 
@@ -25,7 +26,7 @@ internal sealed class StaffManagementScreen
     private static readonly Color PortraitBack = new(210, 255, 255);
     private static readonly Color Red = new(221, 83, 0);
     private static readonly (Specialism Kind, int X, int Empty, int Full)[] Specialisms =
-        [(Specialism.Crisis, 188, 17, 20), (Specialism.Critical, 228, 18, 21), (Specialism.Intensive, 268, 19, 22)];
+        [(Specialism.Surgeon, 188, 17, 20), (Specialism.Psychiatrist, 228, 18, 21), (Specialism.Researcher, 268, 19, 22)];
 
     const string Palette = "STAFF01V";
     string? _pressed;
@@ -44,7 +45,7 @@ internal sealed class StaffManagementScreen
         // Draw uses these assets with the null-forgiving operator, so it needs this check to have
         // passed first.
         return graphics is not null && graphics.Picture(Palette) is not null
-            && graphics.Sheet("STAFF02V", Palette, "QDATA", quarter: true) is not null
+            && graphics.Sheet("STAFF02V", Palette, "QDATA", complex: true) is not null
             && graphics.Font("FONT01V", Palette) is not null
             && graphics.Font("FONT02V", Palette) is not null;
     }
@@ -198,7 +199,7 @@ internal sealed class StaffManagementScreen
     public void Draw(SpriteBatch batch, IWindowHost host, Point origin, MouseState mouse)
     {
         OriginalGraphics graphics = host.Graphics!;
-        SpriteAtlas? sheet = graphics.Sheet("STAFF02V", Palette, "QDATA", quarter: true);
+        SpriteAtlas? sheet = graphics.Sheet("STAFF02V", Palette, "QDATA", complex: true);
         var compact = graphics.Font("FONT01V", Palette)!;
         var small = graphics.Font("FONT02V", Palette)!;
         Point local = new(mouse.X, mouse.Y);
@@ -367,6 +368,79 @@ internal sealed class StaffManagementScreen
         }
     }
 
+    /// <summary>Handles the pointer: presses arm a button, releases on the same button act, a
+    /// click on a row selects that person and one on a column heading orders by it.</summary>
+    public void Mouse(IWindowHost host, UiWindow window, Point local, MouseState mouse, MouseState previous)
+    {
+        List<Humanoid> category = List(host);
+        Humanoid? chosen = category.FirstOrDefault(h => h.Id == Selected);
+        _hovered = RowAt(local, category.Count);
+        if (mouse.LeftButton == ButtonState.Pressed && previous.LeftButton == ButtonState.Released)
+        {
+            _pressed = ButtonAt(local, chosen is not null);
+            if (_pressed is null && _hovered is { } row)
+            {
+                Selected = category[(Page - 1) * RowsPerPage + row].Id;
+                host.PlaySound("selectx.wav");
+            }
+            else if (_pressed is null && local.Y is >= 51 and <= 75)
+            {
+                StaffOrder? order = local.X switch
+                {
+                    >= 321 and <= 421 => StaffOrder.Morale,
+                    >= 426 and <= 526 => StaffOrder.Tiredness,
+                    >= 530 and <= 629 => StaffOrder.Skill,
+                    _ => null,
+                };
+                if (order is { } column) OrderBy(column);
+            }
+
+            return;
+        }
+
+        if (mouse.LeftButton != ButtonState.Released || previous.LeftButton != ButtonState.Pressed) return;
+        string? pressed = _pressed;
+        _pressed = null;
+        // A release over a different button, or over none, cancels the press.
+        if (pressed is null || pressed != ButtonAt(local, chosen is not null)) return;
+        switch (pressed)
+        {
+            case "close":
+                host.PlaySound("no4.wav");
+                host.Close(window);
+                break;
+            case "up":
+                Scroll(category.Count, -1);
+                break;
+            case "down":
+                Scroll(category.Count, 1);
+                break;
+            case "bonus" when chosen is not null:
+                host.Submit(new PayBonusCommand(chosen.Id));
+                host.PlaySound("cashreg.wav");
+                break;
+            case "raise" when chosen is not null:
+                host.Submit(new IncreaseSalaryCommand(chosen.Id));
+                host.PlaySound("bonusal2.wav");
+                break;
+            case "sack" when chosen is not null:
+                host.PlaySound("selectx.wav");
+                host.Open(new ConfirmWindow(host.Texts?.Named("confirmation.sack_staff") ??
+                    "Are you sure you want to sack this member of staff?", () =>
+                        host.Submit(new FireStaffCommand(chosen.Id))));
+                break;
+            case "view" when chosen is not null:
+                host.PlaySound("selectx.wav");
+                host.Close(window);
+                host.CenterOn(chosen.Tile);
+                break;
+            case ['t', 'a', 'b', var digit]:
+                host.PlaySound("selectx.wav");
+                SetCategory(StaffClasses.HireOrder[digit - '0']);
+                break;
+        }
+    }
+
     /// <summary>Returns the original tooltip for a local screen position.</summary>
     public string? Tooltip(IWindowHost host, Point local)
     {
@@ -409,7 +483,7 @@ internal sealed class StaffManagementScreen
                 if (progress > 0 && (progress >= 1m || !describe.IsConsultant)
                     && new Rectangle(x, 408, 40, 52).Contains(local))
                 {
-                    int name = kind switch { Specialism.Crisis => 64, Specialism.Critical => 65, _ => 66 };
+                    int name = kind switch { Specialism.Surgeon => 64, Specialism.Psychiatrist => 65, _ => 66 };
                     if (progress < 1m)
                     {
                         // Fills in a printf-style string. Progress 0.456 gives "45% trained", and

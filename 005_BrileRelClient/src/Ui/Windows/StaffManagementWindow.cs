@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using BrileRel.Client.Maps;
-using BrileRel.Client.Ui.Screens;
 using BrileRel.Sim.Commands;
 using BrileRel.Sim.Entities;
 using BrileRel.Sim.Staff;
@@ -68,7 +67,7 @@ internal sealed class StaffManagementWindow : UiWindow
                     _selected = null;
                     _confirmFire = null;
                 },
-                highlighted: staffClass == _category)).ToList());
+                highlight: staffClass == _category)).ToList());
         yield return WindowRow.Gap;
         yield return WindowRow.Of(
             UiText.Get("brilerel.staff.name", "Name"),
@@ -89,11 +88,11 @@ internal sealed class StaffManagementWindow : UiWindow
             // The last column shows "+amount" for a priced rise request, "!" for a request with no
             // amount, and stays blank otherwise.
             yield return WindowRow.Of(
-                WindowCell.Button(StaffLabels.Name(host, staff), () => Select(host, staff.Id), highlighted: selected),
-                WindowCell.Number(MoneyText.Format(profile.Wage), highlighted: selected),
-                WindowCell.Number(StaffLabels.Skill(profile), highlighted: selected),
-                WindowCell.Number(StaffLabels.Percent(staff.Fatigue), highlighted: selected),
-                WindowCell.Number(StaffLabels.Percent(staff.Happiness), highlighted: selected),
+                WindowCell.Button(StaffLabels.Name(host, staff), () => Select(host, staff.Id), highlight: selected),
+                WindowCell.Number(MoneyText.Format(profile.Wage), highlight: selected),
+                WindowCell.Number(StaffLabels.Skill(profile), highlight: selected),
+                WindowCell.Number(StaffLabels.Percent(staff.Fatigue), highlight: selected),
+                WindowCell.Number(StaffLabels.Percent(staff.Happiness), highlight: selected),
                 new WindowCell(StaffLabels.Abilities(profile), null, false, selected, CellAlign.Left, false),
                 new WindowCell(
                     staff.RaiseRequest > 0 ? "+" + MoneyText.Format(staff.RaiseRequest) :
@@ -102,7 +101,7 @@ internal sealed class StaffManagementWindow : UiWindow
 
         if (members.Count == 0)
             yield return WindowCell.Line(UiText.Get("brilerel.staff.none_hired", "None hired."),
-                highlighted: true);
+                highlight: true);
         yield return WindowRow.Gap;
 
         // The card beneath the list follows the selection, like the original panel.
@@ -110,7 +109,7 @@ internal sealed class StaffManagementWindow : UiWindow
         if (chosen is null)
         {
             yield return WindowCell.Line(UiText.Get("brilerel.staff.choose_hint", "Click a name to choose a member of staff."),
-                highlighted: true);
+                highlight: true);
             yield break;
         }
 

@@ -90,18 +90,18 @@ internal sealed partial class StaffRiseWindow : UiWindow
 
         // Resigning and being poached have lines of their own, so no excuse is drawn for them and
         // _text may stay -1.
-        if (_text < 0 && staff.RaiseReason is not (RaiseReason.Resigning or RaiseReason.QuittingJob))
+        if (_text < 0 && staff.RaiseReason is not (RaiseReason.DefiniteQuit or RaiseReason.Poached))
         {
             int[] excuses = staff.RaiseReason switch
             {
-                RaiseReason.BackLogging or RaiseReason.StormsOut => [0],
-                RaiseReason.CleaningStyle => [2, 4, 5],
+                RaiseReason.TiredRise or RaiseReason.TiredPayment => [0],
+                RaiseReason.Payment => [2, 4, 5],
                 _ => [1, 2, 3, 4, 5],
             };
 
             // The excuse is drawn once and kept in _text, so the sentence stays the same from
-            // frame to frame and between the sheet and the plain rows. Backlogging and storming
-            // out always use excuse 0, and the cleaning complaint picks 2, 4 or 5.
+            // frame to frame and between the sheet and the plain rows. The tired requests always
+            // use excuse 0, and a plain payment request picks 2, 4 or 5.
             _text = excuses[System.Random.Shared.Next(excuses.Length)];
         }
 
@@ -110,9 +110,9 @@ internal sealed partial class StaffRiseWindow : UiWindow
         // is out of range. The general line gets the rise and then the new total.
         string complaint = staff.RaiseReason switch
         {
-            RaiseReason.Resigning => host.Texts?.String(3, 3) ??
+            RaiseReason.DefiniteQuit => host.Texts?.String(3, 3) ??
                 "That's it, I'm leaving. I've had enough of this place.",
-            RaiseReason.QuittingJob => FormatLua(host.Texts?.String(3, 10) ?? "I've been offered %d by %s. Match it or I'm off.",
+            RaiseReason.Poached => FormatLua(host.Texts?.String(3, 10) ?? "I've been offered %d by %s. Match it or I'm off.",
                 wage + Amount,
                 staff.PoachedBy >= 0 && staff.PoachedBy < host.Simulation.Hospitals.Count
                     ? host.Simulation.Hospitals[staff.PoachedBy].Name : string.Empty),
@@ -130,13 +130,13 @@ internal sealed partial class StaffRiseWindow : UiWindow
     /// <returns>The offer, wearing its money amount.</returns>
     public static string Offer(StaffPerson staff)
     {
-        // Storming out and the cleaning complaint ask for a one-off payment, not a lasting rise.
-        // Resigning carries no amount.
+        // A tired payment and a poacher's offer are paid once, not a lasting rise (the Sim's
+        // IsOneOffPayment). Resigning carries no amount.
         return staff.RaiseReason switch
         {
-            RaiseReason.StormsOut or RaiseReason.CleaningStyle => UiText.Format("brilerel.staff.asks_payment", "Asks for a one-off payment of %1%",
+            RaiseReason.TiredPayment or RaiseReason.Poached => UiText.Format("brilerel.staff.asks_payment", "Asks for a one-off payment of %1%",
                 MoneyText.Format(staff.RaiseRequest)),
-            RaiseReason.Resigning => UiText.Get("brilerel.staff.will_quit", "Will quit whatever the answer"),
+            RaiseReason.DefiniteQuit => UiText.Get("brilerel.staff.will_quit", "Will quit whatever the answer"),
             _ => UiText.Format("brilerel.staff.asks_rise", "Asks for a rise of %1%",
                 MoneyText.Format(staff.RaiseRequest)),
         };

@@ -4,11 +4,9 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using BrileRel.Client.Rendering;
-using BrileRel.Content.Localization;
 using BrileRel.Sim;
 using BrileRel.Sim.Commands;
 using BrileRel.Sim.Entities;
-using BrileRel.Sim.Messages;
 using BrileRel.Sim.People;
 using BrileRel.Sim.Staff;
 
@@ -25,7 +23,7 @@ internal sealed class StaffScreen(int staffId)
     /// true.
     /// </summary>
     public static bool IsAvailable(IWindowHost host) => host.Graphics is { } graphics &&
-        graphics.Sheet("REQ01V", "MPALETTE", "QDATA", useTransparency: true) is not null &&
+        graphics.Sheet("REQ01V", "MPALETTE", "QDATA", complex: true) is not null &&
         graphics.Font("FONT01V", "MPALETTE") is not null;
 
     /// <summary>
@@ -53,7 +51,7 @@ internal sealed class StaffScreen(int staffId)
     public void Draw(SpriteBatch batch, IWindowHost host, Point origin, MouseState mouse, Humanoid staff)
     {
         var graphics = host.Graphics!;
-        var sheet = graphics.Sheet("REQ01V", "MPALETTE", "QDATA", useTransparency: true)!;
+        var sheet = graphics.Sheet("REQ01V", "MPALETTE", "QDATA", complex: true)!;
         var font = graphics.Font("FONT01V", "MPALETTE")!;
         var profile = staff.Profile!;
         var handyman = staff.Behaviour as HandymanBehaviour;
@@ -125,7 +123,7 @@ internal sealed class StaffScreen(int staffId)
             // Each tuple's number is the horizontal start of that task's bar on row 200. Priority
             // runs 0..1000, so 500 fills 20 steps.
             foreach (var (task, y) in new[]
-                     { (HandymanTaskType.Litter, 43), (HandymanTaskType.Plants, 99), (HandymanTaskType.Machines, 155) })
+                     { (HandymanTaskType.Cleaning, 43), (HandymanTaskType.Watering, 99), (HandymanTaskType.Repairing, 155) })
                 for (var i = 0; i < Bar(handyman.Priority(task) / 1000m); i++) Panel(351, y + i, 200);
         }
 
@@ -311,12 +309,12 @@ internal sealed class StaffScreen(int staffId)
         if (!host.Simulation.Hospitals[host.Player].HandymanPrioritiesChanged)
             host.Adviser.Say(AdviserChecks.HandymanAdjust.Text(host.Texts), Environment.TickCount64, featureDisabled: false);
         host.PlaySound("selectx.wav");
-        // Any key other than litter or plants maps to Machines.
+        // Any key other than litter or plants maps to Repairing.
         host.Submit(new IncreaseHandymanPriorityCommand(staff.Id, task switch
         {
-            "litter" => HandymanTaskType.Litter,
-            "plants" => HandymanTaskType.Plants,
-            _ => HandymanTaskType.Machines
+            "litter" => HandymanTaskType.Cleaning,
+            "plants" => HandymanTaskType.Watering,
+            _ => HandymanTaskType.Repairing
         }));
     }
 

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using BrileRel.Client.Maps;
 using BrileRel.Client.Rendering;
-using BrileRel.Client.Ui.Screens;
 using BrileRel.Sim;
 using BrileRel.Sim.Commands;
 using BrileRel.Sim.Entities;
@@ -101,10 +100,10 @@ internal sealed class StaffWindow : UiWindow
             return profession ?? profile.Class.ToString();
         }
 
-        yield return WindowCell.Line(StaffLabels.Name(host, staff), valueRow: true);
-        yield return WindowCell.Line(ProfessionLine(), highlighted: true);
+        yield return WindowCell.Line(StaffLabels.Name(host, staff));
+        yield return WindowCell.Line(ProfessionLine(), highlight: true);
         if (host.Texts?.Staff.Description(profile) is { Length: > 0 } purpose)
-            yield return WindowCell.Line(purpose, highlighted: true);
+            yield return WindowCell.Line(purpose, highlight: true);
         yield return WindowRow.Of(UiText.Get("brilerel.staff.wage", "Wage"), WindowCell.Number(MoneyText.Format(profile.Wage)));
         yield return WindowRow.Of(UiText.Get("brilerel.staff.skill", "Skill"), WindowCell.Number(StaffLabels.Skill(profile)));
         if (StaffLabels.Abilities(profile) is { Length: > 0 } abilities)
@@ -128,9 +127,9 @@ internal sealed class StaffWindow : UiWindow
                     () => host.Submit(new SetHandymanParcelCommand(staff.Id,
                         parcels.FirstOrDefault(parcel => parcel > handyman.Parcel))),
                     enabled: parcels.Count > 0).WithTooltip(UiText.Get("tooltip.handyman_window.parcel_select", "The plot where the handyman accepts tasks, click to change setting")));
-            yield return Priority(host, staff, handyman, HandymanTaskType.Litter, UiText.Get("brilerel.staff.litter", "Litter"), 125, "Sweep up more litter");
-            yield return Priority(host, staff, handyman, HandymanTaskType.Plant, UiText.Get("brilerel.staff.plants", "Plants"), 126, "Water the plants more");
-            yield return Priority(host, staff, handyman, HandymanTaskType.FixMachine, UiText.Get("brilerel.staff.machines", "Machines"), 127, "Repair the machines more");
+            yield return Priority(host, staff, handyman, HandymanTaskType.Cleaning, UiText.Get("brilerel.staff.litter", "Litter"), 125, "Sweep up more litter");
+            yield return Priority(host, staff, handyman, HandymanTaskType.Watering, UiText.Get("brilerel.staff.plants", "Plants"), 126, "Water the plants more");
+            yield return Priority(host, staff, handyman, HandymanTaskType.Repairing, UiText.Get("brilerel.staff.machines", "Machines"), 127, "Repair the machines more");
         }
         // Staff can be collected and put down somewhere else in the hospital.
         bool isHandyman = staff.Behaviour is HandymanBehaviour;

@@ -235,7 +235,7 @@ internal sealed class TownMapScreen
             case "balance":
                 if (!Balance.Contains(local)) break;
                 host.PlaySound("selectx.wav");
-                host.Open(new BankManagerWindow(allowBimas: false));
+                host.Open(new BankManagerWindow());
                 return;
             case "map":
                 if (TileAt(sim.Map, local) is { } tile)
@@ -305,10 +305,10 @@ internal sealed class TownMapScreen
                 var original = map.HasOriginalTiles ? map.OriginalTile(x, y) : tile;
                 int px = at.X + x * 3;
                 int py = at.Y + 3 + y * 3;
-                if (original.Has(TileFlags.FloorOrConnector))
+                if (original.Has(TileFlags.Hospital))
                 {
                     Color? colour = null;
-                    if (!tile.Has(TileFlags.FloorOrConnector))
+                    if (!tile.Has(TileFlags.Hospital))
                     {
                         if (sim.IsParcelPurchasable(tile.Parcel, host.Player))
                             colour = new Color(255, 0, 0);
@@ -327,7 +327,7 @@ internal sealed class TownMapScreen
                         batch.Draw(pixel, new Rectangle(px, py, 3, 3), shown);
                 }
                 var (north, west) = WallsDrawn(map, x, y);
-                bool hospital = tile.Has(TileFlags.FloorOrConnector);
+                bool hospital = tile.Has(TileFlags.Hospital);
                 if (north)
                 {
                     batch.Draw(pixel, new Rectangle(px, py, 3, 1), Color.White);
@@ -418,5 +418,5 @@ internal sealed class TownMapScreen
         map.Contains(tile.X, tile.Y) && map.GetParcelOwner(map[tile.X, tile.Y].Parcel) == player + 1;
 
     static bool InHospital(LevelMap map, int player, TilePosition tile) =>
-        Ours(map, player, tile) && map[tile.X, tile.Y].Has(TileFlags.FloorOrConnector);
+        Ours(map, player, tile) && map[tile.X, tile.Y].Has(TileFlags.Hospital);
 }

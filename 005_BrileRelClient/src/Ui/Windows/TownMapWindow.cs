@@ -54,7 +54,7 @@ internal sealed class TownMapWindow : UiWindow
         yield return WindowRow.Of(UiText.Get("brilerel.town_map.fire_extinguishers", "Fire extinguishers"),
             WindowCell.Number(objects.Count(o => o.ObjectType == "extinguisher").ToString(invariant)));
         yield return WindowRow.Gap;
-        yield return (WindowRow)WindowCell.Line(UiText.Get("brilerel.town_map.heating", "Heating"), separator: true);
+        yield return (WindowRow)WindowCell.Line(UiText.Get("brilerel.town_map.heating", "Heating"), highlight: true);
         // RadiatorHeat runs from 1 to 10 and shows as a tenfold figure, so 7 reads as 70. Colder
         // stops at 1 and Warmer at 10, and both are disabled while the boiler is broken.
         yield return WindowRow.Of(hospital.IsHeatingBroken
@@ -67,9 +67,9 @@ internal sealed class TownMapWindow : UiWindow
                 () => Heat(host, hospital.RadiatorHeat + 1),
                 enabled: !hospital.IsHeatingBroken && hospital.RadiatorHeat < 10).WithTooltip(OriginalTooltips.Get(host, 197, "Turn the heating up")));
         yield return WindowRow.Of(UiText.Get("brilerel.town_map.heating_bill", "Heating bill so far this month"),
-            WindowCell.Number(MoneyText.Format(hospital.AccruedHeating)));
+            WindowCell.Number(MoneyText.Format((long)hospital.AccruedHeating)));
         yield return WindowRow.Gap;
-        yield return (WindowRow)WindowCell.Line(UiText.Get("brilerel.town_map.land", "Land"), separator: true);
+        yield return (WindowRow)WindowCell.Line(UiText.Get("brilerel.town_map.land", "Land"), highlight: true);
         yield return WindowRow.Of(UiText.Get("brilerel.town_map.parcel", "Parcel"),
             UiText.Get("brilerel.town_map.owner", "Owner"),
             WindowCell.Number(UiText.Get("brilerel.build.price", "Price")), string.Empty);

@@ -52,10 +52,10 @@ internal sealed class UpdateWindow : UiWindow
         DialogPanel.Title(new Rectangle(80, 10, 160, 20), Title),
         DialogPanel.Caption(new Rectangle(20, 50, 140, 20), UiText.Get("update_window.current_version", "Current Version:")),
         DialogPanel.Caption(new Rectangle(20, 70, 140, 20), UiText.Get("update_window.new_version", "New Version:")),
-        new DialogPanel(new Rectangle(160, 50, 140, 20), _update.CurrentVersion, OldVersion, text: true,
-            fill: ResizableLook.PanelDefault, border: ResizableLook.PanelDefault),
-        new DialogPanel(new Rectangle(160, 70, 140, 20), _update.NewVersion, NewVersion, text: true,
-            fill: ResizableLook.PanelDefault, border: ResizableLook.PanelDefault),
+        new DialogPanel(new Rectangle(160, 50, 140, 20), _update.CurrentVersion, OldVersion, Lowered: true,
+            Highlight: ResizableLook.PanelDefault, Shadow: ResizableLook.PanelDefault),
+        new DialogPanel(new Rectangle(160, 70, 140, 20), _update.NewVersion, NewVersion, Lowered: true,
+            Highlight: ResizableLook.PanelDefault, Shadow: ResizableLook.PanelDefault),
         // The release notes are drawn below the panels.
         DialogPanel.Button(new Rectangle(20, 225, 280, 40), UiText.Get("update_window.download", "Go to download page"), _ => Download(host),
             tooltip: UiText.Get("tooltip.update_window.download", "Go to the download page for the very latest version")),
@@ -85,7 +85,7 @@ internal sealed class UpdateWindow : UiWindow
             // A line is drawn only if it ends by y = 220. With a line height of 10, lines start at
             // 100 through 210, giving twelve lines.
             if (y + font.LineHeight > origin.Y + 220) break;
-            font.Draw(batch, line, new Vector2(origin.X + 20, y), letterSpacing: 1);
+            font.Draw(batch, line, new Vector2(origin.X + 20, y));
             y += font.LineHeight;
         }
     }

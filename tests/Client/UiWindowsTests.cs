@@ -1,0 +1,58 @@
+using BrileRel.Client.Ui.Windows;
+using BrileRel.Content.Settings;
+using BrileRel.Sim.Economy;
+
+namespace BrileRel.Tests.Client;
+
+/// <summary>The rules the management windows hold: the staff list's order, the queue's drop slots, the
+/// progress report's bars, the pay-rise wording and the settings dialog's window sizes.</summary>
+public sealed class UiWindowsTests
+{
+    [Fact]
+    public void ClickingAStaffColumnTwiceSortsDescendingAndAThirdTimeGoesBackToHireOrder()
+    {
+        var screen = new StaffManagementScreen();
+        screen.OrderBy(StaffOrder.Morale);
+        Assert.Equal((StaffOrder.Morale, false), (screen.Order, screen.Descending));
+        screen.OrderBy(StaffOrder.Morale);
+        Assert.Equal((StaffOrder.Morale, true), (screen.Order, screen.Descending));
+        screen.OrderBy(StaffOrder.Morale);
+        Assert.Equal((StaffOrder.Hire, false), (screen.Order, screen.Descending));
+    }
+
+    [Fact]
+    public void APatientDroppedOnTheQueueTakesTheSlotUnderThePointerWithinTheQueue()
+    {
+        Assert.Equal(2, QueueScreen.DropPosition(360, 5));
+        Assert.Equal(4, QueueScreen.DropPosition(600, 5));
+        Assert.Equal(0, QueueScreen.DropPosition(360, 0));
+    }
+
+    [Fact]
+    public void ALoseGoalsBarIsFullAtItsLimitAndAWinGoalsBarFillsTowardsItsTarget()
+    {
+        var lose = new ProgressEntry(new EndGoal(EndCriterion.Balance, 0, false, -10000, 0, 0), true, null);
+        Assert.Equal(50, ProgressReportScreen.BarHeight(lose, -10000));
+        Assert.Equal(1, ProgressReportScreen.BarHeight(lose, 0));
+        var win = new ProgressEntry(new EndGoal(EndCriterion.Reputation, 0, true, 100, 0, 0), false, null);
+        Assert.Equal(15, ProgressReportScreen.BarHeight(win, 30));
+    }
+
+    [Fact]
+    public void APayRiseLineTakesItsFiguresInOrderAndKeepsAMarkerLeftWithoutOne()
+    {
+        Assert.Equal("1200 by Ward, 100% sure %d",
+            StaffRiseWindow.FormatLua("%d by %s, 100%% sure %d", 1200, "Ward"));
+    }
+
+    [Fact]
+    public void AWindowSizeThatIsNoneOfTheOfferedStepsToTheFirstLargerOne()
+    {
+        var dialog = new SettingsDialog(SettingsDialogKind.Graphics, new GameConfig { Width = 900, Height = 700 },
+            _ => { }, () => { });
+        dialog.Settings()[1].Change(1);
+        Assert.Equal((1024, 768), (dialog.Config.Width, dialog.Config.Height));
+        dialog.Settings()[1].Change(-1);
+        Assert.Equal((800, 600), (dialog.Config.Width, dialog.Config.Height));
+    }
+}
