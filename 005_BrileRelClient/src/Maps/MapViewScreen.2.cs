@@ -337,29 +337,29 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 		// against the real hardware state.
 		_previousKeys = rawKeys;
 		_previousMouse = rawMouse;
-	}
 
-	/// <summary>A key that went down this frame, or has been held past the repeat delay and is due
-	/// to repeat again.</summary>
-	private bool KeyPressedRepeating(Keys key)
-	{
-		if (!InputScript.Keyboard().IsKeyDown(key))
+		// A key that went down this frame, or has been held past the repeat delay and is due to
+		// repeat again. It reads this frame's keys, so a key taken away above counts as up.
+		bool KeyPressedRepeating(Keys key)
 		{
-			_keyRepeats.Remove(key);
-			return false;
-		}
-		long now = Environment.TickCount64;
-		if (!_previousKeys.IsKeyDown(key))
-		{
-			_keyRepeats[key] = now + KeyRepeatDelay;
+			if (!keys.IsKeyDown(key))
+			{
+				_keyRepeats.Remove(key);
+				return false;
+			}
+			long now = Environment.TickCount64;
+			if (!_previousKeys.IsKeyDown(key))
+			{
+				_keyRepeats[key] = now + KeyRepeatDelay;
+				return true;
+			}
+			if (!_keyRepeats.TryGetValue(key, out long due) || now < due)
+			{
+				return false;
+			}
+			_keyRepeats[key] = now + KeyRepeatEvery;
 			return true;
 		}
-		if (!_keyRepeats.TryGetValue(key, out long due) || now < due)
-		{
-			return false;
-		}
-		_keyRepeats[key] = now + KeyRepeatEvery;
-		return true;
 	}
 
 	/// <summary>Смещение камеры-тряски в зависимости от интенсивности землетрясения.</summary>

@@ -100,7 +100,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         var roomId = simulation.Map[tile.X, tile.Y].RoomId;
 
         // A room id of 0 means no room. The door fallback also accepts the tile just west of a
-        // non-horizontal door and just north of a horizontal one.
+        // west door and just north of a north one.
         if (roomId == 0)
         {
             // No room on this tile: fall back to a door there, then to a door on the room's wall.

@@ -68,7 +68,8 @@ internal sealed partial class MapViewScreen
         }
         // Inside the band start.Y-8..start.Y+8, only tiles more than 36 columns right of start
         // qualify; outside the band every hospital tile does. The nearest 40 are kept, with ties
-        // broken by Y then X.
+        // broken by Y then X. A hospital lying wholly in the band leaves none, and then any
+        // hospital tile does.
         var spawnTiles = _hospitalTiles
             .Where(tile => (tile.X < start.X - 8 || tile.X > start.X + 16 || tile.Y < start.Y - 8 || tile.Y > start.Y + 8) &&
                 (tile.X > start.X + 36 || tile.Y < start.Y - 8 || tile.Y > start.Y + 8))
@@ -76,6 +77,7 @@ internal sealed partial class MapViewScreen
             .ThenBy(tile => tile.Y).ThenBy(tile => tile.X)
             .Take(40)
             .ToList();
+        if (spawnTiles.Count == 0) spawnTiles = _hospitalTiles;
         foreach (var staffClass in StaffClasses.HireOrder)
         {
             var choices = Simulation?.AvailableStaff(staffClass) ?? [];
