@@ -40,6 +40,7 @@ internal sealed class BrileRelGame : Game
         _config = config;
         _configPath = configPath;
         _capturePath = options.CapturePath;
+        ScreenCanvas.Requested = config.UiScale;
         _graphics = new GraphicsDeviceManager(this) { IsFullScreen = config.Fullscreen };
         SetWindowSize(new Point(config.Width, config.Height));
         Window.AllowUserResizing = true;

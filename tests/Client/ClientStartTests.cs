@@ -28,8 +28,13 @@ public sealed class ClientStartTests : IDisposable
     [InlineData("--speed", "pause")]
     [InlineData("--zoom", "big")]
     [InlineData("--upscale", "3")]
-    public void TheStartRefusesABadSpeedZoomOrUpscale(string option, string value) =>
-        Assert.NotEqual(0, Program.Main([option, value]));
+    public void TheStartRefusesABadSpeedZoomOrUpscale(string option, string value)
+    {
+        var parse = ClientCommandLine.Parse([option, value]);
+        // The start hands a parse with an action (here its error) to Invoke and exits with its code.
+        Assert.NotNull(parse.Action);
+        Assert.NotEqual(0, parse.Invoke());
+    }
 
     [Fact]
     public void SheetTurnsOnTheSpriteViewer()
