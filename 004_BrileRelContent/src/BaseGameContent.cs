@@ -30,18 +30,29 @@ public static class BaseGameContent
 	/// </summary>
 	static readonly Dictionary<int, string> Bases = [];
 
+	/// <summary>
+	/// What every machine takes as the Sim's machine record. The catalogue has no crashed, smoke or
+	/// repair animations, so the first two are animation 0 and the repair plays none: a handyman's
+	/// repair ends as soon as he starts it. Like the bases, it must stay above every object.
+	/// </summary>
+	static readonly MachineDefinition PlainMachine = new(new(0, 0), new(0, 0), new(null, [], null));
+
 	// ── Generic furniture objects ──
 
 	public static readonly ObjectDefinition Desk = Define("desk", 0, 23, MultiUse: true, Default: true, Footprint: new FootprintDefinition(
-		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0));
+		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0),
+		UseAnimationsByHumanType: Seated(HumanoidType.Doctor, HumanoidType.Nurse));
 
 	public static readonly ObjectDefinition Cabinet = Define("cabinet", 0, 27, Default: true, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0));
 
 	public static readonly ObjectDefinition Chair = Define("chair", 0, 319, MultiUse: true, Default: true, Footprint: new FootprintDefinition(
-		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0));
+		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0),
+		UseAnimationsByHumanType: Seated(HumanoidType.Male, HumanoidType.Female, HumanoidType.SlackMale, HumanoidType.SlackFemale,
+			HumanoidType.Chewbacca, HumanoidType.TransparentMale, HumanoidType.TransparentFemale, HumanoidType.Fractured,
+			HumanoidType.Elvis, HumanoidType.Invisible));
 
-	public static readonly ObjectDefinition ReceptionDesk = Define("reception_desk", 10, 391, CorridorObject: true, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition ReceptionDesk = Define("reception_desk", 10, 391, CorridorObject: true, Default: true, Second: SecondUse.Behind, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)], MoveOnFrame: 0));
 
 	/// <summary>
@@ -86,7 +97,7 @@ public static class BaseGameContent
 	/// <summary>
 	/// Uses the bench's two-tile layout. One multi-use table serves both facings.
 	/// </summary>
-	public static readonly ObjectDefinition PharmacyCabinet = Define("pharmacy_cabinet", 39, 157, MultiUse: true, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition PharmacyCabinet = Define("pharmacy_cabinet", 39, 157, MultiUse: true, Default: true, Second: SecondUse.Beside, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(1, 0, Obstruction: FootprintFlags.None)
@@ -97,7 +108,7 @@ public static class BaseGameContent
 	public static readonly ObjectDefinition Screen = Define("screen", 0, 352, PatientUsable: true, MultiUse: true, PatientBlink: new PatientBlink(4, 28, 14, 20), PatientUseTable: 8, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]));
 
-	public static readonly ObjectDefinition CrashTrolley = Define("crash_trolley", 20, 341, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition CrashTrolley = Define("crash_trolley", 20, 341, MultiUse: true, Second: SecondUse.Beside, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]),
 		MultiUseAnimationsByTypeAndFacing: TrolleyMultiUsage());
 
@@ -134,7 +145,7 @@ public static class BaseGameContent
 	/// In the default footprint the two front tiles are flagged h. The Bottom orientation lists the
 	/// same six cells with the same obstructions but without h on those two.
 	/// </summary>
-	public static readonly ObjectDefinition Ultrascanner = Define("ultrascanner", 22, 765, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Ultrascanner = Define("ultrascanner", 22, 765, MultiUse: true, Machine: PlainMachine, Second: SecondUse.Beside, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, FootprintFlags.None, h: true),
 			new FootprintTile(-1, 0, FootprintFlags.None, h: true),
@@ -176,16 +187,20 @@ public static class BaseGameContent
 	/// <summary>
 	/// Neither tile obstructs walking.
 	/// </summary>
-	public static readonly ObjectDefinition Autopsy = Define("autopsy", 55, 330, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Autopsy = Define("autopsy", 55, 330, Second: SecondUse.Beside, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None), new FootprintTile(0, -1, FootprintFlags.None)]),
 		MultiUseAnimationsByTypeAndFacing: AutopsyMultiUsage());
 
+	/// <summary>
+	/// Researchers are called to a research room while there are fewer of them than desks, so it
+	/// needs a desk. It may take the autopsy, which patients sent for research lie on.
+	/// </summary>
 	public static readonly RoomDefinition ResearchRoom = Room("research", 59, "Research", YellowWalls, 8, 0, 312, 313, 314, 315,
-		[FromBase(397), FromBase(500)], 0, 0, 0, defaultEntryCase: false);
+		[FromBase(397), FromBase(500), FromBase(23)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: ["autopsy"]);
 
 	// ── X-Ray ──
 
-	public static readonly ObjectDefinition XRay = Define("x_ray", 27, 648, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition XRay = Define("x_ray", 27, 648, MultiUse: true, Machine: PlainMachine, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)],
 		OrientationByFacing: SideOrientations(Direction.South, Direction.West)), UseAnimationsByHumanType: XRayUse());
 
@@ -209,7 +224,7 @@ public static class BaseGameContent
 
 	// ── Inflation ──
 
-	public static readonly ObjectDefinition Inflator = Define("inflator", 9, 447, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Inflator = Define("inflator", 9, 447, MultiUse: true, Machine: PlainMachine, Second: SecondUse.Beside, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(1, 0, Obstruction: FootprintFlags.ObstructWalk),
@@ -239,7 +254,8 @@ public static class BaseGameContent
 
 	// ── Ward ──
 
-	public static readonly ObjectDefinition Bed = Define("bed", 8, 358, Default: true, PatientUsable: true, UseAnimationsByHumanType: new Dictionary<HumanoidType, UseAnimations>
+	public static readonly ObjectDefinition Bed = Define("bed", 8, 358, Default: true, PatientUsable: true, Footprint: new FootprintDefinition(
+		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]), UseAnimationsByHumanType: new Dictionary<HumanoidType, UseAnimations>
 	{
 		[HumanoidType.Male] = new(null, [new AnimationRef(538, 2), new AnimationRef(542, 2)],
 			new AnimationRef(596, 16), null, new AnimationRef(1336, 21)),
@@ -248,15 +264,16 @@ public static class BaseGameContent
 	});
 
 	/// <summary>
-	/// Ward fills the same positional slots with null and two ParameterDefinitions. The sink is the
-	/// only object it lists.
+	/// Ward fills the same positional slots with null and two ParameterDefinitions. Patients lie in
+	/// its beds, and its nurses are called while there are fewer of them than desks, so beside the
+	/// sink it needs a bed and a desk.
 	/// </summary>
 	public static readonly RoomDefinition Ward = Room("ward", 58, "Ward", GreenWalls, 1, 0, 312, 313, 314, 315,
-		[FromBase(350)], 0, 0, 0, null, [new ParameterDefinition(3, 0, 0, 32), new ParameterDefinition(7, -1, 0, 1)], AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(358), FromBase(23)], 0, 0, 0, null, [new ParameterDefinition(3, 0, 0, 32), new ParameterDefinition(7, -1, 0, 1)], AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Blood machine room ──
 
-	public static readonly ObjectDefinition BloodMachine = Define("blood_machine", 42, 452, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition BloodMachine = Define("blood_machine", 42, 452, MultiUse: true, Machine: PlainMachine, Second: SecondUse.Beside, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, FootprintFlags.None, h: true),
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
@@ -282,7 +299,7 @@ public static class BaseGameContent
 	/// other five tiles all block walking. Both orientations carry seven tiles as well, each with
 	/// its own layout.
 	/// </summary>
-	public static readonly ObjectDefinition JellyMoulder = Define("jelly_moulder", 47, 776, MultiUse: true, Optimisation: OptimisationFlags.Split, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition JellyMoulder = Define("jelly_moulder", 47, 776, MultiUse: true, Machine: PlainMachine, Second: SecondUse.Beside, Optimisation: OptimisationFlags.Split, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, FootprintFlags.None, h: true),
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
@@ -333,7 +350,7 @@ public static class BaseGameContent
 	/// <summary>
 	/// A single tile flagged h that does not obstruct.
 	/// </summary>
-	public static readonly ObjectDefinition Shower = Define("shower", 54, 349, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Shower = Define("shower", 54, 349, Default: true, Machine: PlainMachine, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None, h: true)], MoveOnFrame: 0), UseAnimationsByHumanType: ShowerUse());
 
 	public static readonly RoomDefinition Decontamination = Room("decontamination", 64, "Decontamination", WhiteWalls, 18, 0, 312, 313, 314, 315,
@@ -341,17 +358,20 @@ public static class BaseGameContent
 
 	// ── Cardiogram ──
 
-	public static readonly ObjectDefinition Cardio = Define("cardio", 13, 386, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Cardio = Define("cardio", 13, 386, MultiUse: true, Machine: PlainMachine, Second: SecondUse.Beside, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)],
 		OrientationByFacing: SideOrientations(Direction.South, Direction.West)),
 		MultiUseAnimationsByTypeAndFacing: CardioMultiUsage());
 
+	/// <summary>
+	/// The patient undresses behind a screen before the cardiogram, so the room needs one.
+	/// </summary>
 	public static readonly RoomDefinition Cardiogram = Room("cardiogram", 69, "Cardiogram", WhiteWalls, 22, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(386)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(386), FromBase(352)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Scanner ──
 
-	public static readonly ObjectDefinition Scanner = Define("scanner", 14, 804, MultiUse: true, Optimisation: OptimisationFlags.Split, SurgeonScreensToLayer: 5, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Scanner = Define("scanner", 14, 804, MultiUse: true, Machine: PlainMachine, Optimisation: OptimisationFlags.Split, SurgeonScreensToLayer: 5, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, FootprintFlags.None, h: true),
 			new FootprintTile(1, 0, FootprintFlags.None),
@@ -379,7 +399,8 @@ public static class BaseGameContent
 	public static readonly RoomDefinition ScannerRoom = Room("scanner", 0, "Scanner", WhiteWalls, 0, 0, 312, 313, 314, 315,
 		[FromBase(804), FromBase(328), FromBase(352)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
 
-	public static readonly ObjectDefinition SurgeonScreen = Define("surgeon_screen", 0, 793, MultiUse: true, Default: true, PatientUsable: true, PatientBlinkAlways: true, PatientUseTable: 3, SurgeonScreensToLayer: 5);
+	public static readonly ObjectDefinition SurgeonScreen = Define("surgeon_screen", 0, 793, MultiUse: true, Default: true, PatientUsable: true, PatientBlinkAlways: true, PatientUseTable: 3, SurgeonScreensToLayer: 5,
+		Footprint: new FootprintDefinition([new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]));
 
 	/// <summary>
 	/// Has the same two-tile layout as the bench. It takes its own SinkUse table, built separately
@@ -402,10 +423,22 @@ public static class BaseGameContent
 		OrientationByFacing: SideOrientations(Direction.South, Direction.West)));
 
 	/// <summary>
+	/// Where the Sim stands the assisting surgeon at the operating table
+	/// (RoomVisits.OperatingTableSlaveTile). Like the wall sets, it must stay above the table.
+	/// </summary>
+	static readonly Dictionary<Direction, (int dx, int dy)> AssistantTiles = new()
+	{
+		[Direction.North] = (1, -1),
+		[Direction.East] = (-1, 1),
+		[Direction.South] = (1, -1),
+		[Direction.West] = (-1, 1),
+	};
+
+	/// <summary>
 	/// The Left orientation marks all four tiles as non-obstructing. The default footprint and the
 	/// Bottom orientation each block walking on three of the four.
 	/// </summary>
-	public static readonly ObjectDefinition OperatingTable = Define("operating_table", 30, 807, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition OperatingTable = Define("operating_table", 30, 807, MultiUse: true, Machine: PlainMachine, Second: SecondUse.Beside, Assistant: AssistantTiles, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(0, 1, FootprintFlags.None),
@@ -507,7 +540,7 @@ public static class BaseGameContent
 
 	// ── Slack tongue ──
 
-	public static readonly ObjectDefinition Slicer = Define("slicer", 26, 771, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Slicer = Define("slicer", 26, 771, MultiUse: true, Machine: PlainMachine, Second: SecondUse.Beside, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)],
 		OrientationByFacing: SideOrientations(Direction.South, Direction.West)),
 		MultiUseAnimationsByTypeAndFacing: SlicerMultiUsage());
@@ -517,7 +550,7 @@ public static class BaseGameContent
 
 	// ── Hair ──
 
-	public static readonly ObjectDefinition HairRestorer = Define("hair_restorer", 25, 390, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition HairRestorer = Define("hair_restorer", 25, 390, MultiUse: true, Machine: PlainMachine, Footprint: new FootprintDefinition(
 		[
 			new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk),
 			new FootprintTile(0, -1, Obstruction: FootprintFlags.ObstructWalk),
@@ -536,31 +569,40 @@ public static class BaseGameContent
 				new FootprintTile(0, 2, Obstruction: FootprintFlags.ObstructWalk)
 			], (0, 0), null, null, null, false, null, Direction.South))]), MoveOnFrame: 0), UseAnimationsByHumanType: HairRestorerUse());
 
+	/// <summary>
+	/// The doctor works the machine from a console, so the room needs one.
+	/// </summary>
 	public static readonly RoomDefinition HairRestoration = Room("hair_restoration", 68, "Hair restoration", WhiteWalls, 16, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(390)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(390), FromBase(328)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Electrolysis ──
 
-	public static readonly ObjectDefinition Electrolyser = Define("electrolyser", 46, 33, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition Electrolyser = Define("electrolyser", 46, 33, MultiUse: true, Machine: PlainMachine, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)],
 		OrientationByFacing: SideOrientations(Direction.South, Direction.West)), UseAnimationsByHumanType: ElectrolyserUse());
 
+	/// <summary>
+	/// The doctor works the machine from a console, so the room needs one.
+	/// </summary>
 	public static readonly RoomDefinition Electrolysis = Room("electrolysis", 71, "Electrolysis", WhiteWalls, 19, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(33)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(33), FromBase(328)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── DNA fixer ──
 
-	public static readonly ObjectDefinition DnaFixer = Define("dna_fixer", 23, 156, AddInList: false, Default: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition DnaFixer = Define("dna_fixer", 23, 156, AddInList: false, Default: true, Machine: PlainMachine, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)],
 		OrientationByFacing: SideOrientations(Direction.South, Direction.West),
 		MoveOnFrame: 0), UseAnimationsByHumanType: DnaFixerUse());
 
+	/// <summary>
+	/// The doctor works the machine from a console, so the room needs one.
+	/// </summary>
 	public static readonly RoomDefinition DnaFixerRoom = Room("dna_fixer", 73, "DNA Fixer", WhiteWalls, 23, 0, 312, 313, 314, 315,
-		[FromBase(156)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(156), FromBase(328)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
 
 	// ── Cast remover ──
 
-	public static readonly ObjectDefinition CastRemover = Define("cast_remover", 24, 153, MultiUse: true, Footprint: new FootprintDefinition(
+	public static readonly ObjectDefinition CastRemover = Define("cast_remover", 24, 153, MultiUse: true, Machine: PlainMachine, Second: SecondUse.Beside, Footprint: new FootprintDefinition(
 		[new FootprintTile(0, 0, FootprintFlags.None)],
 		OrientationByFacing: SideOrientations(Direction.South, Direction.West)),
 		MultiUseAnimationsByTypeAndFacing: CastRemoverMultiUsage());
@@ -1209,6 +1251,14 @@ public static class BaseGameContent
 		new(new(down, 1), [], new(down, 1), new(down, 1), new(up, 5))
 			{ More = new(new(up, 5), new(forwards, 1), new(back, 5), new(forwards, 1), new(back, 5), new(down, 1)) };
 
+	/// <summary>
+	/// Sitting at a desk or on a chair, for each of the types. The catalogue has no animations for
+	/// either, so each part is animation 0 of no frames; with a begin, an in-use and a finish part the
+	/// use still goes round until it is stopped, as the doctor's desk and the patient's chair need.
+	/// </summary>
+	static Dictionary<HumanoidType, UseAnimations> Seated(params HumanoidType[] types) =>
+		types.ToDictionary(type => type, _ => new UseAnimations(new(0, 0), [new(0, 0)], new(0, 0)));
+
 	static Dictionary<HumanoidType, UseAnimations> WithSlackMale(Dictionary<HumanoidType, UseAnimations> table, UseAnimations slackMale)
 	{
 		table[HumanoidType.SlackMale] = slackMale;
@@ -1383,6 +1433,9 @@ public static class BaseGameContent
 		Chewbacca = (byte)SimHumanoidType.ChewbaccaPatient,
 		TransparentMale = (byte)SimHumanoidType.TransparentMalePatient,
 		TransparentFemale = (byte)SimHumanoidType.TransparentFemalePatient,
+		Fractured = (byte)SimHumanoidType.AlternateMalePatient,
+		Invisible = (byte)SimHumanoidType.InvisiblePatient,
+		Elvis = (byte)SimHumanoidType.ElvisPatient,
 		Tramp = 29,
 		Terrorist,
 		Cat,
@@ -1413,6 +1466,19 @@ public static class BaseGameContent
 		None,
 		ObstructWalk,
 		ObstructSit,
+	}
+
+	/// <summary>Where a second user of an object stands, when the Sim sends one there.</summary>
+	private enum SecondUse
+	{
+		/// <summary>Nobody: the Sim sends a second user to the use position, if at all.</summary>
+		None,
+
+		/// <summary>Beside the first user.</summary>
+		Beside,
+
+		/// <summary>On the far side of the object, as the receptionist behind the reception desk.</summary>
+		Behind,
 	}
 
 	/// <summary>The catalogue's drawing hints. The Sim's records take none of them.</summary>
@@ -1475,8 +1541,10 @@ public static class BaseGameContent
 	/// (objects[n]), 0 where the program names none; <paramref name="number"/> is the catalogue's
 	/// own, which <see cref="FromBase"/> finds it by. Its use table serves the north and east
 	/// facings, which the Sim mirrors for south and west. An object without a footprint takes no
-	/// tiles in any facing. The catalogue's multi-use, default, drawing, blink, layer and list
-	/// settings have no field in the Sim's record.
+	/// tiles in any facing but the ones its users stand on (<see cref="WithUse"/>), where
+	/// <paramref name="Assistant"/> names a third user's tile by facing. A machine takes
+	/// <paramref name="Machine"/>. The catalogue's multi-use, default, drawing, blink, layer and
+	/// list settings have no field in the Sim's record.
 	/// </summary>
 	static ObjectDefinition Define(string id, byte type, int number, bool CorridorObject = false, bool MultiUse = false,
 		bool Default = false, FootprintDefinition? Footprint = null,
@@ -1484,16 +1552,73 @@ public static class BaseGameContent
 		Dictionary<Direction, IReadOnlyDictionary<(HumanoidType, HumanoidType), IReadOnlyList<MultiUseAnimations>>>? MultiUseAnimationsByTypeAndFacing = null,
 		OptimisationFlags Optimisation = OptimisationFlags.None, bool BottomLayer = false, bool PatientUsable = false,
 		PatientBlink? PatientBlink = null, int PatientUseTable = 0, bool PatientBlinkAlways = false,
-		int SurgeonScreensToLayer = 0, bool AddInList = true)
+		int SurgeonScreensToLayer = 0, bool AddInList = true, MachineDefinition? Machine = null,
+		SecondUse Second = SecondUse.None, IReadOnlyDictionary<Direction, (int dx, int dy)>? Assistant = null)
 	{
 		Bases.Add(number, id);
 		var usage = UseAnimationsByHumanType is null ? null : ToSim(UseAnimationsByHumanType);
 		return new(id, char.ToUpperInvariant(id[0]) + id[1..].Replace('_', ' '), type,
-			Footprint?.Orientations ?? Enum.GetValues<Direction>().ToDictionary(facing => facing, _ => new ObjectOrientation([])),
+			(Footprint?.Orientations ?? Enum.GetValues<Direction>().ToDictionary(facing => facing, _ => new ObjectOrientation([])))
+				.ToDictionary(facing => facing.Key, facing => WithUse(facing.Value, facing.Key, Second, Assistant?.GetValueOrDefault(facing.Key))),
 			CorridorObject, usage, usage,
 			MultiUsage: MultiUseAnimationsByTypeAndFacing?.ToDictionary(facing => facing.Key,
 				facing => (IReadOnlyDictionary<(SimHumanoidType, SimHumanoidType), IReadOnlyList<MultiUseAnimations>>)facing.Value
-					.ToDictionary(pair => ((SimHumanoidType)pair.Key.Item1, (SimHumanoidType)pair.Key.Item2), pair => pair.Value)));
+					.ToDictionary(pair => ((SimHumanoidType)pair.Key.Item1, (SimHumanoidType)pair.Key.Item2), pair => pair.Value)),
+			Machine: Machine);
+	}
+
+	/// <summary>
+	/// A facing's layout with the tiles its users stand on. An object's back is to the side it
+	/// faces (the Sim puts a north-facing one against the north wall), so its front is the other
+	/// way. The user stands on the layout's own use position, else on the first tile that obstructs
+	/// nothing, else on the first tile in front of the origin that the body does not cover; a second
+	/// user beside the first (behind them where the body is on both sides), or behind the object;
+	/// and any <paramref name="assistant"/>. All are use positions of the footprint, so a placement
+	/// keeps them walkable and reachable. An unobstructing tile on a cell the body also covers is
+	/// left out, as nobody could stand there.
+	/// </summary>
+	static ObjectOrientation WithUse(ObjectOrientation layout, Direction facing, SecondUse second, (int dx, int dy)? assistant)
+	{
+		var body = layout.Footprint.Where(tile => !tile.IsUsePosition).Select(tile => (tile.X, tile.Y)).ToHashSet();
+		List<SimFootprintTile> footprint = [.. layout.Footprint.Where(tile => !tile.IsUsePosition || !body.Contains((tile.X, tile.Y)))];
+		(int dx, int dy) front = facing switch
+		{
+			Direction.North => (0, 1),
+			Direction.East => (-1, 0),
+			Direction.South => (0, -1),
+			_ => (1, 0),
+		};
+
+		(int dx, int dy) Past((int dx, int dy) step)
+		{
+			(int dx, int dy) tile = (0, 0);
+			while (body.Contains(tile))
+			{
+				tile = (tile.dx + step.dx, tile.dy + step.dy);
+			}
+
+			return tile;
+		}
+
+		(int dx, int dy) use = layout.UsePosition ?? footprint.Where(tile => tile.IsUsePosition)
+			.Select(tile => ((int, int)?)(tile.X, tile.Y)).FirstOrDefault() ?? Past(front);
+		(int dx, int dy)[] besides = [(use.dx + front.dy, use.dy - front.dx), (use.dx - front.dy, use.dy + front.dx),
+			(use.dx - front.dx, use.dy - front.dy)];
+		(int dx, int dy)? secondary = second switch
+		{
+			SecondUse.Beside => besides.First(tile => !body.Contains(tile)),
+			SecondUse.Behind => Past((-front.dx, -front.dy)),
+			_ => null,
+		};
+		foreach ((int dx, int dy) tile in new[] { use, secondary, assistant }.OfType<(int dx, int dy)>())
+		{
+			if (!footprint.Any(part => (part.X, part.Y) == tile))
+			{
+				footprint.Add(new SimFootprintTile(tile.dx, tile.dy, SimFootprintFlags.UsePosition));
+			}
+		}
+
+		return layout with { Footprint = footprint, UsePosition = use, SecondaryUsePosition = secondary };
 	}
 
 	/// <summary>

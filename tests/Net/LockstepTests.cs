@@ -110,7 +110,7 @@ public sealed class LockstepTests
 
         // Only player two's copy runs this command, so his state parts from everyone else's.
         two.Simulation!.Schedule(two.Player, new BorrowCommand(true));
-        Until(() => two.Resyncs == 1, one, two);
+        Until(() => two.Resyncs == 1 && one.LastDesync is not null, one, two);
         Assert.Equal(two.Player, one.LastDesync?.Player);
         Assert.Equal(0, two.Simulation!.Hospitals[two.Player].Loan);
     }
