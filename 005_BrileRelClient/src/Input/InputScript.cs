@@ -96,8 +96,10 @@ internal sealed class InputScript
     public void Advance(double milliseconds)
     {
         // Overshoot carries over. At 16 ms a frame, an 80 ms wait ends after five frames, and any
-        // negative remainder shortens the next wait.
-        _wait -= milliseconds;
+        // negative remainder shortens the next wait. Time spent waiting for a shot is not carried,
+        // or the press and release after it could fall in one frame.
+        if (PendingShot == null)
+            _wait -= milliseconds;
         // Runs every step whose wait has elapsed, so steps with no Wait between them land in the
         // same frame. A pending shot halts the loop until ShotTaken, so the captured frame shows
         // the state before any later command.

@@ -344,14 +344,16 @@ sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         _movie.Update();
         KeyboardState keys = InputScript.Keyboard();
         MouseState mouse = InputScript.Mouse();
+        // A key counts on the frame it goes down, as the click does.
+        bool Pressed(Keys key) => keys.IsKeyDown(key) && !_previousKeys.IsKeyDown(key);
         if (hasFocus && _movie.IsPlaying)
         {
             // A click counts only on the frame the button goes down, not while it is held.
             if (mouse.LeftButton == ButtonState.Pressed && _previousMouse.LeftButton == ButtonState.Released
-                || HotkeyInput.Pressed(_hotkeys["global_stop_movie"], keys, _previousKeys.IsKeyDown)
-                || HotkeyInput.Pressed(_hotkeys["global_stop_movie_alt"], keys, _previousKeys.IsKeyDown))
+                || HotkeyInput.Pressed(_hotkeys["global_stop_movie"], keys, Pressed)
+                || HotkeyInput.Pressed(_hotkeys["global_stop_movie_alt"], keys, Pressed))
                 _movie.Stop();
-            else if (HotkeyInput.Pressed(_hotkeys["global_pause_movie"], keys, _previousKeys.IsKeyDown))
+            else if (HotkeyInput.Pressed(_hotkeys["global_pause_movie"], keys, Pressed))
                 _movie.TogglePause();
         }
         // The previous input is tracked here only while a movie plays; otherwise the rest of the
@@ -663,7 +665,8 @@ sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             ShowNotice(UiText.Get("brilerel.status.no_original_levels", "The original levels are not installed"));
             return;
         }
-        _levels = campaign;
+        // The campaign is the first twelve; the levels after them are the network games'.
+        _levels = [.. campaign.Take(LevelRulesLoader.CampaignLevels)];
         _levelList = false;
         _campaignMovies = CampaignMovies.Original;
         // Level indexes start at 0 while the movie numbers start at 1, so both refer to the first

@@ -96,9 +96,9 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 			{
 				_buildBack = true;
 			}
-			else if (_windows.Any)
+			else if (_windows.CloseTop())
 			{
-				_windows.CloseTop();
+				// Only a window that closes with Esc stops it here; the watch and the like let it on.
 			}
 			else if (_mainMenu is not null)
 			{

@@ -247,7 +247,8 @@ internal sealed class WindowLayer
         // this frame.
         RemoveAll(open => open.Window.IsDone(host));
 
-        foreach (OpenWindow open in _open)
+        // A copy, since a window's rows may close it (the save window on Return).
+        foreach (OpenWindow open in _open.ToList())
         {
             // Every layout is rebuilt before hit-testing, so Layout is non-null below. Draw still
             // checks for null because it can run before the first update.

@@ -104,13 +104,13 @@ internal sealed class FaxWindow : UiWindow
         if (host.IsWinLetterPending)
         {
             bool more = host.HasNextLevel;
-            // The first choice is enabled only when there is a next level. Without one it shows
-            // the main-menu text with the same action.
+            // Without a next level the first choice shows the main-menu text with the same action,
+            // which ends the campaign with the win movie.
             messages.Add(new FaxMessage(
                 new List<string>(WinLetterLines(host)),
                 new[]
                 {
-                    (more ? host.Texts?.Named("fax.choices.accept_new_level") ?? "Move on to the next level" : host.Texts?.Named("fax.choices.return_to_main_menu") ?? "Return to the main menu", more, (Action)(() => host.StartLevel(true))),
+                    (more ? host.Texts?.Named("fax.choices.accept_new_level") ?? "Move on to the next level" : host.Texts?.Named("fax.choices.return_to_main_menu") ?? "Return to the main menu", true, (Action)(() => host.StartLevel(true))),
                     (host.Texts?.Named("fax.choices.decline_new_level") ?? "Continue playing a while longer", true, (Action)(() => host.DeclineWinLetter())),
                 }));
         }
