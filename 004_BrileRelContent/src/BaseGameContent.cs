@@ -16,13 +16,14 @@ public static class BaseGameContent
 {
 	/// <summary>
 	/// Each set's four ids run consecutively from 129 + 4 × index. White (0) gives 129–132 and
-	/// Green (3) gives 141–144. Static fields initialise in textual order, so these must stay above
-	/// every room that uses them, or that room captures null.
+	/// Green (3) gives 141–144. The window pair follows the four sets, from 145 + 2 × index: White
+	/// gives 145–146 and Green 151–152. Static fields initialise in textual order, so these must
+	/// stay above every room that uses them, or that room captures null.
 	/// </summary>
-	public static readonly WallSet WhiteWalls = new(129, 130, 131, 132);
-	public static readonly WallSet YellowWalls = new(133, 134, 135, 136);
-	public static readonly WallSet BlueWalls = new(137, 138, 139, 140);
-	public static readonly WallSet GreenWalls = new(141, 142, 143, 144);
+	public static readonly WallSet WhiteWalls = new(129, 130, 131, 132, 145, 146);
+	public static readonly WallSet YellowWalls = new(133, 134, 135, 136, 147, 148);
+	public static readonly WallSet BlueWalls = new(137, 138, 139, 140, 149, 150);
+	public static readonly WallSet GreenWalls = new(141, 142, 143, 144, 151, 152);
 
 	/// <summary>
 	/// Object ids by the catalogue's own numbers, filled as each object is defined. Like the wall
@@ -139,7 +140,7 @@ public static class BaseGameContent
 	/// 186 and an empty list, where most rooms pass defaultEntryCase: false.
 	/// </summary>
 	public static readonly RoomDefinition Toilets = Room("toilets", 61, "Toilets", YellowWalls, 10, 0, 312, 313, 314, 315,
-		[FromBase(345), FromBase(350)], 0, 0, 0, 186, [], AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(345), FromBase(350)], 0, 0, 0, 186, [], AdditionalObjects: AdditionalRoomObjects, MinimumSize: 4);
 
 	/// <summary>
 	/// In the default footprint the two front tiles are flagged h. The Bottom orientation lists the
@@ -174,7 +175,7 @@ public static class BaseGameContent
 			], (1, 1), null, null, null, false, null, Direction.South, true))]), MoveOnFrame: 0), MultiUseAnimationsByTypeAndFacing: UltrascanMultiUsage());
 
 	public static readonly RoomDefinition Ultrascan = Room("ultrascan", 57, "Ultrascanner", YellowWalls, 9, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(765)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(765)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 4);
 
 	// ── Research room ──
 
@@ -196,7 +197,7 @@ public static class BaseGameContent
 	/// needs a desk. It may take the autopsy, which patients sent for research lie on.
 	/// </summary>
 	public static readonly RoomDefinition ResearchRoom = Room("research", 59, "Research", YellowWalls, 8, 0, 312, 313, 314, 315,
-		[FromBase(397), FromBase(500), FromBase(23)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: ["autopsy"]);
+		[FromBase(397), FromBase(500), FromBase(23)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: ["autopsy"], MinimumSize: 3);
 
 	// ── X-Ray ──
 
@@ -220,7 +221,7 @@ public static class BaseGameContent
 			MoveOnFrame: 0), UseAnimationsByHumanType: ShieldUse());
 
 	public static readonly RoomDefinition XRayRoom = Room("x_ray", 55, "XRay", WhiteWalls, 12, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(648), FromBase(630)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(648), FromBase(630)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── Inflation ──
 
@@ -232,7 +233,7 @@ public static class BaseGameContent
 		], MoveOnFrame: 0), MultiUseAnimationsByTypeAndFacing: InflatorMultiUsage());
 
 	public static readonly RoomDefinition Inflation = Room("inflation", 62, "Inflation", WhiteWalls, 11, 0, 312, 313, 314, 315,
-		[FromBase(345), FromBase(350), FromBase(447)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(345), FromBase(350), FromBase(447)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 4);
 
 	// ── Psych ──
 
@@ -250,7 +251,7 @@ public static class BaseGameContent
 		[new FootprintTile(0, 0, FootprintFlags.None)]));
 
 	public static readonly RoomDefinition Psych = Room("psych", 60, "Psych", WhiteWalls, 13, 0, 312, 313, 314, 315,
-		[FromBase(322), FromBase(313), FromBase(51), FromBase(645)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(322), FromBase(313), FromBase(51), FromBase(645)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── Ward ──
 
@@ -269,7 +270,7 @@ public static class BaseGameContent
 	/// sink it needs a bed and a desk.
 	/// </summary>
 	public static readonly RoomDefinition Ward = Room("ward", 58, "Ward", GreenWalls, 1, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(358), FromBase(23)], 0, 0, 0, null, [new ParameterDefinition(3, 0, 0, 32), new ParameterDefinition(7, -1, 0, 1)], AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(358), FromBase(23)], 0, 0, 0, null, [new ParameterDefinition(3, 0, 0, 32), new ParameterDefinition(7, -1, 0, 1)], AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── Blood machine room ──
 
@@ -332,10 +333,10 @@ public static class BaseGameContent
 		MultiUseAnimationsByTypeAndFacing: JellyMoulderMultiUsage());
 
 	public static readonly RoomDefinition JellyVat = Room("jelly_vat", 56, "Jelly Vat", WhiteWalls, 15, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(776)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(776)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 4);
 
 	public static readonly RoomDefinition BloodMachineRoom = Room("blood_machine", 72, "Blood machine", WhiteWalls, 15, 0, 312, 313, 314, 315,
-		[FromBase(452)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(452)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── Decontamination ──
 
@@ -354,7 +355,7 @@ public static class BaseGameContent
 		[new FootprintTile(0, 0, FootprintFlags.None, h: true)], MoveOnFrame: 0), UseAnimationsByHumanType: ShowerUse());
 
 	public static readonly RoomDefinition Decontamination = Room("decontamination", 64, "Decontamination", WhiteWalls, 18, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(328), FromBase(349)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(328), FromBase(349)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── Cardiogram ──
 
@@ -367,7 +368,7 @@ public static class BaseGameContent
 	/// The patient undresses behind a screen before the cardiogram, so the room needs one.
 	/// </summary>
 	public static readonly RoomDefinition Cardiogram = Room("cardiogram", 69, "Cardiogram", WhiteWalls, 22, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(386), FromBase(352)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(386), FromBase(352)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── Scanner ──
 
@@ -397,7 +398,7 @@ public static class BaseGameContent
 	/// scanner, the doctor's console and the screen the patient changes behind.
 	/// </summary>
 	public static readonly RoomDefinition ScannerRoom = Room("scanner", 0, "Scanner", WhiteWalls, 0, 0, 312, 313, 314, 315,
-		[FromBase(804), FromBase(328), FromBase(352)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(804), FromBase(328), FromBase(352)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	public static readonly ObjectDefinition SurgeonScreen = Define("surgeon_screen", 0, 793, MultiUse: true, Default: true, PatientUsable: true, PatientBlinkAlways: true, PatientUseTable: 3, SurgeonScreensToLayer: 5,
 		Footprint: new FootprintDefinition([new FootprintTile(0, 0, Obstruction: FootprintFlags.ObstructWalk)]));
@@ -462,7 +463,7 @@ public static class BaseGameContent
 		MultiUseAnimationsByTypeAndFacing: OperatingTableMultiUsage());
 
 	public static readonly RoomDefinition OperatingTheatre = Room("operating_theatre", 70, "Operating Theatre", BlueWalls, 18, 0, 312, 313, 314, 315,
-		[FromBase(812), FromBase(810), FromBase(807), FromBase(793), FromBase(804)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(812), FromBase(810), FromBase(807), FromBase(793), FromBase(804)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 4);
 
 	// ── Staff room ──
 
@@ -536,7 +537,7 @@ public static class BaseGameContent
 		FlipHorizontalWithThis: 748, MoveOnFrame: 0));
 
 	public static readonly RoomDefinition StaffRoom = Room("staff_room", 63, "Staff Room", WhiteWalls, 14, 0, 312, 313, 314, 315,
-		[FromBase(324), FromBase(404), FromBase(747), FromBase(749)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(324), FromBase(404), FromBase(747), FromBase(749)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 4);
 
 	// ── Slack tongue ──
 
@@ -546,7 +547,7 @@ public static class BaseGameContent
 		MultiUseAnimationsByTypeAndFacing: SlicerMultiUsage());
 
 	public static readonly RoomDefinition SlackTongue = Room("slack_tongue", 66, "Slack Tongue", WhiteWalls, 24, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(771)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(771)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── Hair ──
 
@@ -573,7 +574,7 @@ public static class BaseGameContent
 	/// The doctor works the machine from a console, so the room needs one.
 	/// </summary>
 	public static readonly RoomDefinition HairRestoration = Room("hair_restoration", 68, "Hair restoration", WhiteWalls, 16, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(390), FromBase(328)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(390), FromBase(328)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── Electrolysis ──
 
@@ -585,7 +586,7 @@ public static class BaseGameContent
 	/// The doctor works the machine from a console, so the room needs one.
 	/// </summary>
 	public static readonly RoomDefinition Electrolysis = Room("electrolysis", 71, "Electrolysis", WhiteWalls, 19, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(33), FromBase(328)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(33), FromBase(328)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── DNA fixer ──
 
@@ -598,7 +599,7 @@ public static class BaseGameContent
 	/// The doctor works the machine from a console, so the room needs one.
 	/// </summary>
 	public static readonly RoomDefinition DnaFixerRoom = Room("dna_fixer", 73, "DNA Fixer", WhiteWalls, 23, 0, 312, 313, 314, 315,
-		[FromBase(156), FromBase(328)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(156), FromBase(328)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── Cast remover ──
 
@@ -608,7 +609,7 @@ public static class BaseGameContent
 		MultiUseAnimationsByTypeAndFacing: CastRemoverMultiUsage());
 
 	public static readonly RoomDefinition FractureClinic = Room("fracture_clinic", 74, "Fracture clinic", BlueWalls, 17, 0, 312, 313, 314, 315,
-		[FromBase(350), FromBase(153)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(350), FromBase(153)], 0, 0, 0, defaultEntryCase: false, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── Training ──
 
@@ -626,22 +627,22 @@ public static class BaseGameContent
 		Optimisation: OptimisationFlags.Remove), UseAnimationsByHumanType: ProjectorUse());
 
 	public static readonly RoomDefinition Training = Room("training", 67, "Training", WhiteWalls, 20, 0, 312, 313, 314, 315,
-		[FromBase(641), FromBase(642)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(641), FromBase(642)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── GP Office (from AV.DAT) ──
 
 	public static readonly RoomDefinition GpOffice = Room("gp", 53, "GP Office", GreenWalls, 4, 0, 312, 313, 314, 315,
-		[FromBase(23), FromBase(27), FromBase(319)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(23), FromBase(27), FromBase(319)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── Pharmacy (from AV.DAT) ──
 
 	public static readonly RoomDefinition Pharmacy = Room("pharmacy", 54, "Pharmacy", YellowWalls, 6, 0, 312, 313, 314, 315,
-		[FromBase(157)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(157)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── General Diagnosis (from AV.DAT) ──
 
 	public static readonly RoomDefinition GeneralDiagnosis = Room("general_diag", 50, "General Diagnosis", GreenWalls, 2, 0, 312, 313, 314, 315,
-		[FromBase(352), FromBase(341)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects);
+		[FromBase(352), FromBase(341)], 0, 0, 0, AdditionalObjects: AdditionalRoomObjects, MinimumSize: 3);
 
 	// ── External walls ──
 
@@ -1623,15 +1624,17 @@ public static class BaseGameContent
 
 	/// <summary>
 	/// One room as the Sim's record: its id, the catalogue's number, its name and walls, its room
-	/// in the level files (rooms[n]), minimum size, floor sprite, and the objects it needs, one
-	/// entry an object. The catalogue's other sprites and numbers, its parameters and
-	/// defaultEntryCase have no field in the Sim's record.
+	/// in the level files (rooms[n]), floor sprite, the objects it needs, one entry an object, and
+	/// its minimum size: the side of the smallest square room its needed objects stand in, 3, or 4
+	/// where they need more. The catalogue's 0 after the level-file room is 0 for every room, like
+	/// the three zeros after the objects, so it is not read as the size. The catalogue's other
+	/// sprites and numbers, its parameters and defaultEntryCase have no field in the Sim's record.
 	/// </summary>
-	static RoomDefinition Room(string id, int number, string name, WallSet walls, int levelConfigId, int minimumSize,
+	static RoomDefinition Room(string id, int number, string name, WallSet walls, int levelConfigId, int number1,
 		ushort floor, ushort sprite2, ushort sprite3, ushort sprite4, IReadOnlyList<string> needed, int number2, int number3,
 		int number4, int? number5 = null, IReadOnlyList<ParameterDefinition>? parameters = null, bool defaultEntryCase = true,
-		IReadOnlyList<string>? AdditionalObjects = null) =>
-		new(id, name, minimumSize, floor, walls, needed.CountBy(objectId => objectId).ToDictionary(), AdditionalObjects, levelConfigId);
+		IReadOnlyList<string>? AdditionalObjects = null, int MinimumSize = 0) =>
+		new(id, name, MinimumSize, floor, walls, needed.CountBy(objectId => objectId).ToDictionary(), AdditionalObjects, levelConfigId);
 
 	/// <summary>The id of the object the catalogue numbers <paramref name="number"/>.</summary>
 	static string FromBase(int number) => Bases[number];

@@ -33,9 +33,9 @@ public sealed class SimJobsTests : IDisposable
         _simulation.Step();
     }
 
-    private void Run(int hours)
+    private void Run(int hours, Func<bool>? done = null)
     {
-        for (int hour = 0; hour < hours; hour++)
+        for (int hour = 0; hour < hours && done?.Invoke() != true; hour++)
         {
             _simulation.Step();
         }
@@ -88,7 +88,7 @@ public sealed class SimJobsTests : IDisposable
     }
 
     [Fact]
-    public void HiredStaffArriveAndWork()
+    public void HiredStaffArriveInTheHospital()
     {
         int applicants = _simulation.AvailableStaff(StaffClass.Doctor).Count;
 
@@ -105,9 +105,11 @@ public sealed class SimJobsTests : IDisposable
     {
         Build("gp", new TileRect(22, 22, 4, 4));
         Build("pharmacy", new TileRect(28, 22, 4, 4));
+        Build("general_diag", new TileRect(34, 22, 4, 4));
         Place("reception_desk", new TileRect(30, 32, 4, 4));
         Hire(StaffClass.Receptionist, new TilePosition(33, 36));
         Hire(StaffClass.Doctor, new TilePosition(24, 30));
+        Hire(StaffClass.Doctor, new TilePosition(35, 30));
         Hire(StaffClass.Nurse, new TilePosition(29, 30));
         Run(new OpenHospitalCommand());
 
@@ -130,7 +132,8 @@ public sealed class SimJobsTests : IDisposable
         // The level starts the hospital with a researcher, who is called to the room.
         Build("research", new TileRect(22, 22, 5, 5));
 
-        Run(10 * 50);
+        // Up to ten days, until the first research is distributed.
+        Run(10 * 50, () => Player.ResearchDistributedThisYear > 0);
 
         Assert.True(Player.ResearchDistributedThisYear > 0);
     }

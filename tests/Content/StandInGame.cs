@@ -6,7 +6,7 @@ namespace BrileRel.Tests.Content;
 /// <summary>
 /// A stand-in for the original game's folder, written in its own formats: the DATA, LEVELS and
 /// QDATA folders, one level map (a 20-by-20 hospital on parcel 1 in open ground) and its settings,
-/// which start the hospital with a researcher.
+/// which have every disease from the start and start the hospital with a researcher.
 /// </summary>
 internal static class StandInGame
 {
@@ -35,7 +35,9 @@ internal static class StandInGame
 
         File.WriteAllBytes(Path.Combine(folder, "LEVELS", "LEVEL.L1"), Map().ToBytes());
         File.WriteAllText(Path.Combine(folder, "LEVELS", "FULL00.SAM"),
-            "Base settings\n#town.StartCash.StartRep 40000 500\n#popn[0].Month.Change 0 4\n#popn[1].Month.Change 1 1\n",
+            "Base settings\n#town.StartCash.StartRep 40000 500\n#popn[0].Month.Change 0 4\n#popn[1].Month.Change 1 1\n"
+            + string.Concat(Enumerable.Range(0, 14).Select(i => $"#visuals[{i}] 1\n#visuals_available[{i}] 0\n"))
+            + string.Concat(Enumerable.Range(0, 20).Select(i => $"#non_visuals[{i}] 1\n")),
             Encoding.Latin1);
         File.WriteAllText(Path.Combine(folder, "LEVELS", "FULL01.SAM"),
             "#towns[1].StartCash 77777\n#start_staff[1].Doctor.Researcher.Skill 1 1 50\n", Encoding.Latin1);

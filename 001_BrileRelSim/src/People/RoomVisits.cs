@@ -1305,8 +1305,8 @@ public static class RoomVisits
             bestScore = value;
         }
 
-        // If the chosen one would score better at another unstaffed room, nobody is sent this call
-        // and this room stays unstaffed.
+        // If the chosen one would score better at another unstaffed room a patient wants, nobody is
+        // sent this call and this room stays unstaffed.
         if (best == null ||
             PrefersAnotherRoom(simulation, room, rule.Kind, owner, best, bestScore))
         {
@@ -1429,19 +1429,19 @@ public static class RoomVisits
 
     /// <summary>
     /// Whether the staff member would score better at another active room of
-    /// the same owner that has no staff yet and that they could work.
+    /// the same owner that has no staff yet, that a patient wants and that they could work.
     /// </summary>
     private static bool PrefersAnotherRoom(
         Simulation simulation, Room room, BehaviourKind kind, int owner, Humanoid staff, decimal score)
     {
-        // Only unstaffed rooms of the same kind and owner that the staffer qualifies for are
-        // compared. One strictly lower score is enough.
+        // Only wanted unstaffed rooms of the same kind and owner that the staffer qualifies for
+        // are compared. One strictly lower score is enough.
         foreach (Entity entity in simulation.Entities)
         {
             if (entity is not Room other || !other.IsActive || other.StaffId != 0 ||
                 other.Id == room.Id || !Rules.TryGetValue(other.RoomType, out var rule) ||
                 rule.Kind != kind || !IsQualifiedFor(other.RoomType, staff) ||
-                Owner(simulation, other) != owner ||
+                Owner(simulation, other) != owner || !IsWanted(simulation, other) ||
                 simulation.FindEntity(other.DoorId) is not RoomDoor door)
             {
                 continue;
