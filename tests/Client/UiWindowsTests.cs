@@ -1,11 +1,19 @@
 using BrileRel.Client.Ui.Windows;
+using BrileRel.Content.Levels;
 using BrileRel.Content.Settings;
+using BrileRel.Sim;
+using BrileRel.Sim.Commands;
 using BrileRel.Sim.Economy;
+using BrileRel.Sim.Entities;
+using BrileRel.Sim.Maps;
+using BrileRel.Sim.Objects;
+using BrileRel.Sim.Rooms;
+using BrileRel.Tests.Content;
 
 namespace BrileRel.Tests.Client;
 
 /// <summary>The rules the management windows hold: the staff list's order, the queue's drop slots, the
-/// progress report's bars, the pay-rise wording and the settings dialog's window sizes.</summary>
+/// progress report's bars, the pay-rise wording, the settings dialog's window sizes and the machine list's order.</summary>
 public sealed class UiWindowsTests
 {
     [Fact]
@@ -54,5 +62,39 @@ public sealed class UiWindowsTests
         Assert.Equal((1024, 768), (dialog.Config.Width, dialog.Config.Height));
         dialog.Settings()[1].Change(-1);
         Assert.Equal((800, 600), (dialog.Config.Width, dialog.Config.Height));
+    }
+
+    [Fact]
+    public void TheMachineListSortsByTheClickedValueAndKeepsBuildOrderForEqualOnes()
+    {
+        string folder = Directory.CreateTempSubdirectory("brilerel-machines").FullName;
+        try
+        {
+            Simulation simulation = LevelMapLoader.LoadOriginal(StandInGame.Install(folder), "LEVEL.L1").StartSimulation(7);
+            foreach ((string room, string machine, TileRect area) in new[]
+                { ("x_ray", "x_ray", new TileRect(22, 22, 5, 5)), ("inflation", "inflator", new TileRect(29, 22, 5, 5)) })
+            {
+                simulation.Schedule(0, new BuildRoomCommand(new RoomPlan(room, area,
+                    new DoorPlacement(new TilePosition(area.X + 1, area.Bottom), EdgeOrientation.North))));
+                simulation.Step();
+                (TilePosition tile, Direction facing) = (
+                    from y in Enumerable.Range(area.Y, area.Height)
+                    from x in Enumerable.Range(area.X, area.Width)
+                    from direction in Enum.GetValues<Direction>()
+                    where ObjectPlacer.Check(simulation, machine, new TilePosition(x, y), direction, 0) == ObjectPlacementProblem.None
+                    select (new TilePosition(x, y), direction)).First();
+                simulation.Schedule(0, new PlaceObjectCommand(machine, tile, facing));
+                simulation.Step();
+            }
+
+            string[] Order(MachineSort sort) =>
+                MachineMenuWindow.List(simulation, 0, sort).Select(entry => entry.Machine.ObjectType).ToArray();
+            Assert.Equal(["x_ray", "inflator"], Order(MachineSort.Ratio));
+            Assert.Equal(["inflator", "x_ray"], Order(MachineSort.Strength));
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
     }
 }
