@@ -32,7 +32,7 @@ public sealed class NetworkAndDebugTests : IDisposable
 
         using NetworkSession host = NetworkSession.Host(install!, "LEVEL.L20", Difficulty.Medium, port, false, true, GameSpeed.Normal, "Alice");
         using NetworkSession guest = NetworkSession.Connect("127.0.0.1:" + port, "Bob");
-        Until(() => host.Players.Count == 2 && guest.Players.Count == 2);
+        Until(() => host.Players.Count == 2 && guest.Players.Count == 2 && guest.Simulation is not null);
         Assert.Equal((0, 1), (host.Player, guest.Player));
         Assert.Equal("LEVEL.L20", guest.Name);
 

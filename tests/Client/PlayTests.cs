@@ -23,7 +23,7 @@ public sealed class PlayTests : IDisposable
     [Fact]
     public void TheMainMenuStartsTheCampaignAtTheChosenDifficulty()
     {
-        SavedGame saved = PlayAndQuickSave([], "wait 1500\nbutton Campaign\nwait 300\nbutton Junior (Easy)\nwait 200\nbutton Start\nwait 1000\n");
+        SavedGame saved = PlayAndQuickSave([], "wait 1500\nbutton Campaign\nwait 300\nbutton Doctor (Medium)\nwait 200\nbutton Consultant (Hard)\nwait 200\nbutton Start\nwait 1000\n");
         Assert.Equal("LEVEL.L1", saved.LevelName);
         // The stand-in's easy levels start with 60,000.
         Assert.Equal(60000, saved.Simulation.Hospitals[0].Balance);
