@@ -65,7 +65,7 @@ internal static class Program
             : null;
         if (folder is not null)
             return ThemeHospitalInstall.TryOpen(folder, out ThemeHospitalInstall? install, out complaint) ? install : null;
-        complaint = "No Theme Hospital folder was found or chosen. Give the folder that contains DATA, LEVELS and QDATA.";
+        complaint = "No game folder was found or chosen. Give the folder that contains DATA, LEVELS and QDATA.";
         return ThemeHospitalInstall.FindInUsualPlaces() ?? FirstRun.AskForInstall(config, configPath);
     }
 }
