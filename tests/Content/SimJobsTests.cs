@@ -168,4 +168,21 @@ public sealed class SimJobsTests : IDisposable
         Assert.True(Player.Statistics[^1].Wages > 0);
         Assert.True(Player.Balance < balance);
     }
+
+    [Fact]
+    public void AConsultantTrainsDoctorsInATrainingRoom()
+    {
+        Room room = Build("training", new TileRect(22, 22, 6, 6));
+        // The cheat's applicants are all consultants; the student is drawn with it off.
+        Run(new CheatCommand(CheatKind.ToggleSuperDoctor));
+        Humanoid teacher = Hire(StaffClass.Doctor, new TilePosition(26, 23));
+        Run(new CheatCommand(CheatKind.ToggleSuperDoctor));
+        Humanoid student = Hire(StaffClass.Doctor, new TilePosition(23, 26));
+        int skill = student.Profile!.Skill;
+
+        Run(20 * 50, () => student.Profile!.Skill > skill);
+
+        Assert.Equal(teacher.Id, room.StaffId);
+        Assert.True(student.Profile!.Skill > skill);
+    }
 }
