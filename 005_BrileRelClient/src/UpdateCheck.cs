@@ -1,4 +1,6 @@
 using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace BrileRel.Client;
 
@@ -19,7 +21,32 @@ internal static class UpdateCheck
 
     /// <summary>
     /// A release newer than <paramref name="current"/>, or null when no release feed answers. The
-    /// program names no feed, so nothing answers and no connection is made.
+    /// feed's address is BRILEREL_UPDATE_FEED; without it no connection is made.
     /// </summary>
-    public static Task<UpdateInfo?> FindAsync(string? current) => Task.FromResult<UpdateInfo?>(null);
+    public static async Task<UpdateInfo?> FindAsync(string? current)
+    {
+        string? feed = Environment.GetEnvironmentVariable("BRILEREL_UPDATE_FEED");
+        if (string.IsNullOrEmpty(feed) || !Version.TryParse(current, out Version? running))
+            return null;
+        try
+        {
+            using HttpClient client = new() { Timeout = TimeSpan.FromSeconds(5) };
+            Release? release = JsonSerializer.Deserialize<Release>(await client.GetStringAsync(feed));
+            return Version.TryParse(release?.Version, out Version? newest) && newest > running
+                ? new UpdateInfo(current, release.Version, release.Description ?? "", release.DownloadUrl ?? "")
+                : null;
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException
+                                      or InvalidOperationException or UriFormatException)
+        {
+            // No answer, a refused connection, a timeout or an unreadable feed: nothing to show.
+            return null;
+        }
+    }
+
+    /// <summary>The release feed: one small JSON document.</summary>
+    private sealed record Release(
+        [property: JsonPropertyName("version")] string? Version,
+        [property: JsonPropertyName("description")] string? Description,
+        [property: JsonPropertyName("download_url")] string? DownloadUrl);
 }

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using BrileRel.Client;
 using BrileRel.Client.Input;
 using BrileRel.Content.Settings;
@@ -6,7 +9,7 @@ using Microsoft.Xna.Framework.Input;
 
 namespace BrileRel.Tests.Client;
 
-/// <summary>The program's start: its command line and where it finds the game folder.</summary>
+/// <summary>The program's start: its command line, where it finds the game folder and the update check.</summary>
 public sealed class ClientStartTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("brilerel-start").FullName;
@@ -73,5 +76,36 @@ public sealed class ClientStartTests : IDisposable
         foreach (string folder in new[] { "DATA", "LEVELS", "QDATA" })
             Directory.CreateDirectory(Path.Combine(_root, name, folder));
         return Path.Combine(_root, name);
+    }
+
+    [Fact]
+    public async Task TheUpdateCheckReturnsTheFeedsNewerReleaseAndNothingForOneThatIsNotNewer()
+    {
+        TcpListener free = new(IPAddress.Loopback, 0);
+        free.Start();
+        int port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using HttpListener feed = new();
+        feed.Prefixes.Add($"http://127.0.0.1:{port}/");
+        feed.Start();
+        async Task<UpdateInfo?> Ask(string version)
+        {
+            Task<UpdateInfo?> check = UpdateCheck.FindAsync("1.0.0");
+            HttpListenerContext context = await feed.GetContextAsync();
+            context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(
+                $$"""{"version": "{{version}}", "description": "Notes", "download_url": "http://127.0.0.1/get"}"""));
+            context.Response.Close();
+            return await check;
+        }
+        Environment.SetEnvironmentVariable("BRILEREL_UPDATE_FEED", $"http://127.0.0.1:{port}/release.json");
+        try
+        {
+            Assert.Equal(new UpdateInfo("1.0.0", "1.2.0", "Notes", "http://127.0.0.1/get"), await Ask("1.2.0"));
+            Assert.Null(await Ask("1.0.0"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BRILEREL_UPDATE_FEED", null);
+        }
     }
 }
