@@ -29,6 +29,8 @@ internal static class Program
             Console.Error.WriteLine(complaint);
             return 1;
         }
+        // The first-run prompt saves the picked folder to the file, so the game goes on with the file.
+        config = GameConfig.Load(configPath);
         try
         {
             if (options.ScriptPath is { } script)

@@ -188,4 +188,12 @@ public sealed class AudioTests
         music.Stop();
         Assert.Null(music.Current);
     }
+
+    [Fact]
+    public void ATrackThatIsNotWhatItsNameSaysIsReportedAndLeavesTheMusicStopped()
+    {
+        using var music = new BackgroundMusic([new("x.ogg", "X")], null, _ => "not music"u8.ToArray(), new Random(1), new WaveformPlayer());
+        music.Play(0);
+        Assert.Null(music.Current);
+    }
 }

@@ -9,11 +9,12 @@ using BrileRel.Sim.Maps;
 using BrileRel.Sim.Objects;
 using BrileRel.Sim.Rooms;
 using BrileRel.Tests.Content;
+using Microsoft.Xna.Framework;
 
 namespace BrileRel.Tests.Client;
 
 /// <summary>The rules the management windows hold: the staff list's order, the queue's drop slots, the
-/// progress report's bars, the pay-rise wording, the settings dialog's window sizes and the machine list's order.</summary>
+/// progress report's bars, the pay-rise wording, the settings dialog's window sizes, the machine list's order and the year-end award places.</summary>
 public sealed class UiWindowsTests
 {
     [Fact]
@@ -96,5 +97,12 @@ public sealed class UiWindowsTests
         {
             Directory.Delete(folder, recursive: true);
         }
+    }
+
+    [Fact]
+    public void TheSixAwardPlacesDifferAndTheFifthStandsInTheRightColumnsMiddleRow()
+    {
+        Assert.Equal(6, Enumerable.Range(0, 6).Select(AnnualReportScreen.AwardPlace).Distinct().Count());
+        Assert.Equal(new Point(525, 189), AnnualReportScreen.AwardPlace(4));
     }
 }

@@ -27,7 +27,7 @@ internal sealed partial class BackgroundMusic
             else
                 player!.PlayMidiFile(data);
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException)
         {
             Console.Error.WriteLine($"The track {track.Path} could not be played: {ex.Message}");
             return;

@@ -76,7 +76,7 @@ internal sealed class AnnualReportScreen
     /// Indices 0–2 go in the left column and 3–5 in the right, with rows chosen by index % 3. For
     /// example, index 4 is placed at (525, 189).
     /// </summary>
-    public static Point AwardPlace(int index) => new(index < 3 ? 16 : 525, index % 3 switch
+    public static Point AwardPlace(int index) => new(index < 3 ? 16 : 525, (index % 3) switch
     {
         0 => 74,
         1 => 189,
