@@ -18,7 +18,7 @@ public readonly record struct MultiUsePhase(AnimationRef Primary, AnimationRef? 
     /// </summary>
     public int Length => Secondary is not null
         ? Math.Max(Primary.Length, SecondaryMorph is not null
-            ? Math.Min(Secondary.Value.Length, SecondaryMorph.Value.Length) : Secondary.Value.Length)
+            ? Math.Max(Secondary.Value.Length, SecondaryMorph.Value.Length) : Secondary.Value.Length)
         : Primary.Length;
 }
 
