@@ -576,7 +576,11 @@ public static class Emergencies
             hospital.ChangeReputationPercent(
                 FailureReputationPercent * (emergency.Victims - emergency.Cured));
         }
-        NextEmergency(simulation, hospital);
+        // In a shared game the plan already advanced when the offer was accepted.
+        if (!IsShared(simulation))
+        {
+            NextEmergency(simulation, hospital);
+        }
     }
 
     private static void TickHelicopter(Simulation simulation, Hospital hospital, HospitalEmergencies state)
@@ -665,8 +669,8 @@ public static class Emergencies
         }
         int month = simulation.Random.NextInclusive(startMonth, emergency.EndMonth);
         state.NextMonth = month;
-        // When the window is down to one month, days before today's day of month are left out.
-        int firstDay = startMonth == emergency.EndMonth ? date.Day : 1;
+        // When the drawn month is the current one, days before today's day of month are left out.
+        int firstDay = month == date.MonthOfGame ? date.Day : 1;
         // Converts the month of the game to a calendar month from 1 to 12 to get its length.
         state.NextDay = simulation.Random.NextInclusive(
             firstDay, GameDate.DaysIn(1 + (month - 1) % 12));
