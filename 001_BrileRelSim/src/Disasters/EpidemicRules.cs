@@ -152,6 +152,6 @@ public sealed class EpidemicRules
             howContagious: reader.Version >= 111 || reader.Version == 0
                 ? reader.ReadInt32() : DefaultHowContagious,
             reduceContagiousDivisorPercent: reader.Version >= 111 || reader.Version == 0
-                ? reader.ReadInt32() : 0);
+                ? reader.ReadInt32() : DefaultReduceContagiousDivisorPercent);
     }
 }
