@@ -326,6 +326,8 @@ public sealed class Humanoid : Entity
         {
             _path.RemoveAt(0);
             Facing = rawDirection;
+            simulation.NotifyOccupantChange(next, 1);
+            simulation.NotifyOccupantChange(Tile, -1);
             IsStepping = true;
             _fastStep = IsFast;
             StepProgress = 0;
