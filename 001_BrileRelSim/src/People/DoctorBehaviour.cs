@@ -117,11 +117,12 @@ public sealed class DoctorBehaviour : HumanoidBehaviour, IRoomStaff
         switch (Phase)
         {
             case DoctorPhase.WalkingToRoom:
-                // The walk ended outside the room, so the room's staff slot is freed for someone
-                // else.
+                // The walk ended outside the room, so the room's staff slot, if it is his, is freed
+                // for someone else.
                 if (!room.Area.Contains(humanoid.Tile))
                 {
-                    room.StaffId = 0;
+                    if (room.StaffId == humanoid.Id)
+                        room.StaffId = 0;
                     RoomId = 0;
                     Phase = DoctorPhase.Idle;
                     return;
