@@ -2126,11 +2126,16 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                     break;
                 }
                 EndScreenUse(humanoid, screen);
-                // Examined: the room counts as visited. Not examined: the room goes back at the
-                // end of the list and is the next one chosen.
+                // Examined: the room counts as visited. Not examined: a treatment or research visit
+                // just looks for a room again; a diagnosis room goes back at the end of the list and
+                // is the next one chosen.
                 if (IsExamined)
                 {
                     RoomVisits.DealtWithPatient(simulation, room);
+                }
+                else if (Seeking is RoomSeek.Treatment or RoomSeek.Research)
+                {
+                    Next = AfterRoom.SeekRoom;
                 }
                 else
                 {
