@@ -125,6 +125,12 @@ public sealed class RestingBehaviour : HumanoidBehaviour
                 break;
 
             case RestingPhase.Leaving:
+                if (Use != null)
+                {
+                    UseStep(simulation, humanoid, room, door);
+                    break;
+                }
+
                 if (room.Area.Contains(humanoid.Tile))
                 {
                     if (!humanoid.WalkTo(simulation, RoomVisits.OutsideTile(room, door)))
