@@ -100,7 +100,7 @@ public sealed record RestRules(
     /// <see cref="RecoveryMinimum"/>.
     /// </summary>
     public int Recovery(int value, int fatigue) =>
-        fatigue * 2 <= RecoveryFactor ? value : Math.Max(RecoveryMinimum,
+        fatigue <= RecoveryFactor ? value : Math.Max(RecoveryMinimum,
             value * RecoveryFactor / fatigue);
 
     /// <summary>
