@@ -87,8 +87,11 @@ public static class PixelArtScaler
     private static byte LatticeSample(IndexedImage tile, Palette palette,
         int x, int y)
     {
-        // Candidates are tried in loop order from t = u = -2, so the pixel itself (t = u = 0)
-        // takes no precedence over other lattice points.
+        // The pixel itself (t = u = 0) is tried first, then candidates in loop order from
+        // t = u = -2.
+        if (x >= 0 && x < tile.Width && y >= 0 && y < tile.Height
+            && !palette[tile[x, y]].IsTransparent)
+            return tile[x, y];
         for (var t = -2; t <= 2; t++)
         for (var u = -2; u <= 2; u++)
         {
