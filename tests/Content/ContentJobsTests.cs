@@ -164,11 +164,16 @@ public sealed class ContentJobsTests : IDisposable
         Encoding.ASCII.GetBytes("FULL").CopyTo(save, 3);
         Encoding.ASCII.GetBytes("Tester").CopyTo(save, OriginalSaveGame.HospitalOffset);
         BitConverter.GetBytes(123456).CopyTo(save, OriginalSaveGame.HospitalOffset + 53);
+        // Bloaty head, disease 2, known from the level's start and charged at 150 per cent.
+        BitConverter.GetBytes(150).CopyTo(save, OriginalSaveGame.HospitalOffset + OriginalSaveHospital.DiseaseOffset
+            + 2 * OriginalSaveHospital.DiseaseLength + 16);
+        ThemeHospitalInstall install = StandInGame.Install(Path.Combine(_folder, "game"));
+        File.AppendAllText(Path.Combine(_folder, "game", "LEVELS", "FULL01.SAM"), "#expertise[2].Known 1\n", Encoding.Latin1);
 
-        (Simulation simulation, _) = OriginalSaveImporter.Start(
-            StandInGame.Install(Path.Combine(_folder, "game")), OriginalSaveGame.Parse(save), 7);
+        (Simulation simulation, _) = OriginalSaveImporter.Start(install, OriginalSaveGame.Parse(save), 7);
 
         Assert.Equal(123456, simulation.Hospitals[0].Balance);
         Assert.Equal(77777, simulation.Rules.StartCash);
+        Assert.Equal(150, simulation.Hospitals[0].Casebook["bloaty_head"].PricePercent);
     }
 }

@@ -119,15 +119,15 @@ public static class OriginalSaveImporter
         for (int index = 1; index < 47; index++)
         {
             OriginalSaveDisease record = hospital.Disease(index);
-            // Integer division drops the fraction, so a stored 150 becomes a charge of 1 and 250
-            // becomes 2.
+            // The charge is passed as the stored percentage, so a stored 150 stays 150 and 50
+            // stays 50.
             if (record.ChargePercent <= 0)
                 continue;
             // Pseudo diseases share an expertise id with a real one. They are left out so the
             // price goes to the real disease.
             DiseaseDefinition? disease = DiseaseCatalog.All.FirstOrDefault(d => d.ExpertiseId == index && !d.IsPseudo);
             if (disease is not null)
-                prices.Add((disease.Id, record.ChargePercent / 100));
+                prices.Add((disease.Id, record.ChargePercent));
         }
 
         // The staff on the payroll.
