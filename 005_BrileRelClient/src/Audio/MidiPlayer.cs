@@ -217,10 +217,11 @@ internal sealed class MidiPlayer : IDisposable
                 // reported as ended.
                 case Command.Stop: return;
                 case Command.Pause:
-                    isPaused = true;
                     // The notes are cut, but the position is kept: the time spent paused is added
                     // to every later due time.
-                    pausedAt = clock.Elapsed;
+                    if (!isPaused)
+                        pausedAt = clock.Elapsed;
+                    isPaused = true;
                     using (_outputLock.EnterScope())
                         SendToAllChannels(AllNotesOff);
 
