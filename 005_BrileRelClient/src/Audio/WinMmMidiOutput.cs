@@ -144,7 +144,13 @@ internal sealed partial class WinMmMidiOutput : IMidiOutput, IDisposable
                     Thread.Sleep(10);
                 }
             }
-            midiOutUnprepareHeader(_handle, ref header, size);
+            if (midiOutUnprepareHeader(_handle, ref header, size) != 0)
+            {
+                // Still queued after the wait: reset returns the buffer to the application so it
+                // can be unprepared before it is freed.
+                midiOutReset(_handle);
+                midiOutUnprepareHeader(_handle, ref header, size);
+            }
         }
         finally
         {
