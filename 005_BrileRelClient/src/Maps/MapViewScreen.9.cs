@@ -219,7 +219,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     /// volume captured when the menus were built, rounded to tenths: 0.74 checks "70%". Decimal
     /// Math.Round rounds halves to even, so 0.25 checks "20%".
     /// </summary>
-    private List<MenuBarItem> Volumes(decimal current, Func<decimal, GameConfig> set) => Enumerable.Range(1, MaxScrollTicksPerFrame).Select(level =>
+    private List<MenuBarItem> Volumes(decimal current, Func<decimal, GameConfig> set) => Enumerable.Range(1, 10).Select(level =>
         new MenuBarItem(UiText.Get($"menu_options_volume.{level * 10}", $"{level * 10}%").Trim(), () => ApplyConfig(set(level / 10m)),
             () => Math.Round(current * 10) == level)).ToList();
 
