@@ -366,8 +366,8 @@ internal sealed class BankManagerScreen
         new("repay", new Rectangle(50, 265, 21, 21), 5, Page.Main),
         new("graph1", new Rectangle(547, 157, 42, 23), 3, Page.Main),
         new("graph2", new Rectangle(547, 217, 42, 23), 3, Page.Main),
-        new("graph3", new Rectangle(547, 277, 42, 23), 3, Page.Main),
         new("ungraph", new Rectangle(547, 277, 42, 23), 2, Page.Main),
+        new("graph3", new Rectangle(547, 277, 42, 23), 3, Page.Main),
         new("statement", new Rectangle(230, 100, 160, 300), 0, Page.Main),
         // the statement page: click anywhere to go back to the room
         new("main", new Rectangle(0, 0, 640, 440), 0, Page.Statement),
@@ -380,6 +380,7 @@ internal sealed class BankManagerScreen
     /// </summary>
     private Button? ButtonAt(Point local) => Buttons.FirstOrDefault(button =>
         button.Page == (_statement ? Page.Statement : Page.Main)
+        && (button.Key != "ungraph" || _graph is not null)
         && button.Area.Contains(local));
 
     /// <summary>A clickable region of a page and the sprite drawn while it is
