@@ -92,6 +92,9 @@ public sealed class UiWindowsTests
                 MachineMenuWindow.List(simulation, 0, sort).Select(entry => entry.Machine.ObjectType).ToArray();
             Assert.Equal(["x_ray", "inflator"], Order(MachineSort.Ratio));
             Assert.Equal(["inflator", "x_ray"], Order(MachineSort.Strength));
+            // Ten machines in four rows: the thumb drawn for the second value gives that value back.
+            Rectangle bar = new(446, 45, 24, 128);
+            Assert.Equal(2, MachineMenuWindow.ScrollbarValueAt(bar, 10, 4, MachineMenuWindow.ScrollbarRange(bar, 10, 4, 2).Thumb.Y));
         }
         finally
         {

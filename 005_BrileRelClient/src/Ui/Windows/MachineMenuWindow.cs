@@ -87,8 +87,8 @@ internal sealed class MachineMenuWindow : UiWindow
     }
     /// <summary>
     /// This is the inverse of ScrollbarRange for a thumb top at y, and its result is always in
-    /// 1..entries-visible+1. The +1 in the divisor keeps it finite when the thumb fills the track.
-    /// Example: track 46..121 and 10 entries in 4 rows: y=121 gives floor(75/76*7)+1=7.
+    /// 1..entries-visible+1. A thumb that fills the track gives 1.
+    /// Example: track 46..121 and 10 entries in 4 rows: y=56 gives ceil(10*7/75)+1=2, y=121 gives 7.
     /// </summary>
     public static int ScrollbarValueAt(Rectangle bar, int count, int rows, int y)
     {
@@ -98,7 +98,8 @@ internal sealed class MachineMenuWindow : UiWindow
         int top = bar.Y + 1;
         int bottom = top + (bar.Height - 2) - thumb.Height;
         y = Math.Clamp(y, top, bottom);
-        return (int)Math.Floor((y - top) / (double)(bottom - top + 1) * (entries - visible + 1)) + 1;
+        return Math.Min(entries - visible + 1,
+            (int)Math.Ceiling((y - top) * (double)(entries - visible + 1) / Math.Max(1, bottom - top)) + 1);
     }
     private List<DialogPanel> Panels(IWindowHost host, List<MachineListEntry> machines)
     {
