@@ -152,7 +152,7 @@ internal sealed class ProgressReportScreen
         {
             (1, _, _, < 0.3m) => (6, "Your patients are too cold. Put more radiators in."),
             (1, _, _, > 0.7m) => (5, "Your patients are too hot. Turn the heating down."),
-            (2, _, > 0.7m, _) => (4, "Your patients are thirsty. Put more drinks machines in."),
+            (2, _, < 0.3m, _) => (4, "Your patients are thirsty. Put more drinks machines in."),
             (3, < 0.6m, _, _) => (2, "Your patients are very unhappy."),
             (3, < 0.8m, _, _) => (3, "Your patients are quite unhappy."),
             _ => null
@@ -236,7 +236,7 @@ internal sealed class ProgressReportScreen
             return (0.5m, 0.5m, 0.5m);
         return (patients.Average(h => h.Happiness),
             1 - patients.Average(h => ((PatientBehaviour)h.Behaviour).Thirst),
-            patients.Average(h => h.Warmth));
+            NormaliseWarmth(patients.Average(h => h.Warmth)));
     }
 
     private static int PopulationShare(Simulation simulation, int player)
