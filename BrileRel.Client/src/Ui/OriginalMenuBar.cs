@@ -10,10 +10,10 @@ using BrileRel.Client.Rendering;
 namespace BrileRel.Client.Ui;
 
 /// <summary>
-/// The original's top-of-screen menu bar (§D9, decision D7): <c>PULLDV</c>
-/// frame pieces and the two stock-book bitmap fonts (§K3). FONT01V prints the
+/// The original's top-of-screen menu bar: <c>PULLDV</c>
+/// frame pieces and the two stock-book bitmap fonts. FONT01V prints the
 /// captions and the clock, and FONT02V prints the hovered item of an open
-/// menu. Bar height is one piece: 16px (§K10). A title block is its caption
+/// menu. Bar height is one piece: 16px. A title block is its caption
 /// plus 32 pixels. Menus and submenus are six pixels plus fourteen a row high.
 /// Their width is the widest caption plus a fourteen-pixel text indent plus
 /// ten. A submenu opens off its parent item, ten pixels overlapping the menu's
@@ -23,15 +23,15 @@ namespace BrileRel.Client.Ui;
 /// </summary>
 internal sealed class OriginalMenuBar
 {
-    /// Bar height in pixels (§K10): a single 16-pixel frame piece.
+    /// Bar height in pixels: a single 16-pixel frame piece.
     public const int Height = 16;
-    /// Menu-box height beyond its rows, in pixels (§K10).
+    /// Menu-box height beyond its rows, in pixels.
     private const int Padding = 6;
-    /// Item-text row pitch in pixels (§K10).
+    /// Item-text row pitch in pixels.
     private const int ItemHeight = 14;
-    /// Item-text x offset from the menu-box edge, in pixels (§K10).
+    /// Item-text x offset from the menu-box edge, in pixels.
     private const int TextIndent = 14;
-    /// Milliseconds the bar stays up past the pointer leaving it (§K7).
+    /// Milliseconds the bar stays up past the pointer leaving it.
     private const long HideAfter = 5555;
 
     private int _hovered = -1, _subHovered = -1;
@@ -44,8 +44,8 @@ internal sealed class OriginalMenuBar
     /// The index of the open menu, else <see langword="null"/>.
     public int? OpenMenu => _open;
 
-    /// <summary>Whether the <c>PULLDV</c> frame sheet (§D9) and both bitmap
-    /// fonts (§K3) exist. A host without them renders without the bar.</summary>
+    /// <summary>Whether the <c>PULLDV</c> frame sheet and both bitmap
+    /// fonts exist. A host without them renders without the bar.</summary>
     public static bool IsAvailable(IWindowHost host)
     {
         // The sheet is requested as optional and the fonts are not, but all three must come back
@@ -123,7 +123,7 @@ internal sealed class OriginalMenuBar
     /// Appears on pointer motion near the bar, tracks the open menu and the
     /// submenu under the pointer, and opens or selects on clicks. A submenu
     /// row's activation closes the menus at once. Returns whether the bar
-    /// owns the pointer (§K7). The Y &lt; 22 zone covers the title row's 16
+    /// owns the pointer. The Y &lt; 22 zone covers the title row's 16
     /// pixels plus a six-pixel underhang.
     public bool Update(
         IWindowHost host,
@@ -144,8 +144,8 @@ internal sealed class OriginalMenuBar
         // _sub always has a value when submenu is non-null.
         var submenuArea = submenu != null ? SubmenuArea(menuArea, _sub!.Value, submenu, measure) : Rectangle.Empty;
         // The original keeps an open menu open while the pointer is over it or
-        // the bar, with a five-and-a-half-second idle timeout before it hides
-        // (§K7). A submenu counts as over the menu.
+        // the bar, with a five-and-a-half-second idle timeout before it hides.
+        // A submenu counts as over the menu.
         bool overBar = at.Y < 22;
         // | binds tighter than &&, so the _open check guards both tests. The six-pixel inflate
         // gives slack around each box.

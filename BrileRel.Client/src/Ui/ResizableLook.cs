@@ -12,13 +12,13 @@ namespace BrileRel.Client.Ui;
 /// <summary>
 /// The shared delineation of the original's resizable windows: the 40px
 /// border frame that surrounds them, plus the fills, bevelled boxes and
-/// sprite helpers the surfaces use, and the tree-panel palette (§D5).
+/// sprite helpers the surfaces use, and the tree-panel palette.
 /// </summary>
 internal sealed class ResizableLook : IDisposable
 {
     /// The frame ring's outward offset from the window bounds, in pixels.
     private const int BorderOffset = 9;
-    /// The 40-pixel frame's piece pitch in pixels (§O5).
+    /// The 40-pixel frame's piece pitch in pixels.
     private const int BorderSize = 40;
     private readonly SpriteAtlas? _borders;
     private readonly SpriteAtlas? _tree;
@@ -71,7 +71,7 @@ internal sealed class ResizableLook : IDisposable
     public bool IsAvailable => _borders != null;
 
     /// The window delineation: the filled face, then the 40px border
-    /// surround around it (§D5).
+    /// surround around it.
     public void DrawWindow(SpriteBatch batch, Rectangle area, Color colour)
     {
         batch.Draw(_pixel, area, colour);
@@ -80,7 +80,7 @@ internal sealed class ResizableLook : IDisposable
 
     /// The bare 40-pixel frame ring around <c>area</c>, with no fill of its
     /// own, for surfaces whose face rides under their translucency, such as
-    /// the modal page (§J13).
+    /// the modal page.
     public void DrawFrame(SpriteBatch batch, Rectangle area)
     {
         var borders = _borders;

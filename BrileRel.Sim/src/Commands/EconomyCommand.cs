@@ -7,7 +7,7 @@ using BrileRel.Sim.Research;
 using BrileRel.Sim.Serialization;
 using BrileRel.Sim.Staff;
 
-/// <summary>Treatment-fee change (§ 22.6).</summary>
+/// <summary>Treatment-fee change.</summary>
 public sealed record SetTreatmentPriceCommand(string DiseaseId, int PricePercent) : Command
 {
     public override CommandKind Kind => CommandKind.SetTreatmentPrice;
@@ -40,7 +40,7 @@ public sealed record SetTreatmentPriceCommand(string DiseaseId, int PricePercent
     }
 }
 
-/// <summary>Heating level in tenths of a degree C (§ 18.6).</summary>
+/// <summary>Heating level in tenths of a degree C.</summary>
 public sealed record SetRadiatorHeatCommand(int Tenths) : Command
 {
     public override CommandKind Kind => CommandKind.SetRadiatorHeat;
@@ -61,7 +61,7 @@ public sealed record SetRadiatorHeatCommand(int Tenths) : Command
     protected override void WriteArguments(SimWriter writer) => writer.WriteInt32(this.Tenths);
 }
 
-/// <summary>A policy level (§ 25).</summary>
+/// <summary>A policy level.</summary>
 public sealed record SetPolicyCommand(PolicyKind Policy, int Value) : Command
 {
     public override CommandKind Kind => CommandKind.SetPolicy;
@@ -84,7 +84,7 @@ public sealed record SetPolicyCommand(PolicyKind Policy, int Value) : Command
     }
 }
 
-/// <summary>Shift one Research Director category allocation by one step (§ 50.2).</summary>
+/// <summary>Shift one Research Director category allocation by one step.</summary>
 public sealed record AdjustResearchCommand(ResearchCategory Category, int Change) : Command
 {
     public override CommandKind Kind => CommandKind.AdjustResearch;
@@ -110,7 +110,7 @@ public sealed record AdjustResearchCommand(ResearchCategory Category, int Change
 }
 
 /// <summary>Concentrate the matching diagnosis work on one disease, or stop
-/// concentrating when it is already the concentrated one (§ 50.3).</summary>
+/// concentrating when it is already the concentrated one.</summary>
 public sealed record ConcentrateResearchCommand(string DiseaseId) : Command
 {
     public override CommandKind Kind => CommandKind.ConcentrateResearch;
@@ -147,7 +147,7 @@ public sealed record ConcentrateResearchCommand(string DiseaseId) : Command
     protected override void WriteArguments(SimWriter writer) => writer.WriteString(this.DiseaseId);
 }
 
-/// <summary>Dismiss a worker (§ 43).</summary>
+/// <summary>Dismiss a worker.</summary>
 public sealed record FireStaffCommand(int StaffId) : Command
 {
     public override CommandKind Kind => CommandKind.FireStaff;
@@ -156,7 +156,7 @@ public sealed record FireStaffCommand(int StaffId) : Command
     public override void Execute(Simulation simulation, int player)
     {
         // Only this player's own, working workers — never a rival's, never a
-        // visitor or patient, and no one already dismissed (§ 43).
+        // visitor or patient, and no one already dismissed.
         if (simulation.FindEntity(this.StaffId) is Humanoid staff
             && staff.Profile != null && !staff.IsFired && staff.Employer == player)
         {
@@ -167,7 +167,7 @@ public sealed record FireStaffCommand(int StaffId) : Command
     protected override void WriteArguments(SimWriter writer) => writer.WriteInt32(this.StaffId);
 }
 
-/// <summary>Pay a worker's bonus (§ 43).</summary>
+/// <summary>Pay a worker's bonus.</summary>
 public sealed record PayBonusCommand(int StaffId) : Command
 {
     public override CommandKind Kind => CommandKind.PayBonus;
@@ -187,7 +187,7 @@ public sealed record PayBonusCommand(int StaffId) : Command
     protected override void WriteArguments(SimWriter writer) => writer.WriteInt32(this.StaffId);
 }
 
-/// <summary>Raise a worker's pay (§ 43).</summary>
+/// <summary>Raise a worker's pay.</summary>
 public sealed record IncreaseSalaryCommand(int StaffId) : Command
 {
     public override CommandKind Kind => CommandKind.IncreaseSalary;
@@ -207,7 +207,7 @@ public sealed record IncreaseSalaryCommand(int StaffId) : Command
     protected override void WriteArguments(SimWriter writer) => writer.WriteInt32(this.StaffId);
 }
 
-/// <summary>Answer a worker's request for more money (§ 43).</summary>
+/// <summary>Answer a worker's request for more money.</summary>
 public sealed record AnswerRaiseCommand(int StaffId, bool Grant) : Command
 {
     public override CommandKind Kind => CommandKind.AnswerRaise;
@@ -231,7 +231,7 @@ public sealed record AnswerRaiseCommand(int StaffId, bool Grant) : Command
     }
 }
 
-/// <summary>Accept or decline the game's VIP arrival (§ 26.5).</summary>
+/// <summary>Accept or decline the game's VIP arrival.</summary>
 public sealed record AnswerVipCommand(bool Accept) : Command
 {
     public override CommandKind Kind => CommandKind.AnswerVip;
