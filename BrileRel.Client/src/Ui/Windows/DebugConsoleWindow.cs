@@ -75,8 +75,8 @@ internal sealed class DebugConsoleWindow : UiWindow, ITextInputWindow, IKeyCaptu
     public override bool IsFullscreen(IWindowHost host) => ResizablePanels.IsAvailable(host);
     public override Point FullscreenSize => Size;
 
-    /// <summary>Hotkey keys arrive pre-normalised (Settings.Hotkey): Escape, Back and
-    /// Return are how input delivers the physical keys.</summary>
+    /// <summary>Hotkey keys arrive pre-normalised (Settings.Hotkey): escape, backspace and
+    /// return are how input delivers the physical keys.</summary>
     public void Capture(Hotkey key)
     {
         switch (key.Key)
