@@ -321,7 +321,7 @@ public sealed class Simulation
         // step.
         UpdateTemperatures(GameDate.FromHours(Hours + 1).Month);
         // Signs are aged against the next tick; one is dropped once that age reaches 100.
-        _floatingDollarSigns.RemoveAll(sign => sign.Age(Tick + 1) >= 100);
+        _floatingDollarSigns.RemoveAll(sign => sign.Age(Tick + 1) >= FloatingDollarSign.Lifetime);
         // The tick advances last, so everything in this step sees the same Tick, Frame and Date.
         Tick++;
     }
@@ -920,14 +920,14 @@ public sealed class Simulation
     private void CreateMapObject(MapObjectPlacement placement)
     {
         // Types 58 and 59 are the only ones built. For type 59, true is passed to the door.
-        if (placement.ObjectType is not 58 and not 59)
+        if (placement.ObjectType is not EntranceDoor.LeftObjectType and not EntranceDoor.RightObjectType)
             return; // only entrance doors become entities
         // Even directions give a north edge, odd ones a west edge.
         var orientation = placement.Direction % 2 == 0
             ? EdgeOrientation.North
             : EdgeOrientation.West;
         AddEntity(id => new EntranceDoor(
-            id, placement.Tile, orientation, placement.ObjectType == 59))
+            id, placement.Tile, orientation, placement.ObjectType == EntranceDoor.RightObjectType))
             .Place(Map);
     }
 

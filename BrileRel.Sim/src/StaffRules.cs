@@ -96,7 +96,7 @@ public sealed class StaffRules
         // class count.
         if (minSalaries.Count != StaffClasses.Count)
         {
-            throw new ArgumentException($"There must be {(int)StaffClasses.Count} minimum salaries.", nameof(minSalaries));
+            throw new ArgumentException($"There must be {StaffClasses.Count} minimum salaries.", nameof(minSalaries));
         }
 
         // SalaryAdd maps indexes FirstSalaryAdd to LastSalaryAdd (3 to 8) onto positions 0 to 5,
@@ -201,7 +201,7 @@ public sealed class StaffRules
     /// </summary>
     /// <param name="index">The index into the list of additions, starting at <see cref="FirstSalaryAdd"/>.</param>
     /// <returns>The addition.</returns>
-    public int SalaryAdd(int index) => _salaryAdds[index - 3];
+    public int SalaryAdd(int index) => _salaryAdds[index - FirstSalaryAdd];
 
     /// <summary>
     /// Gets the number of staff of a class in a month.

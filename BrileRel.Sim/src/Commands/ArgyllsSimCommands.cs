@@ -5,7 +5,7 @@ using BrileRel.Sim.Serialization;
 namespace BrileRel.Sim.Commands
 {
     /// <summary>
-    /// A debug command that makes rats inside a tile rectangle. Left, top, right and bottom are written as four
+    /// A debug command that makes a rat come out of a rathole inside a view rectangle. Left, top, right and bottom are written as four
     /// signed thirty-two-bit integers.
     /// </summary>
     public sealed record MakeDebugRatCommand(int Left, int Top, int Right, int Bottom) : Command

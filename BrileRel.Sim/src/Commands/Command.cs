@@ -153,7 +153,7 @@ public abstract record Command
     {
         byte value = reader.ReadByte();
         // Four staff classes, 0 to 3. Zero is valid.
-        if (value >= 4)
+        if (value >= StaffClasses.Count)
             throw new System.IO.InvalidDataException($"Unknown staff class {value}.");
         return (StaffClass)value;
     }

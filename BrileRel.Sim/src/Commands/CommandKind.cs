@@ -149,7 +149,7 @@ namespace BrileRel.Sim.Commands
         /// <summary>Send a patient to reception.</summary>
         SendPatientToReception = 48,
 
-        /// <summary>Make rats in a tile rectangle, for debugging.</summary>
+        /// <summary>Make a rat inside the view rectangle, for debugging.</summary>
         MakeDebugRat = 49,
 
         /// <summary>Bid for a plot of land.</summary>

@@ -89,7 +89,7 @@ public sealed record ReferPatientCommand(int PatientId, int Hospital) : Command
 		writer.WriteInt32(Hospital);
 	}
 }
-/// <summary>Puts a doctor at, or takes them off, consulting seat <paramref name="Seat" />.</summary>
+/// <summary>Sets whether seat <paramref name="Seat" /> is held by a player and whether the computer runs it.</summary>
 /// <remarks>Only executed when issued with a negative player.</remarks>
 public sealed record SetSeatCommand(
 	int Seat,

@@ -12,10 +12,6 @@ namespace BrileRel.Sim.Commands;
 /// </summary>
 public sealed record ConfirmRoomCommand(int RoomId) : Command
 {
-    /// <summary>
-    /// Marked paid even when no definition is found and nothing was charged, so a repeated confirm
-    /// never charges.
-    /// </summary>
     public override CommandKind Kind => CommandKind.ConfirmRoom;
 
     public override void Execute(Simulation simulation, int player)
@@ -32,6 +28,8 @@ public sealed record ConfirmRoomCommand(int RoomId) : Command
             if (definition is not null)
                 RoomPurchases.PayForRoom(simulation, definition, player);
         }
+        // Marked paid even when no definition is found and nothing was charged, so a repeated
+        // confirm never charges.
         room.IsPaid = true;
         // The diagnosis is looked up by the room type with a "diag_" prefix. The player bound
         // guards the Hospitals index.

@@ -118,16 +118,16 @@ public sealed class Earthquakes
     /// <summary>
     /// Takes over a quake under way in an original save: <paramref name="nextNumber"/> planned quakes
     /// drawn, <paramref name="strengthTicks"/> tremors left (1 to 4), the next of them
-    /// <paramref name="underWayFor"/> hours from <paramref name="now"/>, and <paramref name="undermined"/>
+    /// <paramref name="underWayFor"/> hours from <paramref name="now"/>, and <paramref name="size"/>
     /// its size.
     /// </summary>
     internal void ImportUnderWay(int plannedCount, int nextNumber, GameDate now, int strengthTicks,
-        long underWayFor, int undermined)
+        long underWayFor, int size)
     {
         _nextNumber = Math.Min(nextNumber, plannedCount);
         _nextAt = -1;
         IsActive = true;
-        Size = undermined;
+        Size = size;
         WarningTimer = 0;
         Shake = ShakeOf(Size);
         _roundsLeft = strengthTicks;

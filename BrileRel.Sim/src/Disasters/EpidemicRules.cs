@@ -33,7 +33,7 @@ public sealed class EpidemicRules
         int evacuationMinimum = 10,
         int concurrentLimit = 1,
         int howContagious = DefaultHowContagious,
-        int reduceContagiousDivisorPercent = 100)
+        int reduceContagiousDivisorPercent = DefaultReduceContagiousDivisorPercent)
     {
         // Requires exactly 47 entries, one per slot including the unused slot 0.
         if (contagiousRates.Count != 47)
@@ -72,8 +72,8 @@ public sealed class EpidemicRules
         reputationLossMinimum: 5,
         evacuationMinimum: 10,
         concurrentLimit: 1,
-        howContagious: 20,
-        reduceContagiousDivisorPercent: 100);
+        howContagious: DefaultHowContagious,
+        reduceContagiousDivisorPercent: DefaultReduceContagiousDivisorPercent);
 
     public int SpreadFactor { get; }
     public int ReduceContagiousMonths { get; }

@@ -77,16 +77,16 @@ public static class Epidemics
             return;
         }
         var rules = simulation.Rules.Epidemics;
-        int howTo = rules.ContagiousRate(disease.ExpertiseId);
+        int oneIn = rules.ContagiousRate(disease.ExpertiseId);
         if (rules.IsReducedPeriod(simulation.Date.MonthOfGame, hospital.Visitors))
         {
             // Integer percent scaling: a rate of 200 with 150 percent gives 300, meaning a 1 in
             // 300 roll. A result of 0 disables the roll through the check below.
-            howTo = howTo * rules.ReduceContagiousDivisorPercent / 100;
+            oneIn = oneIn * rules.ReduceContagiousDivisorPercent / 100;
         }
-        // The roll only hits when it lands on howTo itself, so the chance is 1 in howTo. Zero or
+        // The roll only hits when it lands on oneIn itself, so the chance is 1 in oneIn. Zero or
         // negative never hits.
-        if (howTo > 0 && simulation.Random.NextInclusive(1, howTo) == howTo)
+        if (oneIn > 0 && simulation.Random.NextInclusive(1, oneIn) == oneIn)
         {
             // Strength is at least 1 even when HowContagious is 0 or negative.
             patient.ContagiousStrength = simulation.Random.NextInclusive(1, Math.Max(rules.HowContagious, 1));
@@ -125,8 +125,8 @@ public static class Epidemics
         }
         // Treated as a percentage: warmth 60 with SpreadFactor 10 gives a 40 roll threshold out of
         // 100.
-        int howTo = PatientNeeds.Warmth(humanoid) / 2 + simulation.Rules.Epidemics.SpreadFactor;
-        if (simulation.Random.Next(100) >= howTo)
+        int spreadChance = PatientNeeds.Warmth(humanoid) / 2 + simulation.Rules.Epidemics.SpreadFactor;
+        if (simulation.Random.Next(100) >= spreadChance)
         {
             return;
         }
@@ -180,13 +180,13 @@ public static class Epidemics
     /// <summary>
     /// True for patients that could catch the infection at this moment.
     /// </summary>
-    private static bool CanCatch(PatientBehaviour infected)
+    private static bool CanCatch(PatientBehaviour patient)
     {
-        var disease = infected.Disease;
-        var phase = infected.Phase;
-        return !infected.IsDiagnosed && !infected.IsInfected && !infected.IsVaccinated && !infected.IsCured &&
-               disease is { IsSpecial: false } && infected.EmergencyIndex == 0
-               && phase is not PatientPhase.GoingHome and not PatientPhase.Dying && !infected.IsSetToDie;
+        var disease = patient.Disease;
+        var phase = patient.Phase;
+        return !patient.IsDiagnosed && !patient.IsInfected && !patient.IsVaccinated && !patient.IsCured &&
+               disease is { IsSpecial: false } && patient.EmergencyIndex == 0
+               && phase is not PatientPhase.GoingHome and not PatientPhase.Dying && !patient.IsSetToDie;
     }
 
     private static Epidemic? EpidemicOf(Hospital hospital, int patientId)
@@ -306,7 +306,7 @@ public static class Epidemics
                 return;
             }
             epidemic.WatchTimer = 12;
-            epidemic.WatchTickTimer = 192;
+            epidemic.WatchTickTimer = WatchTickRate;
             // This runs before IsCoverUp is set, so patients already going home, dying or set to
             // die are dropped under the stricter rule. Once the cover up starts, patients going
             // home stay listed.
@@ -450,7 +450,7 @@ public static class Epidemics
         }
         if (epidemic.WatchTickTimer == 0 && epidemic.WatchTimer >= 0)
         {
-            epidemic.WatchTickTimer = 192;
+            epidemic.WatchTickTimer = WatchTickRate;
             epidemic.WatchTimer--;
             return;
         }
@@ -658,7 +658,7 @@ public static class Epidemics
         epidemic.IsRevealed = true;
         // The fine is counted at reveal time: 4 infected patients at a Fine of 100 make 400.
         epidemic.DeclareFine = CountInfectedPatients(simulation, epidemic) * simulation.Rules.Epidemics.Fine;
-        epidemic.FaxExpires = simulation.Tick + 480L;
+        epidemic.FaxExpires = simulation.Tick + FaxHours;
     }
 
     private static void ResolveDeclaration(Simulation simulation, Hospital hospital, Epidemic epidemic)

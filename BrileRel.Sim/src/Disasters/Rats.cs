@@ -33,8 +33,7 @@ public static class Rats
                 && random.Next(100) < litter)
             {
                 var direction = (Direction)(byte)random.Next(4);
-                var krout = FindRatholeWall(simulation, hospital.Player, tile, direction);
-                if (krout is { } rathole)
+                if (FindRatholeWall(simulation, hospital.Player, tile, direction) is { } rathole)
                     hospital.AddRathole(rathole);
             }
         }
@@ -46,7 +45,7 @@ public static class Rats
             hospital.RemoveRatholes(other => other == hole);
         }
         // A rat can only appear while there are at least two ratholes, with a 10% chance each day.
-        if (hospital.Ratholes.Count >= 2 && random.Next(100) < 10)
+        if (hospital.Ratholes.Count >= 2 && random.Next(100) < RatChancePercent)
         {
             var hole = hospital.Ratholes[random.Next(hospital.Ratholes.Count)];
             Rat.Spawn(simulation, hospital.Player, hole, hospital.Ratholes);
@@ -110,22 +109,22 @@ public static class Rats
         living.Shoot();
         // A running rat with Timer at most 2 leaves its carcass on its To tile; otherwise the
         // carcass goes on its From tile.
-        var world = living.Phase == RatPhase.Running && living.Timer * 2 <= 4
+        var carcassTile = living.Phase == RatPhase.Running && living.Timer * 2 <= 4
             ? living.To
             : living.From;
-        if (!IsOwnLand(simulation.Map, player, world))
+        if (!IsOwnLand(simulation.Map, player, carcassTile))
             return;
         // The tile's cleanliness is read before the carcass is added. Otherwise the new dead rat
         // would count as litter, and OnLittered would not record the tile.
-        bool wasClean = !Entities.Litter.At(simulation, world)
+        bool wasClean = !Entities.Litter.At(simulation, carcassTile)
             .Any(litter => litter.IsCleanable);
         simulation.AddEntity(id => new Litter(
             id,
             player,
             LitterType.DeadRat,
-            world,
+            carcassTile,
             false));
-        OnLittered(simulation, world, wasClean);
+        OnLittered(simulation, carcassTile, wasClean);
     }
 
     /// <summary>

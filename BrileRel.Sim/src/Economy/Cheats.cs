@@ -45,13 +45,13 @@ public static class Cheats
             case CheatKind.IncreasePrices:
             case CheatKind.DecreasePrices:
                 // One step of the cheat is 50 percent of the cost.
-                int sign = kind == CheatKind.IncreasePrices ? PriceStep : -PriceStep;
+                int step = kind == CheatKind.IncreasePrices ? PriceStep : -PriceStep;
                 foreach (DiseaseCase disease in hospital.Casebook.Values)
                 {
                     // Prices move in steps of 50 and stay between 50 and 200 percent. From 100,
                     // raising gives 150, then 200, and then stays at 200; lowering gives 50 and
                     // then stays at 50.
-                    disease.PricePercent = Math.Clamp(disease.PricePercent + sign, PriceStep, 200);
+                    disease.PricePercent = Math.Clamp(disease.PricePercent + step, DiseaseCase.MinPrice, DiseaseCase.MaxPrice);
                 }
 
                 break;

@@ -126,7 +126,7 @@ public sealed class CompetitorHospital
     {
         Number = number;
         Name = name;
-        ReputationVisits = 20;
+        ReputationVisits = Hospital.StartReputationVisits;
         // The score is kept as reputation times the visits, which start at 20.
         ReputationScore = (long)Math.Clamp(reputation, 0, 1000) * ReputationVisits;
         Balance = balance;
@@ -379,14 +379,12 @@ public sealed class CompetitorHospital
     {
         if (StaffCount(StaffClass.Receptionist) == 0)
         {
-            CompetitorAction? hire = CompetitorAction.HireOf(StaffClass.Receptionist);
-            return hire is { } action ? action with { FromStart = true } : null;
+            return Act(CompetitorAction.HireOf(StaffClass.Receptionist));
         }
 
         if (StaffCount(StaffClass.Doctor) == 0)
         {
-            CompetitorAction? hire = CompetitorAction.HireOf(StaffClass.Doctor);
-            return hire is { } action ? action with { FromStart = true } : null;
+            return Act(CompetitorAction.HireOf(StaffClass.Doctor));
         }
 
         ScenarioStep = StartSteps;
@@ -523,7 +521,7 @@ public sealed class CompetitorHospital
         // Reputation is cut to whole steps of 50 before it is scaled. Example: a reputation of 749
         // adds 14 × 1000 = 14,000.
         long total = (long)Tiles * simulation.Rules.LandCostPerTile + _equipmentValue
-            + Reputation / 50L * 1000 + StartSalary;
+            + Reputation / HospitalValue.ReputationStep * HospitalValue.ValuePerReputationStep + StartSalary;
         foreach (string room in _rooms) total += simulation.Rules.RoomCost(room);
         Value = Math.Max(0, total);
     }
@@ -535,7 +533,7 @@ public sealed class CompetitorHospital
         Visitors = Math.Max(0, state.Visitors);
         // As in the constructor, 20 visits are counted on top of the real ones, and the score is
         // rebuilt from the imported reputation.
-        ReputationVisits = 20 + Visitors;
+        ReputationVisits = Hospital.StartReputationVisits + Visitors;
         ReputationScore = (long)Math.Clamp(state.Reputation, 0, 1000) * ReputationVisits;
         VisitorsThisYear = state.VisitorsThisYear.HasValue
             ? Math.Clamp(state.VisitorsThisYear.Value, 0, Visitors)
@@ -558,7 +556,7 @@ public sealed class CompetitorHospital
     {
         <= 0 => 0,
         <= 9 => position - 1,
-        >= 12 => 9 + (position - 12) % CycleSteps,
+        >= 12 => StartSteps + (position - 12) % CycleSteps,
         _ => StartSteps,
     };
 
@@ -779,7 +777,7 @@ public sealed class CompetitorHospital
             SpawnAttempts = spawnAttempts, Visitors = visitors, VisitorsThisYear = visitorsThisYear,
         };
         // The visits are rebuilt as in Import.
-        hospital.ReputationVisits = 20 + Math.Max(0, visitors);
+        hospital.ReputationVisits = Hospital.StartReputationVisits + Math.Max(0, visitors);
         hospital.ReputationScore = (long)Math.Clamp(reputation, 0, 1000) * hospital.ReputationVisits;
         if (reader.Version >= 104)
         {
@@ -1101,7 +1099,7 @@ public sealed class CompetitorHospital
             check++;
             // The n-th check is booked n × StepDays × 50 hours after admission, so the third is
             // 750 hours on and may fall in a later month.
-            long visit = at + check * StepDays * 50L;
+            long visit = at + check * StepDays * (long)GameDate.HoursPerDay;
             MonthOutcomes due = Month(visit);
             due.Money += DiagnosisFee(room, rules);
 
@@ -1130,7 +1128,7 @@ public sealed class CompetitorHospital
 
         // The cure, the guess or the leaving falls one step after the last check made. A diagnosis
         // reached early means fewer checks and an earlier booking.
-        long onToCure = at + (check + 1) * StepDays * 50L;
+        long onToCure = at + (check + 1) * StepDays * (long)GameDate.HoursPerDay;
         bool diagnosed = visitSkill >= 1000;
 
         if (!diagnosed)
@@ -1167,7 +1165,7 @@ public sealed class CompetitorHospital
     private int CareDivisor()
     {
         int patients = PatientsInHospital;
-        if (patients < FewPatients) return 20;
+        if (patients < FewPatients) return FewPatientsCare;
         // Example: 60 patients, 2 rooms, 5 staff and 4 benches give 100 − 60/30 − 60/60 − 60/50 =
         // 100 − 2 − 1 − 1 = 96.
         return Math.Clamp(100 - patients / (DrinksPerPatients * (_rooms.Count + 1))

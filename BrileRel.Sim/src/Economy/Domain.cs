@@ -32,7 +32,7 @@ public sealed class DiseaseCase
 
     public int CureEffectiveness { get; internal set; } = FullEffectiveness;
 
-    public int PricePercent { get; internal set; } = 100;
+    public int PricePercent { get; internal set; } = StandardPrice;
 
     internal DiseaseCase(string diseaseId, bool discovered)
     {
@@ -63,7 +63,7 @@ public sealed class DiseaseCase
             {
                 // Seeding leaves the second reading to read as exactly the
                 // first.
-                ReputationVisits = ReputationVisits == 0 ? 20 : ReputationVisits;
+                ReputationVisits = ReputationVisits == 0 ? Hospital.StartReputationVisits : ReputationVisits;
                 // The score is held as reputation times visits, so score over visits gives back
                 // the set value; for example 650 at 20 visits stores 13000. The long cast keeps a
                 // large product from overflowing int.

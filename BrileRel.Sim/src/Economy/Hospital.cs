@@ -301,7 +301,7 @@ public sealed class Hospital
     public long Value { get; internal set; }
 
     /// <summary>The most the hospital may owe: a third of its value and an allowance, up to the ceiling.</summary>
-    public long MaxLoan => FreeBuild ? 0L : Math.Clamp(Value / 3 + StartPlayerSalary, 0L, LoanCeiling);
+    public long MaxLoan => FreeBuild ? 0L : Math.Clamp(Value / 3 + LoanAllowance, 0L, LoanCeiling);
 
     /// <summary>Whether money is left out of the books, as in free build.</summary>
     internal bool FreeBuild { get; set; }
@@ -371,8 +371,7 @@ public sealed class Hospital
         get
         {
             int total = Cured + NotCured + Deaths;
-            // Rounded half up, so 2 cured of 3 gives 67. DefaultInterestRate is 100 here and
-            // serves as the percentage scale.
+            // Rounded half up, so 2 cured of 3 gives 67.
             return total != 0 ? RoundPercent(Cured, total) : 0;
         }
     }
@@ -381,7 +380,7 @@ public sealed class Hospital
         Cured + Deaths > 0 ? RoundPercent(Deaths, Cured + Deaths) : NotCured > 0 ? null : 0;
 
     private static int RoundPercent(int part, int total) =>
-        (int)decimal.Floor(decimal.Divide(part * DefaultInterestRate, total) + 0.5m);
+        (int)decimal.Floor(decimal.Divide(part * 100, total) + 0.5m);
 
     public int VisitorsThisYear { get; internal set; }
     public int CuredThisYear { get; internal set; }
@@ -588,7 +587,7 @@ public sealed class Hospital
         }
 
         // Held between 50 and 200 per cent.
-        entry.PricePercent = Math.Clamp(percent, 50, 200);
+        entry.PricePercent = Math.Clamp(percent, DiseaseCase.MinPrice, DiseaseCase.MaxPrice);
         return true;
     }
 
@@ -731,12 +730,12 @@ public sealed class Hospital
                 Receive(tick, checked((int)owed), TransactionKind.Insurance, (company + 1).ToString(CultureInfo.InvariantCulture));
             }
 
-            for (int month = 0; month < OldInsuranceCompanyNames; month++)
+            for (int month = 0; month < InsuranceMonths - 1; month++)
             {
                 _insuranceOwed[company, month] = _insuranceOwed[company, month + 1];
             }
 
-            _insuranceOwed[company, 11] = 0;
+            _insuranceOwed[company, InsuranceMonths - 1] = 0;
         }
     }
 
@@ -751,7 +750,7 @@ public sealed class Hospital
 
     /// <summary>The reputation the books give for a number of patients and a score for each of them.</summary>
     internal static int ReputationOf(long score, int visits) =>
-        visits > 0 ? (int)Math.Clamp(score / visits, MinReputation, MaxReputation) : 500;
+        visits > 0 ? (int)Math.Clamp(score / visits, MinReputation, MaxReputation) : AverageReputation;
 
     /// <summary>Counts a patient's reputation points against the hospital and, where the disease could be known, against it as well.</summary>
     internal void CountPatient(DiseaseCase? entry, bool visit, int points)
@@ -877,7 +876,7 @@ public sealed class Hospital
 
         // Billing 4500 against a worth of 3000 gives 150, which is not above HighPriceLevel, so no
         // advice follows. With nothing counted, the level is 100.
-        PriceLevel = totalCost > 0 ? (int)Math.Clamp(costs * 100 / totalCost, 0, MaxPriceLevel) : DefaultInterestRate;
+        PriceLevel = totalCost > 0 ? (int)Math.Clamp(costs * 100 / totalCost, 0, MaxPriceLevel) : 100;
         if (PriceLevel > HighPriceLevel && highest is not null)
         {
             AdvisePrice(PriceJudgment.Over, highest);
@@ -1653,7 +1652,7 @@ public sealed class Hospital
             // was saved.
             if (definition is not null && !ResearchDepartment.IsDrugDisease(definition))
             {
-                entry.CureEffectiveness = 100;
+                entry.CureEffectiveness = DiseaseCase.FullEffectiveness;
             }
 
             if (!hospital._casebook.TryAdd(diseaseId, entry))

@@ -29,7 +29,7 @@ public sealed class LandAuction
     }
 
     /// <summary>The raise of a bid at a price: a tenth of it, at least 10.</summary>
-    public static long StepFor(long price) => Math.Max(MinimumStep, price / MinimumStep);
+    public static long StepFor(long price) => Math.Max(MinimumStep, price / 10);
 
     /// <summary>The parcel up for auction.</summary>
     public int Parcel { get; }

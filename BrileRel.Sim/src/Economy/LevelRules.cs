@@ -323,18 +323,18 @@ public sealed class LevelRules
         int interestRate = reader.ReadInt32(), overdraft = reader.ReadInt32();
         var roomCosts = ReadCosts(reader);
         var objectCosts = ReadCosts(reader);
-        var availabilityCount = reader.ReadCount(1024);
+        var availabilityCount = reader.ReadCount(MaxEntries);
         var availability = new System.Collections.Generic.KeyValuePair<string, ObjectAvailability>[availabilityCount];
         for (var index = 0; index < availability.Length; index++)
             availability[index] = new System.Collections.Generic.KeyValuePair<string, ObjectAvailability>(
                 reader.ReadString(256), new ObjectAvailability(reader.ReadBool(), reader.ReadBool()));
         var staff = StaffRules.Read(reader);
-        var populationCount = reader.ReadCount(1024);
+        var populationCount = reader.ReadCount(MaxEntries);
         var population = new BrileRel.Sim.People.PopulationChange[populationCount];
         for (var index = 0; index < population.Length; index++)
             population[index] = new BrileRel.Sim.People.PopulationChange(reader.ReadInt32(), reader.ReadInt32());
         var diseases = BrileRel.Sim.Diseases.DiseaseRules.Read(reader);
-        var earthquakeCount = reader.ReadCount(1024);
+        var earthquakeCount = reader.ReadCount(MaxEntries);
         var earthquakes = new BrileRel.Sim.Disasters.PlannedEarthquake[earthquakeCount];
         for (var index = 0; index < earthquakes.Length; index++)
             earthquakes[index] = new BrileRel.Sim.Disasters.PlannedEarthquake(
@@ -347,9 +347,9 @@ public sealed class LevelRules
             endConditions: endConditions,
             interestRate: interestRate, overdraftDifferential: overdraft, objectAvailability: availability,
             earthquakes: earthquakes, maxSalary: reader.ReadInt32(), tiredness: BrileRel.Sim.Staff.TirednessRules.Read(reader), mayorLaunch: reader.ReadInt32(),
-            emergencies: System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, reader.ReadCount(1024)), _ => PlannedEmergency.Read(reader))),
+            emergencies: System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, reader.ReadCount(MaxEntries)), _ => PlannedEmergency.Read(reader))),
             epidemics: EpidemicRules.Read(reader),
-            competitors: System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, reader.ReadCount(1024)), _ => ReadCompetitor(reader))),
+            competitors: System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, reader.ReadCount(MaxEntries)), _ => ReadCompetitor(reader))),
             scoreMaxIncrease: reader.ReadInt32(), levelNumber: reader.ReadInt32() is var number && number > 0 ? number : null,
             randomEmergencies: reader.ReadBool() ? new RandomEmergencies(reader.ReadInt32(), reader.ReadInt32()) : null,
             difficulty: reader.ReadByte() is var code && System.Enum.IsDefined<Difficulty>((Difficulty)code) ? (Difficulty)code : throw new System.IO.InvalidDataException($"Unknown difficulty {code}."),
@@ -364,11 +364,11 @@ public sealed class LevelRules
             // last row per index wins and Never rows are dropped applies to them too.
             var missions = new NetMissionRule[reader.ReadCount(20)];
             for (var index = 0; index < missions.Length; index++) missions[index] = NetMissionRule.Read(reader);
-            var neighbours = new ParcelNeighbours[reader.ReadCount(1024)];
+            var neighbours = new ParcelNeighbours[reader.ReadCount(MaxEntries)];
             for (var index = 0; index < neighbours.Length; index++)
             {
                 var parcel = reader.ReadInt32();
-                var anyOf = new int[reader.ReadCount(1024)];
+                var anyOf = new int[reader.ReadCount(MaxEntries)];
                 for (var u = 0; u < anyOf.Length; u++) anyOf[u] = reader.ReadInt32();
                 neighbours[index] = new ParcelNeighbours(parcel, anyOf);
             }
@@ -380,7 +380,7 @@ public sealed class LevelRules
         // Reserve competitors exist only from version 123 on; older saves keep the empty reserve.
         if (reader.Version >= 123 || reader.Version == 0)
             level = level.WithReserveCompetitors(System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, reader.ReadCount(1024)), _ => ReadCompetitor(reader))));
+                System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, reader.ReadCount(MaxEntries)), _ => ReadCompetitor(reader))));
         return freeBuild ? level.WithFreeBuild() : level;
     }
 
@@ -491,7 +491,7 @@ public sealed class LevelRules
         BrileRel.Sim.Serialization.SimReader reader)
     {
         // Each entry is an id of up to 256 characters followed by its cost.
-        var count = reader.ReadCount(1024);
+        var count = reader.ReadCount(MaxEntries);
         var costs = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int>>(count);
         for (var index = 0; index < count; index++) costs.Add(new System.Collections.Generic.KeyValuePair<string, int>(reader.ReadString(256), reader.ReadInt32()));
         return costs;

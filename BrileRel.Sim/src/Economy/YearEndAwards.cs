@@ -82,13 +82,13 @@ public static class YearEndAwards
                 continue;
             }
 
-            if (entity is Entities.RoomObject room && room.Plant != null && !room.IsDestroyed)
+            if (entity is Entities.RoomObject roomObject && roomObject.Plant != null && !roomObject.IsDestroyed)
             {
-                if (map.Contains(room.Tile.X, room.Tile.Y)
-                    && map.GetParcelOwner(map[room.Tile.X, room.Tile.Y].Parcel) == hospital.Player + 1)
+                if (map.Contains(roomObject.Tile.X, roomObject.Tile.Y)
+                    && map.GetParcelOwner(map[roomObject.Tile.X, roomObject.Tile.Y].Parcel) == hospital.Player + 1)
                 {
                     plantsInspected++;
-                    if (!room.Plant.NeedsWatering) plantsHealthy++;
+                    if (!roomObject.Plant.NeedsWatering) plantsHealthy++;
                 }
             }
         }
@@ -173,7 +173,7 @@ public static class YearEndAwards
         // The trophies for the rats: a very large number of them, and those killed
         // account for a good share of the shots.
         int ratsKilled = hospital.RatsKilledThisYear;
-        if (ratsKilled > (int)rules["RatKillsAbsolute"])
+        if (ratsKilled > rules["RatKillsAbsolute"])
         {
             prizes.Add(new YearEndAward(YearEndAwardKind.RatsKilledTrophy,
                 0, rules["RatKillsAbsoluteBonus"], ratsKilled));
@@ -181,7 +181,7 @@ public static class YearEndAwards
         int ratShots = hospital.RatShotsThisYear;
         // Accuracy also needs more than half the absolute kill threshold. The recorded figure is
         // the hit rate: 40 kills from 50 shots gives 80.
-        if (ratShots > 0 && ratsKilled > (int)rules["RatKillsAbsolute"] / 2
+        if (ratShots > 0 && ratsKilled > rules["RatKillsAbsolute"] / 2
             && ratsKilled * 100L > (long)rules["RatKillsPercentage"] * ratShots)
         {
             prizes.Add(new YearEndAward(YearEndAwardKind.RatAccuracyTrophy,
@@ -192,7 +192,7 @@ public static class YearEndAwards
         {
             prizes.Add(new YearEndAward(YearEndAwardKind.HealthyPlantsTrophy, 0, rules["PlantBonus"], 0));
         }
-        if (hospital.SodasSold > (int)rules["CansofCoke"])
+        if (hospital.SodasSold > rules["CansofCoke"])
         {
             prizes.Add(new YearEndAward(YearEndAwardKind.DrinksSoldTrophy, rules["CansofCokeBonus"], 0, 0));
         }
@@ -256,7 +256,7 @@ public static class YearEndAwards
             rules["PeepHappinessBonus"], rules["PeepHappinessPenalty"]);
 
         Compared(prizes, hospital.Value,
-            humans.Select(other => (long)other.Value).Concat(rivals.Select(other => (long)other.Value)).ToList(),
+            humans.Select(other => other.Value).Concat(rivals.Select(other => other.Value)).ToList(),
             higherIsBetter: true,
             bonus: hospital.Value > rules["HospValueAward"],
             penalty: hospital.Value < rules["HospValuePoor"],
@@ -303,8 +303,7 @@ public static class YearEndAwards
             YearEndAwardKind.GoodResearch, YearEndAwardKind.PoorResearch,
             rules["ResearchBonus"], rules["ResearchPenalty"]);
 
-        int? wear = MeanWear(simulation, hospital);
-        if (wear is { } meanWear)
+        if (MeanWear(simulation, hospital) is { } meanWear)
         {
             Plain(prizes, meanWear, higherIsBetter: false,
                 rules["WellKeptTechAward"], rules["WellKeptTechPoor"],
@@ -412,16 +411,16 @@ public static class YearEndAwards
         int count = 0;
         foreach (Entities.Entity entity in simulation.Entities)
         {
-            if (entity is not Entities.RoomObject room || room.Machine == null || room.IsDestroyed)
+            if (entity is not Entities.RoomObject roomObject || roomObject.Machine == null || roomObject.IsDestroyed)
             {
                 continue;
             }
-            if (!map.Contains(room.Tile.X, room.Tile.Y)
-                || map.GetParcelOwner(map[room.Tile.X, room.Tile.Y].Parcel) != hospital.Player + 1)
+            if (!map.Contains(roomObject.Tile.X, roomObject.Tile.Y)
+                || map.GetParcelOwner(map[roomObject.Tile.X, roomObject.Tile.Y].Parcel) != hospital.Player + 1)
             {
                 continue;
             }
-            sum += room.Machine.WearPercent;
+            sum += roomObject.Machine.WearPercent;
             count++;
         }
         // Null when the hospital's land holds no intact machine, so the wear award is skipped.

@@ -33,7 +33,7 @@ public sealed class EntranceDoor : Entity
     {
         get
         {
-            if ((byte)Orientation == 0)
+            if (Orientation == EdgeOrientation.North)
             {
                 yield return Tile with { Y = Tile.Y - 1 };
                 if (IsRight)
@@ -64,7 +64,7 @@ public sealed class EntranceDoor : Entity
             yield return Tile;
             if (IsRight)
             {
-                yield return (byte)Orientation == 0 ? Tile with { X = Tile.X + 1 } : Tile with { Y = Tile.Y + 1 };
+                yield return Orientation == EdgeOrientation.North ? Tile with { X = Tile.X + 1 } : Tile with { Y = Tile.Y + 1 };
             }
         }
     }
@@ -80,7 +80,7 @@ public sealed class EntranceDoor : Entity
     internal void Place(LevelMap map)
     {
         ref var tile = ref map[Tile.X, Tile.Y];
-        tile.Set((byte)Orientation == 0 ? TileFlags.DoorNorth : TileFlags.DoorWest, true);
+        tile.Set(Orientation == EdgeOrientation.North ? TileFlags.DoorNorth : TileFlags.DoorWest, true);
         tile.Set(TileFlags.Buildable, false);
         tile.Set(TileFlags.DoNotIdle, true);
         foreach (var clearTile in KeepClearTiles)

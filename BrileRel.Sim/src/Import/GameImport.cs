@@ -100,7 +100,7 @@ public static class GameImport
 
         // Hire dates are set at the end, after the calendar has moved to the saved date. They are
         // counted back from the new hour.
-        var raiseToDate = new List<(Humanoid Staff, long Hours)>();
+        var hireDates = new List<(Humanoid Staff, long Hours)>();
         foreach (var imported in game.Staff)
         {
             var staffMember = StaffHiring.Place(simulation, imported.Profile, imported.Tile, 0);
@@ -111,7 +111,7 @@ public static class GameImport
             if (imported.RaiseRequests is { } asks && asks >= 0)
                 staffMember.RaiseRequestCount = Math.Min(asks, 5);
             if (imported.HiredHoursAgo is { } hoursAgo && hoursAgo >= 0)
-                raiseToDate.Add((staffMember, hoursAgo));
+                hireDates.Add((staffMember, hoursAgo));
             // A pending raise with no saved request count is treated as the first request.
             if (imported.RaiseHoursLeft is { } hoursPending && hoursPending >= 0)
                 StaffEmployment.ImportRaiseRequest(
@@ -128,7 +128,7 @@ public static class GameImport
 
         // Take runs before the filter, so ratholes dropped by the filter still count toward the
         // 40.
-        foreach (var (tile, direction) in game.Ratholes.Take(40))
+        foreach (var (tile, direction) in game.Ratholes.Take(Disasters.Rats.MaxRatholes))
             if (simulation.Map.Contains(tile.X, tile.Y) && simulation.Map[tile.X, tile.Y].RoomId == 0)
                 hospital.AddRathole(new Entities.Rathole(
                     tile, direction, simulation.Map[tile.X, tile.Y].Parcel));
@@ -207,7 +207,7 @@ public static class GameImport
             if (ResearchDepartment.IsDrugDisease(disease) && imported.Effectiveness > 0)
             {
                 // Only drug-cured diseases take an effectiveness, capped at 100.
-                recorded.CureEffectiveness = Math.Min(imported.Effectiveness, 100);
+                recorded.CureEffectiveness = Math.Min(imported.Effectiveness, DiseaseCase.FullEffectiveness);
                 if (imported.DrugCost is > 0)
                     recorded.DrugCost = imported.DrugCost.Value;
             }
@@ -228,8 +228,8 @@ public static class GameImport
             game.Reputation ?? hospital.Reputation, game.Value ?? hospital.Value,
             game.Months, game.Statement);
         // For example, a saved score of 3 becomes 1500.
-        if (game.ReputationRecord is (var score, var weeks) && weeks > 0)
-            hospital.ImportReputation(score * 500L, weeks);
+        if (game.ReputationRecord is (var score, var reputationVisits) && reputationVisits > 0)
+            hospital.ImportReputation(score * 500L, reputationVisits);
         foreach (var imported in game.Casebook)
         {
             if (imported?.ReputationPoints is not { } points
@@ -273,18 +273,18 @@ public static class GameImport
         // A quake under way takes precedence over a scheduled one. Its strength must be between 1
         // and 4. A scheduled quake's hours left are turned into an absolute date from the new
         // hour.
-        if (game.EarthquakeUnderWay is (var strengthTicks, var underWayFor, var undermined)
+        if (game.EarthquakeUnderWay is (var strengthTicks, var underWayFor, var size)
             && strengthTicks is >= 1 and <= 4)
             simulation.Earthquakes.ImportUnderWay(simulation.Rules.Earthquakes.Count,
                 game.NextEarthquake?.Item1 ?? 0, simulation.Date, strengthTicks,
-                underWayFor, undermined);
+                underWayFor, size);
         else if (game.NextEarthquake is (var number, long hoursLeft and >= 0, var strength))
             simulation.Earthquakes.Import(simulation.Rules.Earthquakes.Count, number,
                 Calendar.GameDate.FromHours(simulation.Hours + hoursLeft), strength);
 
         // Hire dates count back from the new date, never before the start.
-        foreach (var (staffMember, hoursObliged) in raiseToDate)
-            staffMember.HiredAt = Math.Max(0, simulation.Hours - hoursObliged);
+        foreach (var (staffMember, hoursAgo) in hireDates)
+            staffMember.HiredAt = Math.Max(0, simulation.Hours - hoursAgo);
         ImportCompetitors(simulation, game.Competitors);
 
         return new ImportReport(notes);
@@ -294,7 +294,7 @@ public static class GameImport
         ImportedVip? imported, List<string> problems)
     {
         // Names outside 0 to 10 import no VIP at all.
-        if (imported is not { Name: >= 0 and < 11 })
+        if (imported is not { Name: >= 0 and < VipVisits.NameCount })
             return;
         var visits = hospital.Vips;
         switch (imported.State)
@@ -398,8 +398,8 @@ public static class GameImport
             Cured = cured,
             Killed = Math.Max(0, victims - cured - inHospital - helicopter),
             WatchTimer = hoursLeftToCure == 0
-                ? -1 : Math.Min(hoursLeftToCure / 192, 12),
-            WatchTickTimer = Math.Max(1, hoursLeftToCure % 192)
+                ? -1 : Math.Min(hoursLeftToCure / Disasters.HospitalEmergencies.WatchTickRate, 12),
+            WatchTickTimer = Math.Max(1, hoursLeftToCure % Disasters.HospitalEmergencies.WatchTickRate)
         };
         emergencies.Current = current;
         if (helicopter > 0)
@@ -439,7 +439,7 @@ public static class GameImport
             // Either all VIPs this year count as pleased or none do. It depends on the average
             // score being 3 or less. For example, 4 visits totalling 12 gives 4, and totalling 13
             // gives 0.
-            hospital.Vips.PleasedThisYear = total <= 3 * count ? count : 0;
+            hospital.Vips.PleasedThisYear = total <= VipVisits.PleasedScore * count ? count : 0;
         }
 
         if (game.DaysSinceVip is { } waiting and >= 0)
