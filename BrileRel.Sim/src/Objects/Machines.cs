@@ -289,10 +289,10 @@ internal static class Machines
         foreach (Humanoid humanoid in simulation.Entities.OfType<Humanoid>().ToList())
         {
             // People stepping through the door into the room count as inside.
-            bool atDoor = room.Area.Contains(humanoid.Tile)
+            bool inside = room.Area.Contains(humanoid.Tile)
                 || (humanoid.IsCrossingDoor && room.Area.Contains(humanoid.StepTarget));
             // Humanoids that are already despawning are left alone.
-            if (!atDoor || humanoid.IsDespawning)
+            if (!inside || humanoid.IsDespawning)
             {
                 continue;
             }

@@ -21,7 +21,7 @@ public static class PlantCare
     /// <summary>
     /// Gain for correctly watering a pot at the absolute water level.
     /// </summary>
-    public static int Worth(int water) => (water - -40) / 8;
+    public static int Worth(int water) => (water - PlantState.LowestWater) / 8;
 
     /// <summary>
     /// Total change caused by correctly watering a pot at the absolute water level.

@@ -32,7 +32,7 @@ public sealed class PlantState
         {
             // Any water above 320 counts as healthy.
             if (Water > 320)
-                return 0;
+                return Healthy;
 
             // Each 80 of water lost is one stage. Water 300 gives 1, and anything at or below 80
             // is capped at 4, including negative water.

@@ -481,13 +481,13 @@ public sealed class DoctorBehaviour : HumanoidBehaviour, IRoomStaff
     /// </summary>
     private RoomObject? ChooseTrainingAid(Simulation simulation, Room room, Humanoid humanoid)
     {
-        if (simulation.Random.Next(10) < 1)
+        if (simulation.Random.Next(10) < Staff.Training.AidChanceInTen)
         {
             var book = FindFreeTrainingObject(simulation, room, humanoid, Bookcase);
             if (book != null)
                 return book;
         }
-        if (simulation.Random.Next(10) < 1)
+        if (simulation.Random.Next(10) < Staff.Training.AidChanceInTen)
         {
             var skeleton = FindFreeTrainingObject(simulation, room, humanoid, "skeleton");
             if (skeleton != null)
@@ -543,8 +543,8 @@ public sealed class DoctorBehaviour : HumanoidBehaviour, IRoomStaff
         switch (Phase)
         {
             case DoctorPhase.WalkingToResearchObject:
-                if (simulation.FindEntity(ResearchObjectId) is not RoomObject chair
-                    || humanoid.Tile != RoomVisits.UseTile(simulation, chair))
+                if (simulation.FindEntity(ResearchObjectId) is not RoomObject researchObject
+                    || humanoid.Tile != RoomVisits.UseTile(simulation, researchObject))
                 {
                     ResearchObjectId = 0;
                     Phase = DoctorPhase.ResearchMeandering;
@@ -552,14 +552,13 @@ public sealed class DoctorBehaviour : HumanoidBehaviour, IRoomStaff
                 else
                 {
                     Phase = DoctorPhase.UsingResearchObject;
-                    Use = ObjectUse.Start(simulation, humanoid, chair, true);
+                    Use = ObjectUse.Start(simulation, humanoid, researchObject, true);
                 }
                 break;
             case DoctorPhase.UsingResearchObject:
             {
                 var target = simulation.FindEntity(ResearchObjectId) as RoomObject;
-                var ev = Use?.Update(simulation, humanoid) ?? ObjectUseEvent.Done;
-                switch (ev)
+                switch (Use?.Update(simulation, humanoid) ?? ObjectUseEvent.Done)
                 {
                     case ObjectUseEvent.Loop:
                         if (--_researchRounds <= 0)
@@ -570,8 +569,8 @@ public sealed class DoctorBehaviour : HumanoidBehaviour, IRoomStaff
                         // a missing object give none.
                         var complexity = target?.ObjectType switch
                         {
-                            DeskType => 50,
-                            "computer" or "analyser" => 100,
+                            DeskType => Research.ResearchDepartment.DeskPoints,
+                            "computer" or "analyser" => Research.ResearchDepartment.MachinePoints,
                             _ => 0
                         };
                         // Guards the index into simulation.Hospitals.
@@ -973,9 +972,9 @@ public sealed class DoctorBehaviour : HumanoidBehaviour, IRoomStaff
             if (RoomVisits.IsObjectBusy(simulation, screen, humanoid))
                 return;
             // The count includes this humanoid, because his type is still Surgeon at this point.
-            var surgeons = simulation.Entities.Count(entity => entity is Humanoid engineer
-                && engineer.Type == HumanoidType.Surgeon
-                && simulation.Map[engineer.Tile.X, engineer.Tile.Y].RoomId == screen.RoomId);
+            var surgeons = simulation.Entities.Count(entity => entity is Humanoid surgeon
+                && surgeon.Type == HumanoidType.Surgeon
+                && simulation.Map[surgeon.Tile.X, surgeon.Tile.Y].RoomId == screen.RoomId);
             var step = Math.Max(0, 2 - surgeons);
             var animation = step > 0
                 ? surgeons > 1

@@ -26,7 +26,7 @@ internal static class Feelings
 	private static readonly decimal ComfortHappiness = 0.005m;
 
 	// Objects that cheer up staff who can see them, with the happiness each one adds per game day.
-	private static readonly (string entityId, decimal strength)[] GoodObjects =
+	private static readonly (string objectType, decimal strength)[] GoodObjects =
 	{
 		("extinguisher", 0.002m),
 		("bin", 0.001m),
@@ -112,19 +112,19 @@ internal static class Feelings
 		if (temperature < MinComfort)
 		{
 			// For example, warmth 0.12 is 0.10 below the range and costs 0.01 happiness.
-			temperatureDelta = -0.1m * (MinComfort - temperature);
+			temperatureDelta = -DecreaseFactor * (MinComfort - temperature);
 			// Being too hot or cold makes you unhappy very slowly.
 			ChangeHappiness(simulation, humanoid, temperatureDelta);
 		}
 		else if (temperature > MaxComfort)
 		{
-			temperatureDelta = -0.1m * (temperature - MaxComfort);
+			temperatureDelta = -DecreaseFactor * (temperature - MaxComfort);
 			// Being too hot or cold makes you unhappy very slowly.
 			ChangeHappiness(simulation, humanoid, temperatureDelta);
 		}
 		else
 		{
-			temperatureDelta = 0.005m;
+			temperatureDelta = ComfortHappiness;
 			ChangeHappiness(simulation, humanoid, temperatureDelta);
 		}
 	}
@@ -179,9 +179,9 @@ internal static class Feelings
 			ChangeHappiness(simulation, humanoid, -0.003m + pleasingFactor * 0.001m);
 		}
 		// - Certain objects cheer up other staff (walk through the room!)
-		foreach ((string entityId, decimal strength) in GoodObjects)
+		foreach ((string objectType, decimal strength) in GoodObjects)
 		{
-			var entries = ObjectsInSight(simulation, humanoid, entityId);
+			var entries = ObjectsInSight(simulation, humanoid, objectType);
 			// Every matching object in sight counts, so two bookcases add 0.006. With none the
 			// change is zero.
 			ChangeHappiness(simulation, humanoid, entries.Count * strength);

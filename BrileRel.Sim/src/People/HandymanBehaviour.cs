@@ -599,9 +599,9 @@ public sealed class HandymanBehaviour : HumanoidBehaviour
             // a handyman restricted to one parcel only works there
             if (((HandymanBehaviour)humanoid.Behaviour!).Parcel is not 0 and var broomParcel && broomParcel != parcel)
                 continue;
-            var target = pathfinder.FindDistance(map, humanoid.StepTarget, task.Tile);
-            if (target == null) continue;
-            var distance = (decimal)target.Value;
+            var steps = pathfinder.FindDistance(map, humanoid.StepTarget, task.Tile);
+            if (steps == null) continue;
+            var distance = (decimal)steps.Value;
             if (AssignedHandyman(simulation, task.Target.Id, humanoid) is { } other)
             {
                 // another handyman's already on it: take it over only if he'd take longer to

@@ -322,7 +322,7 @@ public sealed partial class MultiObjectUse
     /// With Begin.Count 3, phase 4 gives 1 and phase 2 gives -3, so begin phases map below zero.
     /// </summary>
     private static int CorsixPhase(MultiUseAnimations animations, int phase)
-        => phase >= animations.Begin.Count ? phase - animations.Begin.Count : phase - PatientLayers;
+        => phase >= animations.Begin.Count ? phase - animations.Begin.Count : phase - 5;
 
     private (RoomObject Machine, ObjectOrientation Orientation, MultiUseAnimations Animations, bool Flip, Humanoid UseWith)? Resolve(
         Simulation simulation,

@@ -180,10 +180,10 @@ public sealed class NurseBehaviour : HumanoidBehaviour, IRoomStaff
             case NursePhase.WalkingToWardDesk:
                 // A removed desk, or arriving anywhere other than its use tile, restarts the
                 // cycle.
-                if (simulation.FindEntity(WardDeskId) is RoomObject walking && humanoid.Tile == RoomVisits.UseTile(simulation, walking))
+                if (simulation.FindEntity(WardDeskId) is RoomObject wardDesk && humanoid.Tile == RoomVisits.UseTile(simulation, wardDesk))
                 {
                     Phase = NursePhase.UsingWardDesk;
-                    DeskUse = ObjectUse.Start(simulation, humanoid, walking);
+                    DeskUse = ObjectUse.Start(simulation, humanoid, wardDesk);
                 }
                 else StartWardCycle(simulation);
                 return;
@@ -464,19 +464,19 @@ public sealed class ObjectUse
                 int hiddenId = simulation.Content.FindObject(placed.ObjectType)?.VisibleWhileUsed == true ? 0 : placed.Id;
                 // The finish flip is toggled on top of the orientation flip only in the Finish
                 // phase.
-                bool render2 = flip ^ (phase == ObjectUsePhase.Finish && animations.FlipFinish);
+                bool flipped = flip ^ (phase == ObjectUsePhase.Finish && animations.FlipFinish);
                 if (phase == ObjectUsePhase.InUse && animations.Morph is { } morph)
                 {
-                    humanoid.SetActionAnimation(simulation, animation, render2, position, attach,
+                    humanoid.SetActionAnimation(simulation, animation, flipped, position, attach,
                         morph.ObjectVisible ? 0 : hiddenId, 1);
-                    humanoid.SetMorph(morph.Into, render2 ^ morph.FlipInto, morph.Rounds);
+                    humanoid.SetMorph(morph.Into, flipped ^ morph.FlipInto, morph.Rounds);
                     // A morph lasts all its rounds, for example 3 rounds of a 12-tick animation
                     // gives Timer 36.
                     Timer = morph.Rounds * humanoid.AnimationTicks(morph.Into);
                 }
                 else
                 {
-                    humanoid.SetActionAnimation(simulation, animation, render2, position, attach, hiddenId, 1);
+                    humanoid.SetActionAnimation(simulation, animation, flipped, position, attach, hiddenId, 1);
                     Timer = humanoid.AnimationTicks(animation);
                 }
                 return;

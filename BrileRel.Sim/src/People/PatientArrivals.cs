@@ -306,15 +306,15 @@ public sealed class PatientArrivals
         var days = GameDate.DaysIn(month);
         var mean = (decimal)days / rate;
         var noPatients = true;
-        for (var remainingDays = 1; remainingDays <= days;)
+        for (var day = 1; day <= days;)
         {
             // Gaps between arrivals are Poisson-distributed with mean days/rate. A gap of 0 adds
             // another patient to the same day. For example, 30 days at rate 60 gives a mean of
             // 0.5.
-            remainingDays += PoissonRandom(simulation.Random, mean);
-            if (remainingDays <= days)
+            day += PoissonRandom(simulation.Random, mean);
+            if (day <= days)
             {
-                _spawnDates[remainingDays]++;
+                _spawnDates[day]++;
                 noPatients = false;
             }
         }

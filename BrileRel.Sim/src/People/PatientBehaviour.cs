@@ -396,7 +396,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
     internal void StartEmergency(Simulation simulation, Humanoid humanoid, int index)
     {
         EmergencyIndex = index;
-        PatientCare.SetDiagnosisProgress(simulation, humanoid, this, 1000);
+        PatientCare.SetDiagnosisProgress(simulation, humanoid, this, PatientCare.FullDiagnosis);
         // A known disease must already be set; Disease! is not checked.
         DiseaseDefinition disease = Disease!;
         PatientCare.SetDiagnosed(simulation, humanoid, this, disease);
@@ -693,7 +693,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
         if (diagnosed)
         {
             // Progress is raised to at least 1000.
-            DiagnosisProgress = Math.Max(DiagnosisProgress, 1000);
+            DiagnosisProgress = Math.Max(DiagnosisProgress, PatientCare.FullDiagnosis);
             IsDiagnosed = true;
             AddToTreatmentHistory(new TreatmentHistoryEntry(TreatmentHistoryKind.Diagnosis, disease.Id));
             Seeking = RoomSeek.Treatment;
@@ -1029,10 +1029,10 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
     private void EndDrink(Simulation simulation, Humanoid humanoid)
     {
         // An unfinished drink use puts them back on their old tile.
-        if (_drinkUse is { Phase: not ObjectUsePhase.Done } dispute)
+        if (_drinkUse is { Phase: not ObjectUsePhase.Done } unfinished)
         {
             humanoid.ClearActionAnimation();
-            humanoid.PlaceAt(dispute.OldTile);
+            humanoid.PlaceAt(unfinished.OldTile);
         }
         DrinksMachineId = 0;
         _drinkUse = null;
@@ -1697,7 +1697,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
     {
         HospitalPolicies policies = PatientCare.Policies(simulation, humanoid);
         // Diagnosis progress as a percentage.
-        int percent = DiagnosisProgress * 100 / 1000;
+        int percent = DiagnosisProgress * 100 / PatientCare.FullDiagnosis;
         if (Disease is not { } disease)
         {
             GoHome(simulation, humanoid, ReputationChange.DidNotLike);
@@ -1860,7 +1860,7 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
         }
         if (string.Equals(room.RoomType, FirstRoom, StringComparison.Ordinal))
         {
-            room.MaxTimes = 3;
+            room.MaxTimes = RoomVisits.GpMaxTimes;
         }
         if (string.Equals(room.RoomType, "operating_theatre", StringComparison.Ordinal))
         {
@@ -2046,21 +2046,21 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                 {
                     StartOperation(simulation, humanoid, room, examiner);
                 }
-                else if (simulation.FindEntity(room.StaffId) is Humanoid doctor1
-                    && doctor1.Behaviour is DoctorBehaviour diagnostician
-                    && diagnostician.Phase == DoctorPhase.AtTrolley && !doctor1.IsMoving)
+                else if (simulation.FindEntity(room.StaffId) is Humanoid doctor
+                    && doctor.Behaviour is DoctorBehaviour diagnostician
+                    && diagnostician.Phase == DoctorPhase.AtTrolley && !doctor.IsMoving)
                 {
                     // The scanner is a plain object use, with the doctor shielding.
                     if (string.Equals(room.RoomType, "scanner", StringComparison.Ordinal))
                     {
                         Use = ObjectUse.Start(simulation, humanoid, examiner, prolonged: true, alwaysProlonged: false);
                         Phase = PatientPhase.OnTrolley;
-                        diagnostician.StartShield(simulation, doctor1, room);
+                        diagnostician.StartShield(simulation, doctor, room);
                     }
                     else
                     {
                         bool isCardiogram = string.Equals(room.RoomType, "cardiogram", StringComparison.Ordinal);
-                        TrolleyUse = MultiObjectUse.Start(simulation, humanoid, examiner, doctor1,
+                        TrolleyUse = MultiObjectUse.Start(simulation, humanoid, examiner, doctor,
                             layer3: -1, inUseRounds: 0, invisiblePhases: null,
                             cardiogram: isCardiogram);
                         Phase = PatientPhase.OnTrolley;
@@ -2174,12 +2174,12 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                 // The fracture clinic is run by a nurse.
                 if (string.Equals(room.RoomType, "fracture_clinic", StringComparison.Ordinal))
                 {
-                    if (simulation.FindEntity(room.StaffId) is Humanoid nurses
-                        && nurses.Behaviour is NurseBehaviour operator2 && operator2.IsAtStation
-                        && !nurses.IsMoving)
+                    if (simulation.FindEntity(room.StaffId) is Humanoid nurse
+                        && nurse.Behaviour is NurseBehaviour machineOperator && machineOperator.IsAtStation
+                        && !nurse.IsMoving)
                     {
                         // The use starts only once the nurse is at the station and standing still.
-                        TrolleyUse = MultiObjectUse.Start(simulation, humanoid, machine!, nurses,
+                        TrolleyUse = MultiObjectUse.Start(simulation, humanoid, machine!, nurse,
                             layer3: -1, inUseRounds: 0, invisiblePhases: null, cardiogram: false);
                         Phase = PatientPhase.OnTrolley;
                     }
@@ -2338,9 +2338,9 @@ public sealed class PatientBehaviour : HumanoidBehaviour, IQueueMember
                     humanoid.SetLayer(3, 0);
                     humanoid.SetLayer(4, 0);
                     if (simulation.FindEntity(room.StaffId) is Humanoid staff
-                        && staff.Behaviour is NurseBehaviour operator1)
+                        && staff.Behaviour is NurseBehaviour machineOperator)
                     {
-                        operator1.OnExamined(room);
+                        machineOperator.OnExamined(room);
                     }
                 }
                 if (string.Equals(room.RoomType, "hair_restoration", StringComparison.Ordinal))

@@ -98,7 +98,7 @@ public static class PatientCare
 
     /// <summary>How much money a new patient brings (scan_people_lib).</summary>
     internal static int NewPatientMoney(Simulation simulation) =>
-        5000 + simulation.MoneyRandom.Next(95000);
+        PatientBehaviour.MinWallet + simulation.MoneyRandom.Next(PatientBehaviour.WalletRange);
 
     /// <summary>
     /// Whether a patient will pay a treatment's price, fixing it as the price

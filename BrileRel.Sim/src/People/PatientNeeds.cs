@@ -401,7 +401,7 @@ public static class PatientNeeds
                 // Only corridor radiators count. With heat 3, a radiator 2 tiles away adds 3 * 10
                 // / 2 = 15.
                 if (radiatorRoomId == 0 && dx + dy > 0 && dx <= RadiatorReach && dy <= RadiatorReach)
-                    target += heat * SpotActionHealth / (dx + dy);
+                    target += heat * 10 / (dx + dy);
             }
         }
         return Math.Min(target, MaxPoints);

@@ -35,8 +35,8 @@ public sealed record PatientNeedsRules(
 
     /// <summary>The thresholds for a difficulty: patience 250 on easy, 100 on hard, 150 otherwise; easy patients turn unhappy lower.</summary>
     public static PatientNeedsRules ForDifficulty(Difficulty difficulty) => new(
-        difficulty switch { Difficulty.Easy => 250, Difficulty.Hard => DefaultLitterRandom, _ => 150 },
-        difficulty == Difficulty.Easy ? PatientNeeds.Thirsty : DefaultBowelFull,
+        difficulty switch { Difficulty.Easy => 250, Difficulty.Hard => 100, _ => 150 },
+        difficulty == Difficulty.Easy ? 30 : 50,
         DefaultBowelFull,
         DefaultBowelOverflows,
         DefaultVomitLimit,

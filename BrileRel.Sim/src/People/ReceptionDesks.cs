@@ -46,13 +46,12 @@ public sealed class ReceptionDeskState
         int receptionistId = reader.ReadInt32();
         int reservedForId = reader.ReadInt32();
         int advanceTimer = reader.ReadInt32();
-        var state = new ReceptionDeskState(HumanoidQueue.Read(reader))
+        return new ReceptionDeskState(HumanoidQueue.Read(reader))
         {
             ReceptionistId = receptionistId,
             ReservedForId = reservedForId,
             AdvanceTimer = advanceTimer,
         };
-        return state;
     }
 }
 

@@ -81,12 +81,11 @@ public sealed class ReceptionistBehaviour : HumanoidBehaviour
 
     internal static ReceptionistBehaviour ReadState(SimReader reader)
     {
-        var behaviour = new ReceptionistBehaviour
+        return new ReceptionistBehaviour
         {
             Phase = (ReceptionistPhase)reader.ReadByte(),
             DeskId = reader.ReadInt32(),
             Meander = Meandering.Read(reader),
         };
-        return behaviour;
     }
 }

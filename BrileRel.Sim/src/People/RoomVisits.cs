@@ -519,8 +519,7 @@ public static class RoomVisits
 
         // Every case that did not settle them ends here, including a training room with no free
         // chair.
-        BrileRel.Sim.Maps.TilePosition outside = OutsideTile(room, door);
-        return staff.WalkTo(simulation, outside);
+        return staff.WalkTo(simulation, OutsideTile(room, door));
     }
 
     /// <summary>

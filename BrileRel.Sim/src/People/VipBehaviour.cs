@@ -317,31 +317,31 @@ public sealed class VipBehaviour : HumanoidBehaviour, IQueueMember
         // 1 away. Before the random offset the total runs from -5 to 14.
         int remark = LitterTiles(simulation, player) >= DirtyLitterTiles ? 1 : -1;
 
-        var humans = new List<Humanoid>();
         var staff = new List<Humanoid>();
+        var patients = new List<Humanoid>();
         foreach (Entity entity in simulation.Entities)
         {
-            // humans gathers this player's unfired staff with a profile, and staff gathers this
+            // staff gathers this player's unfired staff with a profile, and patients gathers this
             // hospital's patients that are not despawning.
             if (entity is Humanoid humanoid && humanoid.Profile is not null && !humanoid.IsFired && humanoid.Employer == player)
-                humans.Add(humanoid);
+                staff.Add(humanoid);
             else if (entity is Humanoid { Behaviour: PatientBehaviour, IsDespawning: false } patient && patient.HospitalPlayer == player)
-                staff.Add(patient);
+                patients.Add(patient);
         }
 
         TirednessRules tiredness = simulation.Rules.Tiredness;
         // Only the first rule that holds counts: too few staff +4, anyone very tired +2, tired on
         // average +1, otherwise -1. Fatigue is scaled by 1000 for the thresholds, so 0.9 compares
         // as 900.
-        if (humans.Count < FewStaff)
+        if (staff.Count < FewStaff)
         {
             remark += 4;
         }
-        else if (humans.Any(member => member.Fatigue * 1000m > tiredness.VeryTired))
+        else if (staff.Any(member => member.Fatigue * 1000m > tiredness.VeryTired))
         {
             remark += 2;
         }
-        else if (humans.Average(member => member.Fatigue) * 1000m > tiredness.Tired)
+        else if (staff.Average(member => member.Fatigue) * 1000m > tiredness.Tired)
         {
             remark++;
         }
@@ -350,25 +350,25 @@ public sealed class VipBehaviour : HumanoidBehaviour, IQueueMember
             remark--;
         }
 
-        // Warmth counts only with more than FewPatients entries in staff. An average outside 20 to
+        // Warmth counts only with more than FewPatients entries in patients. An average outside 20 to
         // 80 adds 1; otherwise it takes 1 away.
-        if (staff.Count > FewPatients)
+        if (patients.Count > FewPatients)
         {
-            decimal warmth = staff.Average(patient => (decimal)PatientNeeds.Warmth(patient));
+            decimal warmth = patients.Average(patient => (decimal)PatientNeeds.Warmth(patient));
             remark += warmth < ColdestComfortable || warmth > WarmestComfortable ? 1 : -1;
         }
 
-        // Profile cannot be null here, since humans only holds humanoids that have one.
-        int doctors = humans.Count(member => member.Profile!.Class == StaffClass.Doctor);
+        // Profile cannot be null here, since staff only holds humanoids that have one.
+        int doctors = staff.Count(member => member.Profile!.Class == StaffClass.Doctor);
         if (doctors == 0)
         {
             remark += 4;
         }
-        else if (humans.Count(member => member.Profile is { Class: StaffClass.Doctor, IsJunior: true }) * 2 > doctors)
+        else if (staff.Count(member => member.Profile is { Class: StaffClass.Doctor, IsJunior: true }) * 2 > doctors)
         {
             remark += 2;
         }
-        else if (humans.Count(member => member.Profile is { Class: StaffClass.Doctor, IsConsultant: true }) * 2 > doctors)
+        else if (staff.Count(member => member.Profile is { Class: StaffClass.Doctor, IsConsultant: true }) * 2 > doctors)
         {
             remark -= 2;
         }

@@ -340,12 +340,12 @@ public sealed class ResearchDepartment
                 }
 
                 int effectiveness = hospital.PeekCase(disease, rules.Diseases).CureEffectiveness;
-                return effectiveness >= MachinePoints
+                return effectiveness >= 100
                     ? null
                     : ImprovementCost(
                         rules,
                         rules.Research.ExpertiseRequired(disease.ExpertiseId),
-                        effectiveness / (MachinePoints / 4));
+                        effectiveness / (100 / 4));
             }
 
             default:
@@ -452,16 +452,16 @@ public sealed class ResearchDepartment
             {
                 state.DrugCost = Math.Max(
                     MinDrugCost,
-                    state.DrugCost * 95 / MachinePoints);
+                    state.DrugCost * 95 / 100);
                 if (simulation.Random.NextInclusive(1, 7) == 1)
                 {
-                    state.CureEffectiveness = Math.Min(MachinePoints, state.CureEffectiveness + step);
+                    state.CureEffectiveness = Math.Min(100, state.CureEffectiveness + step);
                 }
             }
         }
-        else if (state.CureEffectiveness < MachinePoints)
+        else if (state.CureEffectiveness < 100)
         {
-            state.CureEffectiveness = Math.Min(MachinePoints, state.CureEffectiveness + step);
+            state.CureEffectiveness = Math.Min(100, state.CureEffectiveness + step);
             if (simulation.Random.NextInclusive(1, 7) == 1)
             {
                 state.DrugCost = Math.Max(MinDrugCost, state.DrugCost - 1);
@@ -491,9 +491,9 @@ public sealed class ResearchDepartment
                       ?? research.Cost;
                 int minimum = preferred / 3;
                 // The new cost is seven eighths of the old one, rounded down to a multiple of
-                // MinDrugCost and never below a third of the level's start cost. For example, 1000
+                // 10 and never below a third of the level's start cost. For example, 1000
                 // becomes 875 and then 870, and with a start cost of 1200 it can't go below 400.
-                research.Cost = Math.Max(minimum, research.Cost * 7 / 8 / MinDrugCost * MinDrugCost);
+                research.Cost = Math.Max(minimum, research.Cost * 7 / 8 / 10 * 10);
                 break;
         }
 
@@ -617,11 +617,11 @@ public sealed class ResearchDepartment
         // This takes the last object of the room that research tracks, whether or not it is
         // already discovered. A discovered one then only counts if Required still gives a positive
         // cost.
-        string? undiscovered = LevelRules.Needed(room)
+        string? tracked = LevelRules.Needed(room)
             .Select(item => item.ObjectId)
             .Where(_objects.ContainsKey)
             .LastOrDefault();
-        return undiscovered is null ? ResearchTarget.None : ResearchTarget.Object(undiscovered);
+        return tracked is null ? ResearchTarget.None : ResearchTarget.Object(tracked);
     }
 
     public bool CanConcentrate(Simulation simulation, Hospital hospital, DiseaseDefinition disease)
@@ -675,9 +675,9 @@ public sealed class ResearchDepartment
         {
             area.Share = Math.Max(0, area.Share + change);
         }
-        else if (change > 0 && Total < MachinePoints && !area.Current.IsNone)
+        else if (change > 0 && Total < 100 && !area.Current.IsNone)
         {
-            area.Share += Math.Min(change, MachinePoints - Total);
+            area.Share += Math.Min(change, 100 - Total);
         }
     }
 

@@ -28,9 +28,9 @@ public static partial class RoomBuilder
         for (int y = area.Y; y < area.Bottom; y++)
             for (int x = area.X; x < area.Right; x++)
             {
-                RoomPlanProblem tile = CheckTile(map, area, new TilePosition(x, y), player);
-                if (tile != RoomPlanProblem.None)
-                    return tile;
+                RoomPlanProblem problem = CheckTile(map, area, new TilePosition(x, y), player);
+                if (problem != RoomPlanProblem.None)
+                    return problem;
             }
         return RoomPlanProblem.None;
     }
@@ -63,25 +63,25 @@ public static partial class RoomBuilder
     {
         // A null definition is passed on, and CheckArea reports it as UnknownRoomType.
         RoomDefinition? definition = content.FindRoom(plan.RoomType);
-        RoomPlanProblem area = CheckArea(map, definition, plan.Area, player);
+        RoomPlanProblem problem = CheckArea(map, definition, plan.Area, player);
         // Each later test runs only if every earlier one passed, so only the first problem is
         // returned.
-        if (area == RoomPlanProblem.None)
-            area = CheckReachability(map, plan.Area);
-        if (area == RoomPlanProblem.None)
-            area = CheckDoor(map, content, plan.Area, plan.Door, definition?.SwingDoors ?? false);
-        if (area != RoomPlanProblem.None)
-            return area;
+        if (problem == RoomPlanProblem.None)
+            problem = CheckReachability(map, plan.Area);
+        if (problem == RoomPlanProblem.None)
+            problem = CheckDoor(map, content, plan.Area, plan.Door, definition?.SwingDoors ?? false);
+        if (problem != RoomPlanProblem.None)
+            return problem;
         IReadOnlyList<DoorPlacement> windows = plan.WindowList;
-        if (windows.Count > 256)
+        if (windows.Count > RoomPlan.MaxWindows)
             return RoomPlanProblem.TooManyWindows;
         for (int i = 0; i < windows.Count; i++)
         {
             // The definition is not null here, since CheckArea would already have returned
             // UnknownRoomType.
-            area = CheckWindow(map, definition!, plan.Area, plan.Door, windows[i]);
-            if (area != RoomPlanProblem.None)
-                return area;
+            problem = CheckWindow(map, definition!, plan.Area, plan.Door, windows[i]);
+            if (problem != RoomPlanProblem.None)
+                return problem;
             // A window listed twice counts as standing in an existing wall: the first copy passes
             // and the repeat fails.
             for (int j = 0; j < i; j++)
@@ -252,7 +252,7 @@ public static partial class RoomBuilder
         if (area.Width < 3 || area.Height < 3)
             return null;
         int col = tile.X, row = tile.Y;
-        int left = area.Right - 1, down = area.Bottom - 1;
+        int right = area.Right - 1, down = area.Bottom - 1;
         // At the top-left and bottom-right corners the choice splits on fractionX >= fractionY; at
         // the other two it splits on fractionX + fractionY >= 256. The default of 128, 128
         // satisfies both.
@@ -262,7 +262,7 @@ public static partial class RoomBuilder
             return fraction
                 ? new(new TilePosition(col + 1, row), EdgeOrientation.North)
                 : new(new TilePosition(col, row + 1), EdgeOrientation.West);
-        if (col == left && row == down)
+        if (col == right && row == down)
             return fraction
                 ? new(new TilePosition(area.Right, row - 1), EdgeOrientation.West)
                 : new(new TilePosition(col - 1, area.Bottom), EdgeOrientation.North);
@@ -270,23 +270,23 @@ public static partial class RoomBuilder
             return part
                 ? new(new TilePosition(col + 1, area.Bottom), EdgeOrientation.North)
                 : new(new TilePosition(col, row - 1), EdgeOrientation.West);
-        if (col == left && row == area.Y)
+        if (col == right && row == area.Y)
             return part
                 ? new(new TilePosition(area.Right, row + 1), EdgeOrientation.West)
                 : new(new TilePosition(col - 1, row), EdgeOrientation.North);
-        bool onNorth = col >= area.X && col <= left;
+        bool onNorth = col >= area.X && col <= right;
         bool onWest = row >= area.Y && row <= down;
         // Clamping keeps the entrance off the corner pieces. For Y 5 and Bottom 10, a row of 2
         // becomes 6 and a row of 12 becomes 8.
         int throughNorthRow = Math.Clamp(row, area.Y + 1, down - 1);
-        int throughWestCol = Math.Clamp(col, area.X + 1, left - 1);
+        int throughWestCol = Math.Clamp(col, area.X + 1, right - 1);
         // A tile on an edge column or row, or one step outside it, gets the wall on that side; a
         // tile any farther away gives null.
         if (onWest && (col == area.X - 1 || col == area.X))
             return new DoorPlacement(new TilePosition(area.X, throughNorthRow), EdgeOrientation.West);
         if (onNorth && (row == area.Y - 1 || row == area.Y))
             return new DoorPlacement(new TilePosition(throughWestCol, area.Y), EdgeOrientation.North);
-        if (onWest && (col == area.Right || col == left))
+        if (onWest && (col == area.Right || col == right))
             return new DoorPlacement(new TilePosition(area.Right, throughNorthRow), EdgeOrientation.West);
         if (onNorth && (row == area.Bottom || row == down))
             return new DoorPlacement(new TilePosition(throughWestCol, area.Bottom), EdgeOrientation.North);

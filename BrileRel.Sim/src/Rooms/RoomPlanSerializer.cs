@@ -16,7 +16,7 @@ internal static class RoomPlanSerializer
         var area = new TileRect(reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32());
         var door = ReadEdge(reader);
         // At most 256 windows are accepted; each is stored as a door-style edge.
-        var windows = new DoorPlacement[reader.ReadCount(256)];
+        var windows = new DoorPlacement[reader.ReadCount(RoomPlan.MaxWindows)];
         for (int i = 0; i < windows.Length; i++)
             windows[i] = ReadEdge(reader);
         return new RoomPlan(roomType, area, door, windows);

@@ -49,10 +49,10 @@ public sealed class RoomRebuild
             || simulation.Entities.Any(e => e is Humanoid h && !h.IsDespawning && room.Area.Contains(h.Tile)))
             return false;
 
-        var economy = simulation.Hospitals[player];
+        var hospital = simulation.Hospitals[player];
         var rebuild = new RoomRebuild(room.RoomType, room.Area);
         // A pending rebuild of the same room type carries its banked machines and extras over.
-        if (economy.Rebuild is { RoomType: var typeBefore } inherited && typeBefore == room.RoomType)
+        if (hospital.Rebuild is { RoomType: var typeBefore } inherited && typeBefore == room.RoomType)
         {
             rebuild._machines.AddRange(inherited._machines);
             rebuild._extras.AddRange(inherited._extras);
@@ -60,28 +60,28 @@ public sealed class RoomRebuild
         // Ordinal sorting makes the extras list come out in the same order whatever order the
         // entities are in.
         var sold = new SortedDictionary<string, int>(StringComparer.Ordinal);
-        foreach (var machine in simulation.Entities.OfType<RoomObject>().Where(o => o.RoomId == room.Id && !o.IsDestroyed).ToList())
+        foreach (var placed in simulation.Entities.OfType<RoomObject>().Where(o => o.RoomId == room.Id && !o.IsDestroyed).ToList())
         {
-            sold[machine.ObjectType] = sold.GetValueOrDefault(machine.ObjectType) + 1;
+            sold[placed.ObjectType] = sold.GetValueOrDefault(placed.ObjectType) + 1;
             // Each copy sells for the player's current research cost of that object type.
-            economy.Receive(simulation.Hours, economy.Research.ObjectCost(simulation.Rules, machine.ObjectType),
-                Economy.TransactionKind.SellObject, machine.ObjectType);
-            if (machine.Machine is { } state)
-                rebuild._machines.Add((machine.ObjectType, state.Strength, state.TimesUsed, state.TotalUsage));
+            hospital.Receive(simulation.Hours, hospital.Research.ObjectCost(simulation.Rules, placed.ObjectType),
+                Economy.TransactionKind.SellObject, placed.ObjectType);
+            if (placed.Machine is { } state)
+                rebuild._machines.Add((placed.ObjectType, state.Strength, state.TimesUsed, state.TotalUsage));
         }
         // One extra per sold copy beyond the room type's needed count of that object.
         var needed = simulation.Content.FindRoom(room.RoomType)?.NeededObjects;
         // For example, needing 1 bed and selling 3 adds two "bed" extras. If the room type is no
         // longer defined, every sold copy counts as an extra.
         foreach ((string objectType, int owned) in sold)
-            for (int unity = needed?.GetValueOrDefault(objectType) ?? 0; unity < owned; unity++)
+            for (int copy = needed?.GetValueOrDefault(objectType) ?? 0; copy < owned; copy++)
                 rebuild._extras.Add(objectType);
 
         // The room is removed only after its objects were counted, priced and banked.
         RoomBuilder.Remove(simulation, room);
         // A pending rebuild of a different room type is replaced here, and its banked state is not
         // carried over.
-        economy.Rebuild = rebuild;
+        hospital.Rebuild = rebuild;
         return true;
     }
 

@@ -50,7 +50,7 @@ internal static class Training
         // One extra step per four students: 1–3 students give 1, 4–7 give 2.
         int divisor = students.Count / 4 + 1;
         // One roll for the whole lesson, from 0 to Skill − 1; students below it learn.
-        int range = simulation.Random.Next(profile.Skill);
+        int roll = simulation.Random.Next(profile.Skill);
         int harder = 1;
 
         // Each student who is taught a specialism makes the lesson slower from then on.
@@ -66,7 +66,7 @@ internal static class Training
                 harder++;
             }
 
-            if (student.Skill < range)
+            if (student.Skill < roll)
             {
                 // For example, with 5 students the divisor is 2. The second student who lacks a
                 // specialism gets harder 3 and factor 6, so a Rate of 60 gives 10 skill.
