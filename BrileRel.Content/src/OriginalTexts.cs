@@ -94,9 +94,9 @@ public sealed class OriginalTexts
         {
             // "//" paragraph markers are stripped. If every entry ends up blank, the table text is
             // used instead.
-            var text = configured.Select(text => text.Replace("//", string.Empty, StringComparison.Ordinal).Trim())
+            var paragraphs = configured.Select(text => text.Replace("//", string.Empty, StringComparison.Ordinal).Trim())
                 .Where(text => text.Length > 0).ToList();
-            if (text.Count > 0) return text;
+            if (paragraphs.Count > 0) return paragraphs;
         }
 
         // Parsed on the first fallback and cached for later calls.

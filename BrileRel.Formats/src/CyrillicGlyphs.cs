@@ -328,7 +328,7 @@ public static class CyrillicGlyphs
         ///     <c>H</c> with its crossbar cleared: the stems, the last column of the left
         ///     stem, the first of the right one, and the rows the crossbar was on.
         /// </summary>
-        private (Glyph Stems, int X0, int X1, List<int> Above)? Stems()
+        private (Glyph Stems, int X0, int X1, List<int> Crossbar)? Stems()
         {
             var h = this.S('H');
             if (h is null)
@@ -347,7 +347,7 @@ public static class CyrillicGlyphs
                 x1--;
             }
 
-            var above = new List<int>();
+            var crossbar = new List<int>();
             var stems = h.Clone();
             for (var y = top; y <= foot; y++)
             {
@@ -362,31 +362,31 @@ public static class CyrillicGlyphs
 
                 if (carries)
                 {
-                    above.Add(y);
+                    crossbar.Add(y);
                 }
             }
 
-            return (stems, x0, x1, above);
+            return (stems, x0, x1, crossbar);
         }
 
         /// <summary><c>Г</c> is <c>F</c> with everything right of its stem cleared below the top bar.</summary>
         private Glyph? Ge()
         {
-            var p = this.S('F');
-            if (p is null)
+            var f = this.S('F');
+            if (f is null)
             {
                 return null;
             }
 
-            var top = this.TopBar(p);
+            var top = this.TopBar(f);
             // Without a bar joined to the stem there is no Г, and so no Ґ either.
             if (top.Count == 0)
             {
                 return null;
             }
 
-            var result = p.Clone();
-            var (left, right, _, foot) = p.Bounds();
+            var result = f.Clone();
+            var (left, right, _, foot) = f.Bounds();
             for (var y = top[^1] + 1; y <= foot; y++)
             {
                 for (var x = left + this.metrics.Stem; x <= right; x++)
@@ -418,14 +418,14 @@ public static class CyrillicGlyphs
         /// <summary><c>Л</c> is <c>П</c> with the lowest quarter of its left stem moved one cell outward.</summary>
         private Glyph? El()
         {
-            var д = this.Pe();
-            if (д is null)
+            var pe = this.Pe();
+            if (pe is null)
             {
                 return null;
             }
 
             // One clear column on the left makes room for the moved cells at x - 1.
-            var letter = д.Pad(1, 0);
+            var letter = pe.Pad(1, 0);
             var (left, _, top, foot) = letter.Bounds();
             // Example: ink 12 rows tall moves its lowest 3 rows. At least one row always moves.
             var height = Math.Max(1, (foot - top + 1) / 4);
@@ -465,7 +465,7 @@ public static class CyrillicGlyphs
             // A clear column on each side takes the bar's one-cell overhang.
             var letter = derived.Pad(1, 1);
             var (left, right, _, bottom) = letter.Bounds();
-            var foots = BarColour(toe, foot[^1]);
+            var footColour = BarColour(toe, foot[^1]);
             for (var i = 0; i < foot.Count; i++)
             {
                 // L's foot bar rows are laid against the bottom of П by their count, not by L's
@@ -483,8 +483,8 @@ public static class CyrillicGlyphs
             {
                 for (var i = 0; i < Math.Min(this.metrics.Stem, 2); i++)
                 {
-                    letter[left - 1 + i, bottom + 1] = foots;
-                    letter[right + 1 - i, bottom + 1] = foots;
+                    letter[left - 1 + i, bottom + 1] = footColour;
+                    letter[right + 1 - i, bottom + 1] = footColour;
                 }
             }
 
@@ -565,7 +565,7 @@ public static class CyrillicGlyphs
                 return null;
             }
 
-            var (stem, left, right, above) = stems.Value;
+            var (stem, left, right, crossbar) = stems.Value;
             var x0 = stem.Bounds().Left;
             var width = right - left - 1;
             // The space between the stems is two thirds of H's counter, and at least 2. Example: a
@@ -595,16 +595,16 @@ public static class CyrillicGlyphs
             var stems = this.Stems();
             var h = this.S('H');
             // An H whose crossbar cannot be found gives no Ч.
-            if (stems is null || h is null || stems.Value.Above.Count == 0)
+            if (stems is null || h is null || stems.Value.Crossbar.Count == 0)
             {
                 return null;
             }
 
             var letter = h.Clone();
             var (left, _, _, bottom) = h.Bounds();
-            var above = stems.Value.Above;
+            var crossbar = stems.Value.Crossbar;
             // Below the last crossbar row, the left stem is cleared up to x0.
-            for (var y = above[^1] + 1; y <= bottom; y++)
+            for (var y = crossbar[^1] + 1; y <= bottom; y++)
             {
                 for (var x = left; x <= stems.Value.X0; x++)
                 {
@@ -621,18 +621,18 @@ public static class CyrillicGlyphs
         /// </summary>
         private Glyph? Zhe()
         {
-            var zhe = this.S('K');
-            if (zhe is null)
+            var k = this.S('K');
+            if (k is null)
             {
                 return null;
             }
 
-            var (left, _, _, _) = zhe.Bounds();
-            var centre = zhe.Columns(left, left + this.metrics.Stem - 1);
-            var strokes = zhe.Clone();
+            var (left, _, _, _) = k.Bounds();
+            var centre = k.Columns(left, left + this.metrics.Stem - 1);
+            var strokes = k.Clone();
             for (var x = left; x < left + this.metrics.Stem; x++)
             {
-                for (var y = 0; y < zhe.Height; y++)
+                for (var y = 0; y < k.Height; y++)
                 {
                     strokes[x, y] = Clear;
                 }
@@ -720,40 +720,40 @@ public static class CyrillicGlyphs
         private Glyph? Be()
         {
             var b = this.Soft();
-            var v = this.S('F');
-            if (b is null || v is null)
+            var f = this.S('F');
+            if (b is null || f is null)
             {
                 return null;
             }
 
-            var above = this.TopBar(v);
+            var above = this.TopBar(f);
             var (back, forward, _, _) = b.Bounds();
             // This is how far F's top arm reaches from F's left ink edge. F's top ink row stands
             // in where no bar is found.
-            var vFar = v.LastInk(above.Count > 0 ? above[0] : v.Bounds().Top) - v.Bounds().Left;
+            var armReach = f.LastInk(above.Count > 0 ? above[0] : f.Bounds().Top) - f.Bounds().Left;
             // The letter is widened on the right only when the arm reaches past Ь.
-            var letter = b.Pad(0, Math.Max(0, back + vFar - forward));
-            this.PaintBar(letter, v, above, back + this.metrics.Stem, Math.Max(forward, back + vFar));
+            var letter = b.Pad(0, Math.Max(0, back + armReach - forward));
+            this.PaintBar(letter, f, above, back + this.metrics.Stem, Math.Max(forward, back + armReach));
             return letter;
         }
 
         private Glyph? Hard()
         {
             var b = this.Soft();
-            var v = this.S('F');
-            if (b is null || v is null)
+            var f = this.S('F');
+            if (b is null || f is null)
             {
                 return null;
             }
 
-            var above = this.TopBar(v);
+            var above = this.TopBar(f);
             // The arm is one cell longer than the stem, and at least 2.
             var width = Math.Max(2, this.metrics.Stem + 1);
             var letter = b.Pad(width, 0);
             // After padding, the ink's left edge is Ь's stem, and the arm is painted into the
             // added columns before it.
             var stem = letter.Bounds().Left;
-            this.PaintBar(letter, v, above, stem - width, stem - 1);
+            this.PaintBar(letter, f, above, stem - width, stem - 1);
             return letter;
         }
 
@@ -772,16 +772,16 @@ public static class CyrillicGlyphs
         private Glyph? E(bool reversed)
         {
             var c = this.S('C');
-            var е = this.S('E');
-            if (c is null || е is null)
+            var e = this.S('E');
+            if (c is null || e is null)
             {
                 return null;
             }
 
-            var top = this.TopBar(е);
-            var foot = this.FootBar(е);
+            var top = this.TopBar(e);
+            var foot = this.FootBar(e);
             // Rows inside the top and foot bar runs are skipped, leaving E's middle bar.
-            var rows = this.BarRows(е, y => !top.Contains(y) && !foot.Contains(y));
+            var rows = this.BarRows(e, y => !top.Contains(y) && !foot.Contains(y));
             if (rows.Count == 0)
             {
                 return null;
@@ -793,11 +793,11 @@ public static class CyrillicGlyphs
             // The arm is two thirds of the middle bar's length past the stem, and at least 2.
             // Example: ink from column 1, stem 2 and a bar to column 7 give a length of 5, so the
             // arm is 3.
-            var arms = Math.Max(2, (е.LastInk(rows[0]) - е.Bounds().Left - this.metrics.Stem + 1)
+            var arm = Math.Max(2, (e.LastInk(rows[0]) - e.Bounds().Left - this.metrics.Stem + 1)
                 * 2 / 3);
             foreach (var y in rows)
             {
-                var colour = this.BarColour(е, y);
+                var colour = this.BarColour(e, y);
                 if (reversed)
                 {
                     // From the right stroke's outer edge, this walks left past its ink to the
@@ -808,7 +808,7 @@ public static class CyrillicGlyphs
                         far--;
                     }
 
-                    for (var i = 0; i < arms; i++)
+                    for (var i = 0; i < arm; i++)
                     {
                         letter[far - i, y] = colour;
                     }
@@ -822,7 +822,7 @@ public static class CyrillicGlyphs
                         far++;
                     }
 
-                    for (var i = 0; i < arms; i++)
+                    for (var i = 0; i < arm; i++)
                     {
                         letter[far + i, y] = colour;
                     }
@@ -839,15 +839,15 @@ public static class CyrillicGlyphs
             var o = this.S('O');
             var stems = this.Stems();
             var h = this.S('H');
-            if (i is null || o is null || stems is null || stems.Value.Above.Count == 0 || h is null)
+            if (i is null || o is null || stems is null || stems.Value.Crossbar.Count == 0 || h is null)
             {
                 return null;
             }
 
             var gap = Math.Max(1, this.metrics.Stem);
             var bar = new Glyph(gap, h.Height);
-            var (_, x0, x1, above) = stems.Value;
-            foreach (var y in above)
+            var (_, x0, x1, crossbar) = stems.Value;
+            foreach (var y in crossbar)
             {
                 // Each crossbar row takes its colour from the middle of H's crossbar.
                 var colour = h[(x0 + x1) / 2, y];
@@ -870,7 +870,7 @@ public static class CyrillicGlyphs
             var smallO = this.S('o');
             var stems = this.Stems();
             var h = this.S('H');
-            if (i is null || smallO is null || stems is null || stems.Value.Above.Count == 0 || h is null)
+            if (i is null || smallO is null || stems is null || stems.Value.Crossbar.Count == 0 || h is null)
             {
                 return null;
             }
@@ -878,12 +878,12 @@ public static class CyrillicGlyphs
             var (_, _, oTop, oBottom) = smallO.Bounds();
             var waist = (oTop + oBottom) / 2;
             var gap = new Glyph(Math.Max(1, this.metrics.Stem), smallO.Height);
-            for (var i2 = 0; i2 < stems.Value.Above.Count; i2++)
+            for (var i2 = 0; i2 < stems.Value.Crossbar.Count; i2++)
             {
                 // The crossbar rows are centred on o's middle row. Example: o from row 5 to row 11
                 // with two bar rows gives rows 7 and 8.
-                var y = waist - stems.Value.Above.Count / 2 + i2;
-                var colour = h[(stems.Value.X0 + stems.Value.X1) / 2, stems.Value.Above[i2]];
+                var y = waist - stems.Value.Crossbar.Count / 2 + i2;
+                var colour = h[(stems.Value.X0 + stems.Value.X1) / 2, stems.Value.Crossbar[i2]];
                 for (var x = 0; x < gap.Width; x++)
                 {
                     gap[x, y] = colour;
@@ -965,14 +965,14 @@ public static class CyrillicGlyphs
 
         private Glyph? Dots(Glyph? glyph)
         {
-            var ё = this.S('ë');
-            var е = this.S('e');
-            if (glyph is null || ё is null || е is null)
+            var eDiaeresis = this.S('ë');
+            var e = this.S('e');
+            if (glyph is null || eDiaeresis is null || e is null)
             {
                 return glyph;
             }
 
-            var dots = ё.Rows(0, е.Bounds().Top - 1);
+            var dots = eDiaeresis.Rows(0, e.Bounds().Top - 1);
             // When ë has no ink above e's top, the letter comes back unmarked rather than null.
             return dots.Bounds().Left < 0 ? glyph : Above(glyph, dots);
         }

@@ -25,7 +25,7 @@ public sealed record OriginalSaveEntity(int Slot, ReadOnlyMemory<byte> Raw) {
     public IReadOnlyList<int> Layers {
         get {
             var layers = new List<int>();
-            // Bytes 29 to 41 (end exclusive) give thirteen values, each doubled: a stored 7 yields
+            // Bytes 29 to 42 (end exclusive) give thirteen values, each doubled: a stored 7 yields
             // 14.
             layers.AddRange(Raw.Span[29..42].ToArray().Select(v => v * 2));
             return layers.AsReadOnly();

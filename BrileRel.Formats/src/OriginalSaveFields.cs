@@ -39,7 +39,7 @@ public static class OriginalSaveFields
         new(OriginalSaveArea.File, 399030, 1, "day"),
         new(OriginalSaveArea.File, 399031, 1, "month"),
 
-        // One reconstructed tile, at its absolute file offset (44 + 8y + 16x).
+        // One reconstructed tile: offsets within its 8-byte record, which sits at file offset 13 + 8 * (128y + x).
         new(OriginalSaveArea.Tile, 0, 2, "entity"),
         new(OriginalSaveArea.Tile, 2, 1, "floor"),
         new(OriginalSaveArea.Tile, 3, 1, "north wall"),
@@ -222,7 +222,7 @@ public static class OriginalSaveFields
     }
 
     /// <summary>
-    /// Ranges are half-open. "money" at 53 with length 4 covers 53 to 56, and 57 belongs to "loan".
+    /// Ranges are half-open. "money" at 53 with length 4 covers 53 to 56, and 57 to 60 match no entry ("loan" starts at 61).
     /// Every call scans the whole list, about a thousand entries once both generated blocks are
     /// counted, and stops at the first hit. When no entry covers the offset, the result is
     /// FirstOrDefault's default.

@@ -331,7 +331,7 @@ public sealed class OriginalSaveGame
         ReadOnlySpan<byte> used = n < 0 ? bytes : bytes[..n];
         StringBuilder sb = new(used.Length);
         // Each byte becomes one code page 437 character.
-        foreach (byte b in used) sb.Append((char)Cp437.ToUnicode(b));
+        foreach (byte b in used) sb.Append(Cp437.ToUnicode(b));
         return sb.ToString();
     }
 }

@@ -35,7 +35,7 @@ public sealed record OriginalSaveHospital(
     /// <summary>Player salary at the canonical original save offset (45, int32).</summary>
     public int PlayerSalary => BinaryPrimitives.ReadInt32LittleEndian(Raw.Span.Slice(45));
 
-    /// <summary>Visitors at game start at the canonical original save offset (455).</summary>
+    /// <summary>Visitors at the start of the year at the canonical original save offset (455).</summary>
     public int VisitorsAtYearStart => BinaryPrimitives.ReadUInt16LittleEndian(Raw.Span.Slice(455));
 
     /// <summary>Management reputation at the canonical original save offset (3198, int32).</summary>

@@ -107,7 +107,7 @@ public static class PixelArtScaler
         // Inside the tile, a miss means the pixel itself is transparent, because a non-transparent
         // pixel would have been hit at t = u = 0.
         return x >= 0 && x < tile.Width && y >= 0 && y < tile.Height
-            ? tile[x, y] : (byte)255;
+            ? tile[x, y] : Palette.TransparentIndex;
     }
 
     private static IndexedImage Scale2x(IndexedImage image, byte[] canonical,
@@ -287,10 +287,10 @@ public static class PixelArtScaler
     // Each index maps to the first palette index that holds the same colour.
     private static byte[] CanonicalIndices(Palette palette)
     {
-        var canonical = new byte[256];
+        var canonical = new byte[Palette.Size];
         // Each entry points at itself or at a lower index, and a first occurrence points at
         // itself, so applying the table twice gives the same result as applying it once.
-        for (var i = 0; i < 256; i++)
+        for (var i = 0; i < Palette.Size; i++)
         {
             canonical[i] = (byte)i;
             for (var j = 0; j < i; j++)
@@ -308,8 +308,8 @@ public static class PixelArtScaler
     // Brightness weighted by the alpha byte: (R + G + B + 1) * (256 - A).
     private static int[] LumaTable(Palette palette)
     {
-        var table = new int[256];
-        for (var i = 0; i < 256; i++)
+        var table = new int[Palette.Size];
+        for (var i = 0; i < Palette.Size; i++)
         {
             var colour = palette[i];
             // A larger alpha byte lowers the weight: an all-zero colour scores 256 at A = 0 and 1

@@ -55,7 +55,7 @@ public static class Rnc
         Span<byte> output = unpacked;
         var bits = new BitReader(packed);
         var rawTable = new HuffmanTable();
-        var lengthTable = new HuffmanTable();
+        var distanceTable = new HuffmanTable();
         var countTable = new HuffmanTable();
         var outPosition = 0;
 
@@ -67,7 +67,7 @@ public static class Rnc
         while (outPosition < output.Length)
         {
             rawTable.Read(ref bits);
-            lengthTable.Read(ref bits);
+            distanceTable.Read(ref bits);
             countTable.Read(ref bits);
             var chunks = (int)bits.Read(0xFFFF, 16);
 
@@ -92,17 +92,17 @@ public static class Rnc
 
                 // The distance is at least 1 and the count at least 2. A decoded distance of 0
                 // therefore repeats the last byte.
-                var lengthCode = lengthTable.Decode(ref bits) + 1;
+                var distance = distanceTable.Decode(ref bits) + 1;
                 var countCode = countTable.Decode(ref bits) + 2;
                 // The distance may reach back only into bytes already written, and the copy may
                 // not run past the declared unpacked length.
-                if (lengthCode > outPosition || countCode > output.Length - outPosition)
+                if (distance > outPosition || countCode > output.Length - outPosition)
                     throw Corrupt("back-reference exceeds the data bounds");
                 // Overlapping copies are LZ by design: each byte reads the
                 // byte just written.
                 for (var i = 0; i < countCode; i++)
                 {
-                    output[outPosition] = output[outPosition - lengthCode];
+                    output[outPosition] = output[outPosition - distance];
                     outPosition++;
                 }
             }
@@ -245,13 +245,13 @@ public static class Rnc
             if (codeCount == 0)
                 return;
 
-            Span<int> counts = stackalloc int[codeCount];
+            Span<int> codeLengths = stackalloc int[codeCount];
             var maxLength = 1;
             for (var i = 0; i < codeCount; i++)
             {
                 // Each value gets a 4-bit code length, and 0 means the value has no code.
-                counts[i] = (int)bits.Read(0x0F, 4);
-                maxLength = Math.Max(maxLength, counts[i]);
+                codeLengths[i] = (int)bits.Read(0x0F, 4);
+                maxLength = Math.Max(maxLength, codeLengths[i]);
             }
 
             // Canonical codes in increasing bit-length order. Each code is
@@ -265,7 +265,7 @@ public static class Rnc
             {
                 for (var value = 0; value < codeCount; value++)
                 {
-                    if (counts[value] != length)
+                    if (codeLengths[value] != length)
                         continue;
                     _codes[fill] = Mirror(code, length);
                     _lengths[fill] = length;

@@ -125,7 +125,7 @@ public sealed class SmackerDecoder
             var kind = type & 0x03;
             var run = RunLengths[(type >> 2) & 0x3F];
             var selector = (byte)(type >> 8);
-            for (var frame = 0; frame < run && block < total; frame++, block++)
+            for (var i = 0; i < run && block < total; i++, block++)
             {
                 var offset = block / blocks * 4 * width + block % blocks * 4;
                 switch (kind)
@@ -174,24 +174,24 @@ public sealed class SmackerDecoder
             return new byte[declared];
         var stereo = reader.ReadBit();
         var sixteen = reader.ReadBit();
-        var tracks = stereo ? 2 : 1;
-        var trees = new SmallTree[tracks * (sixteen ? 2 : 1)];
+        var channels = stereo ? 2 : 1;
+        var trees = new SmallTree[channels * (sixteen ? 2 : 1)];
         for (var i = 0; i < trees.Length; i++)
             trees[i] = SmallTree.Read(ref reader);
 
         var output = new byte[declared];
-        var values = new int[tracks];
-        for (var track = tracks - 1; track >= 0; track--)
+        var values = new int[channels];
+        for (var channel = channels - 1; channel >= 0; channel--)
         {
             if (sixteen)
             {
                 var high = reader.ReadBits(8);
                 var low = reader.ReadBits(8);
-                values[track] = (short)((high << 8) | low);
+                values[channel] = (short)((high << 8) | low);
             }
             else
             {
-                values[track] = reader.ReadBits(8);
+                values[channel] = reader.ReadBits(8);
             }
         }
 
@@ -211,23 +211,23 @@ public sealed class SmackerDecoder
             at += bytesPerSample;
         }
 
-        for (var track = 0; track < tracks; track++)
-            Write(values[track]);
-        while (at + bytesPerSample * tracks <= output.Length)
+        for (var channel = 0; channel < channels; channel++)
+            Write(values[channel]);
+        while (at + bytesPerSample * channels <= output.Length)
         {
-            for (var track = 0; track < tracks; track++)
+            for (var channel = 0; channel < channels; channel++)
             {
                 if (sixteen)
                 {
-                    var low = trees[track * 2].Decode(ref reader);
-                    var high = trees[track * 2 + 1].Decode(ref reader);
-                    values[track] = (short)(values[track] + (short)(low | high << 8));
+                    var low = trees[channel * 2].Decode(ref reader);
+                    var high = trees[channel * 2 + 1].Decode(ref reader);
+                    values[channel] = (short)(values[channel] + (short)(low | high << 8));
                 }
                 else
                 {
-                    values[track] = (byte)(values[track] + (sbyte)trees[track].Decode(ref reader));
+                    values[channel] = (byte)(values[channel] + (sbyte)trees[channel].Decode(ref reader));
                 }
-                Write(values[track]);
+                Write(values[channel]);
             }
         }
         return output;

@@ -147,17 +147,17 @@ public sealed class SmackerMovie
         }
 
         var slots = frameCount + ((flags & 1) != 0 ? 1 : 0); // ring frame index
-        var sizeTable = HeaderSize + slots * 5;
-        // data.Length - sizeTable turns negative when the file is shorter than the index, so this
+        var treesOffset = HeaderSize + slots * 5;
+        // data.Length - treesOffset turns negative when the file is shorter than the index, so this
         // test also rejects a truncated index before it is read.
-        if (treesSize < 0 || treesSize > data.Length - sizeTable)
+        if (treesSize < 0 || treesSize > data.Length - treesOffset)
             throw new InvalidDataException("Smacker movie cut short.");
 
         var frameOffsets = new int[slots];
         var frameSizes = new int[slots];
         var frameTypes = new byte[slots];
         // Frames lie back to back after the code trees.
-        var offset = sizeTable + treesSize;
+        var offset = treesOffset + treesSize;
         for (var i = 0; i < slots; i++)
         {
             frameSizes[i] = U32(HeaderSize + i * 4) & ~3; // the low two bits carry flags

@@ -48,12 +48,12 @@ public sealed class SoundArchive
             throw new InvalidDataException("A sound archive must be at least 238 bytes long.");
 
         // The archive's last four bytes hold the position of its header.
-        var tableOffset = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(data.Length - 4));
-        if (tableOffset >= data.Length - HeaderSize)
-            throw new InvalidDataException($"The sound archive's header position {tableOffset} is outside the file.");
+        var headerOffset = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(data.Length - 4));
+        if (headerOffset >= data.Length - HeaderSize)
+            throw new InvalidDataException($"The sound archive's header position {headerOffset} is outside the file.");
 
-        long table = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan((int)tableOffset + TablePositionOffset));
-        long entries = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan((int)tableOffset + TableLengthOffset)) / EntrySize;
+        long table = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan((int)headerOffset + TablePositionOffset));
+        long entries = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan((int)headerOffset + TableLengthOffset)) / EntrySize;
 
         var sounds = new List<SoundEntry>();
         for (long i = 0; i < entries; i++)

@@ -117,9 +117,8 @@ public static class StandardMidiFile
                 status = 0;
                 continue;
             }
-            int data = status & 0xf0;
             // Program change and channel pressure carry one data byte.
-            int parameters = data is 0xc0 or 0xd0 ? 1 : 2;
+            int parameters = (status & 0xf0) is 0xc0 or 0xd0 ? 1 : 2;
             if (at + parameters > track.Length)
                 throw new InvalidDataException("MIDI event cut short.");
             byte[] body = parameters == 1 ? [status, track[at]] : [status, track[at], track[at + 1]];

@@ -423,11 +423,11 @@ public static partial class LevelRulesLoader
 
     public static RandomEmergencies? RandomEmergenciesFromConfig(LevelConfig config)
     {
-        int? random = config.GetInt("emergency_control[0].Mean");
+        int? mean = config.GetInt("emergency_control[0].Mean");
         // Random emergencies are enabled when either the Random key or the Mean key exists.
         // Missing values default to 180 and 30.
-        return config.GetInt("emergency_control[0].Random") is not null || random is not null
-            ? new RandomEmergencies(random ?? 180, config.GetInt("emergency_control[0].Variance") ?? 30)
+        return config.GetInt("emergency_control[0].Random") is not null || mean is not null
+            ? new RandomEmergencies(mean ?? 180, config.GetInt("emergency_control[0].Variance") ?? 30)
             : null;
     }
 
@@ -491,12 +491,12 @@ public static partial class LevelRulesLoader
         // replace its month or change separately. The list ends at the first slot where either
         // value is still missing. With two default entries and a full popn[2] row, the result has
         // three entries.
-        IReadOnlyList<PopulationChange> enteries = LevelRules.Free.Population;
+        IReadOnlyList<PopulationChange> defaults = LevelRules.Free.Population;
         var population = new List<PopulationChange>();
         while (true)
         {
             int number = population.Count;
-            PopulationChange? original = number < enteries.Count ? enteries[number] : (PopulationChange?)null;
+            PopulationChange? original = number < defaults.Count ? defaults[number] : (PopulationChange?)null;
             int? month = config.GetInt($"popn[{number}].Month") ?? original?.Month;
             int? change = config.GetInt($"popn[{number}].Change") ?? original?.Change;
             if (month is null || change is null)
@@ -573,7 +573,7 @@ public static partial class LevelRulesLoader
             levels.Add(StaffLevelFromConfig(config, levels.Count, fallback: null));
         }
 
-        var staff = new StaffRules(
+        return new StaffRules(
             minSalary,
             salaryAdd,
             abilityDivisor,
@@ -599,8 +599,6 @@ public static partial class LevelRulesLoader
                 config.GetInt("gbv.SalaryTooLow") ?? EmploymentRules.Default.SalaryTooLow,
                 config.GetInt("gbv.SalaryTooHigh") ?? EmploymentRules.Default.SalaryTooHigh),
         };
-
-        return staff;
     }
 
     public static IReadOnlyList<StartingStaff> StartStaffFromConfig(LevelConfig config)
@@ -630,7 +628,7 @@ public static partial class LevelRulesLoader
             {
                 // Skill is scaled by ten and clamped to 0-1000. The level 5 additions give Skill
                 // 100, which scales to 1000.
-                int skill = Math.Clamp((config.GetInt($"start_staff[{index}].Skill") ?? 0) * 10, 0, MaxStartStaff);
+                int skill = Math.Clamp((config.GetInt($"start_staff[{index}].Skill") ?? 0) * 10, 0, 1000);
                 // Specialist flags apply only to doctors. Junior and Consultant serve here only to
                 // mark a row as present.
                 bool doctor = classValue == StaffClass.Doctor;

@@ -41,7 +41,7 @@ public static class OriginalSaveImporter
         ArgumentNullException.ThrowIfNull(save);
         // The level number becomes the file name LEVEL.L1 to LEVEL.L12, so anything outside 1 to
         // 12 is refused before a file is looked up.
-        if (save.Level is < 1 or > 12)
+        if (save.Level is < 1 or > LevelRulesLoader.CampaignLevels)
             throw new InvalidDataException($"The save is of level {save.Level}, not one of the campaign's 12.");
 
         // The level has to be loaded and started first, because building the import reads the
@@ -116,7 +116,7 @@ public static class OriginalSaveImporter
         // The charge set for each treatment the hospital has priced.
         List<(string, int)> prices = [];
         // Diseases are numbered 1 to 46 in the record. Index 0 is not read.
-        for (int index = 1; index < 47; index++)
+        for (int index = 1; index < OriginalSaveHospital.DiseaseCount; index++)
         {
             OriginalSaveDisease record = hospital.Disease(index);
             // The charge is passed as the stored percentage, so a stored 150 stays 150 and 50
@@ -166,7 +166,7 @@ public static class OriginalSaveImporter
         List<ImportedPatient> patients = [];
         // Kind 2 entries are patients, and only those with a disease from 1 to 46 are taken.
         foreach (OriginalSaveEntity entity in save.Entities.Where(e =>
-            e.Kind == 2 && e.TileX != 0 && e.Disease is > 0 and < 47))
+            e.Kind == 2 && e.TileX != 0 && e.Disease is > 0 and < OriginalSaveHospital.DiseaseCount))
         {
             DiseaseDefinition? disease = DiseaseCatalog.All.FirstOrDefault(d => d.ExpertiseId == entity.Disease && !d.IsPseudo);
             if (disease is null)
@@ -185,14 +185,14 @@ public static class OriginalSaveImporter
                     _ => 0,
                 },
                 entity.DiagnosisDifficulty, entity.Bowel, entity.Nausea, entity.ContagiousStrength,
-                entity.DiagnosedDisease == entity.Disease, entity.ProceduresDone > 0, (entity.PatientFlags & 0x40) != 0));
+                entity.DiagnosedDisease == entity.Disease, entity.ProceduresDone > 0, (entity.PatientFlags & EmergencyPatientFlag) != 0));
         }
 
         // The casebook: every strain the player knows and has had through the hospital.
         List<ImportedCase> casebook = [];
         // Unlike prices and patients, this loop keeps pseudo diseases. Every definition sharing an
         // expertise id gets a copy of the same record.
-        for (int index = 1; index < 47; index++)
+        for (int index = 1; index < OriginalSaveHospital.DiseaseCount; index++)
         {
             OriginalSaveDisease record = hospital.Disease(index);
             foreach (DiseaseDefinition disease in DiseaseCatalog.All.Where(d => d.ExpertiseId == index))
@@ -225,7 +225,7 @@ public static class OriginalSaveImporter
         int yearDied = Math.Clamp(hospital.Deaths - yearDeaths, 0, hospital.Deaths);
         // Patients still in the hospital are taken off, so they are not counted as having left
         // uncured.
-        int yearNot = Math.Max(0, yearVisitors - yearCured - yearDied - patients.Count);
+        int yearNotCured = Math.Max(0, yearVisitors - yearCured - yearDied - patients.Count);
         // Zero entries are months with nothing recorded and are ignored. Appending the current
         // reputation means Min always has at least one value.
         int yearLowest = save.Chart(OriginalSaveChart.Reputation).Skip(currentMonth + 1)
@@ -247,7 +247,7 @@ public static class OriginalSaveImporter
             VisitorsThisYear = yearVisitors,
             CuredThisYear = yearCured,
             DeathsThisYear = yearDied,
-            NotCuredThisYear = yearNot,
+            NotCuredThisYear = yearNotCured,
             LowestReputationThisYear = yearLowest,
             Reputation = hospital.Reputation,
             ReputationRecord = hospital.ReputationVisits > 0 ? (hospital.ReputationPoints, hospital.ReputationVisits) : null,
@@ -264,7 +264,7 @@ public static class OriginalSaveImporter
             RatsThisYear = save.RatsThisYear,
             PlantCare = save.PlantCare,
             Litter = LitterOf(save),
-            Ratholes = Enumerable.Range(0, Math.Min(hospital.RatholeCount, 40)).Select(hospital.Rathole)
+            Ratholes = Enumerable.Range(0, Math.Min(hospital.RatholeCount, OriginalSaveHospital.MaxRatholes)).Select(hospital.Rathole)
                 .Select(hole => (new TilePosition(hole.X, hole.Y), (Direction)(byte)(hole.Room & 3))).ToList(),
             InsuranceOwed = Enumerable.Range(0, 3).SelectMany(company => Enumerable.Range(0, 12),
                     (company, month) => new { company, month })
@@ -280,7 +280,7 @@ public static class OriginalSaveImporter
             Statement = Statement(save, hospital.Money),
             Casebook = casebook,
             ResearchShares = shares,
-            ObjectResearch = Enumerable.Range(0, 62).Select(hospital.ObjectType)
+            ObjectResearch = Enumerable.Range(0, OriginalSaveHospital.ObjectTypeCount).Select(hospital.ObjectType)
                 .Select(o => new ImportedObjectResearch(o.Type, o.Available, o.Improvements, o.StartStrength, o.Cost)).ToList(),
             ExpertiseResearch = Enumerable.Range(1, 46)
                 .Select(i => (i, hospital.ExpertiseResearch(i))).ToList(),
@@ -402,9 +402,9 @@ public static class OriginalSaveImporter
     private static List<(TilePosition, LitterType)> LitterOf(OriginalSaveGame save)
     {
         List<(TilePosition, LitterType)> litter = [];
-        for (int y = 0; y < 128; y++)
+        for (int y = 0; y < OriginalSaveGame.MapSize; y++)
         {
-            for (int x = 0; x < 128; x++)
+            for (int x = 0; x < OriginalSaveGame.MapSize; x++)
             {
                 // Only the low nibble of Extra holds litter. Codes 1 to 3 cast straight to
                 // LitterType, and 4 to 6 are mapped by name.
@@ -434,12 +434,12 @@ public static class OriginalSaveImporter
         for (int job = 0; job < counts.Length; job++)
             staff.Add(((StaffClass)(byte)job, counts[job], hospital.CompetitorSkillSum(job)));
         List<string> rooms = [];
-        for (int type = 0; type < 31; type++)
+        for (int type = 0; type < OriginalSaveGame.HospitalRoomTypes; type++)
             if (save.HospitalRooms(player, type) > 0 && content.Rooms.FirstOrDefault(r => r.LevelConfigId == type) is { } room)
                 rooms.Add(room.Id);
         List<(string, int)> objects = [];
         foreach (string id in CompetitorObjects)
-            if (content.FindObject(id) is { } definition && definition.ObjectType is var type && type < 62
+            if (content.FindObject(id) is { } definition && definition.ObjectType is var type && type < OriginalSaveGame.HospitalObjectTypes
                 && save.HospitalObjects(player, type) > 0)
                 objects.Add((id, save.HospitalObjects(player, type)));
         // The cast to long comes before the subtraction. The result is negative once the rival's

@@ -171,7 +171,7 @@ public sealed class LockstepClient : IDisposable
     {
         // Blank or whitespace-only text is never sent. Longer text is cut to its first 200
         // characters and otherwise sent untrimmed.
-        if (IsJoined && text.Trim().Length > 0) _connection.Send(new ChatRequestMessage(text.Length > 200 ? text[..200] : text));
+        if (IsJoined && text.Trim().Length > 0) _connection.Send(new ChatRequestMessage(text.Length > LockstepServer.MaxChatLength ? text[..LockstepServer.MaxChatLength] : text));
     }
     /// <summary>Ask for a new game speed. The host decides, so everyone changes together.</summary>
     public void RequestSpeed(GameSpeed? speed)
@@ -199,7 +199,7 @@ public sealed class LockstepClient : IDisposable
 
             // Sends a hash every 16 frames (16, 32, 48, ...) so drift is caught without hashing
             // every tick.
-            if (Simulation.Frame % 16 == 0)
+            if (Simulation.Frame % LockstepServer.HashInterval == 0)
                 _connection.Send(new StateHashMessage(
                     Simulation.Frame, Simulation.ComputeStateHash()));
         }

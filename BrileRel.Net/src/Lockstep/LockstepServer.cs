@@ -230,14 +230,14 @@ public sealed class LockstepServer : IDisposable
             Chat(peer, speaker, chat.Text);
             return;
         }
-        if (message is SpeedRequestMessage speed && peer.Player is { } beholder)
+        if (message is SpeedRequestMessage speed && peer.Player is { } requester)
         {
-            SetSpeed(speed.Speed, beholder);
+            SetSpeed(speed.Speed, requester);
             return;
         }
-        if (message is ChooseLevelRequestMessage chooser && peer.Player is { } chooser_player)
+        if (message is ChooseLevelRequestMessage choice && peer.Player is { } chooser)
         {
-            ChooseLevel(peer, chooser_player, chooser.Level);
+            ChooseLevel(peer, chooser, choice.Level);
             return;
         }
         // Anything unmatched lands here, including any message other than hello from a client that
