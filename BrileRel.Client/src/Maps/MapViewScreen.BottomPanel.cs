@@ -45,12 +45,12 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         var title = UiText.Get("brilerel.status.build_room_list", "Build a room (click one; B or Esc closes)");
         int lineHeight = _text.LineHeight + 4;
         // Enumerable.Max needs at least one entry, so the content must define a room.
-        int name = entries.Max(row => _text.Measure(UiText.Room(row.Room)).Width);
-        int cost = entries.Max(row => _text.Measure(row.Cost).Width);
-        int reason = entries.Max(row => row.Blocked is null ? 0 : _text.Measure(row.Blocked).Width);
+        int nameWidth = entries.Max(row => _text.Measure(UiText.Room(row.Room)).Width);
+        int costWidth = entries.Max(row => _text.Measure(row.Cost).Width);
+        int reasonWidth = entries.Max(row => row.Blocked is null ? 0 : _text.Measure(row.Blocked).Width);
         // The 48 is the two 24-pixel column gaps. The extra 24 is the 12-pixel margin on each
         // side. The title can widen the panel past the columns.
-        int width = Math.Max(_text.Measure(title).Width, name + cost + reason + 48) + 24;
+        int width = Math.Max(_text.Measure(title).Width, nameWidth + costWidth + reasonWidth + 48) + 24;
         var panel = new Rectangle(8, StatusHeight + 8, width, (entries.Count + 1) * lineHeight + 12);
         batch.Draw(_pixel, panel, MoneyPanelColor);
         _text.Draw(batch, title, new Vector2(panel.X + 12, panel.Y + 6));
@@ -73,7 +73,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             _text.Draw(batch, UiText.Room(room), new Vector2(panel.X + 12, top), tint: lit);
             // Cost column is right-aligned to this edge. The reason column starts 24 pixels after
             // it.
-            int priceEnd = panel.X + 12 + name + 24 + cost;
+            int priceEnd = panel.X + 12 + nameWidth + 24 + costWidth;
             _text.Draw(batch, price, new Vector2(priceEnd - _text.Measure(price).Width, top), tint: lit);
             if (blocked is not null)
             {
@@ -201,9 +201,9 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         // A person's panel wins over a machine. If the panel is null, the machine is tried next.
         if (simulation.FindEntity(_hoveredHumanoid) is Humanoid person)
         {
-            if (DynamicInfo.Panel(simulation, person, _texts) is { } person2)
+            if (DynamicInfo.Panel(simulation, person, _texts) is { } panel)
             {
-                return person2;
+                return panel;
             }
         }
         if (MachineUnderCursor(simulation, tile) is { } machine)

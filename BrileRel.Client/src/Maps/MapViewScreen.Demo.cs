@@ -213,8 +213,8 @@ internal sealed partial class MapViewScreen
             !simulation.Entities.OfType<Room>().Any(room => room is { IsActive: true, RoomType: "pharmacy" })) return;
         _demoDiagnosisPending = false;
         var start = simulation.Map.GetCameraTile(Math.Min(_session.Player, simulation.Map.PlayerCount - 1));
-        var gp = simulation.Content.FindRoom("general_diag");
-        if (gp is null || FindRoomSpot(simulation.Map, gp, start) is not { } room) return;
+        var diagnosis = simulation.Content.FindRoom("general_diag");
+        if (diagnosis is null || FindRoomSpot(simulation.Map, diagnosis, start) is not { } room) return;
         _session.Submit(new BuildRoomCommand(room));
         _demoFurniture.Enqueue("screen");
         _demoFurniture.Enqueue("crash_trolley");

@@ -26,11 +26,10 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             .Select(entry => entry.Rat).FirstOrDefault();
     }
 
-    /// <summary>The machine under the cursor, by the object layer.</summary>
+    /// <summary>The room object under the cursor, by the object layer.</summary>
     private RoomObject ObjectUnderCursor(Simulation simulation)
     {
-        var tile = _hoveredWorld;
-        var id = tile is { } point ? _objects.ObjectAt(point) : null;
+        var id = _hoveredWorld is { } point ? _objects.ObjectAt(point) : null;
         return id is { } objectId ? simulation.FindEntity(objectId) as RoomObject : null;
     }
 
@@ -53,7 +52,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             : simulation.Entities.OfType<RoomObject>().FirstOrDefault(o => o.Desk is not null && o.Tile == tile);
     }
 
-    /// <summary>The staff member under the cursor (<c>CMapView::GetHumanoid</c>): the one standing on the bob or its step target.</summary>
+    /// <summary>The humanoid under the cursor (<c>CMapView::GetHumanoid</c>): the one standing on the bob or its step target.</summary>
     private Humanoid HumanoidUnderCursor(Simulation simulation, TilePosition tile)
     {
         var id = _hoveredWorld is { } point ? _humanoids.HumanoidAt(simulation, point) : null;
@@ -243,7 +242,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             // its own draw key (_split_draw_bin).
             if (SplitParts(simulation, entity) is { } parts)
             {
-                foreach (var (partTile, z, tab) in parts)
+                foreach (var (partTile, left, right) in parts)
                 {
                     if (!_splitPartsByTile.TryGetValue(partTile, out var splits))
                     {
@@ -251,7 +250,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                         _splitPartsByTile[partTile] = splits;
                     }
 
-                    splits.Add((entity, z, tab));
+                    splits.Add((entity, left, right));
                 }
 
                 continue;
@@ -311,14 +310,14 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             // A grim reaper also covers its hole tile (_hidden_draw_bin).
             if (entity is Humanoid { Behaviour: GrimReaperBehaviour reaper })
             {
-                if (!_entitiesByTile.TryGetValue(reaper.HoleTile, out var hoveringEntities))
+                if (!_entitiesByTile.TryGetValue(reaper.HoleTile, out var holeEntities))
                 {
-                    hoveringEntities = [];
-                    _entitiesByTile[reaper.HoleTile] = hoveringEntities;
+                    holeEntities = [];
+                    _entitiesByTile[reaper.HoleTile] = holeEntities;
                 }
 
                 // Behind the tile's own staff: the reaper is in the hole, so it reads as behind.
-                hoveringEntities.Insert(0, entity);
+                holeEntities.Insert(0, entity);
             }
 
             // A litter object is drawn first in its bin, beneath everything else on the tile.
@@ -355,7 +354,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 
     /// <summary>The floor tiles (and their keys) a split object is drawn on, or null for a one-tile one.</summary>
     /// <remarks><c>_split_draw_bin</c>/<c>_split1_key</c>/<c>_split2_key</c>, looked up by the drawn tile.</remarks>
-    private static IEnumerable<(TilePosition Tile, int Z, int Tab)>? SplitParts(Simulation simulation, Entity entity)
+    private static IEnumerable<(TilePosition Tile, int Left, int Right)>? SplitParts(Simulation simulation, Entity entity)
     {
         switch (entity)
         {
@@ -442,8 +441,8 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 
         // _heli_scrollcoords: scrolls down during the first 60 phases, hovers until phase 87,
         // then scrolls away.
-        var scroll = phase < 60 ? 600 - MaxScrollTicksPerFrame * phase
-            : phase < 87 ? 0 : MaxScrollTicksPerFrame * (phase - 87);
+        var scroll = phase < 60 ? 600 - 10 * phase
+            : phase < 87 ? 0 : 10 * (phase - 87);
         var animations = _animations.Animations;
         var first = animations.FirstFrame(HelicopterAnimation);
         // The animation loops on the simulation tick, so it keeps moving while the phase holds
@@ -475,7 +474,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             }
         }
 
-        if (Simulation is not { } simulationForStaff)
+        if (Simulation is not { } simulation)
         {
             return;
         }
@@ -483,9 +482,9 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         // A tile with no bin can still carry split parts, slave leaves and floating dollars.
         if (!_entitiesByTile.TryGetValue(tile, out var entities))
         {
-            DrawSplitParts(batch, simulationForStaff, tile, anchorX, anchorY);
+            DrawSplitParts(batch, simulation, tile, anchorX, anchorY);
             DrawSlaveParts(batch, tile);
-            DrawFloatingDollars(batch, simulationForStaff, tile, anchorX, anchorY);
+            DrawFloatingDollars(batch, simulation, tile, anchorX, anchorY);
 
             return;
         }
@@ -499,20 +498,20 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             // the split parts are drawn after it, below.
             if (!splitDrawn && entity is not Litter)
             {
-                DrawSplitParts(batch, simulationForStaff, tile, anchorX, anchorY);
+                DrawSplitParts(batch, simulation, tile, anchorX, anchorY);
                 splitDrawn = true;
             }
 
-            DrawEntity(batch, simulationForStaff, entity, tile, anchorX, anchorY);
+            DrawEntity(batch, simulation, entity, tile, anchorX, anchorY);
         }
 
         if (!splitDrawn)
         {
-            DrawSplitParts(batch, simulationForStaff, tile, anchorX, anchorY);
+            DrawSplitParts(batch, simulation, tile, anchorX, anchorY);
         }
 
         DrawSlaveParts(batch, tile);
-        DrawFloatingDollars(batch, simulationForStaff, tile, anchorX, anchorY);
+        DrawFloatingDollars(batch, simulation, tile, anchorX, anchorY);
     }
 
     /// <summary>Records an entity's tile for the draw pass's early list (<c>early_draw</c>).</summary>

@@ -193,8 +193,8 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             // name falls back to "?" once the person is no longer in the world.
             if (_lastPoachSeen is not null || poach.Tick >= Simulation.Tick - 1)
             {
-                var name = Simulation.FindEntity(poach.StaffId) is Humanoid gone
-                    ? StaffLabels.Name(this, gone)
+                var name = Simulation.FindEntity(poach.StaffId) is Humanoid poached
+                    ? StaffLabels.Name(this, poached)
                     : "?";
                 ShowNotice(poach.Listened
                     ? UiText.Format(

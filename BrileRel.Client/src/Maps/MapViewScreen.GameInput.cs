@@ -337,7 +337,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         if (_buildTool.IsActive || _furnishTool.IsActive)
         {
             bool mouseDown = mouse.LeftButton == ButtonState.Pressed;
-            bool mousePressed = _previousMouse.LeftButton == ButtonState.Pressed;
+            bool mouseWasDown = _previousMouse.LeftButton == ButtonState.Pressed;
             // A right click that did not travel far is a click, not a drag.
             bool rightClicked = mouse.RightButton == ButtonState.Released
                                 && _previousMouse.RightButton == ButtonState.Pressed
@@ -351,8 +351,8 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                 _hoveredFraction.X,
                 _hoveredFraction.Y,
                 LeftDown: mouseDown,
-                LeftPressed: mouseDown && !mousePressed,
-                LeftReleased: !mouseDown && mousePressed,
+                LeftPressed: mouseDown && !mouseWasDown,
+                LeftReleased: !mouseDown && mouseWasDown,
                 RightClicked: rightClicked,
                 Confirm: pressed(Keys.Enter)
                        || TakeButton(BuildButton.Confirm),
@@ -394,9 +394,9 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         }
 
         // Ctrl+C copies your active room under the cursor into the build tool.
-        bool queueEditing = keys.IsKeyDown(Keys.LeftControl) || keys.IsKeyDown(Keys.RightControl);
+        bool controlHeld = keys.IsKeyDown(Keys.LeftControl) || keys.IsKeyDown(Keys.RightControl);
 
-        if (queueEditing && pressed(Keys.C) && !_buildTool.IsActive && !_furnishTool.IsActive)
+        if (controlHeld && pressed(Keys.C) && !_buildTool.IsActive && !_furnishTool.IsActive)
         {
             if (_hoveredTile is { } seedSpot
                 && Simulation.FindEntity(Simulation.Map[seedSpot.X, seedSpot.Y].RoomId) is Room roomUnderCursor
@@ -417,7 +417,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         })
         {
             // Control plus 1 to 4. The check runs first and a refused hire only shows the reason.
-            if (queueEditing && pressed(key) && _hoveredTile is { } hireSpot)
+            if (controlHeld && pressed(key) && _hoveredTile is { } hireSpot)
             {
                 TilePosition where = new(hireSpot.X, hireSpot.Y);
                 StaffHireProblem why = StaffHiring.Check(Simulation, cls,

@@ -504,7 +504,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         {
             _music.SetPlayer(NewMidiPlayer(config), config.MusicVolume);
         }
-        // The map picks up the new value on the next facility A.I. pass.
+        // The build tool uses the new value for the next new room it furnishes.
         _buildTool.AverageContents = config.EnableAverageContents;
         OriginalBottomPanel.MachineMenuButton = config.MachineMenuButton;
         ScreenCanvas.Requested = config.UiScale;
@@ -556,8 +556,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         ApplyLanguageFont();
     }
 
-    // Whether a click on a build button (straight off OriginalBottomPanel)
-    // belonged to the walls menu and clears it.
+    // Whether the room edit window's last button press was this button, and clears it.
     private bool TakeButton(BuildButton button)
     {
         if (_buildButton != button)

@@ -27,11 +27,11 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         int anchorX, int anchorY)
     {
         if (!_splitPartsByTile.TryGetValue(tile, out var parts)) return;
-        foreach (var (part, firstFrame, index) in parts)
+        foreach (var (part, left, right) in parts)
         {
             // The clip stays set until it is cleared. ClearColumnClip must follow every draw, or
             // later entities would be clipped to this column.
-            _animations!.SetColumnClip(firstFrame, index);
+            _animations!.SetColumnClip(left, right);
             DrawEntity(batch, simulation, part, tile, anchorX, anchorY);
             _animations.ClearColumnClip();
         }
@@ -337,10 +337,10 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             origin.X + 200, origin.Y, NoAdviserLayers, false, mouse.X, mouse.Y);
         if (!hit && _adviserFigure.Speech is { } speech && _panelSprites is not null)
         {
-            int left2 = BalloonLeft(origin, AdviserFigure.BalloonWidth(speech)) - 16;
+            int capLeft = BalloonLeft(origin, AdviserFigure.BalloonWidth(speech)) - 16;
             // The rectangle runs from the left cap to the right edge of sprite 39. Its top is
             // sprite 39's row, and it reaches 15px further down to cover the body row at Y-25.
-            hit = new Rectangle(left2, origin.Y - 40, origin.X + 155 + _panelSprites.WidthOf(39) - left2,
+            hit = new Rectangle(capLeft, origin.Y - 40, origin.X + 155 + _panelSprites.WidthOf(39) - capLeft,
                 15 + _panelSprites.HeightOf(38)).Contains(mouse.X, mouse.Y);
         }
         if (!hit) return false;

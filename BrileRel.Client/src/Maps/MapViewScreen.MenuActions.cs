@@ -150,7 +150,7 @@ sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
         ShowNotice(UiText.Get("brilerel.status.watching_replay", "Watching a replay: your commands are not taken; pick a level or load a game to play again"));
     }
 
-    /// <summary>The wording for a confirmation the game asks, by what it offers: Yes, No, or Cancel.</summary>
+    /// <summary>The wording of a confirmation question, by its number in the original texts' section 35.</summary>
     private string Confirmation(int index, string fallback) => _texts?.String(35, index) ?? fallback;
 
     /// <summary>Writes the running game to a file, so it can be played again.</summary>
@@ -433,11 +433,11 @@ sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     /// <summary>Makes a rat inside the part of the map that is showing.</summary>
     private void MakeDebugRat()
     {
-        // The rat's area is the visible block of cells: a top-left of (10,5) showing 40×30 cells
-        // gives (10,5) to (50,35).
-        Point cell = _camera.TopLeft(ViewSize);
+        // The rat's area is the visible part of the world, in world pixels: a top-left of (10,5)
+        // showing 40×30 pixels gives (10,5) to (50,35).
+        Point topLeft = _camera.TopLeft(ViewSize);
         Point shown = _camera.WorldSize(ViewSize);
-        _session?.Submit(new MakeDebugRatCommand(cell.X, cell.Y, cell.X + shown.X, cell.Y + shown.Y));
+        _session?.Submit(new MakeDebugRatCommand(topLeft.X, topLeft.Y, topLeft.X + shown.X, topLeft.Y + shown.Y));
     }
 
     /// <summary>Remembers the player's name, which the game will call them.</summary>

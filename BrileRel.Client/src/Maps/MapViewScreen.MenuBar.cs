@@ -196,7 +196,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                 Do("brilerel.menu.watch_replay", "Watch replay", "replays"),
             ]));
         }
-        if (_cheatsMenuUnlocked || _debugStatus) // once unlocked, or on a debug build, which carries the lot from the start
+        if (_cheatsMenuUnlocked || _debugStatus) // once unlocked, or with --debug-status, which carries the lot from the start
         {
             menus.Add(new MenuBarMenu(Original("menu.cheats_title", "CHEATS"),
             [

@@ -83,8 +83,8 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
                 {
                     DrawEarlyEntities(batch, tile, anchorX, anchorY);
                 },
-                hasEarly: tile => _earlyByTile.TryGetValue(tile, out var late)
-                    && late.Count > 0);
+                hasEarly: tile => _earlyByTile.TryGetValue(tile, out var early)
+                    && early.Count > 0);
             DrawOverlay(batch, map, visible);
             DrawPlacingStaff(batch);
             if (_editorTool is { } tool && (_hoveredTile is not null || tool.IsDragging))
@@ -149,9 +149,9 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
             // The side and bottom edges are 3 pixels thick and start under the status strip. The
             // top edge is the strip itself, which is already coloured.
             int bottom = viewportSize.Height - StatusHeight;
-            batch.Draw(_pixel, new Rectangle(0, StatusHeight, 3, bottom), BuildModeColor);
-            batch.Draw(_pixel, new Rectangle(viewportSize.Width - 3, StatusHeight, 3, bottom), BuildModeColor);
-            batch.Draw(_pixel, new Rectangle(0, viewportSize.Height - 3, viewportSize.Width, 3), BuildModeColor);
+            batch.Draw(_pixel, new Rectangle(0, StatusHeight, BuildFrameWidth, bottom), BuildModeColor);
+            batch.Draw(_pixel, new Rectangle(viewportSize.Width - BuildFrameWidth, StatusHeight, BuildFrameWidth, bottom), BuildModeColor);
+            batch.Draw(_pixel, new Rectangle(0, viewportSize.Height - BuildFrameWidth, viewportSize.Width, BuildFrameWidth), BuildModeColor);
         }
         // Only the editor keeps the status rows; the game shows the date
         // on its panel instead.
@@ -391,7 +391,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     /// Height of the status bar. Two lines and a gap scale with the text, so
     /// larger fonts need a taller bar or the second line runs off its edge.
     /// </summary>
-    private int StatusHeight => ShowsStatusBar ? Math.Max(36, 2 * _text.LineHeight + MaxScrollTicksPerFrame) : 0;
+    private int StatusHeight => ShowsStatusBar ? Math.Max(36, 2 * _text.LineHeight + 10) : 0;
 
     /// <summary>True while the map editor is open.</summary>
     private bool ShowsStatusBar => _editorTool is not null;

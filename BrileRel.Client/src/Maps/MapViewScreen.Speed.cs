@@ -121,8 +121,8 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, BrileRel.Cli
             return;
         }
 
-        bool turboModifier = keys.IsKeyDown(Keys.LeftControl) || keys.IsKeyDown(Keys.RightControl);
-        bool moreModifier = keys.IsKeyDown(Keys.LeftAlt) || keys.IsKeyDown(Keys.RightAlt);
+        bool control = keys.IsKeyDown(Keys.LeftControl) || keys.IsKeyDown(Keys.RightControl);
+        bool alt = keys.IsKeyDown(Keys.LeftAlt) || keys.IsKeyDown(Keys.RightAlt);
         foreach ((string hotkey, GameSpeed speed) in new (string Hotkey, GameSpeed Speed)[]
         {
             ("ingame_gamespeed_slowest", GameSpeed.Slowest),
@@ -139,7 +139,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, BrileRel.Cli
         }
 
         // The 6 key picks the insane speed only while neither Ctrl nor Alt is held.
-        if (!turboModifier && !moreModifier && pressed(Keys.D6))
+        if (!control && !alt && pressed(Keys.D6))
         {
             session.SetSpeed(GameSpeed.Insane);
         }

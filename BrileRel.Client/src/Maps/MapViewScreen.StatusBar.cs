@@ -113,9 +113,9 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
         // The profile is looked up again every frame, because its position in today's list can
         // shift. The hire command uses this fresh index, not the index passed to StartHiring. A
         // result of -1 means they are no longer on offer, and that cancels the hire.
-        int today = simulation.AvailableStaff(staffClass).ToList().IndexOf(profile);
+        int index = simulation.AvailableStaff(staffClass).ToList().IndexOf(profile);
         StaffPlacingClick click = StaffPlacing.Click(
-            today < 0,
+            index < 0,
             mouse.LeftButton == ButtonState.Pressed && _previousMouse.LeftButton == ButtonState.Released,
             mouse.RightButton == ButtonState.Pressed && _previousMouse.RightButton == ButtonState.Released,
             _session.IsPaused);
@@ -141,13 +141,13 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
         if (click == StaffPlacingClick.Place && _staffTile is { } clicked)
         {
             TilePosition tile = new TilePosition(clicked.X, clicked.Y);
-            StaffHireProblem problem = StaffHiring.Check(simulation, staffClass, today, tile, _session.Player);
+            StaffHireProblem problem = StaffHiring.Check(simulation, staffClass, index, tile, _session.Player);
             if (problem == StaffHireProblem.None)
             {
                 // Advice comes before the command is submitted. A new hire passes movingId 0; a
                 // move passes the carried staff's id.
                 AdviseOnPlacement(simulation, profile, tile, movingId: 0);
-                _session.Submit(new HireStaffCommand(staffClass, today, tile));
+                _session.Submit(new HireStaffCommand(staffClass, index, tile));
                 _sounds.Play("plac_st2.wav");
                 _hiring = null;
             }
@@ -203,7 +203,7 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
             case StaffPlacingClick.Place:
                 // If the entity is gone or already stands on the tile, no command is sent, but
                 // they are still put down below.
-                if (simulation.FindEntity(carried) is Humanoid faller && faller.Tile != hand)
+                if (simulation.FindEntity(carried) is Humanoid staff && staff.Tile != hand)
                 {
                     // Moving to where they already stand is no move at all.
                     StaffHireProblem problem = StaffMoving.Check(simulation, carried, hand, _session.Player);
@@ -217,7 +217,7 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
                         break;
                     }
 
-                    AdviseOnPlacement(simulation, faller.Profile, hand, carried);
+                    AdviseOnPlacement(simulation, staff.Profile, hand, carried);
                     _session.Submit(new MoveStaffCommand(carried, hand));
                 }
 
@@ -235,7 +235,7 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
         _notice = text;
         // The notice lasts 4000 ms on the monotonic tick count, so clock changes do not shorten or
         // extend it.
-        _noticeUntil = Environment.TickCount64 + 4000;
+        _noticeUntil = Environment.TickCount64 + NoticeMilliseconds;
     }
 
     /// <summary>The status line: the map editor's cursor, or the hospital's money and what waits on the player.</summary>
@@ -326,7 +326,7 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
         }
 
         // With no session, the whole line is just "No game.".
-        string status = _session is null ? UiText.Get("brilerel.status.no_game", "No game.") : new Func<string>(() =>
+        return _session is null ? UiText.Get("brilerel.status.no_game", "No game.") : new Func<string>(() =>
         {
             Simulation simulation = Simulation;
             // The player index is checked against the hospital count before any lookup. If it
@@ -350,7 +350,6 @@ internal sealed partial class MapViewScreen : IScreen, IWindowHost
             return $"{LevelNames.WardName(_session.Name)}{level}{money}{autosave}" +
                    $"   {_session.Status}   {UiText.Format("brilerel.status.line", "%1% people%2%   overlay %3%   zoom x%4%   upscale x%5%%6%   O: overlay   U: upscale   Esc: quit", people, _wander ? UiText.Get("brilerel.status.wandering", " wandering") : string.Empty, _overlay, _camera.Zoom.ToString("0.00", CultureInfo.InvariantCulture), _blocks.Scale, levels)}";
         })();
-        return status;
     }
 
     /// <summary>What the player is told just now: a notice while it lasts, the reminder to finish

@@ -161,11 +161,11 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 		}
 		UpdateChat(keys.IsKeyDown(Keys.Enter) && !_previousKeys.IsKeyDown(Keys.Enter));
 		// F3 без Shift: в сетевой игре открывает и закрывает лобби.
-		if (_session is NetworkSession networkStatsSession
+		if (_session is NetworkSession network
 			&& KeyPressedRepeating(Keys.F3)
 			&& !keys.IsKeyDown(Keys.LeftShift) && !keys.IsKeyDown(Keys.RightShift))
 		{
-			ToggleLobby(networkStatsSession);
+			ToggleLobby(network);
 		}
 		// F3 без Shift: список уровней — выбрать любой сразу, без просмотра по очереди.
 		else if (_levels.Count > 0 && KeyPressedRepeating(Keys.F3)
@@ -222,7 +222,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 			&& _bottomPanel is not null
 			&& _bottomPanel.Update(_device.Viewport, mouse, _previousMouse, PanelFaxes().Count, BottomPanelButton);
 		// 48 pixels at the bottom are left for the panel, and windows are kept out of that area.
-		int bottomReserve = _bottomPanel is null ? 0 : 48;
+		int bottomReserve = _bottomPanel is null ? 0 : OriginalBottomPanel.Height;
 		bool handledByWindow = IsWindowHostReady && _windows.Update(this, mouse, _previousMouse,
 			new Rectangle(0, StatusHeight, _device.Viewport.Width, Math.Max(1, _device.Viewport.Height - StatusHeight - bottomReserve)))
 			|| bottomPanelHandled;
@@ -295,7 +295,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 		int ticks = 0;
 		// The scroll runs in fixed 18 ms steps. A 40 ms frame gives 2 steps and carries 4 ms into
 		// the next frame.
-		while (_scrollMilliseconds >= 18d)
+		while (_scrollMilliseconds >= MapScrolling.TickMilliseconds)
 		{
 			// After a stall the leftover time is dropped at the cap instead of being caught up, so
 			// the camera does not jump.
@@ -305,7 +305,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
 				break;
 			}
 
-			_scrollMilliseconds -= 18d;
+			_scrollMilliseconds -= MapScrolling.TickMilliseconds;
 			ScrollStep step = _scrolling.Tick(new ScrollInput(scrollX, scrollY, precise, edgeX, edgeY, rightDrag));
 			_camera.Center += new Vector2((float)step.X, (float)step.Y);
 			// A zoom step that would go below the minimum for this view size is skipped.

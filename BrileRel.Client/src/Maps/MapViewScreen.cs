@@ -91,7 +91,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     private readonly Dictionary<TilePosition, List<Entity>> _earlyByTile = new();
     private readonly HashSet<TilePosition> _earlyObjectTiles = new();
     private readonly Dictionary<TilePosition, List<RoomObject>> _slavePartsByTile = new();
-    private readonly Dictionary<TilePosition, List<(Entity Entity, int Layer, int Row)>> _splitPartsByTile = new();
+    private readonly Dictionary<TilePosition, List<(Entity Entity, int Left, int Right)>> _splitPartsByTile = new();
     private readonly BuildRoomTool _buildTool = new();
     private readonly FurnishCorridorTool _furnishTool = new();
     private readonly Texture2D _diamond;
@@ -231,7 +231,7 @@ internal sealed partial class MapViewScreen : IScreen, IDisposable, IWindowHost
     /// </summary>
     private readonly (Vector2 Center, float Zoom)?[] _recallPositions = new (Vector2 Center, float Zoom)?[10];
     private bool _limitCamera = true;
-    private readonly List<(int Layer, int Row, int X, int Y, bool IsTall)> _drawnDoors = new();
+    private readonly List<(int RoomId, int Frame, int X, int Y, bool Flip)> _drawnDoors = new();
     private readonly OriginalMenuBar _menuBar = new();
     private readonly Dictionary<int, RenderTarget2D> _closeUps = new();
     private readonly HashSet<int> _closeUpsWanted = new();
