@@ -898,7 +898,7 @@ internal sealed class AdviserChecks(Adviser adviser, Random random)
                 int others = simulation.Entities.Count(e => e is Humanoid
                 {
                     Behaviour: NurseBehaviour { RoomId: var seating }
-                } ward && !ward.IsFired && seating == room.Id && ward.Id != movingId);
+                } nurse && !nurse.IsFired && seating == room.Id && nurse.Id != movingId);
 
                 // A nurse is fine in an unstaffed ward, as its staff, or when fewer other nurses
                 // than desks are there. A ward with no desk counts as one, so it takes her only if

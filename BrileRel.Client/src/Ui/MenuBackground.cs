@@ -133,22 +133,22 @@ internal sealed class MenuBackground : IDisposable
     {
         // The keep's start and extent along each axis, in this picture's pixels. For 1280x720
         // these are (133.3, 840) and (20, 700).
-        var card = ((double)Keep.Left / Design.X * width, (double)Keep.Width / Design.X * width);
-        var field = ((double)Keep.Top / Design.Y * height, (double)Keep.Height / Design.Y * height);
+        var keepX = ((double)Keep.Left / Design.X * width, (double)Keep.Width / Design.X * width);
+        var keepY = ((double)Keep.Top / Design.Y * height, (double)Keep.Height / Design.Y * height);
         // Scale to cover the screen unless that pushes the keep past an edge. A 1280x720 picture
         // on 800x1024 gets min(1.422, 0.952) = 0.952 and leaves bars.
         var scale = Math.Min(
             Math.Max((double)screen.Width / width, (double)screen.Height / height),
-            Math.Min(screen.Width / card.Item2, screen.Height / field.Item2));
+            Math.Min(screen.Width / keepX.Item2, screen.Height / keepY.Item2));
 
         var w = (int)Math.Ceiling(width * scale);
         var h = (int)Math.Ceiling(height * scale);
 
         // Centred along each axis, then pulled in until the keep rectangle is on screen.
-        var x = BringIn((screen.Width - w) / 2, card.Item1 * scale, card.Item2 * scale, screen.Width);
+        var x = BringIn((screen.Width - w) / 2, keepX.Item1 * scale, keepX.Item2 * scale, screen.Width);
         // For 1920x1080 on 2560x1080, scale 1.0286 gives 1975x1111. Centring gives y = -15, the
         // keep then reaches 1096, so y becomes -31.
-        var y = BringIn((screen.Height - h) / 2, field.Item1 * scale, field.Item2 * scale, screen.Height);
+        var y = BringIn((screen.Height - h) / 2, keepY.Item1 * scale, keepY.Item2 * scale, screen.Height);
         return new Rectangle(screen.X + x, screen.Y + y, w, h);
     }
 

@@ -341,7 +341,7 @@ internal sealed class OriginalBottomPanel : IDisposable
             {
                 foreach (string row in MapViewScreen.WrapToWidth(lines[line - 1], InfoTextWidth, text => _whiteFont.Measure(text).Width).Take(1))
                     _whiteFont.Draw(batch, row, new Vector2(x + InfoTextLeft, y + (10 * line)), scale: 1);
-                if (line == lines.Count && info.Progress is { } percentage && _pixel is not null)
+                if (line == lines.Count && info.Progress is { } progress && _pixel is not null)
                 {
                     const int width0 = 98;     // the original's progress bar
                     int barX = window - 111;
@@ -349,7 +349,7 @@ internal sealed class OriginalBottomPanel : IDisposable
                     // drawn in that order, each over the one before.
                     batch.Draw(_pixel, new Rectangle(barX - 1, y + (10 * line), width0 + 2, 10), Color.White);
                     batch.Draw(_pixel, new Rectangle(barX, y + 1 + (10 * line), width0, 8), Color.Black);
-                    batch.Draw(_pixel, new Rectangle(barX, y + 1 + (10 * line), ProgressWidth(percentage), 8), new Color(221, 83, 0));
+                    batch.Draw(_pixel, new Rectangle(barX, y + 1 + (10 * line), ProgressWidth(progress), 8), new Color(221, 83, 0));
                     foreach (decimal divider in info.Dividers ?? [])
                         batch.Draw(_pixel, new Rectangle(barX + (int)Math.Floor(divider * new decimal(100)), y + (10 * line), 1, 10), Color.White);
                 }
@@ -369,13 +369,13 @@ internal sealed class OriginalBottomPanel : IDisposable
         IReadOnlyList<string> lines = MapViewScreen.PackSegments(segments, textWidth, text => _whiteFont.Measure(text).Width);
         // This is a ceiling of lines/3 with at least one strip, so an empty text still draws one
         // empty strip.
-        int strips = Math.Max(1, (lines.Count + 3 - 1) / 3);
+        int strips = Math.Max(1, (lines.Count + InfoLinesPerStrip - 1) / InfoLinesPerStrip);
         for (int strip = 0; strip < strips; strip++)
         {
             // Strips stack upwards from the bottom: with two strips the first starts at bottom-96
             // and the second at bottom-48.
             int y = bottom - ((strips - strip) * Height);
-            _sprites.Draw(batch, InfoTextRight, x, y, Color.White);
+            _sprites.Draw(batch, 12, x, y, Color.White);
             for (int fill = 0; fill < frame; fill += 10) _sprites.Draw(batch, 13, x + 13 + fill, y, Color.White);
             _sprites.Draw(batch, 14, x + 13 + frame, y, Color.White);
             for (int line = 0; line < InfoLinesPerStrip && (strip * InfoLinesPerStrip) + line < lines.Count; line++)
@@ -463,7 +463,7 @@ internal sealed class OriginalBottomPanel : IDisposable
     private static TextRenderer Font(GraphicsDevice device, ThemeHospitalInstall install, string name, Palette palette, Color? trueTypeColor = null) =>
         new(device, new BitmapFont(install.LoadSpriteSheet("QDATA", name, false), 0, 0), palette) { TrueTypeColor = trueTypeColor };
 
-    /// <summary>One queued word and any manual parenthetical that should remain attached to it through course splits.</summary>
+    /// <summary>One part of a hint: its words and any trailing parenthetical, which stays attached while words are shed.</summary>
     private sealed class HintPart(List<string> words, string remark)
     {
         public List<string> Words { get; } = words;

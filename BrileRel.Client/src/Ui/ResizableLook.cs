@@ -140,15 +140,14 @@ internal sealed class ResizableLook : IDisposable
         }
         // The face covers all but a one-pixel ring.
         batch.Draw(_pixel, new Rectangle(area.X + 1, area.Y + 1, area.Width - 2, area.Height - 2), colour);
-        var size = font;
-        if (label != null && size != null)
+        if (label != null && font != null)
         {
             // The label wraps only when it is too wide and the box can hold two lines plus two
             // pixels. Otherwise the single line is clipped. The 4 leaves a two-pixel margin on
             // each side.
-            var lines = size.Measure(label).Width <= area.Width - 4 || area.Height < size.LineHeight * 2 + 2
+            var lines = font.Measure(label).Width <= area.Width - 4 || area.Height < font.LineHeight * 2 + 2
                 ? new List<string> { label }
-                : MapViewScreen.WrapToWidth(label, area.Width - 4, text => size.Measure(text).Width).ToList();
+                : MapViewScreen.WrapToWidth(label, area.Width - 4, text => font.Measure(text).Width).ToList();
             if (lines.Count > 2)
             {
                 // More than two lines fold into two: the rest joins the
@@ -157,12 +156,12 @@ internal sealed class ResizableLook : IDisposable
             }
             // Lines centre vertically. Example: a height of 30, a line height of 12 and two lines
             // put the first line at Y + 4.
-            int topLine = area.Y + 1 + (area.Height - lines.Count * size.LineHeight) / 2;
+            int topLine = area.Y + 1 + (area.Height - lines.Count * font.LineHeight) / 2;
             foreach (var line in lines)
             {
-                string printed = ClipLine(line, area.Width - 4, text => size.Measure(text).Width);
-                size.Draw(batch, printed, new Vector2(area.X + 2 + (leftAligned ? 0 : (area.Width - 4 - size.Measure(printed).Width) / 2), topLine), tint: tint);
-                topLine += size.LineHeight;
+                string printed = ClipLine(line, area.Width - 4, text => font.Measure(text).Width);
+                font.Draw(batch, printed, new Vector2(area.X + 2 + (leftAligned ? 0 : (area.Width - 4 - font.Measure(printed).Width) / 2), topLine), tint: tint);
+                topLine += font.LineHeight;
             }
         }
     }

@@ -141,23 +141,23 @@ internal sealed class Tutorial {
         int chapter = Chapter;
         // The hire-button phase is 5 in chapter 2 and 3 in chapter 4; the two after it place the
         // hire and warn of an invalid spot, e.g. chapter 2: 5, 6, 7.
-        int placing = chapter == 2 ? 5 : 3;
-        int done = placing + 1;
+        int hireButton = chapter == 2 ? 5 : 3;
+        int placing = hireButton + 1;
         // Order matters: the placing phases are checked before the earlier ones, so a closed hire
         // window can't pull a hire in hand back to phase 1.
         if (Phase == 1 && view.HireWindowOpen) Step(chapter, [1], 2);
-        else if (Phase >= done && hired) Step(chapter, [done, done + 1], 0, next: true);
-        else if (Phase >= done)
+        else if (Phase >= placing && hired) Step(chapter, [placing, placing + 1], 0, next: true);
+        else if (Phase >= placing)
         {
             // Nothing in hand: back to the chapter's start, but only once the grace is up.
-            if (view.HiringClass is null) { if (GivenUp()) Step(chapter, [done, done + 1], 1); }
-            else Step(chapter, view.HiringValid ? [done + 1] : [done],
-                      view.HiringValid ? done : done + 1);
+            if (view.HiringClass is null) { if (GivenUp()) Step(chapter, [placing, placing + 1], 1); }
+            else Step(chapter, view.HiringValid ? [placing + 1] : [placing],
+                      view.HiringValid ? placing : placing + 1);
         }
-        else if (Phase >= 2 && view.HiringClass == staffClass) Step(chapter, [placing], done);
-        else if (Phase >= 2 && !view.HireWindowOpen) Step(chapter, [2, placing], 1);
-        else if (Phase == 2 && view.HireCategory == staffClass) Step(chapter, [2], placing);
-        else if (Phase == placing && view.HireCategory != staffClass) Step(chapter, [placing], 2);
+        else if (Phase >= 2 && view.HiringClass == staffClass) Step(chapter, [hireButton], placing);
+        else if (Phase >= 2 && !view.HireWindowOpen) Step(chapter, [2, hireButton], 1);
+        else if (Phase == 2 && view.HireCategory == staffClass) Step(chapter, [2], hireButton);
+        else if (Phase == hireButton && view.HireCategory != staffClass) Step(chapter, [hireButton], 2);
     }
 
     private void GpOffice(TutorialView view)
@@ -184,11 +184,11 @@ internal sealed class Tutorial {
             else Step(3, [Phase], 0, next: true);
             return;
         }
-        if (view.BuildStage == 0 || view.BuildRoomType != "gp")
+        if (view.BuildStage == TutorialBuildStage.None || view.BuildRoomType != "gp")
         {
             // Another room being built goes straight back to the start of the
             // chapter; nothing being built does so only once the grace is up.
-            if (view.BuildStage == 0 && !GivenUp()) return;
+            if (view.BuildStage == TutorialBuildStage.None && !GivenUp()) return;
             Step(3, [Phase], 1);
             return;
         }

@@ -529,8 +529,8 @@ internal sealed class WindowLayer
                     full.X, full.Y);
                 open.Position = panel.Location;
                 Rectangle outer = panel;
-                // The 9 matches FullscreenBorder and the margins in KeepFramed.
-                outer.Inflate(9, 9);
+                // The margins in KeepFramed match FullscreenBorder.
+                outer.Inflate(FullscreenBorder, FullscreenBorder);
                 return new WindowLayout(panel, Rectangle.Empty, Rectangle.Empty, open.Window.Title, Array.Empty<(Rectangle, WindowCell)>(), 0, 0, Rectangle.Empty, Fullscreen: true, Border: outer);
             }
 
@@ -653,9 +653,9 @@ internal sealed class WindowLayer
     /// screen too. For example, start 0, area 800 and size 640 allow 9 to 151. Otherwise only the
     /// panel itself is kept inside the area.
     /// </summary>
-    private static int KeepFramed(int value, int start, int area, int size) => area < size + 18
+    private static int KeepFramed(int value, int start, int area, int size) => area < size + 2 * FullscreenBorder
         ? Math.Clamp(value, start, Math.Max(start, start + area - size))
-        : Math.Clamp(value, start + 9, start + area - size - 9);
+        : Math.Clamp(value, start + FullscreenBorder, start + area - size - FullscreenBorder);
 
     /// <summary>
     /// A negative value is an offset from the far edge: -10 with area 800 and size 200 gives 590. A

@@ -192,10 +192,10 @@ internal sealed class AnnualReportScreen
     private static void Motivation(SpriteBatch batch, IWindowHost host, TextRenderer font, Point origin,
         YearEndAward prize, int x, int y, int width, int kindY)
     {
-        var (text, line) = Text(prize.Kind);
+        var (band, line) = Text(prize.Kind);
         // "%d" is replaced with Detail, or removed when Detail is 0. Without a text table, the
         // enum name is shown instead.
-        var message = (host.Texts?.String(text, line) ?? prize.Kind.ToString()).Replace("%d",
+        var message = (host.Texts?.String(band, line) ?? prize.Kind.ToString()).Replace("%d",
             prize.Detail == 0 ? string.Empty : prize.Detail.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal);
         var lines = MapViewScreen.WrapToWidth(message, width, line => font.Measure(line).Width);
         for (var index = 0; index < lines.Count; index++)

@@ -69,7 +69,7 @@ internal sealed class BankManagerScreen
         int total = (int)(ticks % 421L);
         for (int tick = 1; tick <= total; tick++)
         {
-            // the face texture, two steps a frame
+            // the face texture, three steps a frame
             if (tick >= 24 && tick <= 35 || tick >= 49 && tick <= 54
                 || tick >= 70 && tick <= 75 || tick >= 164 && tick <= 175
                 || tick >= 189 && tick <= 194 || tick >= 219 && tick <= 224
@@ -83,7 +83,7 @@ internal sealed class BankManagerScreen
                     texture = texture == 8 ? 7 : texture + 1;
                 }
             }
-            // the eyes, three steps a frame
+            // the eyes, four steps a frame
             else if (tick >= 88 && tick <= 99 || tick >= 248 && tick <= 259
                 || tick >= 298 && tick <= 321)
             {
@@ -95,7 +95,7 @@ internal sealed class BankManagerScreen
                     eyes = eyes == 11 ? 9 : eyes + 1;
                 }
             }
-            // the mouth, three steps a frame
+            // the mouth, four steps a frame
             else if (tick >= 132 && tick <= 139 || tick >= 272 && tick <= 279)
             {
                 // Each 8-step window advances the mouth only twice. It rests on 14 from step 139

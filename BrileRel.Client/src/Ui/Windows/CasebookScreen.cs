@@ -73,13 +73,13 @@ internal sealed class CasebookScreen
         var known = Known(host);
         var selected = Selected(known);
         batch.Draw(graphics.Picture(Palette)!, origin.ToVector2(), Color.White);
-        var players = graphics.Sheet("DRUGN02V", Palette, "QDATA", true)!;
+        var sheet = graphics.Sheet("DRUGN02V", Palette, "QDATA", true)!;
         var local = new Point(mouse.X, mouse.Y) - origin;
         var hover = ButtonAt(local);
         // The pressed sprite shows only while the button is held and the cursor is still on the
         // button that took the press. Sprite 0 (research) has no pressed image.
-        if (mouse.LeftButton == ButtonState.Pressed && _pressed is { } pressed && hover?.Sprite is > 0 and var idle && hover.Key == pressed)
-            players.Draw(batch, idle, origin.X + hover.Area.X, origin.Y + hover.Area.Y, Color.White);
+        if (mouse.LeftButton == ButtonState.Pressed && _pressed is { } pressed && hover?.Sprite is > 0 and var sprite && hover.Key == pressed)
+            sheet.Draw(batch, sprite, origin.X + hover.Area.X, origin.Y + hover.Area.Y, Color.White);
         var titles = graphics.Font("FONT25V", Palette)!;
         var numbers = graphics.Font("FONT26V", Palette)!;
         void At(TextRenderer font, string text, int x, int y) =>
@@ -115,12 +115,12 @@ internal sealed class CasebookScreen
         // A pseudo-disease with the machine sprite draws no cure icon. Tooltip applies the same
         // test at the same 306,352 box, so the two must change together.
         if (!disease.IsPseudo || cure != 6)
-            players.Draw(batch, cure, origin.X + 306, origin.Y + 352, Color.White);
+            sheet.Draw(batch, cure, origin.X + 306, origin.Y + 352, Color.White);
         if (cure == 7)
             At(graphics.Font("FONT24V", Palette)!, record.CureEffectiveness.ToString(CultureInfo.InvariantCulture),
                 313 + (16 - graphics.Font("FONT24V", Palette)!.Measure(record.CureEffectiveness.ToString(CultureInfo.InvariantCulture)).Width) / 2, 364);
         if (!disease.IsPseudo)
-            players.Draw(batch, FaxWindow.DiseaseRequirements(host.Simulation, host.Player, disease) is null ? 11 : 12,
+            sheet.Draw(batch, FaxWindow.DiseaseRequirements(host.Simulation, host.Player, disease) is null ? 11 : 12,
                 origin.X + 335, origin.Y + 352, Color.White);
         // Up to seven neighbours are shown on each side of the selected name, 18 pixels apart.
         for (var offset = 1; offset <= 7 && selected - offset >= 0; offset++)

@@ -239,8 +239,7 @@ internal sealed class DirectoryBrowserWindow : UiWindow
                 _first = Math.Clamp(_first + (local.Y < thumbY ? -VisibleRows : VisibleRows), 0, total - VisibleRows);
                 return;
             }
-            var target = NodeAt(local);
-            if (target is { } t)
+            if (NodeAt(local) is { } t)
                 ClickRow(host, t.NodeAt, t.OnSprite);
         }
     }

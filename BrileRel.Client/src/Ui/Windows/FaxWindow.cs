@@ -655,8 +655,7 @@ internal sealed class FaxWindow : UiWindow
         // The code is cleared before it is checked, so a wrong code also empties the keypad.
         var code = _code;
         _code = string.Empty;
-        var result = FaxCodes.Check(code);
-        switch (result)
+        switch (FaxCodes.Check(code))
         {
             case FaxCode.Hello:
                 host.PlaySound("fax_yes.wav");

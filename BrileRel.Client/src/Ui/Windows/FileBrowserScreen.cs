@@ -71,7 +71,7 @@ internal sealed class FileBrowserScreen
 		var list = ListArea(saving);
 		// (450 - 270) / 3 = 60 leaves equal 60-pixel gaps left of Back, between the two buttons,
 		// and right of confirm.
-		var halfRow = (Size.X - 270) / 3;
+		var gap = (Size.X - 270) / 3;
 		List<DialogPanel> panels =
 		[
 			DialogPanel.Title(new((Size.X - 190) / 2, 10, 190, 20), title),
@@ -83,9 +83,9 @@ internal sealed class FileBrowserScreen
 				UiText.Get("menu_list_window.save_date", "Last Modified"), _ => SortBy(byName: false),
 				UiText.Get("tooltip.menu_list_window.save_date", "Click here to sort the list by last modification date")),
 			// Back and confirm sit side by side below the list.
-			DialogPanel.Button(new(halfRow, 340, 135, 30), UiText.Get("menu_list_window.back", "Back"), _ => back(),
+			DialogPanel.Button(new(gap, 340, 135, 30), UiText.Get("menu_list_window.back", "Back"), _ => back(),
 				UiText.Get("tooltip.menu_list_window.back", "Close this window")),
-			DialogPanel.Button(new(Size.X - 135 - halfRow, 340, 135, 30), okLabel, _ => ok(),
+			DialogPanel.Button(new(Size.X - 135 - gap, 340, 135, 30), okLabel, _ => ok(),
 				UiText.Get("tooltip.menu_list_window.ok", "Confirm choice")),
 		];
 		if (saving)
@@ -103,7 +103,7 @@ internal sealed class FileBrowserScreen
 		var look = host.Graphics.Resizable;
 		var font = ResizablePanels.Font(host);
 		var list = ListArea(saving);
-		var columns = list.Width - 150;
+		var nameWidth = list.Width - 150;
 		var visible = VisibleRows(saving);
 		// Clamped here because the list may have shrunk since the last draw. Max keeps the upper
 		// bound at least 0, since Math.Clamp throws when max is below min.
@@ -117,7 +117,7 @@ internal sealed class FileBrowserScreen
 			var area = new Rectangle(origin.X + list.X, origin.Y + list.Y + HeaderHeight + row * RowHeight, list.Width, RowHeight);
 			if ((_first + row) == hover || string.Equals(path, selected, StringComparison.OrdinalIgnoreCase))
 				look.DrawBevel(batch, area, ScrollbarColour, false);
-			font.Draw(batch, ResizableLook.ClipLine(name, columns, text => font.Measure(text).Width), new(area.X + 2, area.Y + 1), 1);
+			font.Draw(batch, ResizableLook.ClipLine(name, nameWidth, text => font.Measure(text).Width), new(area.X + 2, area.Y + 1), 1);
 			var written = File.GetLastWriteTime(path);
 			var month = host.Texts?.String(6, written.Month) ?? written.ToString("MMM", CultureInfo.InvariantCulture);
 			var date = string.Create(CultureInfo.InvariantCulture, $"{written.Day} {month} {written:yyyy HH:mm:ss}");

@@ -147,10 +147,10 @@ internal sealed class FurnishCorridorScreen
             $"{(host.Texts?.String(16, 7) ?? "Total:").TrimEnd()} {Total(host)}"), 24, 202);
 
         // The row names and their quantities, centred, in the second font while hovered.
-        TextRenderer[] lines = [font, small];
+        TextRenderer[] fonts = [font, small];
         for (int n = 0; n < items.Count; n++)
         {
-            var lit = lines[n == _hovered ? 1 : 0];
+            var lit = fonts[n == _hovered ? 1 : 0];
             // Text sits 5 pixels below its row's top, for example row 0 at 39 against a top of 34.
             Text(lit, UiText.Object(items[n]), 163, 20 + (n + 1) * 19);
             string quantity = _quantities.GetValueOrDefault(items[n].Id).ToString(CultureInfo.InvariantCulture);
@@ -279,10 +279,10 @@ internal sealed class FurnishCorridorScreen
                     return UiText.Object(items[button[^1] - '0']);
                 break;
         }
-        var nameBox = new Rectangle(20, 168, 107, 19);
-        var priceBox = new Rectangle(20, 196, 107, 19);
-        return nameBox.Contains(local) ? Tip(38, "The price of the object")
-            : priceBox.Contains(local) ? Tip(39, "The total of what you are buying")
+        var priceBox = new Rectangle(20, 168, 107, 19);
+        var totalBox = new Rectangle(20, 196, 107, 19);
+        return priceBox.Contains(local) ? Tip(38, "The price of the object")
+            : totalBox.Contains(local) ? Tip(39, "The total of what you are buying")
             : null;
     }
 

@@ -65,7 +65,7 @@ internal sealed class GraphWindow : UiWindow
     public static IReadOnlyList<MonthStatistics> Values(IReadOnlyList<MonthStatistics> statistics, int scale)
     {
         // Months between points: 48 for four years, 12 for years, otherwise 1.
-        var months = scale switch { 1 => 48, 2 => Points, _ => 1 };
+        var months = scale switch { 1 => 48, 2 => 12, _ => 1 };
         var values = new List<MonthStatistics>();
         // Walks back from the newest entry: 30 entries on the yearly scale give entries 29, 17 and
         // 5. Empty statistics give an empty list.
@@ -95,7 +95,7 @@ internal sealed class GraphWindow : UiWindow
                 .WithTooltip(UiText.Get("brilerel.graphs.figures_tooltip", "Show the figures behind the graphs")));
         // One point draws no segment, so a note stands in; DrawCanvas stops at the same count.
         if (_values.Count < 2)
-            yield return (WindowRow)WindowCell.Line(UiText.Get("brilerel.graphs.empty", "The graphs start after the first month."));
+            yield return WindowCell.Line(UiText.Get("brilerel.graphs.empty", "The graphs start after the first month."));
     }
     public override void DrawCanvas(SpriteBatch batch, Rectangle area, Texture2D pixel, TextRenderer text)
     {

@@ -193,19 +193,19 @@ internal sealed class GraphsScreen
     public static List<int> PlaceLabels(IReadOnlyList<int> ideal, int height)
     {
         // Centre each label on its mark: ideal holds mark rows, not label tops.
-        var marks = ideal.Select(y => y - height / 2).ToList();
+        var tops = ideal.Select(y => y - height / 2).ToList();
         // Top down, each label at least one height below the one above.
-        for (var index = 1; index < marks.Count; index++) marks[index] = Math.Max(marks[index], marks[index - 1] + height);
+        for (var index = 1; index < tops.Count; index++) tops[index] = Math.Max(tops[index], tops[index - 1] + height);
         // Bottom up, the lowest stays at least one height above BottomY and each above the next,
         // never above TopY. Height 10, ideal 350 and 352: 345, 355, then 333, 343.
-        for (var index = marks.Count - 1; index >= 0; index--)
+        for (var index = tops.Count - 1; index >= 0; index--)
         {
-            var below = index == marks.Count - 1 ? BottomY - height : marks[index + 1] - height;
-            marks[index] = Math.Max(TopY, Math.Min(marks[index], below));
+            var below = index == tops.Count - 1 ? BottomY - height : tops[index + 1] - height;
+            tops[index] = Math.Max(TopY, Math.Min(tops[index], below));
         }
         // Clamping at TopY can reopen overlaps near the top, so push down once more.
-        for (var index = 1; index < marks.Count; index++) marks[index] = Math.Max(marks[index], marks[index - 1] + height);
-        return marks;
+        for (var index = 1; index < tops.Count; index++) tops[index] = Math.Max(tops[index], tops[index - 1] + height);
+        return tops;
     }
     private static void DrawLine(SpriteBatch batch, Texture2D pixel, Vector2 from, Vector2 to, Color colour)
     {

@@ -226,7 +226,7 @@ internal sealed class MachineMenuWindow : UiWindow
         this._panels.Draw(batch, host, origin, this.FullscreenSize, this.Panels(host, rows), mouse, Background);
         var look = host.Graphics.Resizable;
         // IsFullscreen only returns true when this sheet loads.
-        SpriteAtlas mpalette = host.Graphics.Sheet("REQ03V", "MPALETTE", "QDATA", true)!;
+        SpriteAtlas sheet = host.Graphics.Sheet("REQ03V", "MPALETTE", "QDATA", true)!;
         look.DrawAux(batch, 25, origin.X + 374, origin.Y + Margin + 2);
         look.DrawAux(batch, 26, origin.X + 407, origin.Y + Margin + 2);
         for (int row = 1; row <= this.VisibleRows; row++)
@@ -239,7 +239,7 @@ internal sealed class MachineMenuWindow : UiWindow
             // Each stage is one pixel column of the wear bar starting at x 293.
             int stages = MachineScreen.StatusWidth(machine.TimesUsed, machine.Strength);
             for (int stage = 0; stage < stages; stage++)
-                mpalette.Draw(batch, 352, origin.X + 293 + stage, origin.Y + Margin + RowHeight * row + RowHeight / 2 - 2, Color.White);
+                sheet.Draw(batch, 352, origin.X + 293 + stage, origin.Y + Margin + RowHeight * row + RowHeight / 2 - 2, Color.White);
         }
         Rectangle bar = this.ScrollbarBase;
         look.Fill(batch, new Rectangle(origin + bar.Location, bar.Size), ShadowColour);
@@ -248,8 +248,8 @@ internal sealed class MachineMenuWindow : UiWindow
         Point p = new Point(mouse.X, mouse.Y) - origin;
         // The pressed close image shows only while a press that began on the button is still held
         // over it.
-        bool dialogTabPo = this._closePressed && mouse.LeftButton == ButtonState.Pressed && CloseButton.Contains(p);
-        mpalette.Draw(batch, dialogTabPo ? 338 : 337, origin.X + CloseButton.X, origin.Y + CloseButton.Y, Color.White);
+        bool closeHeld = this._closePressed && mouse.LeftButton == ButtonState.Pressed && CloseButton.Contains(p);
+        sheet.Draw(batch, closeHeld ? 338 : 337, origin.X + CloseButton.X, origin.Y + CloseButton.Y, Color.White);
     }
     public override void FullscreenMouse(IWindowHost host, Point local, MouseState mouse, MouseState previous)
     {

@@ -46,7 +46,7 @@ internal sealed class OptionsWindow : UiWindow
     /// Once anything has been applied, closing must not revert the preview.
     /// </summary>
     private bool _applied;
-    // The dialog's draggable/resizable panels.
+    // Draws the dialog's panels and handles their clicks.
     private readonly ResizablePanels _panels;
     /// <summary>
     /// Captured while drawing and handling the mouse, because the dialog's button callbacks close
@@ -405,13 +405,12 @@ internal sealed class OptionsWindow : UiWindow
         {
             // The two known default names are translated. Any other default name is shown as it
             // stands.
-            string fallback = choices.Default switch
+            return choices.Default switch
             {
-                "Game font" => UiText.Get("brilerel.options.game_font", "Game font"),
-                "System" => UiText.Get("brilerel.options.system_font", "System"),
+                LanguageFontChoices.GameFont => UiText.Get("brilerel.options.game_font", "Game font"),
+                LanguageFontChoices.SystemFont => UiText.Get("brilerel.options.system_font", "System"),
                 var other => other,
             };
-            return fallback;
         }
 
         // Paths are compared case-insensitively.

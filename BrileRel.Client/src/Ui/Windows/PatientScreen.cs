@@ -187,10 +187,10 @@ internal sealed class PatientScreen
         else
         {
             // The health graph, coloured 200, 55, 30, twenty slots, health over 1000.
-            List<decimal> due = new();
+            List<decimal> healthFractions = new();
             // A health of 750 becomes 0.75, which gives y 27 + 0.25 * 70 = 44.5.
-            due.AddRange(patient.HealthHistory.Select(health => (decimal)health / 1000m));
-            List<Vector2> points = GraphPoints(due, 20);
+            healthFractions.AddRange(patient.HealthHistory.Select(health => (decimal)health / 1000m));
+            List<Vector2> points = GraphPoints(healthFractions, PatientBehaviour.HealthHistorySize);
             // Segments join neighbouring points, so fewer than two samples draw nothing.
             for (int i = 1; i < points.Count; i++)
             {

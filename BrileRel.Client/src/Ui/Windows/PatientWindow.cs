@@ -154,7 +154,7 @@ internal sealed class PatientWindow(int patientId) : UiWindow
             ? host.Texts?.DiseaseName(patient.DiseaseId) ?? patient.DiseaseId
             : UiText.Get("brilerel.patient.not_diagnosed", "Not diagnosed yet");
         yield return WindowRow.Of(UiText.Get("brilerel.casebook.disease", "Disease"),
-            new((string?)disease, null, false, patient.IsDiagnosed, CellAlign.Left, false));
+            new(disease, null, false, patient.IsDiagnosed, CellAlign.Left, false));
         yield return WindowRow.Of(UiText.Get("brilerel.policy.diagnosis", "Diagnosis"), WindowCell.Number(
             string.Create(CultureInfo.InvariantCulture, $"{Math.Min(100, patient.DiagnosisProgress / 10)} %")));
         yield return WindowRow.Of(UiText.Get("brilerel.patient.health", "Health"),

@@ -77,10 +77,10 @@ internal sealed class PolicyScreen
         void Text(string text, int x, int y) => big.Draw(batch, text, new Vector2(origin.X + x, origin.Y + y));
 
         // The pressed close icon, then each knob where its value puts it, then its caption.
-        Point pressedPoint = new Point(mouse.X, mouse.Y) - origin;
+        Point local = new Point(mouse.X, mouse.Y) - origin;
         // Shown pressed only while the button is held and the cursor is still over the icon where
         // the press began.
-        if (mouse.LeftButton == ButtonState.Pressed && _pressed == "close" && Close.Contains(pressedPoint))
+        if (mouse.LeftButton == ButtonState.Pressed && _pressed == "close" && Close.Contains(local))
             icons.Draw(batch, 6, origin.X + Close.X, origin.Y + Close.Y, Color.White);
 
         // The two flags show the one that is set.
@@ -140,14 +140,14 @@ internal sealed class PolicyScreen
 
         // This runs on every call while a knob is held and returns, so releasing a drag never
         // reaches the click handling below.
-        if (_dragging is { } slider2)
+        if (_dragging is { } knob)
         {
-            (int minX, int maxX) = Limits(policies, slider2);
+            (int minX, int maxX) = Limits(policies, knob);
             _dragX = Math.Clamp(local.X - _grabOffset, minX, maxX);
             if (mouse.LeftButton == ButtonState.Released)
             {
                 // The value comes from the clamped pixel, so it carries SliderValue's rounding.
-                host.Submit(new SetPolicyCommand(slider2.Policy, SliderValue(slider2.Policy, _dragX)));
+                host.Submit(new SetPolicyCommand(knob.Policy, SliderValue(knob.Policy, _dragX)));
                 _dragging = null;
             }
             return;

@@ -97,12 +97,12 @@ internal sealed class ProgressReportScreen
             font.Draw(batch, text, new Vector2(origin.X + x, origin.Y + y));
 
         // Hospital names, the player's own emphasised.
-        int banks = 0;
+        int nameRow = 0;
         // Rows advance only for occupied hospitals, so vacant slots leave no gaps.
         for (int hospital2 = 0; hospital2 < simulation.Hospitals.Count; hospital2++)
             if (!simulation.Hospitals[hospital2].IsVacant)
                 Text(hospital2 == host.Player ? emphasis : normal,
-                    HospitalName(host, hospital2).ToUpperInvariant(), 272, 73 + banks++ * 25);
+                    HospitalName(host, hospital2).ToUpperInvariant(), 272, 73 + nameRow++ * 25);
 
         // The bars, growing upwards; lose goals use their own sprites.
         int x = 263;
@@ -141,9 +141,9 @@ internal sealed class ProgressReportScreen
         if (simulation.Rules.FreeBuild)
         {
             string freeBuild = host.Texts?.Named("progress_report.free_build") ?? "FREE BUILD";
-            int rule = 0;
+            int lineIndex = 0;
             foreach (string line in MapViewScreen.WrapToWidth(freeBuild, 150, text => normal.Measure(text).Width))
-                Text(normal, line, 265 + (150 - normal.Measure(line).Width) / 2, 194 + rule++ * normal.LineHeight);
+                Text(normal, line, 265 + (150 - normal.Measure(line).Width) / 2, 194 + lineIndex++ * normal.LineHeight);
         }
 
         // One of three warnings, chosen by month, shown when the patient feelings call for it.

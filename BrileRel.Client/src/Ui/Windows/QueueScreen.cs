@@ -27,13 +27,13 @@ internal sealed class QueueScreen
     public static readonly Point Size = new(604, 122);
     private static readonly Rectangle Smaller = new(97, 89, 17, 17), Larger = new(144, 89, 17, 17), Close = new(562, 17, 24, 24);
 
-    private readonly int roomId;
+    private readonly int queueOwnerId;
     private string? pressed;
     private int? hovered;
     private (int Id, Point Start)? dragged;
     private QueuePopupWindow? popup;
 
-    public QueueScreen(int ownerId) => roomId = ownerId;
+    public QueueScreen(int ownerId) => queueOwnerId = ownerId;
 
     /// <summary>A patient is being dragged out of the row.</summary>
     public bool IsDragging => dragged is not null;
@@ -77,7 +77,7 @@ internal sealed class QueueScreen
     public void Mouse(IWindowHost host, UiWindow window, Point local, MouseState mouse, MouseState previous)
     {
         Simulation simulation = host.Simulation;
-        HumanoidQueue? queue = QueueWindow.QueueOf(simulation, roomId);
+        HumanoidQueue? queue = QueueWindow.QueueOf(simulation, queueOwnerId);
         if (queue is null) return;
         var members = Members(simulation, queue);
         // Hover tracking stops during a drag and outside the row. HoveredPatient still reads the
@@ -122,11 +122,11 @@ internal sealed class QueueScreen
         {
             case "smaller" when Smaller.Contains(local):
                 host.PlaySound("selectx.wav");
-                host.Submit(new ChangeQueueSizeCommand(roomId, -step));
+                host.Submit(new ChangeQueueSizeCommand(queueOwnerId, -step));
                 break;
             case "larger" when Larger.Contains(local):
                 host.PlaySound("selectx.wav");
-                host.Submit(new ChangeQueueSizeCommand(roomId, step));
+                host.Submit(new ChangeQueueSizeCommand(queueOwnerId, step));
                 break;
             case "close" when Close.Contains(local):
                 host.PlaySound("no4.wav");
@@ -142,7 +142,7 @@ internal sealed class QueueScreen
     /// </summary>
     public void Draw(SpriteBatch batch, IWindowHost host, Point origin, MouseState mouse)
     {
-        HumanoidQueue? queue = QueueWindow.QueueOf(host.Simulation, roomId);
+        HumanoidQueue? queue = QueueWindow.QueueOf(host.Simulation, queueOwnerId);
         if (queue is null) return;
         // IsAvailable is checked before the window draws this screen.
         SpriteAtlas sheet = host.Graphics!.Sheet("REQ06V", "MPALETTE", "QDATA")!;
@@ -221,8 +221,7 @@ internal sealed class QueueScreen
             // different, active room of the same type owned by this player; any other target is
             // ignored.
             Simulation simulation = host.Simulation;
-            TilePosition? move = host.TileAtScreen(screen);
-            if (move is { } tile && simulation.FindEntity(simulation.Map[tile.X, tile.Y].RoomId) is Room room && simulation.FindEntity(roomId) is Room owner && room.Id != owner.Id && room.RoomType == owner.RoomType && room.IsActive && RoomBuilder.IsOwnedBy(simulation.Map, room, host.Player))
+            if (host.TileAtScreen(screen) is { } tile && simulation.FindEntity(simulation.Map[tile.X, tile.Y].RoomId) is Room room && simulation.FindEntity(queueOwnerId) is Room owner && room.Id != owner.Id && room.RoomType == owner.RoomType && room.IsActive && RoomBuilder.IsOwnedBy(simulation.Map, room, host.Player))
                 host.Submit(new SendPatientToRoomCommand(id, room.Id));
         }
     }
@@ -248,7 +247,7 @@ internal sealed class QueueScreen
         return best is { Distance: <= 25 } found ? found.Id : null;
     }
 
-    private int Expected(Simulation simulation, HumanoidQueue queue) => simulation.Entities.OfType<Humanoid>().Count(h => h.Behaviour is PatientBehaviour { TargetId: var target } && target == roomId && !queue.Contains(h.Id));
+    private int Expected(Simulation simulation, HumanoidQueue queue) => simulation.Entities.OfType<Humanoid>().Count(h => h.Behaviour is PatientBehaviour { TargetId: var target } && target == queueOwnerId && !queue.Contains(h.Id));
 
     /// <summary>
     /// Ids that no longer resolve to a Humanoid are left out, so this list can be shorter than

@@ -216,10 +216,10 @@ internal sealed class ResearchScreen
                 if (Arrow(row, 1).Contains(local)) return Tip(168 + row, "Increase the percentage");
             }
             // Progress towards the next discovery.
-            var members = new Rectangle(165, 60 + (row - 1) * 41, 315, 41);
+            var band = new Rectangle(165, 60 + (row - 1) * 41, 315, 41);
             // This band also covers the arrows. It answers for them only on rows with nothing to
             // research, where the arrow checks above are skipped.
-            if (members.Contains(local))
+            if (band.Contains(local))
             {
                 var target = research.Area(categories[row - 1]).Current;
                 // The percentage is truncated, so 0.999 shows as 99.

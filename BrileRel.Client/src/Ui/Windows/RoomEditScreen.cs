@@ -261,16 +261,16 @@ internal sealed class RoomEditScreen
 
     public static string StepText(IWindowHost host, BuildRoomTool tool, int lines)
     {
-        const int Text2 = 3;
+        const int Section = 3;
 
         return tool.PanelStep switch
         {
-            EditPanelStep.Walls => host.Texts?.String(Text2, 11) ?? "Drag out the blueprint, then confirm",
-            EditPanelStep.Door => host.Texts?.String(Text2, 12) ?? "Place the door",
-            EditPanelStep.Windows => host.Texts?.String(Text2, 13) ?? "Place windows if you like, then confirm",
-            _ when tool.IsPickingUp => host.Texts?.String(Text2, 16) ?? "Pick up an object to move it",
-            _ when lines > 0 => host.Texts?.String(Text2, 14) ?? "Place the objects",
-            _ => host.Texts?.String(Text2, 15) ?? "Confirm, or buy more objects",
+            EditPanelStep.Walls => host.Texts?.String(Section, 11) ?? "Drag out the blueprint, then confirm",
+            EditPanelStep.Door => host.Texts?.String(Section, 12) ?? "Place the door",
+            EditPanelStep.Windows => host.Texts?.String(Section, 13) ?? "Place windows if you like, then confirm",
+            _ when tool.IsPickingUp => host.Texts?.String(Section, 16) ?? "Pick up an object to move it",
+            _ when lines > 0 => host.Texts?.String(Section, 14) ?? "Place the objects",
+            _ => host.Texts?.String(Section, 15) ?? "Confirm, or buy more objects",
         };
     }
 

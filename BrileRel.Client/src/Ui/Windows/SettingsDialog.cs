@@ -75,8 +75,7 @@ internal sealed class SettingsDialog(
     public override IEnumerable<WindowRow> Rows(IWindowHost host)
     {
         _host = host;
-        var settings = Settings();
-        foreach (var setting in settings)
+        foreach (var setting in Settings())
         {
             yield return WindowRow.Of(
                 new WindowCell(setting.Label),
@@ -457,13 +456,12 @@ internal sealed class SettingsDialog(
                 .Name;
             return chosen ?? Path.GetFileNameWithoutExtension(path);
         }
-        string fallback = choices.Default switch
+        return choices.Default switch
         {
-            "Game font" => UiText.Get("brilerel.options.game_font", "Game font"),
-            "System" => UiText.Get("brilerel.options.system_font", "System"),
+            LanguageFontChoices.GameFont => UiText.Get("brilerel.options.game_font", "Game font"),
+            LanguageFontChoices.SystemFont => UiText.Get("brilerel.options.system_font", "System"),
             _ => choices.Default,
         };
-        return fallback;
     }
 
     /// <summary>Stepping through a setting's choices round the wheel, from the

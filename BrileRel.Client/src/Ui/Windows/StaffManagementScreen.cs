@@ -50,7 +50,7 @@ internal sealed class StaffManagementScreen
             && graphics.Font("FONT02V", Palette) is not null;
     }
 
-    /// <summary>Converts a progress value into the game's 90-pixel bars.</summary>
+    /// <summary>Converts a progress value into the game's 40-step bars.</summary>
     public static int Bar(decimal share)
         => StaffScreen.Bar(share);
 
@@ -210,8 +210,7 @@ internal sealed class StaffManagementScreen
         Humanoid? chosen = category.FirstOrDefault(h => h.Id == Selected);
 
         batch.Draw(graphics.Picture(Palette)!, origin.ToVector2(), Color.White);
-        // The close sprite index is taken from RowsPerPage, which is 10.
-        Button("close", Close, RowsPerPage);
+        Button("close", Close, 10);
         // The active tab, and a tab held down under the pointer, are drawn pressed.
         for (int i = 0; i < TabX.Length; i++)
         {
@@ -291,7 +290,7 @@ internal sealed class StaffManagementScreen
             return;
         }
 
-        StaffProfile describe = chosen.Profile;
+        StaffProfile profile = chosen.Profile;
         // Uses the row's position within the page, so the outline sits on the row drawn for the
         // selected person.
         int rowY = 54 + (category.IndexOf(chosen) - first + 1) * 27;
@@ -307,30 +306,29 @@ internal sealed class StaffManagementScreen
 
         // The background is drawn before the face so the face stays visible on top of it.
         Block(65, 374, 71, 81, PortraitBack);
-        StaffFaces.Current?.Draw(batch, describe, origin + new Point(68, 377));
+        StaffFaces.Current?.Draw(batch, profile, origin + new Point(68, 377));
 
         int maxSalary = host.Simulation.Rules.MaxSalary;
-        // RowsPerPage (10) doubles as the divisor, so the bonus shows 10% of the wage and the rise
-        // shows 110% capped at MaxSalary. A wage of 250 shows $25 and $275. Changing RowsPerPage
-        // would change these figures.
-        Text(compact, string.Create(System.Globalization.CultureInfo.InvariantCulture, $"${describe.Wage / RowsPerPage}"), 377, 387, 45);
-        Text(compact, string.Create(System.Globalization.CultureInfo.InvariantCulture, $"${Math.Min(describe.Wage * 11 / RowsPerPage, maxSalary)}"), 377, 432, 45);
-        Strip(13, 178, 387, Bar(describe.AttentionToDetail / 1000m));
-        if (describe.Class != StaffClass.Doctor)
+        // The bonus shows 10% of the wage and the rise shows 110% capped at MaxSalary. A wage of
+        // 250 shows $25 and $275.
+        Text(compact, string.Create(System.Globalization.CultureInfo.InvariantCulture, $"${profile.Wage / 10}"), 377, 387, 45);
+        Text(compact, string.Create(System.Globalization.CultureInfo.InvariantCulture, $"${Math.Min(profile.Wage * 11 / 10, maxSalary)}"), 377, 432, 45);
+        Strip(13, 178, 387, Bar(profile.AttentionToDetail / 1000m));
+        if (profile.Class != StaffClass.Doctor)
         {
             return;
         }
 
         foreach (var (kind, x, empty, full) in Specialisms)
         {
-            decimal progress = describe.SpecialismProgress(kind, host.Simulation.Rules.Staff.Training);
+            decimal progress = profile.SpecialismProgress(kind, host.Simulation.Rules.Staff.Training);
             // A completed specialism shows its full badge even for a consultant. A partial one is
             // only shown for non-consultants, and Tooltip uses the same rule.
             if (progress >= 1m)
             {
                 Draw(full, x, 408);
             }
-            else if (progress > 0 && !describe.IsConsultant)
+            else if (progress > 0 && !profile.IsConsultant)
             {
                 Draw(empty, x, 408);
                 // The bar is 23 pixels wide at full progress, rounded half up, so 0.5 gives 12
@@ -339,7 +337,7 @@ internal sealed class StaffManagementScreen
             }
         }
 
-        Draw(12, describe.IsConsultant ? 288 : describe.IsJunior ? 236 : 259, 397);
+        Draw(12, profile.IsConsultant ? 288 : profile.IsJunior ? 236 : 259, 397);
 
         void Draw(int sprite, int x, int y)
             => sheet.Draw(batch, sprite, origin.X + x, origin.Y + y, Color.White);
@@ -447,7 +445,7 @@ internal sealed class StaffManagementScreen
         bool doctors = Category == StaffClass.Doctor;
         int count = List(host).Count;
         Humanoid? chosen = List(host).FirstOrDefault(h => h.Id == Selected);
-        StaffProfile? describe = chosen?.Profile;
+        StaffProfile? profile = chosen?.Profile;
         // Buttons are checked first, so they take precedence over the regions below.
         switch (ButtonAt(local, chosen is not null))
         {
@@ -475,25 +473,25 @@ internal sealed class StaffManagementScreen
                 return Text(63, "Zoom to the person's location in the hospital");
         }
 
-        if (describe?.Class == StaffClass.Doctor)
+        if (profile?.Class == StaffClass.Doctor)
         {
             foreach (var (kind, x, _, _) in Specialisms)
             {
-                decimal progress = describe.SpecialismProgress(kind, host.Simulation.Rules.Staff.Training);
-                if (progress > 0 && (progress >= 1m || !describe.IsConsultant)
+                decimal progress = profile.SpecialismProgress(kind, host.Simulation.Rules.Staff.Training);
+                if (progress > 0 && (progress >= 1m || !profile.IsConsultant)
                     && new Rectangle(x, 408, 40, 52).Contains(local))
                 {
-                    int name = kind switch { Specialism.Surgeon => 64, Specialism.Psychiatrist => 65, _ => 66 };
+                    int textIndex = kind switch { Specialism.Surgeon => 64, Specialism.Psychiatrist => 65, _ => 66 };
                     if (progress < 1m)
                     {
                         // Fills in a printf-style string. Progress 0.456 gives "45% trained", and
-                        // name + 3 picks the trained text for that specialism.
-                        return Text(name + 3, "%d%% trained").Replace(
+                        // textIndex + 3 picks the trained text for that specialism.
+                        return Text(textIndex + 3, "%d%% trained").Replace(
                             "%d", ((int)Math.Floor(progress * 100)).ToString(System.Globalization.CultureInfo.InvariantCulture),
                             StringComparison.Ordinal).Replace("%%", "%", StringComparison.Ordinal);
                     }
 
-                    return Text(name, kind.ToString());
+                    return Text(textIndex, kind.ToString());
                 }
             }
         }

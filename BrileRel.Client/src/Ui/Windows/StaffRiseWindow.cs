@@ -31,7 +31,7 @@ internal sealed partial class StaffRiseWindow : UiWindow
         Amount = amount;
 
         // An excuse outside the six lines is drawn when the complaint is first written.
-        _text = text >= 0 && text < 6 ? text : -1;
+        _excuse = text >= 0 && text < 6 ? text : -1;
     }
 
     /// <summary>The index of the person asking, which is how the window is told apart.</summary>
@@ -89,8 +89,8 @@ internal sealed partial class StaffRiseWindow : UiWindow
         int wage = staff.Profile.Wage;
 
         // Resigning and being poached have lines of their own, so no excuse is drawn for them and
-        // _text may stay -1.
-        if (_text < 0 && staff.RaiseReason is not (RaiseReason.DefiniteQuit or RaiseReason.Poached))
+        // _excuse may stay -1.
+        if (_excuse < 0 && staff.RaiseReason is not (RaiseReason.DefiniteQuit or RaiseReason.Poached))
         {
             int[] excuses = staff.RaiseReason switch
             {
@@ -99,10 +99,10 @@ internal sealed partial class StaffRiseWindow : UiWindow
                 _ => [1, 2, 3, 4, 5],
             };
 
-            // The excuse is drawn once and kept in _text, so the sentence stays the same from
+            // The excuse is drawn once and kept in _excuse, so the sentence stays the same from
             // frame to frame and between the sheet and the plain rows. The tired requests always
             // use excuse 0, and a plain payment request picks 2, 4 or 5.
-            _text = excuses[System.Random.Shared.Next(excuses.Length)];
+            _excuse = excuses[System.Random.Shared.Next(excuses.Length)];
         }
 
         // Excuse n reads text 3, 4 + n, so the six excuses are texts 4 to 9. The poached line gets
@@ -116,7 +116,7 @@ internal sealed partial class StaffRiseWindow : UiWindow
                 wage + Amount,
                 staff.PoachedBy >= 0 && staff.PoachedBy < host.Simulation.Hospitals.Count
                     ? host.Simulation.Hospitals[staff.PoachedBy].Name : string.Empty),
-            _ => FormatLua(host.Texts?.String(3, 4 + _text) ?? "I'm worn out. I need a proper rest, and %d more, or I'm walking out of this job.",
+            _ => FormatLua(host.Texts?.String(3, 4 + _excuse) ?? "I'm worn out. I need a proper rest, and %d more, or I'm walking out of this job.",
                 Amount, wage + Amount),
         };
 
@@ -258,7 +258,7 @@ internal sealed partial class StaffRiseWindow : UiWindow
     }
 
     // The excuse line the general complaint uses; -1 until one is drawn.
-    private int _text;
+    private int _excuse;
 
     private readonly StaffRiseScreen _screen = new();
 }

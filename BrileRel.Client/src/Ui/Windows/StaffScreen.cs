@@ -122,9 +122,9 @@ internal sealed class StaffScreen(int staffId)
             font.Draw(batch, parcel, new Vector2(origin.X + 35 + (50 - font.Measure(parcel).Width) / 2, origin.Y + 215));
             // Each tuple's number is the horizontal start of that task's bar on row 200. Priority
             // runs 0..1000, so 500 fills 20 steps.
-            foreach (var (task, y) in new[]
+            foreach (var (task, x) in new[]
                      { (HandymanTaskType.Cleaning, 43), (HandymanTaskType.Watering, 99), (HandymanTaskType.Repairing, 155) })
-                for (var i = 0; i < Bar(handyman.Priority(task) / 1000m); i++) Panel(351, y + i, 200);
+                for (var i = 0; i < Bar(handyman.Priority(task) / 1000m); i++) Panel(351, x + i, 200);
         }
 
         // Tiredness is shown inverted, so a rested worker gets a full bar. Skill uses the same

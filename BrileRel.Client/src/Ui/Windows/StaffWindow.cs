@@ -96,8 +96,7 @@ internal sealed class StaffWindow : UiWindow
         string ProfessionLine()
         {
             // Without loaded texts, the enum name stands in for the profession.
-            string? profession = host.Texts?.Staff.Profession(profile.Class);
-            return profession ?? profile.Class.ToString();
+            return host.Texts?.Staff.Profession(profile.Class) ?? profile.Class.ToString();
         }
 
         yield return WindowCell.Line(StaffLabels.Name(host, staff));

@@ -296,7 +296,7 @@ internal sealed class TownMapScreen
         // to the door and moved 2 px up or left when that tile is floor.
         var entrances = sim.Entities.OfType<EntranceDoor>().Where(door => door.IsRight)
             .Select(door => door.Tile).ToHashSet();
-        var wall = new Color(200, 200, 200);
+        var entranceColour = new Color(200, 200, 200);
         for (int y = 0; y < map.Height; y++)
             for (int x = 0; x < map.Width; x++)
             {
@@ -332,13 +332,13 @@ internal sealed class TownMapScreen
                 {
                     batch.Draw(pixel, new Rectangle(px, py, 3, 1), Color.White);
                     if (entrances.Contains(new TilePosition(x - 1, y)))
-                        batch.Draw(pixel, new Rectangle(px - 6, hospital ? py - 2 : py, 9, 3), wall);
+                        batch.Draw(pixel, new Rectangle(px - 6, hospital ? py - 2 : py, 9, 3), entranceColour);
                 }
                 if (west)
                 {
                     batch.Draw(pixel, new Rectangle(px, py, 1, 3), Color.White);
                     if (entrances.Contains(new TilePosition(x, y - 1)))
-                        batch.Draw(pixel, new Rectangle(hospital ? px - 2 : px, py - 6, 3, 9), wall);
+                        batch.Draw(pixel, new Rectangle(hospital ? px - 2 : px, py - 6, 3, 9), entranceColour);
                 }
             }
     }
@@ -370,15 +370,15 @@ internal sealed class TownMapScreen
             batch.Draw(pixel, new Rectangle(at.X + tile.X * 3 - 2, at.Y + tile.Y * 3 + 1, size, size),
                 colour);
         if (Shown[0])
-            foreach (var staff in simulation.Entities.OfType<Humanoid>().Where(h =>
+            foreach (var humanoid in simulation.Entities.OfType<Humanoid>().Where(h =>
                 InHospital(map, player, h.Tile)))
             {
                 // Staff need a profile, this player as employer, and not fired. Anything that is
                 // neither staff nor one of this player's patients gets no dot.
-                if (staff.Profile is not null && staff.Employer == player && !staff.IsFired)
-                    Dot(staff.Tile, new Color(97, 109, 235), 2);
-                else if (staff.Behaviour is PatientBehaviour && staff.HospitalPlayer == player)
-                    Dot(staff.Tile, Color.White, 2);
+                if (humanoid.Profile is not null && humanoid.Employer == player && !humanoid.IsFired)
+                    Dot(humanoid.Tile, new Color(97, 109, 235), 2);
+                else if (humanoid.Behaviour is PatientBehaviour && humanoid.HospitalPlayer == player)
+                    Dot(humanoid.Tile, Color.White, 2);
             }
         foreach (var o in simulation.Entities.OfType<RoomObject>().Where(o => !o.IsDestroyed))
         {

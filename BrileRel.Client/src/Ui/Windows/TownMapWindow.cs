@@ -34,7 +34,7 @@ internal sealed class TownMapWindow : UiWindow
         // Parcel owners are numbered player + 1, so 0 means unowned; only fittings standing on
         // this player's parcels are counted.
         var objects = simulation.Entities.OfType<RoomObject>()
-            .Where(o => simulation.Map[(int)o.Tile.X, (int)o.Tile.Y].Parcel is var p
+            .Where(o => simulation.Map[o.Tile.X, o.Tile.Y].Parcel is var p
                 && simulation.Map.GetParcelOwner(p) == host.Player + 1).ToList();
         // Invariant culture, so the counts never pick up locale-specific digits or separators.
         var invariant = System.Globalization.CultureInfo.InvariantCulture;
@@ -54,7 +54,7 @@ internal sealed class TownMapWindow : UiWindow
         yield return WindowRow.Of(UiText.Get("brilerel.town_map.fire_extinguishers", "Fire extinguishers"),
             WindowCell.Number(objects.Count(o => o.ObjectType == "extinguisher").ToString(invariant)));
         yield return WindowRow.Gap;
-        yield return (WindowRow)WindowCell.Line(UiText.Get("brilerel.town_map.heating", "Heating"), highlight: true);
+        yield return WindowCell.Line(UiText.Get("brilerel.town_map.heating", "Heating"), highlight: true);
         // RadiatorHeat runs from 1 to 10 and shows as a tenfold figure, so 7 reads as 70. Colder
         // stops at 1 and Warmer at 10, and both are disabled while the boiler is broken.
         yield return WindowRow.Of(hospital.IsHeatingBroken
@@ -69,7 +69,7 @@ internal sealed class TownMapWindow : UiWindow
         yield return WindowRow.Of(UiText.Get("brilerel.town_map.heating_bill", "Heating bill so far this month"),
             WindowCell.Number(MoneyText.Format((long)hospital.AccruedHeating)));
         yield return WindowRow.Gap;
-        yield return (WindowRow)WindowCell.Line(UiText.Get("brilerel.town_map.land", "Land"), highlight: true);
+        yield return WindowCell.Line(UiText.Get("brilerel.town_map.land", "Land"), highlight: true);
         yield return WindowRow.Of(UiText.Get("brilerel.town_map.parcel", "Parcel"),
             UiText.Get("brilerel.town_map.owner", "Owner"),
             WindowCell.Number(UiText.Get("brilerel.build.price", "Price")), string.Empty);
