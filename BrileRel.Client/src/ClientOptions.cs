@@ -5,24 +5,21 @@ using BrileRel.Sim.Economy;
 namespace BrileRel.Client;
 
 /// <summary>
-/// Command-line launch options, pulled into one value so Program.cs's flag
-/// parsing stays read-only and the renderer gets a single typed source of
-/// truth for everything the loader needs to decide before <see cref="Engine"/>
-/// finishes its post-server stage. Has no references to MonoGame or the
-/// loader; this is just the parsed flags.
+/// Command-line launch options, as <see cref="ClientCommandLine.Bind"/> reads
+/// them: the one value <see cref="BrileRelGame"/> starts from. Has no
+/// references to MonoGame or the loader; this is just the parsed flags.
 /// </summary>
 internal sealed record ClientOptions
 {
     /// <summary>
-    /// Absolute path to the user's charset install root, or <c>null</c> for
-    /// the startup configuration panel's in-menu game path selector.
+    /// The game folder given on the command line, as typed, or <c>null</c> for
+    /// the settings' folder, the usual install places, or the folder picked.
     /// </summary>
     public string? GamePath { get; init; }
 
     /// <summary>
-    /// Absolute path to the charset configuration file
-    /// (<c>configuration.org</c>), or <c>null</c> for an out-of-charset
-    /// configuration file next to the executable.
+    /// Absolute path to the settings file from <c>--config</c>, or <c>null</c>
+    /// for the default (<c>config.yaml</c> in the BrileRel settings folder).
     /// </summary>
     public string? ConfigPath { get; init; }
 
@@ -33,40 +30,37 @@ internal sealed record ClientOptions
     public string? InitialLevel { get; init; }
 
     /// <summary>
-    /// An explicit campaign JSON to boot into, or <c>null</c> for the configured
-    /// game/recent-file selection.
+    /// The campaign file from <c>--campaign</c>, whose levels come first, or
+    /// <c>null</c>.
     /// </summary>
     public string? CampaignPath { get; init; }
 
     /// <summary>
-    /// An explicit hosted map to boot into, or <c>null</c> for the configured
-    /// game/recent-file selection.
+    /// The map file from <c>--map</c>, or <c>null</c>.
     /// </summary>
     public string? MapPath { get; init; }
 
     /// <summary>
-    /// An explicit WARDSIN sheet to boot into, or <c>null</c> for the
-    /// configured game/recent-file selection.
+    /// The sheet the sprite viewer opens on, from <c>--sheet</c> (e.g.
+    /// DATA/VBLK-0), or <c>null</c>.
     /// </summary>
     public string? InitialSheet { get; init; }
 
     /// <summary>
-    /// Host or IP address to connect to in SP DAV.EXE mode, or <c>null</c>
-    /// for the pre-play MP chooser's local/direct/reverse/public selection.
+    /// The game to join, HOST or HOST:PORT, from <c>--connect</c>, or
+    /// <c>null</c> to join none.
     /// </summary>
     public string? ConnectTo { get; init; }
 
     /// <summary>
-    /// Optional port for command-line host/connect launches. <c>--host</c>
-    /// treats it as the direct-host UDP listen port; <c>--connect</c> treats
-    /// it as the server UDP port. <c>null</c> keeps legacy-compatible default
-    /// ports for both.
+    /// The port <c>--host</c> listens on (<see cref="ClientCommandLine.DefaultPort"/>
+    /// when none is given), or <c>null</c> when the game is not hosted.
     /// </summary>
     public int? HostPort { get; init; }
 
     /// <summary>
-    /// When true, register a new public host through Cobalt support instead of
-    /// LAN discovery. Only meaningful with a host launch.
+    /// When true, a hosted game accepts connections from other machines, not
+    /// only this one. Only meaningful with <c>--host</c>.
     /// </summary>
     public bool PublicHost { get; init; }
 
@@ -76,22 +70,20 @@ internal sealed record ClientOptions
     public bool NoComputers { get; init; }
 
     /// <summary>
-    /// Player or squad name to use for SP DAV.EXE/MP identity. Null falls back
-    /// to the OS account/computer name. A trailing <c>:PASSWORD</c> is stripped
-    /// at the CLI boundary before it reaches this value.
+    /// The multiplayer player name from <c>--name</c>. Null falls back to the
+    /// OS user name.
     /// </summary>
     public string? PlayerName { get; init; }
 
     /// <summary>
-    /// When true, sheet-carrying PICT banks jump into the WARDSIN sprite
-    /// viewer at the chosen frame instead of firing their scripted briefing.
+    /// When true, the game opens the sprite viewer instead of the map view.
     /// Orthogonal to <see cref="MapEditor"/>.
     /// </summary>
     public bool SpriteViewer { get; init; }
 
     /// <summary>
-    /// When true, hosted-map PICT banks jump into the map editor at the
-    /// chosen frame instead of firing their scripted briefing.
+    /// When true, the map editor opens with a blank map, as the main menu's
+    /// Map Editor does.
     /// Orthogonal to <see cref="SpriteViewer"/>.
     /// </summary>
     public bool MapEditor { get; init; } = false;
@@ -100,21 +92,19 @@ internal sealed record ClientOptions
     public float Zoom { get; init; } = 1.0f;
 
     /// <summary>
-    /// Sidecar render-mode overlay for the initial level or every campaign
-    /// level, parsed from <c>--overlay</c>. Resolved against the active charset
-    /// by the loader.
+    /// The initial map overlay, parsed from <c>--overlay</c>.
     /// </summary>
     public MapOverlay Overlay { get; init; }
 
     /// <summary>
-    /// When true the initial map is "disguised", replacing real terrain with
-    /// prefabs arranged to look like a different (semi-random) map.
+    /// When true, a GP's office and a pharmacy are built and furnished and
+    /// twenty patients added.
     /// </summary>
     public bool Demo { get; init; }
 
     /// <summary>
-    /// When true, append rolling per-frame timing and GPU-telemetry lines to
-    /// the status bar. Enabled by <c>--debug-status</c>.
+    /// When true, show the debug window and the DEBUG and CHEATS menus.
+    /// Enabled by <c>--debug-status</c>.
     /// </summary>
     public bool DebugStatus { get; init; }
 
@@ -131,8 +121,8 @@ internal sealed record ClientOptions
     public GameSpeed Speed { get; init; } = GameSpeed.Normal;
 
     /// <summary>
-    /// Start-up computer-opponent difficulty from <c>--difficulty=N</c>.
-    /// Human-controlled players remain NoHandicap.
+    /// Difficulty of the original levels (Easy, Medium or Hard), from
+    /// <c>--difficulty</c>.
     /// </summary>
     public Difficulty Difficulty { get; init; } = Difficulty.Medium;
 
@@ -143,22 +133,18 @@ internal sealed record ClientOptions
     public string? CapturePath { get; init; }
 
     /// <summary>
-    /// Passive authored-campaign cinematic JSON to run instead of the
-    /// interactive game. Set by <c>--script=...</c>; mutually exclusive with
-    /// <see cref="CapturePath"/>.
+    /// The input script (mouse, keyboard and screenshot commands, see
+    /// <see cref="Input.InputScript"/>) from <c>--script</c>, or <c>null</c>.
     /// </summary>
     public string? ScriptPath { get; init; }
 
     /// <summary>
-    /// Optional read-only playable-save resume request from <c>--load=PATH</c>.
-    /// The header/database preview selects this path after its own bounded load;
-    /// command-line boot uses the same normalisation.
+    /// The saved game to load, from <c>--load</c>, or <c>null</c>.
     /// </summary>
     public string? LoadPath { get; init; }
 
     /// <summary>
-    /// Starts campaign play from the server's persistent save instead of
-    /// starting a new scenario. Used only with hosted maps.
+    /// When true, the newest autosave is loaded (<c>--continue</c>).
     /// </summary>
     public bool ContinueGame { get; init; }
 }

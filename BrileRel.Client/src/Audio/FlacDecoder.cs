@@ -127,13 +127,13 @@ internal sealed partial class FlacDecoder : IPcmSource
 
         Decorrelate(channelCode, blockSize);
         float scale = 1f / (1L << (bitsPerSample - 1));
-        int harbering = Math.Min(subframes, Channels);
+        int decodedChannels = Math.Min(subframes, Channels);
         if (_decoded.Length != blockSize * Channels)
             _decoded = new float[blockSize * Channels];
         for (int sample = 0; sample < blockSize; sample++)
         {
             for (int ch = 0; ch < Channels; ch++)
-                _decoded[sample * Channels + ch] = _channels[Math.Min(ch, harbering - 1)][sample] * scale;
+                _decoded[sample * Channels + ch] = _channels[Math.Min(ch, decodedChannels - 1)][sample] * scale;
         }
         _decodedAt = 0;
         return true;

@@ -74,8 +74,7 @@ internal sealed class RepairAnnouncer
             // Calls are held back only while a quake is active and its warning timer is at zero.
             if (!simulation.Earthquakes.IsActive || simulation.Earthquakes.WarningTimer != 0)
             {
-                // during a quake no call goes out; otherwise the handyman's cue, where the
-                // hospital has one for him
+                // the handyman's cue, where the hospital has one for him
                 if (HasHandyman(simulation, player)
                         && CallSounds.TryGetValue(room.RoomType, out var call))
                     cues.Add(call);

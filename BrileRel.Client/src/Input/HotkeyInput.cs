@@ -38,7 +38,7 @@ internal static class HotkeyInput
     {
         >= KbKeys.A and <= KbKeys.Z => ((char)('a' + (key - KbKeys.A))).ToString(),
         >= KbKeys.D0 and <= KbKeys.D9 => ((char)('0' + (key - KbKeys.D0))).ToString(),
-        >= KbKeys.F1 and <= KbKeys.F12 => "f" + ((int)(key - KbKeys.F1) + 1).ToString(System.Globalization.CultureInfo.InvariantCulture),
+        >= KbKeys.F1 and <= KbKeys.F12 => "f" + ((key - KbKeys.F1) + 1).ToString(System.Globalization.CultureInfo.InvariantCulture),
         KbKeys.OemPlus => "=",
         KbKeys.OemMinus => "-",
         KbKeys.Escape => "escape", KbKeys.Enter => "return", KbKeys.Space => "space",

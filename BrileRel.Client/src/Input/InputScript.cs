@@ -262,17 +262,17 @@ internal sealed class InputScript
                 // "drag FROM_X FROM_Y TO_X TO_Y [right]": press, halfway, arrive, release.
                 var fromX = Number(0); var fromY = Number(1);
                 var toX = Number(2); var toY = Number(3);
-                var orders = words.Length > 4 && words[4].Equals("right", StringComparison.OrdinalIgnoreCase);
+                var rightButton = words.Length > 4 && words[4].Equals("right", StringComparison.OrdinalIgnoreCase);
                 yield return new MoveTo(fromX, fromY);
                 yield return new Wait(ClickMilliseconds);
-                yield return new Button(orders, true);
+                yield return new Button(rightButton, true);
                 yield return new Wait(ClickMilliseconds);
                 // The integer midpoint truncates: from 10 to 15 it stops at 12.
                 yield return new MoveTo((fromX + toX) / 2, (fromY + toY) / 2);
                 yield return new Wait(ClickMilliseconds);
                 yield return new MoveTo(toX, toY);
                 yield return new Wait(ClickMilliseconds);
-                yield return new Button(orders, false);
+                yield return new Button(rightButton, false);
                 yield return new Wait(ClickMilliseconds);
                 break;
             case "wheel":

@@ -23,7 +23,7 @@ internal sealed class BlueprintDrawing : IDisposable
     private static readonly byte[] NoLayers = [];
 
     // The wall-piece animations whose sprites get the red remap.
-    private static readonly int[] Animations = [120, 124, 126, 130];
+    private static readonly int[] Animations = [RoomBlueprint.WallAnimation, RoomBlueprint.TopCornerAnimation, RoomBlueprint.DoorAnimation, RoomBlueprint.WindowAnimation];
 
     private readonly SpriteAtlas _blocks;
     private readonly AnimationRenderer _blue;

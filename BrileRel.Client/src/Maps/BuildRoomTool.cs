@@ -379,10 +379,10 @@ internal sealed class BuildRoomTool
 
         var totals = new Dictionary<string, int>(StringComparer.Ordinal);
 
-        foreach (var room in simulation.Entities.OfType<RoomObject>()
+        foreach (var roomObject in simulation.Entities.OfType<RoomObject>()
                      .Where(o => rooms.Contains(o.RoomId)))
         {
-            totals[room.ObjectType] = totals.GetValueOrDefault(room.ObjectType) + 1;
+            totals[roomObject.ObjectType] = totals.GetValueOrDefault(roomObject.ObjectType) + 1;
         }
 
         var needed = definition.NeededObjects ?? new Dictionary<string, int>();
@@ -500,12 +500,12 @@ internal sealed class BuildRoomTool
 
         // Ordered by id, so the copy places objects in the order the source got them. Destroyed
         // objects are left out.
-        foreach (var room in simulation.Entities.OfType<RoomObject>()
+        foreach (var roomObject in simulation.Entities.OfType<RoomObject>()
                      .Where(o => o.RoomId == source.Id && !o.IsDestroyed)
                      .OrderBy(o => o.Id))
         {
-            _copyObjects.Add((room.ObjectType,
-                new TilePosition(room.Tile.X - origin.X, room.Tile.Y - origin.Y), room.Orientation));
+            _copyObjects.Add((roomObject.ObjectType,
+                new TilePosition(roomObject.Tile.X - origin.X, roomObject.Tile.Y - origin.Y), roomObject.Orientation));
         }
 
         _phase = Phase.Copy;

@@ -19,10 +19,10 @@ internal sealed class FloatingDollarDrawing : IDisposable
     public FloatingDollarDrawing(GraphicsDevice device, ThemeHospitalInstall install,
         Palette palette, int scale)
     {
-        SpriteSheet sheets = install.LoadSpriteSheet("DATA", SpritesFile, false);
-        _green = new SpriteAtlas(device, sheets, palette, scale);
+        SpriteSheet sheet = install.LoadSpriteSheet("DATA", SpritesFile, false);
+        _green = new SpriteAtlas(device, sheet, palette, scale);
         // Same sprites with the banknote palette turned blue, used for insurance payments.
-        _blue = new SpriteAtlas(device, sheets,
+        _blue = new SpriteAtlas(device, sheet,
             Palette.Parse(BanknotePalette.MakeBlue(
                 install.ReadDataFile("DATA", "MPALETTE.DAT"))), scale);
     }

@@ -162,7 +162,7 @@ internal sealed partial class HumanoidDrawing(AnimationRenderer renderer)
         // Frame index inside the action; Max(1, …) keeps a zero frame length from dividing by
         // zero. Elapsed 10, speed 1, 2 ticks per frame, length 4: 10 / 2 = 5, and 5 % 4 = 1.
         int frame = (int)(elapsed * humanoid.ActionAnimationSpeed / System.Math.Max(1, humanoid.ActionAnimationFrameTicks) % set.Length(first));
-        int animation = set.Advance(first, frame);
+        int shownFrame = set.Advance(first, frame);
         Span<byte> layers = stackalloc byte[6];
         for (int i = 0; i < layers.Length; i++)
             layers[i] = humanoid.Layers[i];
@@ -178,13 +178,13 @@ internal sealed partial class HumanoidDrawing(AnimationRenderer renderer)
 
         if (humanoid.MorphAnimation is { } into)
         {
-            DrawMorph(batch, humanoid, action, into, animation, elapsed, x, y, layers);
+            DrawMorph(batch, humanoid, action, into, shownFrame, elapsed, x, y, layers);
             // Drawn keeps the animation id and the frame index, not the advanced frame; Draw and
             // HumanoidAt advance it again.
             return new(x, y, action.Id, frame, set.Length(first), humanoid.ActionAnimationFlip);
         }
 
-        DrawFrame(batch, humanoid, animation, x, y, layers, humanoid.ActionAnimationFlip, tick);
+        DrawFrame(batch, humanoid, shownFrame, x, y, layers, humanoid.ActionAnimationFlip, tick);
         return new(x, y, action.Id, frame, set.Length(first), humanoid.ActionAnimationFlip);
     }
 
@@ -236,7 +236,7 @@ internal sealed partial class HumanoidDrawing(AnimationRenderer renderer)
         {
             // The id-derived phase is 0–539 for a non-negative id, so patients wobble out of step.
             // Id 1 adds 7919 % 540 = 359 ticks.
-            renderer.DrawFrameJelly(batch, frame, x, y, layers, flip, tick + humanoid.Id * 7919L % 540L);
+            renderer.DrawFrameJelly(batch, frame, x, y, layers, flip, tick + humanoid.Id * 7919L % AnimationRenderer.JellyPeriod);
             return;
         }
 
@@ -246,14 +246,14 @@ internal sealed partial class HumanoidDrawing(AnimationRenderer renderer)
     private void DrawMorph(SpriteBatch batch, Humanoid humanoid, AnimationRef action, AnimationRef into, int frame, long elapsed, int x, int y, ReadOnlySpan<byte> layers)
     {
         AnimationSet set = renderer.Animations;
-        (int upper, int lower, int bottom) = renderer.Extent(action.Id, layers);
-        (int upper2, int lower2, int bottom2) = renderer.Extent(into.Id, layers);
+        (int actionFrames, int actionTop, int actionBottom) = renderer.Extent(action.Id, layers);
+        (int intoFrames, int intoTop, int intoBottom) = renderer.Extent(into.Id, layers);
         // The cut between the two poses moves one step per elapsed tick. With from −80, to 0 and
         // rows 4, step is (−80 − 0 − 4 + 1) / 4 = −20 after truncation, so the boundary sits at 0,
         // −20, −40, … and holds at −80 from tick 4 on.
-        int rows = System.Math.Max(1, System.Math.Min(upper2, upper) * System.Math.Max(1, humanoid.MorphRounds));
-        int from = System.Math.Min(lower, lower2);
-        int to = System.Math.Max(bottom, bottom2);
+        int rows = System.Math.Max(1, System.Math.Min(intoFrames, actionFrames) * System.Math.Max(1, humanoid.MorphRounds));
+        int from = System.Math.Min(actionTop, intoTop);
+        int to = System.Math.Max(actionBottom, intoBottom);
         int step = (from - to - rows + 1) / rows;
         int boundary = (int)System.Math.Max(from, to + System.Math.Min(elapsed, rows + 1) * step);
         // Rows above the boundary still show the action's current frame. Rows from the boundary

@@ -41,8 +41,7 @@ internal abstract record MoodMarker
 	{
 		public override (int X, int Y) At(int frame, int length)
 		{
-			int startX = Start.X, startY = Start.Y;
-			int fromFrame = 0, fromX = startX, fromY = startY;
+			int fromFrame = 0, fromX = Start.X, fromY = Start.Y;
 			foreach((int toFrame, int toX, int toY) in Keys)
 			{
 				if(frame < toFrame)

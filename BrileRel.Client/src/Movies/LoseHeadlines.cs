@@ -52,8 +52,7 @@ internal static class LoseHeadlines
         if (stamp is null)
             return null;
         bool tall = false;
-        (int width, int tops) = stamp.Measure(headline);
-        int glyphHeight = tops;
+        (int width, int glyphHeight) = stamp.Measure(headline);
         // A bitmap headline wider than 590 pixels is set in the taller FONT40V stamp instead.
         bool trueType = stamp.IsTrueTypeFor(headline);
         // A TrueType headline never switches stamp. Graphics is non-null here because the first
@@ -62,8 +61,7 @@ internal static class LoseHeadlines
         {
             stamp = wider;
             tall = true;
-            (width, tops) = stamp.Measure(headline);
-            glyphHeight = tops;
+            (width, glyphHeight) = stamp.Measure(headline);
         }
 
         // For example, a width of 700 gives 708/618 ≈ 1.146, which makes a 734x550 canvas. Any

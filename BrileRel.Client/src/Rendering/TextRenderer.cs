@@ -100,10 +100,9 @@ internal sealed class TextRenderer : IDisposable
             _trueTypeLineHeight = line.Height;
 
             // Bitmap text is lined up at the face's baseline when the bitmap's is known.
-            BitmapFontMatch? match = _match;
             // Example: a face baseline at 12 and a bitmap baseline at 9 drop bitmap text by 3
             // source pixels.
-            _bitmapShift = match is BitmapFontMatch m && m.Baseline > 0
+            _bitmapShift = _match is BitmapFontMatch m && m.Baseline > 0
                 ? line.Baseline - m.Baseline
                 : 0;
         }
@@ -293,8 +292,7 @@ internal sealed class TextRenderer : IDisposable
     /// </summary>
     private int SizeFor(TrueTypeFace face, int minimumSize)
     {
-        BitmapFontMatch? match = _match;
-        if (match is not BitmapFontMatch m || m.CapitalHeight <= 0)
+        if (_match is not BitmapFontMatch m || m.CapitalHeight <= 0)
         {
             // Without measured letters the size is 14, or the caller's minimum if that is larger.
             return Math.Max(14, minimumSize);

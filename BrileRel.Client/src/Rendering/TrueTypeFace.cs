@@ -331,22 +331,22 @@ internal sealed class TrueTypeFace : IDisposable
             var (metrics, coverage) = _hinted.Glyph(glyphIndex);
             return new GlyphBitmap(metrics.Width, metrics.Height, coverage);
         }
-        var meters = Metrics(glyphIndex);
+        var unhinted = Metrics(glyphIndex);
         // Glyphs with an empty box, such as a space, get an empty bitmap and never reach the
         // rasteriser.
-        if (meters.Width <= 0 || meters.Height <= 0)
+        if (unhinted.Width <= 0 || unhinted.Height <= 0)
             return new GlyphBitmap(0, 0, []);
         // Rows are packed with a stride equal to the width, the same value passed as the stride
         // below.
-        var coverage_ = new byte[meters.Width * meters.Height];
+        var coverage_ = new byte[unhinted.Width * unhinted.Height];
         unsafe
         {
             fixed (byte* pointer = coverage_)
                 StbTrueType.stbtt_MakeGlyphBitmapSubpixel(
-                    _info, pointer, meters.Width, meters.Height, meters.Width,
+                    _info, pointer, unhinted.Width, unhinted.Height, unhinted.Width,
                     _scale, _scale, 0, 0, glyphIndex);
         }
-        return new GlyphBitmap(meters.Width, meters.Height, coverage_);
+        return new GlyphBitmap(unhinted.Width, unhinted.Height, coverage_);
     }
 
     public void Dispose()

@@ -169,8 +169,8 @@ internal sealed class UnicodeFonts : IDisposable
     {
         if (OperatingSystem.IsWindows())
         {
-            string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            return [Path.Combine(userProfile, "Microsoft", "Windows", "Fonts"),
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            return [Path.Combine(localAppData, "Microsoft", "Windows", "Fonts"),
                     Environment.GetFolderPath(Environment.SpecialFolder.Fonts)];
         }
 

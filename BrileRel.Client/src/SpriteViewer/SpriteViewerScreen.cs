@@ -234,8 +234,8 @@ internal sealed class SpriteViewerScreen : IScreen
         }
         var (folder, file) = _palettes[_paletteIndex];
         // This size matches the 640x480 that Reload asks LoadRawBitmap for.
-        var count = item.IsBitmap ? "bitmap 640x480" : $"{_sheet?.Count ?? 0} sprites, {(_complex ? "complex" : "simple")} encoding";
-        return $"{item.Folder} {item.Name}   ({_itemIndex + 1} of {_items.Count})   {count}   palette {folder} {file}   zoom x{_zoom}";
+        var contents = item.IsBitmap ? "bitmap 640x480" : $"{_sheet?.Count ?? 0} sprites, {(_complex ? "complex" : "simple")} encoding";
+        return $"{item.Folder} {item.Name}   ({_itemIndex + 1} of {_items.Count})   {contents}   palette {folder} {file}   zoom x{_zoom}";
     }
 
     private string HoverLine()

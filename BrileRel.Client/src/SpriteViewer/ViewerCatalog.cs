@@ -35,7 +35,7 @@ internal static class ViewerCatalog
         var items = new List<ViewerItem>();
         // DATA sheets come first, then QDATA sheets, then bitmaps; this order is what Left and
         // Right step through.
-        foreach (var folder in new[] { DefaultPaletteFolder, "QDATA" })
+        foreach (var folder in new[] { "DATA", "QDATA" })
         {
             items.AddRange(FindSheets(install, folder));
         }
